@@ -1,0 +1,34 @@
+namespace PRIVIVIK;
+
+using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
+using System.Text.Json;
+using ZalreRio.Core;
+
+public enum SetupMode
+{
+    LocalOnly,
+    PrivateNetwork,
+    SharedNetwork,
+}
+
+public enum PortOwnerSource
+{
+    None,
+    Process,
+    HttpSys,
+    KernelUnattributed,
+}
+
+public enum ResetProcessAction
+{
+    Stop,
+    Block,
+}
+
+public enum ResetProcessVerdict
+{
+    Ours,
+    NotOurs,
+    Unproven,
+}

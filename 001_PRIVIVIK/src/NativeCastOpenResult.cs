@@ -1,0 +1,8 @@
+namespace PRIVIVIK;
+
+public enum NativeCastOpenResult
+{
+    Opened,
+    Unavailable,
+    Unknown
+}

@@ -1,0 +1,8 @@
+namespace PRIVIVIK;
+
+public enum NetworkState
+{
+    Off,
+    ReservedButNotAnswering,
+    On,
+}

@@ -1,0 +1,8 @@
+namespace PRIVIVIK;
+
+public enum SacReadState
+{
+    Absent,
+    Damaged,
+    Present,
+}

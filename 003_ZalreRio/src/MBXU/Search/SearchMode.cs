@@ -1,0 +1,9 @@
+namespace MBXU.Search
+{
+    public enum SearchMode
+    {
+        Strict,
+        Substring,
+        Auto
+    }
+}

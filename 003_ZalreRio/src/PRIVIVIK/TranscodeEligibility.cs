@@ -1,0 +1,10 @@
+namespace PRIVIVIK
+{
+    public static class TranscodeEligibility
+    {
+        public static bool NeedsByCodec(string kind)
+        {
+            return MediaTypes.NeedsTranscodeByCodec(kind);
+        }
+    }
+}

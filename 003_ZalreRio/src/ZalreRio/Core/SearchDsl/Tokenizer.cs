@@ -1,0 +1,31 @@
+using System;
+
+namespace ZalreRio.Core.SearchDsl
+{
+    public enum ComparisonOp
+    {
+        Eq,
+        Gt,
+        Gte,
+        Lt,
+        Lte
+    }
+    public enum DslTokenKind
+    {
+        None,
+        Qualifier,
+        EnumValue,
+        Operator,
+        EntityValue
+    }
+    public enum QualifierType
+    {
+        String,
+        Int,
+        Float,
+        Date,
+        Bool,
+        Enum
+    }
+
+}

@@ -1,0 +1,11 @@
+namespace ZalreRio.REST.ARiA
+{
+    public enum AriaLogLevel
+    {
+        Trace = 0,
+        Debug = 1,
+        Info = 2,
+        Warning = 3,
+        Error = 4,
+    }
+}

@@ -1,0 +1,5 @@
+using System.Diagnostics;
+
+namespace ZalreRio.Shell.Cast;
+
+internal enum ConversionLine { None, Info, Debug }

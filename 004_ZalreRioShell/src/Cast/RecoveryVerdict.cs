@@ -1,0 +1,3 @@
+namespace ZalreRio.Shell.Cast;
+
+public enum RecoveryVerdict { Accepted, Vacant, HeldByOther, OursButRefused, Unreachable }

@@ -1,0 +1,8 @@
+namespace ZalreRio.Shell;
+
+public enum FirewallRepairAction
+{
+    None,
+    RebuildRule,
+    AddDiscoveryUdpOnly,
+}

@@ -1,0 +1,3 @@
+namespace ZalreRio.Shell.Oobe;
+
+internal enum HelperOutcome { Proceed, Cancelled, StillWaiting }

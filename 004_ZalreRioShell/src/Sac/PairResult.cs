@@ -1,0 +1,3 @@
+namespace ZalreRio.Shell.Sac;
+
+public enum PairResult { Paired, Closed, Refused, Unreachable, Unusable, NotStored }

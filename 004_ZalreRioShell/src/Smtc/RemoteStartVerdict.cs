@@ -1,0 +1,3 @@
+namespace ZalreRio.Shell.Smtc;
+
+internal enum RemoteStartVerdict { Allowed, Disabled, NoLocalMusicBee, InFlight }
