@@ -20,15 +20,3 @@ public enum PortOwnerSource
     KernelUnattributed,
 }
 
-public enum ResetProcessAction
-{
-    Stop,
-    Block,
-}
-
-public enum ResetProcessVerdict
-{
-    Ours,
-    NotOurs,
-    Unproven,
-}

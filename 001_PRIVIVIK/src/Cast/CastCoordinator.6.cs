@@ -95,8 +95,6 @@ namespace PRIVIVIK.Cast
             public Func<DateTime> Now;
         }
 
-        private readonly Dictionary<string, TakeoverConsent> _takeoverConsents = new Dictionary<string, TakeoverConsent>(StringComparer.Ordinal);
-
         internal System.Func<CastReceiverObservation, StartDecision> StartPolicy { get; set; }
 
         private bool ApplyNativeObservationLocked(NativeCastQueueObservation observed)

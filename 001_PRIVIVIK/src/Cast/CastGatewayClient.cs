@@ -2,7 +2,6 @@ namespace PRIVIVIK.Cast;
 
 using System.Collections.Concurrent;
 using System.Net.Http;
-using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Win32;

@@ -4,8 +4,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using ZalreRio.Core;
 using ZalreRio.Core.Stations;
-using ZalreRio.Mbw;
-using ZalreRio.Native;
 
 namespace MusicBeePlugin
 {

@@ -89,8 +89,8 @@ public static class NetworkAudit
             bool here;
             try { here = present(expectedEntry.Entry); } catch { here = false; }
             var verdict = expectedEntry.Needed
-                ? (here ? EntryVerdict.Ok : EntryVerdict.Wrong)
-                : (here ? EntryVerdict.Extra : EntryVerdict.Ok);
+                ? (here ? EntryVerdict.Fine : EntryVerdict.Wrong)
+                : (here ? EntryVerdict.Extra : EntryVerdict.Fine);
             if (verdict == EntryVerdict.Wrong) wrong.Add(expectedEntry.Entry.Name);
             if (verdict == EntryVerdict.Extra) extra.Add(expectedEntry.Entry.Name);
             entries.Add(new AuditEntry

@@ -41,8 +41,8 @@ internal static class NativeCastPlacement
         var height = Math.Max(1, Math.Min(hasSaved ? savedBounds.Height : defaultSize.Height, fallbackWorkArea.Height));
         var x = referenceArea.X + ((long)referenceArea.Width - width) / 2;
         var y = referenceArea.Y + ((long)referenceArea.Height - height) / 2;
-        x = Math.Clamp(x, (long)fallbackWorkArea.Left, (long)fallbackWorkArea.Right - width);
-        y = Math.Clamp(y, (long)fallbackWorkArea.Top, (long)fallbackWorkArea.Bottom - height);
+        x = Math.Max((long)fallbackWorkArea.Left, Math.Min((long)fallbackWorkArea.Right - width, x));
+        y = Math.Max((long)fallbackWorkArea.Top, Math.Min((long)fallbackWorkArea.Bottom - height, y));
         return new[] { (int)x, (int)y, width, height };
     }
 }

@@ -79,7 +79,8 @@ internal static class SpoutNativeDependency
 
             try
             {
-                File.Move(temporaryPath, finalPath, overwrite: true);
+                if (File.Exists(finalPath)) File.Delete(finalPath);
+                File.Move(temporaryPath, finalPath);
             }
             catch when (HashMatches(finalPath, pin.Sha256)) { }
             temporaryPath = null;
@@ -127,7 +128,7 @@ internal static class SpoutNativeDependency
                 path, FileMode.Open, FileAccess.Read,
                 FileShare.Read | FileShare.Write | FileShare.Delete);
             string actual = NormalizeHex(
-                Convert.ToHexString(SHA256.HashData(stream)));
+                BitConverter.ToString(SHA256.Create().ComputeHash(stream)).Replace("-", ""));
             return string.Equals(actual, NormalizeHex(expected), StringComparison.Ordinal);
         }
         catch

@@ -2,7 +2,6 @@ using System.Windows.Forms;
 using MusicBeePlugin;
 namespace ZalreRio.Core
 {
-    public enum SettingTier { Basic, Advanced, Dangerous }
     public enum SkinElement
 	{
 		SkinSubPanel = 0,

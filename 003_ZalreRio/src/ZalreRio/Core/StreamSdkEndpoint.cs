@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using PRIVIVIK;
-using ZalreRio.Models;
 
 namespace ZalreRio.Core
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using MBUtils;
 using PRIVIVIK;
 
 namespace ZalreRio.REST

@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using ZalreRio;
-using MBUtils;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Text;

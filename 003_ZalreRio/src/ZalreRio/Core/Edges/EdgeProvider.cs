@@ -38,18 +38,6 @@ namespace ZalreRio.Core.Edges
         Applied
     }
 
-    /// <summary>Whether an end vector could be produced.</summary>
-    public enum EdgeStatus
-    {
-        Ok,
-
-        ShortContext,
-
-        Unavailable,
-
-        Failed
-    }
-
     /// <summary>Outcome of an exact-key store lookup.</summary>
     internal enum EdgeStoreLookup
     {

@@ -6,7 +6,6 @@ using System.IO;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalreRio.Core.AnalysisStore;
 
 namespace ZalreRio.Core.Edges
 {

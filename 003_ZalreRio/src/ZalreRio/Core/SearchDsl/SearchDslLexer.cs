@@ -16,7 +16,7 @@ namespace ZalreRio.Core.SearchDsl
     ///    whitespace / open paren. A mid-word <c>-</c> stays part of the term.
     /// 7. <c>&lt;</c> or <c>&gt;</c>, optionally followed by <c>=</c>, is a comparison operator emitted as
     ///    its own token with its literal text. <c>..</c> (e.g. <c>1990..2023</c>) is emitted as an OpAtom.
-    /// 8. Any other run of characters yields a <see cref="SearchTokenKind.TermAtom"/>, or an
+    /// 8. Any other run of characters yields a <see cref="SearchTokenKind.Term"/>, or an
     ///    <see cref="SearchTokenKind.OrKeyword"/> for <c>or</c> / <c>OR</c>.
     /// 9. The stream is always terminated with a single <see cref="SearchTokenKind.EndOfInput"/> token.
     /// </summary>
@@ -82,7 +82,7 @@ namespace ZalreRio.Core.SearchDsl
                 while (p < length && IsTermChar(input, p)) p++;
                 if (p == start) throw new SearchDslException("unexpected character '" + ch + "'", col, input);
                 string text = input.Substring(start, p - start);
-                SearchTokenKind kind = text == "or" || text == "OR" ? SearchTokenKind.OrKeyword : SearchTokenKind.TermAtom;
+                SearchTokenKind kind = text == "or" || text == "OR" ? SearchTokenKind.OrKeyword : SearchTokenKind.Term;
                 tokens.Add(new SearchToken { Kind = kind, Text = text, Position = start + 1 });
             }
 

@@ -10,14 +10,6 @@ namespace ZalreRio.Core.SearchDsl
         Lt,
         Lte
     }
-    public enum DslTokenKind
-    {
-        None,
-        Qualifier,
-        EnumValue,
-        Operator,
-        EntityValue
-    }
     public enum QualifierType
     {
         String,

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ZalreRio.Core;
-using Utilities;
 
 namespace ZalreRio.Core.Stations
 {

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Text;
 using PRIVIVIK;
-using ZalreRio.MbxForms;
 
 namespace ZalreRio.Core.Store
 {

@@ -143,7 +143,7 @@ namespace ZalreRio.Core.Store
         /// </summary>
         internal static StoreNotice ForCompanion(EdgeLookup state, StoreState? store = null)
         {
-            if (state != EdgeLookup.Missing)
+            if (state != EdgeLookup.NoFile)
                 return null;
             return new StoreNotice
             {

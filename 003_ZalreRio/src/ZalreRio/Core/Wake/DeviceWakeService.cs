@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using ZalreRio.Core.Wake;
-using ZalreRio.MbxForms;
 
 namespace ZalreRio.Core.Wake
 {

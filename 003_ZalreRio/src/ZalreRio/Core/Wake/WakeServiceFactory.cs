@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using PRIVIVIK;
 using PRIVIVIK.Net;
 using ZalreRio.Core.Wake;
-using ZalreRio.MbxForms;
 
 namespace ZalreRio.Core.Wake
 {
