@@ -60,6 +60,7 @@ namespace CastSpeaker
         double _position;
         DateTime _since;
         CancellationTokenSource _fetch;
+        Timer _clock;
 
         public Speaker(IPAddress address, string name, int httpPort, int castPort)
         {
@@ -84,7 +85,7 @@ namespace CastSpeaker
             Forever("cast", async () => { var c = await cast.AcceptTcpClientAsync(); _ = Task.Run(() => ServeAsync(c, cert)); });
             Forever("http", async () => Eureka(await http.GetContextAsync()));
             Forever("mdns", async () => await AnswerMdnsAsync(mdns, await mdns.ReceiveAsync()));
-            new Timer(_ => Tick(), null, 500, 500);
+            _clock = new Timer(_ => Tick(), null, 500, 500);
         }
 
         static void Forever(string what, Func<Task> step) => Task.Run(async () =>
