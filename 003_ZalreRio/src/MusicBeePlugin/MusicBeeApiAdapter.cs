@@ -19,7 +19,7 @@ namespace MusicBeePlugin
             return NativeQueueWriteGate.Run(
                 operation: operation,
                 mutation: mutation,
-                queueLog: line => _queueLog.Debug(line));
+                log: line => _queueLog.Debug(line));
         }
 
         public MusicBeeApiAdapter(Plugin.MusicBeeApiInterface api)

@@ -33,8 +33,8 @@ namespace MusicBeePlugin
             this._apiAdapter = apiAdapter;
 
             this._resumeSeek = new ZalreRio.Core.ResumeSeek(
-                getFileUrl: () => apiAdapter.NowPlaying_GetFileUrl(),
-                setPosition: position => apiAdapter.Player_SetPosition(position));
+                currentTrack: () => apiAdapter.NowPlaying_GetFileUrl(),
+                seek: position => apiAdapter.Player_SetPosition(position));
         }
 
         public void TryResumePlayback()
