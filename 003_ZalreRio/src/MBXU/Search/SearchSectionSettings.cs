@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+
+namespace MBXU.Search
+{
+    /// <summary>Search.Dsl: the query language's options.</summary>
+    public class SearchDslSettings
+    {
+        /// <summary>Named date expansions ("now-Nd" or absolute dates) the DSL accepts for date keys.</summary>
+        public Dictionary<string, string> DateAliases { get; set; } = new Dictionary<string, string>();
+
+        /// <summary>Lets the lyrics post-filter search lyrics text.</summary>
+        public bool AllowLyricSearch { get; set; }
+
+        /// <summary>Above this many candidates the post-filters are skipped and the result is capped; 0 = no cap.</summary>
+        public int MaxPostFilterCandidates { get; set; }
+    }
+
+    /// <summary>Search.Live: search-as-you-type.</summary>
+    public class LiveSearchSettings
+    {
+    }
+
+    /// <summary>Search.SavedSearch: saved searches.</summary>
+    public class SavedSearchSettings
+    {
+    }
+
+    /// <summary>Search.FieldBoosts: per-field ranking weights.</summary>
+    public class FieldBoostsSettings
+    {
+    }
+
+    /// <summary>Search.Personalization: ranking by listening history.</summary>
+    public class PersonalizationSettings
+    {
+    }
+}
