@@ -24,8 +24,8 @@ public static class HubProbe
     public static async Task<HubVerdict> ProbeAsync(
         HubCandidate candidate, int? announcedShellPort, Func<string, Task<string?>> get)
     {
-        ArgumentNullException.ThrowIfNull(candidate);
-        ArgumentNullException.ThrowIfNull(get);
+        if (candidate is null) throw new ArgumentNullException(nameof(candidate));
+        if (get is null) throw new ArgumentNullException(nameof(get));
 
         string? pingBody = await get($"http://{candidate.Host}:{candidate.Port}/ping").ConfigureAwait(false);
         if (pingBody != null && !PingIdentity.IsStandIn(pingBody))

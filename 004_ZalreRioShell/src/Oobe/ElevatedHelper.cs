@@ -73,7 +73,7 @@ internal static class ElevatedHelper
             {
                 try
                 {
-                    if (t.IsCompletedSuccessfully)
+                    if (t.Status == TaskStatus.RanToCompletion)
                     {
                         Log.Debug("Helper pid {0} finished after the deadline with exit code {1}", pid, p.ExitCode);
                     }

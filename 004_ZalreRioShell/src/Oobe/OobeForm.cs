@@ -51,7 +51,7 @@ internal sealed partial class OobeForm : Form
     private readonly Button _continue;
     private readonly Button _remove;
     private readonly Label _choiceState;
-    private SetupMode _currentMode = SetupMode.Local;
+    private SetupMode _currentMode = SetupMode.LocalOnly;
     private bool _choiceReady;
 
     // Probe generation: every queued network check captures a token, and a
@@ -513,7 +513,7 @@ internal sealed partial class OobeForm : Form
             case NetworkState.ReservedButNotAnswering:
                 MarkReservedNotAnswering(answeringPort);
                 break;
-            case NetworkState.ReservedAndAnswering:
+            case NetworkState.On:
                 MarkNetworkOn();
                 break;
             default: // not reserved
@@ -712,7 +712,7 @@ internal sealed partial class OobeForm : Form
             Ui("Requesting permission to reserve the new port…", TextDim, reEnableSwitch: false, reEnableExit: false);
             try
             {
-                string exePath = Environment.ProcessPath
+                string exePath = System.Reflection.Assembly.GetEntryAssembly()?.Location
                     ?? throw new InvalidOperationException("The Shell executable path is unavailable.");
                 var psi = new ProcessStartInfo
                 {
@@ -855,7 +855,7 @@ internal sealed partial class OobeForm : Form
 
     private SetupMode ChosenMode() => _radioShared.Checked
         ? SetupMode.SharedNetwork
-        : _radioPrivate.Checked ? SetupMode.PrivateNetwork : SetupMode.Local;
+        : _radioPrivate.Checked ? SetupMode.PrivateNetwork : SetupMode.LocalOnly;
 
     // Applies the where-to-use choice: shows the network steps only when needed and
     // offers Remove only when there is network setup to remove.
@@ -863,12 +863,12 @@ internal sealed partial class OobeForm : Form
     {
         if (!_choiceReady) return;
         var mode = ChosenMode();
-        bool needsNetwork = mode != SetupMode.Local;
+        bool needsNetwork = mode != SetupMode.LocalOnly;
         _step1.Visible = needsNetwork;
         _step2.Visible = needsNetwork;
         bool urlAclExists;
         try { urlAclExists = _hasUrlAcl(_restPort); } catch { urlAclExists = false; }
-        _remove.Visible = mode == SetupMode.Local && urlAclExists;
+        _remove.Visible = mode == SetupMode.LocalOnly && urlAclExists;
     }
 
     private bool TryBeginOperation(out long token, bool invalidateProbe = true)
@@ -917,7 +917,7 @@ internal sealed partial class OobeForm : Form
         HelperResult result;
         try
         {
-            string exePath = Environment.ProcessPath
+            string exePath = System.Reflection.Assembly.GetEntryAssembly()?.Location
                 ?? throw new InvalidOperationException(
                     "The Shell executable path is unavailable.");
             var psi = new ProcessStartInfo
@@ -968,7 +968,7 @@ internal sealed partial class OobeForm : Form
             HelperResult result;
             try
             {
-                string exePath = Environment.ProcessPath
+                string exePath = System.Reflection.Assembly.GetEntryAssembly()?.Location
                     ?? throw new InvalidOperationException(
                         "The Shell executable path is unavailable.");
                 smtc = HttpReservations.ResolveSmtcPort(_restPort, null);
@@ -1111,7 +1111,7 @@ internal sealed partial class OobeForm : Form
                     identity.UrlFor("/system/open-settings"));
                 req.Content = new StringContent("");
                 ZalreRio.Shell.Sac.SacSigner.Sign(req, identity, "/system/open-settings", ShellConfig.Live);
-                HttpResponseMessage resp = http.Send(req);
+                HttpResponseMessage resp = http.SendAsync(req).GetAwaiter().GetResult();
                 if (resp.IsSuccessStatusCode)
                 {
                     _log.Info("Settings requested on port {Port} — plugin accepted", port);

@@ -1,0 +1,70 @@
+using ZalreRio.Shell.Oobe;
+using ZalreRio.Shell.Smtc;
+
+namespace ZalreRio.Shell;
+
+/// <summary>The tray icon and its menu: hub pages, set-up, MusicBee, pairing, exit.</summary>
+internal sealed class ShellTray : IDisposable
+{
+    private static readonly Logger _log = ShellLog.GetLogger("Tray");
+    private readonly ShellConfig _config;
+    private readonly BridgeHost _bridge;
+    private readonly NotifyIcon _icon;
+    private readonly ToolStripMenuItem _status = new("  Connect: …") { Enabled = false };
+
+    public ShellTray(ShellConfig config, BridgeHost bridge, Action exit)
+    {
+        _config = config;
+        _bridge = bridge;
+        var menu = new ContextMenuStrip();
+        menu.Items.Add(_status);
+        menu.Items.Add(new ToolStripSeparator());
+        foreach (var (page, label) in new[] { (HubPage.Home, "Open ZalreRio"), (HubPage.Dashboard, "Dashboard"), (HubPage.Diagnostics, "Diagnostics"),
+                     (HubPage.Qr, "QR code"), (HubPage.Settings, "Settings"), (HubPage.Configure, "Configure") })
+            menu.Items.Add(label, null, (_, _) => OpenPage(page));
+        menu.Items.Add(new ToolStripSeparator());
+        menu.Items.Add("Set up…", null, (_, _) => OobeForm.Present(_config.Port, () => ShellConfig.Mutate(ShellConfig.DefaultPath, c => c.OobeDismissed = true)));
+        menu.Items.Add("Open MusicBee", null, (_, _) => MusicBeeLaunchFeedback.Report(MusicBeeLauncher.OpenOrFocus(false, false), true));
+        menu.Items.Add("Restart MusicBee", null, (_, _) => ThreadPool.QueueUserWorkItem(_ =>
+        {
+            var outcome = MusicBeeRestarter.ViaProcess(15000);
+            if (!outcome.Succeeded) _log.Warn("MusicBee restart: {0}", outcome.ErrorMessage);
+        }));
+        menu.Items.Add("Forget pairing", null, (_, _) => Sac.ShellSacSecret.Forget());
+        menu.Items.Add(new ToolStripSeparator());
+        menu.Items.Add("Exit", null, (_, _) => exit());
+        menu.Opening += (_, _) => RefreshStatus();
+
+        _icon = new NotifyIcon { Icon = SystemIcons.Application, Text = "ZalreRio", ContextMenuStrip = menu, Visible = true };
+        _icon.DoubleClick += (_, _) => OpenPage(HubPage.Home);
+        if (!config.Tray.DisableBalloon)
+            _icon.ShowBalloonTip(4000, "ZalreRio", "ZalreRio is running. Right-click the tray icon for its menu.", ToolTipIcon.Info);
+    }
+
+    private void OpenPage(HubPage page)
+    {
+        var target = _bridge.CurrentTarget;
+        var colon = target.LastIndexOf(':');
+        HubPages.Open(page, target.Substring(0, colon), int.Parse(target.Substring(colon + 1)),
+            url => _log.Info("Opened {0}", url), (url, why) => _log.Warn("Could not open {0}: {1}", url, why));
+    }
+
+    // The "Connect:" line from the hub's advertised LAN address.
+    private void RefreshStatus()
+    {
+        var hub = _bridge.Hub();
+        Task.Run(() => hub.GetForBodyAsync("/system/features")).ContinueWith(t =>
+        {
+            var (status, body) = t.Result;
+            var line = StatusQr.Line(status == 200, StatusQr.ConnectUrl(StatusQr.LanBaseFrom(body)));
+            var menu = _icon.ContextMenuStrip;
+            if (menu.IsHandleCreated) menu.BeginInvoke(new Action(() => _status.Text = line));
+        }, TaskScheduler.Default);
+    }
+
+    public void Dispose()
+    {
+        _icon.Visible = false;
+        _icon.Dispose();
+    }
+}
