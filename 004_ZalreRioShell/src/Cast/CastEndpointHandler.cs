@@ -501,7 +501,7 @@ namespace ZalreRio.Shell.Cast
                 ["sequence"] = receipt.Sequence,
             };
             data["decision"] = receipt.Decision == CastQueueDecision.Duplicate ? "duplicate" : "accepted";
-            data["acknowledged"] = receipt.SelectionOutcome == CastSelectionOutcome.HeadSelected;
+            data["acknowledged"] = receipt.SelectionOutcome == CastSelectionOutcome.Acknowledged;
             if (receipt.SelectedItemId is int itemId && itemId > 0)
                 data["itemId"] = itemId;
             status["receipt"] = data;
@@ -515,7 +515,7 @@ namespace ZalreRio.Shell.Cast
             if (string.IsNullOrEmpty(query)) return false;
             foreach (string pair in query.TrimStart('?').Split('&'))
             {
-                string[] kv = pair.Split('=', 2);
+                string[] kv = pair.Split(new[] { '=' }, 2);
                 if (!string.Equals(kv[0], "rescan", StringComparison.OrdinalIgnoreCase))
                     continue;
                 string value = kv.Length > 1 ? kv[1] : "";
@@ -541,7 +541,7 @@ namespace ZalreRio.Shell.Cast
                 int status;
                 try { status = response.StatusCode; } catch { status = 0; }
                 string line = "HTTP " + method + " " + rawPath + " -> " + status + " (" + ms + "ms)";
-                if (TimedHttpHandler.IsSlow(ms))
+                if (TimedHttpHandler.IsSlow(ms, TimedHttpHandler.LocalSlowMs))
                     _log.Info(line + " [SLOW]");
                 // The Move IPC channel polls every second, so a quiet route's
                 // answer is debug material; a state change still logs per route.
@@ -905,7 +905,7 @@ namespace ZalreRio.Shell.Cast
                                 .ConfigureAwait(false);
                         Ok(response, new Dictionary<string, object>
                         {
-                            ["acknowledged"] = outcome.SelectionOutcome == CastSelectionOutcome.HeadSelected,
+                            ["acknowledged"] = outcome.SelectionOutcome == CastSelectionOutcome.Acknowledged,
                             ["sessionId"] = sessionId,
                             ["requestId"] = requestId,
                             ["itemId"] = outcome.SelectedItemId,

@@ -37,7 +37,7 @@ internal sealed class CastHost : IDisposable
                 _log.Debug("Cast discovery: sharing the scan already in progress");
                 return _scan; // everyone awaits the same scan — forced or not
             }
-            if (!rescan && _scan is { IsCompletedSuccessfully: true }
+            if (!rescan && _scan is { Status: TaskStatus.RanToCompletion }
                         && DateTime.UtcNow - _scannedAtUtc < CacheFor)
                 return _scan;
             _log.Debug("Cast discovery: starting scan; forced={0}", rescan);

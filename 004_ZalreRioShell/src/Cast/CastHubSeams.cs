@@ -309,7 +309,7 @@ namespace ZalreRio.Shell.Cast
                 + " sending once");
             (int status, string answerBody) = Run(() =>
                 hub.ProjectNativeQueueAsync(body));
-            var outcome = NativeCastProjectionOutcome.FailedBeforeRequest;
+            var outcome = NativeCastProjectionOutcome.Unknown;
             NativeCastQueueObservation observation = null;
             try
             {
@@ -341,16 +341,16 @@ namespace ZalreRio.Shell.Cast
                 {
                     string code = ErrorCodeOf(answerBody);
                     if (status == 409 && code == "QUEUE_CHANGED")
-                        outcome = NativeCastProjectionOutcome.SourceChanged;
+                        outcome = NativeCastProjectionOutcome.Changed;
                     else if (status == 409 && (code == "CAST_MODE_CHANGING"
                         || code == "CAST_DEDICATED" || code == "CAST_QUEUE_CHANGED"))
-                        outcome = NativeCastProjectionOutcome.Rejected;
+                        outcome = NativeCastProjectionOutcome.Refused;
                     else if (status == 503 && code == "NATIVE_QUEUE_UNAVAILABLE")
                         outcome = NativeCastProjectionOutcome.Unavailable;
                     else if (status == 403 || (status == 400
                         && (code == "INVALID_REQUEST"
                             || code == "UNSUPPORTED_NATIVE_SOURCE")))
-                        outcome = NativeCastProjectionOutcome.Rejected;
+                        outcome = NativeCastProjectionOutcome.Refused;
                 }
             }
             catch (Exception ex) when (ex is FormatException
@@ -359,7 +359,7 @@ namespace ZalreRio.Shell.Cast
             {
                 // No fresh observation exists. The receiver might still have
                 // applied the bounded request, but this Shell never repeats it.
-                outcome = NativeCastProjectionOutcome.FailedBeforeRequest;
+                outcome = NativeCastProjectionOutcome.Unknown;
                 observation = null;
             }
             SafeLog($"cast hub: native projection HTTP {status} outcome={outcome}; no automatic retry");
@@ -421,7 +421,7 @@ namespace ZalreRio.Shell.Cast
             {
                 SafeLog($"cast hub: native projection recovery remains unconfirmed ({ex.GetType().Name}); no edit replay");
                 return new NativeCastQueueProjectionResult(
-                    NativeCastProjectionOutcome.FailedBeforeRequest, null);
+                    NativeCastProjectionOutcome.Unknown, null);
             }
         }
 
@@ -1335,7 +1335,7 @@ namespace ZalreRio.Shell.Cast
         {
             if (status == 200 || status == 206) return CastPrepareResult.Ready;
             if (status == 503 && body != null && body.Contains("\"TRANSCODE_FAILED\""))
-                return CastPrepareResult.Fault;
+                return CastPrepareResult.Failed;
             return CastPrepareResult.Unknown;
         }
 

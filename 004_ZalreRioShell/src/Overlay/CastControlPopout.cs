@@ -25,7 +25,7 @@ internal static class CastControlPopout
     }
 
     static string Id(string origin) =>
-        Prefix + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(origin.ToLowerInvariant()))).ToLowerInvariant();
+        Prefix + BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(origin.ToLowerInvariant()))).Replace("-", "").ToLowerInvariant();
     /// <summary>
     /// Whether a multi-instance window is a Cast Control pop-out.
     /// </summary>

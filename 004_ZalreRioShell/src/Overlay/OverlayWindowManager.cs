@@ -267,7 +267,7 @@ public class OverlayWindowManager
     /// </summary>
     public IOverlayWindowHandle OpenSourceOrRaise(SourceGrant grant, int[]? bounds = null, int[]? anchor = null)
     {
-        ArgumentNullException.ThrowIfNull(grant);
+        if (grant is null) throw new ArgumentNullException(nameof(grant));
         grant.EnsureAllowed();
         if (grant.Spent)
         {

@@ -30,8 +30,8 @@ namespace ZalreRio.Shell.Spout
                             $"embedded resource {DllResource} was not found"),
                     cacheRoot,
                     pin,
-                    requireTrustedSignature: true,
-                    trustEvaluator: path => EvaluateTrust(path, pin));
+                    allowUnsignedDevelopment: false,
+                    evaluateTrust: path => EvaluateTrust(path, pin));
                 if (!prepared.Success)
                 {
                     Warn("mbxspout unavailable: {0}", prepared.Failure ?? "unknown failure");
@@ -62,7 +62,7 @@ namespace ZalreRio.Shell.Spout
         private static SpoutNativeTrust EvaluateTrust(string path, SpoutNativePin pin)
         {
             var trust = ImageTrust.Evaluate(path);
-            if (trust.State == ImageTrustState.Trusted)
+            if (trust.State == ImageTrustState.Verified)
             {
                 if (string.IsNullOrWhiteSpace(pin.SignerThumbprintSha256)
                     || !string.Equals(
@@ -78,8 +78,8 @@ namespace ZalreRio.Shell.Spout
             return trust.State switch
             {
                 ImageTrustState.Unsigned => SpoutNativeTrust.Unsigned,
-                ImageTrustState.SignatureInvalid => SpoutNativeTrust.UntrustedSignature,
-                ImageTrustState.KeyInvalid => SpoutNativeTrust.NotPinned,
+                ImageTrustState.UntrustedSignature => SpoutNativeTrust.UntrustedSignature,
+                ImageTrustState.NotPinned => SpoutNativeTrust.NotPinned,
                 _ => SpoutNativeTrust.Unknown,
             };
         }
