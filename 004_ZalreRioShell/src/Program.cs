@@ -55,6 +55,8 @@ public static partial class Program
             catch (InvalidOperationException) { }
         }) { IsBackground = true, Name = "ShellShutdownWaiter" };
         waiter.Start();
+        if (ShellStartup.StopShellOnMusicBeeClose(ShellStartup.IsEnabled()))
+            new Thread(() => WatchMusicBee(shutdown)) { IsBackground = true, Name = "ShellMusicBeeWatch" }.Start();
 
         // 5-7. Hub access through the SMTC bridge's target.
         using var bridge = new BridgeHost(config);
@@ -83,6 +85,23 @@ public static partial class Program
 
     // The /meta/* listener; its handlers join the build with the Cast and discovery types they use.
     static partial void StartListener(ShellConfig config, BridgeHost bridge, List<IDisposable> owned);
+
+    // Not started with Windows: the Shell goes when the MusicBee it saw running closes.
+    private static void WatchMusicBee(EventWaitHandle shutdown)
+    {
+        var seen = false;
+        while (!shutdown.WaitOne(2000))
+        {
+            var running = MusicBeeLauncher.Running();
+            foreach (var p in running) p.Dispose();
+            if (running.Length > 0) seen = true;
+            else if (seen)
+            {
+                _log.Info("MusicBee closed; the Shell does not start with Windows, so it closes too");
+                shutdown.Set();
+            }
+        }
+    }
 
     private static bool HasNetworkAccess(int port)
     {

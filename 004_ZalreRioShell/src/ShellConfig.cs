@@ -40,8 +40,7 @@ public sealed class ShellConfig
 
     [JsonPropertyName("tray")] public TrayConfig Tray { get; set; } = new();
 
-    /// <summary>Follow ZalreRio's announced log level, else use <see cref="LogLevel"/>.</summary>
-    [JsonPropertyName("logFollowHub")] public bool LogFollowHub { get; set; } = true;
+    /// <summary>The Shell's log threshold (trace, debug, info, warn, error).</summary>
     [JsonPropertyName("logLevel")] public string LogLevel { get; set; } = "Info";
 
     [JsonPropertyName("overlay.target")] public string? OverlayTarget { get; set; }

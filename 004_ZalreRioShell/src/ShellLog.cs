@@ -30,8 +30,6 @@ public static class ShellLog
         _level = i >= 0 ? i : string.Equals(name?.Trim(), "warning", StringComparison.OrdinalIgnoreCase) ? 3 : 2;
     }
 
-    public static string Level => LevelNames[_level];
-
     public static bool IsTraceEnabled => IsEnabled(0);
 
     internal static bool IsEnabled(int level) => level >= _level;
