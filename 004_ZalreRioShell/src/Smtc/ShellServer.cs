@@ -4,7 +4,7 @@ namespace ZalreRio.Shell.Smtc;
 
 /// <summary>
 /// The Shell's HTTP listener on its own (SMTC) port: one prefix for everything, /meta/* routed
-/// to the handlers. One prefix, because Mono cannot hold a second prefix on the same port; the
+/// to the handlers (/meta/cast/* to the Cast endpoints, which share the notify gate's nonce book). One prefix, because Mono cannot hold a second prefix on the same port; the
 /// overlay bridge (/overlay/) rides it. Without a URL ACL (Windows) it falls back to loopback.
 /// </summary>
 internal sealed class ShellServer : IDisposable
@@ -12,12 +12,14 @@ internal sealed class ShellServer : IDisposable
     private static readonly Logger _log = ShellLog.GetLogger("ShellServer");
     private readonly int _port;
     private readonly SmtcEndpointHandler _smtc;
+    private readonly Cast.CastEndpointHandler? _cast;
     private HttpListener? _listener;
 
-    public ShellServer(int port, SmtcEndpointHandler smtc)
+    public ShellServer(int port, SmtcEndpointHandler smtc, Cast.CastEndpointHandler? cast = null)
     {
         _port = port;
         _smtc = smtc;
+        _cast = cast;
     }
 
     public void Start()
@@ -74,6 +76,9 @@ internal sealed class ShellServer : IDisposable
                 case ("POST", "/meta/app/start"): _smtc.HandleAppStart(request, response); break;
                 case ("POST", "/meta/app/exit"): _smtc.HandleAppExit(request, response); break;
                 case ("POST", "/meta/notify"): _smtc.HandleNotify(request, response); break;
+                case (_, _) when _cast != null && path.StartsWith("/meta/cast/", StringComparison.Ordinal):
+                    _cast.HandleAsync(request, response).GetAwaiter().GetResult();
+                    break;
                 default:
                     SmtcEndpointHandler.SendError(response, 404, "NOT_FOUND", "no route for " + method + " " + path);
                     break;
