@@ -37,7 +37,7 @@ public class ShellMetaGateTests
     }
 
     [Fact]
-    public void ExitIsTakenFromLoopbackAndRefusedFromElsewhere()
+    public void ExitIsTakenFromLoopbackAndExitOrStartRefusedFromElsewhere()
     {
         var port = FreePort();
         var config = new ShellConfig { Port = FreePort() };
@@ -51,6 +51,10 @@ public class ShellMetaGateTests
         Assert.Equal(200, ping.Status);
         Assert.Contains("\"service\":\"ZalreRio.Shell\"", ping.Body);
 
+        var start = Send("127.0.0.5", port, "POST", "/meta/app/start", "{}");
+        Assert.Equal(403, start.Status);
+        Assert.Contains("REMOTE_START_DISABLED", start.Body);
+
         var remote = Send("127.0.0.5", port, "POST", "/meta/app/exit", "{}");
         Assert.Equal(403, remote.Status);
         Assert.Contains("REMOTE_EXIT_DISABLED", remote.Body);
@@ -58,6 +62,17 @@ public class ShellMetaGateTests
 
         Assert.Equal(200, Send("127.0.0.1", port, "POST", "/meta/app/exit", "{}").Status);
         Assert.True(shutdown.WaitOne(3000));
+    }
+
+    [Fact]
+    public void OneStartAtATimeUntilCleared()
+    {
+        var rules = new RemoteStartRules();
+        Assert.Equal(RemoteStartVerdict.Allowed, rules.TryBeginStart(false, true, true));
+        Assert.Equal(RemoteStartVerdict.InFlight, rules.TryBeginStart(true, false, true));
+        rules.ClearInFlight();
+        Assert.Equal(RemoteStartVerdict.NoLocalMusicBee, rules.TryBeginStart(true, false, false));
+        Assert.Equal(RemoteStartVerdict.Allowed, rules.TryBeginStart(true, false, true));
     }
 
     [Fact]
