@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace ZalreRio.Core
 {
     /// <summary>The AutoQ section of the hub's settings (HubSettings.AutoQ).</summary>
@@ -27,5 +29,61 @@ namespace ZalreRio.Core
         public bool MoodTagMultiValue { get; set; }
 
         public EstimationSettings Estimation { get; set; } = new EstimationSettings();
+
+        // ---- Picking (GET/PUT /autoq/settings) ----
+        public int QueueThreshold { get; set; }
+        public int BatchSize { get; set; }
+        public int VibeListSize { get; set; }
+        public int GenreQuota { get; set; }
+        public int ArtistQuota { get; set; }
+        public int MaxTrackLengthSeconds { get; set; }
+        public int SlideEvery { get; set; }
+        public int MinReplayMinutes { get; set; }
+        public int DiversityWindowSize { get; set; }
+        public int SendWaypointCap { get; set; }
+        public int SendQueueCap { get; set; }
+        public int SendMaxSeeds { get; set; }
+        public double FunnelReach01 { get; set; }
+        public double GlideTightness { get; set; }
+        public double ContinuityKeyWeight { get; set; }
+        public double ContinuityHarmonicTextureWeight { get; set; }
+        public double ContinuityDynamicsWeight { get; set; }
+        public double ContinuityLevelStepWeight { get; set; }
+        public double SlideReach { get; set; }
+        public double MoodMatchWeight { get; set; }
+        public double RecencyDecayLambda { get; set; }
+        public double RecencyPenaltyDecay { get; set; }
+        public double MinSessionEntropy { get; set; }
+        public double SendRefreshWeight { get; set; }
+        public double SendBoostStrength { get; set; }
+        public bool ExcludeSpeechTracks { get; set; }
+        public bool ServeRatedTracks { get; set; }
+        public bool DisableEdgeTransitions { get; set; }
+        public bool ContinuityPreferKeyCompatible { get; set; }
+        public bool ContinuityHarmonicTextureAuto { get; set; }
+        public bool ContinuityDynamicsAuto { get; set; }
+
+        /// <summary>"strict" or "blended" (EdgePoint.ParseMode).</summary>
+        public string EdgeKeyMode { get; set; }
+
+        /// <summary>Player filter (DSL) every pick must pass; empty = none.</summary>
+        public string Filter { get; set; }
+
+        // Send behaviour; each holds one of the words PUT /autoq/settings accepts.
+        public string SendMode { get; set; }
+        public string SendIdleStart { get; set; }
+        public string SendMagnetPolicy { get; set; }
+        public string SendWaypointOverflow { get; set; }
+        public string SendQueuePlacement { get; set; }
+        public string SendRefill { get; set; }
+
+        public ScoringWeights ScoringWeights { get; set; } = new ScoringWeights();
+        public ReactionScores ReactionScores { get; set; } = new ReactionScores();
+        public InfluenceScores InfluenceScores { get; set; } = new InfluenceScores();
+
+        /// <summary>The user's mood channels; null = the defaults.</summary>
+        public List<MoodChannel> MoodChannels { get; set; }
+
+        public List<MoodChannel> GetMoodChannels() => MoodChannels != null && MoodChannels.Count > 0 ? MoodChannels : MoodChannel.DefaultChannels;
     }
 }
