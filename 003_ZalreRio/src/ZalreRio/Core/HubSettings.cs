@@ -38,6 +38,7 @@ namespace ZalreRio.Core
         public LyricsFallbackSettings LyricsFallback { get; set; } = new LyricsFallbackSettings();
         public DashboardLayoutSettings DashboardLayout { get; set; } = new DashboardLayoutSettings();
         public AutoQSettings AutoQ { get; set; } = new AutoQSettings();
+        public ThemeSettings Theme { get; set; } = new ThemeSettings();
         public List<EndpointConfig> Endpoints { get; set; } = new List<EndpointConfig>();
         public List<AriaAllowedProgram> AriaAllowedPrograms { get; set; }
 
