@@ -4,6 +4,7 @@ namespace MBXU.Search
     {
         Strict,
         Substring,
-        Auto
+        Auto,
+        Word
     }
 }

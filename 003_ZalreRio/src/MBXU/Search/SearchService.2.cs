@@ -500,8 +500,8 @@ namespace MBXU.Search
                 // Step 1: album names matching the search term.
                 var allAlbumNames = _source.QueryLookupTable(
                     "album",
-                    filter: null,
-                    filterValue: searchWord);
+                    null,
+                    XmlQueryBuilder.BuildXmlQuery(new List<(string field, string value)> { ("Album", searchWord) }, "All", "Contains", 1));
 
                 if (allAlbumNames == null || allAlbumNames.Count == 0)
                     return albumTracks;
