@@ -2,6 +2,27 @@ using System;
 
 namespace ZalreRio.Core
 {
+    /// <summary>
+    /// The queue plugin's shuffle, ban-list and influence surface, as the hub calls it
+    /// (MBXQueueApiStub, MBXQApiReflectionWrapper, JALMEVIOQueueApiNative).
+    /// </summary>
+    public interface IMBXQueueApi
+    {
+        bool IsAvailable { get; }
+        ShuffleStatus GetShuffleStatus();
+        bool ResetShuffleCycle();
+        string[] GetPlayedTracks();
+        string[] GetRemainingTracks();
+        BannedTrack[] GetBanList();
+        bool BanTrack(string fileUrl, string reason);
+        bool UnbanTrack(string fileUrl);
+        InfluenceInfo[] GetInfluences();
+        bool AddInfluence(string type, string target, string value);
+        bool RemoveInfluence(string target, string value);
+        bool ClearInfluences();
+        CurrentTrackInfluence GetCurrentTrackInfluence();
+    }
+
     public class ShuffleStatus
     {
         public bool Enabled { get; set; }
