@@ -139,6 +139,11 @@ namespace MusicBeePlugin
             return new ProgramStore(StationDataFolder());
         }
 
+        private StationStore OpenStationStore()
+        {
+            return new StationStore(StationDataFolder());
+        }
+
         /// <summary>Refresh the program combo from the store; tolerates a corrupt file.</summary>
         private void ReloadProgramCombo()
         {
