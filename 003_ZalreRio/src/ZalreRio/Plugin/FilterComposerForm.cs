@@ -277,7 +277,7 @@ namespace ZalreRio.Plugin
                 ClearList();
                 return;
             }
-            if (s == null || s.Kind == DslTokenKind.Neutral)
+            if (s == null || s.Kind == DslTokenKind.None)
             {
                 ClearList();
                 return;
