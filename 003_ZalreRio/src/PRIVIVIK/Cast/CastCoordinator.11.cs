@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using PRIVIVIK.Messaging;
 
 namespace PRIVIVIK.Cast
 {
@@ -18,9 +17,9 @@ namespace PRIVIVIK.Cast
         /// whole of it; when it expires the run aborts. <paramref name="takeoverConfirmation"/> goes to
         /// the receiver admission check.
         /// </summary>
-        private async Task StartAsync(CastReceiver receiver, long gen, CastResume resume, bool connectOnly,
-            bool followMusicBeePlayback, bool joinExisting, CastTakeoverConfirmation takeoverConfirmation,
-            CastCallerContext callerContext, TimeSpan timeout, StartClock clock, Task waitFor)
+        private async Task StartAsync(CastReceiver receiver, int gen, RetainedCast resume, bool connectOnly,
+            bool followMusicBeePlayback, bool joinExisting, string takeoverConfirmation,
+            string callerContext, TimeSpan timeout, StartClock clock, Task waitFor)
         {
             _log("cast: " + (connectOnly
                 ? "connecting without playback on " + Describe(receiver)
@@ -147,7 +146,7 @@ namespace PRIVIVIK.Cast
                     EnterPhase("Connecting", gen);
                     if (clock.Left <= TimeSpan.Zero) throw PastTheDeadline(clock, gen);
                     Stream stream = _s.OpenStream(receiver);
-                    var channel = new CastChannel(stream, SenderId, _log, idleFor: null, peerName: receiver.Name);
+                    var channel = new CastChannel(stream, SenderId, _log, heartbeat: null, peer: receiver.Name);
 
                     var run = new CastRun(channel);
                     var runToken = run.Cts.Token;

@@ -107,7 +107,7 @@ namespace PRIVIVIK.Cast
                     SettlePlayNowReceiptLocked(ledger.Sent, CastSelectionOutcome.Acknowledged);
                 }
                 return new CastQueueReceipt(
-                    CastQueueDecision.Applied, receipt.Sequence, receipt.Occurrences, null, null,
+                    CastQueueDecision.Accepted, receipt.Sequence, receipt.Occurrences, null, null,
                     placedId, CastSelectionOutcome.Acknowledged);
             }
             catch (Exception ex)
@@ -120,7 +120,7 @@ namespace PRIVIVIK.Cast
                     definitely = ledger.Sent != null;
                 }
                 CastSelectionOutcome settled = definitely && !(ex is CastRefusedException)
-                    ? CastSelectionOutcome.OutcomeUnknown
+                    ? CastSelectionOutcome.Uncertain
                     : CastSelectionOutcome.Refused;
                 if (ledger.Commands.CompleteSelection(sessionId, requestId, settled))
                     _log.Invoke("cast: play now request " + requestId + " outcome " + settled);

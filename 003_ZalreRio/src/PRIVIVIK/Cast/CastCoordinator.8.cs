@@ -217,7 +217,7 @@ namespace PRIVIVIK.Cast
                 }
                 _log("cast: idle Play confirmed destination generation=" + gen +
                     "; command session=" + sessionId + "; item=" + current);
-                var receiptOut = new CastQueueReceipt(CastQueueDecision.NoOp,
+                var receiptOut = new CastQueueReceipt(CastQueueDecision.Accepted,
                     receipt.Sequence, receipt.Occurrences, null, null,
                     current, CastSelectionOutcome.Acknowledged);
                 return receiptOut;
