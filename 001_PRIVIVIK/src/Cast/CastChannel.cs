@@ -46,6 +46,7 @@ namespace PRIVIVIK.Cast
 
         public const string TimingPrefix = "cast timing: ";
         public const string PollTimingPrefix = "cast poll timing: ";
+        public const string MediaNamespace = "urn:x-cast:com.google.cast.media";
 
         private static readonly Random StartIds = new Random();
         private static readonly object StartIdsGate = new object();

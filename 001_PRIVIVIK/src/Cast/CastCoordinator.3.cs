@@ -227,7 +227,7 @@ public sealed partial class CastCoordinator
                 lock (_lock)
                     if (ReferenceEquals(session, _session) && _items is not null)
                     {
-                        SyncLocked(session, null, l => l.RemoveAll(i => i.ReceiverItemId == itemId));
+                        SyncLocked(session, null, l => l.RemoveAll(i => i.ReceiverItemId == itemId), null);
                         if (!_items.Contains(originalMember)) RetirePlayNowLocked(originalMember);
                     }
             }
@@ -262,7 +262,7 @@ public sealed partial class CastCoordinator
             if (!ReferenceEquals(session, _session) || _items is null) return;
             if (asked is not null) asked = ResolveBlanksLocked(session, asked, null, null);
             string? partial = asked is null ? null : PartialAnswer(asked);
-            if (asked is not null && partial is null && PlanIdsLocked(null, asked.Items, requireName: true).Exists(p => ReferenceEquals(p.Item1, sent)))
+            if (asked is not null && partial is null && PlanIdsLocked(null, asked.Items, completeMembership: true).Exists(p => ReferenceEquals(p.Item1, sent)))
             {
                 SyncLocked(session, null, _ => { }, asked.Items);
                 ClearIdsErrorLocked();
@@ -465,7 +465,7 @@ public sealed partial class CastCoordinator
         var byId = new Dictionary<int, CastItem>();
         foreach (var m in plan)
             if (m.ReceiverItemId is { } mid) byId[mid] = m;
-        var inParts = PlanIdsLocked(inserted, rows, requireName: true);
+        var inParts = PlanIdsLocked(inserted, rows, completeMembership: true);
         var planned = new HashSet<CastItem>();
         foreach (var p in inParts) { byId[p.Item2] = p.Item1; planned.Add(p.Item1); }
 
@@ -522,7 +522,7 @@ public sealed partial class CastCoordinator
     // gives one of our copies that id. Caller holds the lock.
     bool CurrentMatchesLocked(List<Tuple<int, string?>> asked)
     {
-        var answering = PlanIdsLocked(inserted: null, asked, requireName: true);
+        var answering = PlanIdsLocked(inserted: null, asked, completeMembership: true);
         if (_curId == 0) return answering.Count > 0;
         return _items!.Exists(i => i.ReceiverItemId == _curId) || answering.Exists(p => p.Item2 == _curId);
     }

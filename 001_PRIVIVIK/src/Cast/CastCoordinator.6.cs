@@ -148,7 +148,7 @@ namespace PRIVIVIK.Cast
                                 draft.SessionId,
                                 CastRequestId.Create(draft.AdmissionSequence),
                                 draft.Snapshot.Revision,
-                                retainedOrder);
+                                retainedOrder, null);
                             if (move.Decision != CastQueueDecision.Accepted) return move.Decision;
                         }
                         long? schedulingAnchor = null;

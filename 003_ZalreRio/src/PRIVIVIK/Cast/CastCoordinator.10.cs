@@ -9,7 +9,7 @@ namespace PRIVIVIK.Cast
 {
     public sealed partial class CastCoordinator
     {
-        private async Task<CastQueueReceipt> SelectReceiverItemAsync(string sessionId, string requestId, int itemId, NativePlaybackSelection native, StartClock clock)
+        private async Task<CastQueueReceipt> SelectReceiverAsync(string sessionId, string requestId, int itemId, NativePlaybackSelection native, StartClock clock)
         {
             if (string.IsNullOrWhiteSpace(sessionId) || sessionId.Length > 128 || string.IsNullOrWhiteSpace(requestId) || requestId.Length > 128 || native == null && itemId <= 0)
                 throw new ArgumentException("Selection needs sessionId, requestId and a positive itemId.");
@@ -56,7 +56,7 @@ namespace PRIVIVIK.Cast
                             step();
                         try
                         {
-                            return _s.ResolveNativeQueueEntry(native.NativeIndex, native.Observation);
+                            return ResolveNativePlayback(session, native);
                         }
                         finally
                         {
@@ -178,7 +178,7 @@ namespace PRIVIVIK.Cast
                 {
                     Publish(true);
                     if (resyncAfter)
-                        Task.Run(() => ReconcileUncertainSelectionAsync(session));
+                        Task.Run(() => ReadSelectionOutcomeAsync(session));
                     else
                         ScheduleMirror("receiver selection finished");
                 }
@@ -286,7 +286,7 @@ namespace PRIVIVIK.Cast
                 try
                 {
                     destinationReserved?.Invoke(destinationId);
-                    await StartCoreAsync(receiver, timeout, gen, stopEffects, clock, takeoverConfirmation, callerContext, resume, joinExisting, connectOnly, musicBeeOwned && !joinExisting && !connectOnly).ConfigureAwait(false);
+                    await StartAsync(receiver, gen, resume, connectOnly, musicBeeOwned && !joinExisting && !connectOnly, joinExisting, takeoverConfirmation, callerContext, timeout, clock, stopEffects).ConfigureAwait(false);
                 }
                 finally
                 {

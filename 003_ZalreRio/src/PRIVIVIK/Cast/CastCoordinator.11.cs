@@ -152,12 +152,12 @@ namespace PRIVIVIK.Cast
                     var runToken = run.Cts.Token;
                     var created = new CastSession(channel, _log);
                     created.StatusChanged += status => OnStatus(created, status);
-                    created.OwnershipLost += reason => OnOwnershipLost(created, reason);
-                    created.MediaEnded += () => OnMediaEnded(created);
-                    created.ApplicationEnded += () => OnApplicationEnded(created);
+                    created.OwnershipLost += reason => OnOwnershipLost(created, gen, reason);
+                    created.MediaEnded += () => OnMediaEnded(created, gen);
+                    created.ApplicationEnded += () => OnIdleApplicationEnded(created, gen);
                     // A volume the receiver tells of — a change commanded by its own buttons or by another
                     // controller — is passed on as the speaker's level.
-                    created.ReceiverVolume += (level, muted) => _s.OnAudioVolume?.Invoke(level, muted);
+                    created.ReceiverVolume += (level, muted) => OnReceiverVolume(created, level, muted);
                     bool runAborted;
                     lock (_lock)
                     {
@@ -330,7 +330,7 @@ namespace PRIVIVIK.Cast
                                 lock (_lock) CountTrimmedLocked(queue.GetRange(0, firstConvertible));
                                 queue = queue.GetRange(firstConvertible, queue.Count - firstConvertible);
                             }
-                            var items = Window(queue);
+                            var items = Window(queue, 0);
                             foreach (var it in items) it.NewReceiverOccurrence();
                             if (items.Count < queue.Count)
                                 _log("cast: MusicBee's queue has " + queue.Count + " items; the receiver gets the first " + items.Count +
@@ -353,7 +353,7 @@ namespace PRIVIVIK.Cast
                             long startPositionMs = 0;
                             if (firstConvertible == 0 && _s.ReadMusicBeePositionMs != null)
                             {
-                                await WithinAsync(t => Task.Run(() => startPositionMs = _s.ReadMusicBeePositionMs()), timeout, clock, gen)
+                                await WithinAsync(t => Task.Run(() => startPositionMs = _s.ReadMusicBeePositionMs(Copy(items[0]))), timeout, clock, gen)
                                     .ConfigureAwait(false);
                             }
                             EnsureStarting(session, gen);

@@ -267,14 +267,11 @@ namespace PRIVIVIK.Cast {
 
 		private async Task<int> InsertNativePlaybackAsync(CastSession session, NativePlaybackSelection target,
 				StartClock clock = null) {
-			CastItem sent = null;
-			int? before = null;
-			await Task.Run(async () => { if (_s.StopTimer != null) await _s.StopTimer.ConfigureAwait(false); }).ConfigureAwait(false);
-			Action<List<CastItem>> fresh = f => {
-				try { before = session.Last?.CurrentItemId; } catch {}
-				lock (_lock) RequireNativeSessionLocked(session);
-			};
-			Sync(session, new List<CastItem> { sent }, fresh, null);
+			// The row is written once after the speaker's current item; its copy is what was sent.
+			await QueueNativeInsertAfterSelectedAsync(session, clock, target).ConfigureAwait(false);
+			CastItem sent;
+			lock (_lock) sent = target.Binding.Metadata;
+			Sync(session, new List<CastItem> { sent }, l => l.Insert(l.FindIndex(x => x.ReceiverItemId == _curId) + 1, sent), null);
 			bool confirmed;
 			lock (_lock) confirmed = sent.ReceiverItemId.HasValue;
 			if (!confirmed) {

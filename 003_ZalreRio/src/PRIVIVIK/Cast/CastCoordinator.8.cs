@@ -10,8 +10,8 @@ namespace PRIVIVIK.Cast
     // remains the sole queue authority; the receiver only controls playback.
     public sealed partial class CastCoordinator
     {
-        public async Task<CastQueueReceipt> PlayNativeAsync(
-            NativePlaybackSelection target, string sessionId, string requestId,
+        private async Task<CastQueueReceipt> ActivateIdleNativeAsync(
+            string sessionId, string requestId, NativePlaybackSelection target,
             string takeoverConfirmation, string callerContext, StartClock clock = null)
         {
             clock = clock ?? new StartClock(StartDeadline, TimeSpan.Zero);
@@ -46,7 +46,7 @@ namespace PRIVIVIK.Cast
                 if (session == null || !session.IsOpen)
                 {
                     CastSession reconnected = null;
-                    await WithinAsync(async t => reconnected = await ConnectAsync(t),
+                    await WithinAsync(async t => reconnected = await Task.Run(() => ReconnectIdleDestination(receiver, gen)),
                         stepBudget, clock, gen).ConfigureAwait(false);
                     session = reconnected;
                 }
@@ -98,6 +98,8 @@ namespace PRIVIVIK.Cast
                     _items = null; ClearNativeBindingsLocked();
                     retained = InstallNativeObservationLocked(read);
                     commands = _commands;
+                    receipt = commands.ReserveNativeSelection(sessionId, requestId, target.Observation, target.PhysicalIndex);
+                    RequireSelection(receipt);
                 }
                 if (retained.Count == 0)
                     throw new CastQueueCommandException("CAST_NATIVE_NOT_READY",
@@ -106,14 +108,14 @@ namespace PRIVIVIK.Cast
                 // Read the receiver's status, plus its inventory when exactly one default
                 // media application runs there; both spend this attempt's budget and clock.
                 CastReceiverObservation occupancy = null;
-                await WithinAsync(async t => occupancy = await _s.ReadMediaReceiverAsync(session, t),
+                await WithinAsync(async t => occupancy = await session.StartAsync(t),
                     stepBudget, clock, gen).ConfigureAwait(false);
                 var applications = occupancy.Applications.Where(
                     a => a.AppId == "CC1AD845").ToArray();
                 if (applications.Length == 1)
                 {
                     await WithinAsync(t =>
-                        _s.ReadMediaReceiverInventoryAsync(session, applications[0].RuntimeId, t),
+                        session.InspectTransportAsync(applications[0].SessionId, applications[0].TransportId, CastChannel.MediaNamespace, t),
                         stepBudget, clock, gen).ConfigureAwait(false);
                     occupancy.MediaInspectionConfirmed = true;
                 }
@@ -122,7 +124,7 @@ namespace PRIVIVIK.Cast
                 // A receiver without a transport id has our idle application stopped first.
                 if (session.TransportId == null)
                     await WithinAsync(t =>
-                        _s.StopOurIdleApplicationWithLaunchAsync(session, session.ReceiverRuntimeId, t),
+                        session.LaunchAsync(t),
                         stepBudget, clock, gen).ConfigureAwait(false);
 
                 EnsureStarting(session, gen);
@@ -152,9 +154,10 @@ namespace PRIVIVIK.Cast
                 long position = Math.Max(0, _s.ReadMusicBeePositionMs?.Invoke(Copy(items[0])) ?? 0);
                 if (items[0].DurationMs > 0) position = Math.Min(position, items[0].DurationMs);
 
-                CastSession.QueueAnswer answer = null;
+                CastMediaStatus answer = null;
+                loadSent = true;
                 await WithinAsync(async t =>
-                    answer = await session.InsertPlanAsync(null, items, askCurrent: true),
+                    answer = await session.LoadAsync(items, position / 1000.0, t),
                     stepBudget, clock, gen).ConfigureAwait(false);
                 bool needIdentities;
                 lock (_lock)
@@ -175,9 +178,9 @@ namespace PRIVIVIK.Cast
                 {
                     var identities = new StartClock(clock.Cap(stepBudget),
                         TimeSpan.Zero);
-                    CastSession.QueueAnswer asked = null;
+                    AskedQueue asked = null;
                     await WithinAsync(async t =>
-                        asked = await session.SyncQueueAsync(t, identities),
+                        asked = await AskForItemsAsync(session, null, t),
                         stepBudget, identities, gen).ConfigureAwait(false);
                     if (clock.Left <= TimeSpan.Zero)
                         throw PastTheDeadline(clock, gen);

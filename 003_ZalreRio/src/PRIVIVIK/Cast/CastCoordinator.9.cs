@@ -7,7 +7,7 @@ namespace PRIVIVIK.Cast
 {
 	public sealed partial class CastCoordinator
 	{
-		private async Task<bool> SyncOnceAsync(CastSession session, bool anchored, int anchorId, List<CastItem> read, long? controllerRevision)
+		private async Task<bool> ReconcileReadAsync(CastSession session, List<CastItem> read, bool anchored, int anchorId, long? controllerRevision = null)
 		{
 			List<CastItem> played = null;
 			lock (this._lock)
