@@ -1,0 +1,176 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using PRIVIVIK;
+using PRIVIVIK.Cast;
+using Xunit;
+
+namespace ZalreRio.Tests;
+
+// CastCoordinator driven through its Seams, as the Shell's CastHubSeams builds them, against a fake
+// Default Media Receiver on loopback that answers the Cast v2 frames CastChannel/CastSession send.
+public class CastTests
+{
+    sealed class FakeReceiver : IDisposable
+    {
+        readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        public readonly ConcurrentQueue<string> Seen = new();
+        public string State = "IDLE";
+        public bool AppRunning;
+        public List<(int Id, string Url)> Queue = new();
+        public int Current;
+        public double Time;
+        public string LoadRefusal;
+        readonly object _gate = new();
+
+        public FakeReceiver() { _listener.Start(); _ = AcceptAsync(); }
+        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+        public void Dispose() => _listener.Stop();
+
+        async Task AcceptAsync()
+        {
+            while (true)
+            {
+                TcpClient client;
+                try { client = await _listener.AcceptTcpClientAsync(); } catch { return; }
+                _ = Task.Run(() => Serve(client.GetStream()));
+            }
+        }
+
+        void Serve(NetworkStream stream)
+        {
+            var buf = new byte[64 * 1024]; int len = 0; var chunk = new byte[16384];
+            try
+            {
+                while (true)
+                {
+                    int k = stream.Read(chunk, 0, chunk.Length);
+                    if (k <= 0) return;
+                    Array.Copy(chunk, 0, buf, len, k); len += k;
+                    while (CastMessageCodec.TryReadFrame(ref buf, ref len, out var m)) Answer(stream, m);
+                }
+            }
+            catch (Exception) { }
+        }
+
+        void Send(Stream s, CastMessage asked, string json)
+        {
+            var frame = CastMessageCodec.Frame(new CastMessage { SourceId = asked.DestinationId, DestinationId = asked.SourceId, Namespace = asked.Namespace, PayloadUtf8 = json });
+            lock (_gate) { s.Write(frame, 0, frame.Length); s.Flush(); }
+        }
+
+        string ReceiverStatus(int id) => "{\"type\":\"RECEIVER_STATUS\",\"requestId\":" + id + ",\"status\":{\"applications\":["
+            + (AppRunning ? "{\"appId\":\"CC1AD845\",\"sessionId\":\"app-1\",\"transportId\":\"transport-1\",\"displayName\":\"Default Media Receiver\"}" : "")
+            + "],\"volume\":{\"level\":0.5,\"muted\":false}}}";
+
+        string MediaStatus(int id) => "{\"type\":\"MEDIA_STATUS\",\"requestId\":" + id + ",\"status\":[" + (Queue.Count == 0 ? "" :
+            "{\"mediaSessionId\":7,\"playerState\":\"" + State + "\",\"currentItemId\":" + Current + ",\"currentTime\":" + Time
+            + ",\"supportedMediaCommands\":15,\"media\":{\"contentId\":\"" + Queue.Find(q => q.Id == Current).Url + "\",\"duration\":200},\"items\":["
+            + string.Join(",", Queue.Select(q => "{\"itemId\":" + q.Id + ",\"media\":{\"contentId\":\"" + q.Url + "\"}}")) + "]}") + "]}";
+
+        void Answer(Stream s, CastMessage m)
+        {
+            using var doc = JsonDocument.Parse(m.PayloadUtf8);
+            var root = doc.RootElement;
+            string type = root.GetProperty("type").GetString();
+            int id = root.TryGetProperty("requestId", out var r) ? r.GetInt32() : 0;
+            Seen.Enqueue(type);
+            switch (type)
+            {
+                case "PING": Send(s, m, "{\"type\":\"PONG\"}"); break;
+                case "LAUNCH": AppRunning = true; Send(s, m, ReceiverStatus(id)); break;
+                case "GET_STATUS" when m.Namespace.EndsWith("receiver"): Send(s, m, ReceiverStatus(id)); break;
+                case "STOP" when m.Namespace.EndsWith("receiver"): AppRunning = false; Queue.Clear(); Send(s, m, ReceiverStatus(id)); break;
+                case "SET_VOLUME": Send(s, m, ReceiverStatus(id)); break;
+                case "GET_STATUS": Send(s, m, MediaStatus(id)); break;
+                case "QUEUE_LOAD":
+                    if (LoadRefusal != null) { Send(s, m, "{\"type\":\"LOAD_FAILED\",\"requestId\":" + id + ",\"reason\":\"" + LoadRefusal + "\"}"); break; }
+                    int n = 0;
+                    Queue = root.GetProperty("items").EnumerateArray().Select(i => (++n, i.GetProperty("media").GetProperty("contentId").GetString())).ToList();
+                    Current = 1; State = "PLAYING"; Time = root.GetProperty("currentTime").GetDouble();
+                    Send(s, m, MediaStatus(id)); break;
+                case "PAUSE": State = "PAUSED"; Send(s, m, MediaStatus(id)); break;
+                case "PLAY": State = "PLAYING"; Send(s, m, MediaStatus(id)); break;
+                case "SEEK": Time = root.GetProperty("currentTime").GetDouble(); Send(s, m, MediaStatus(id)); break;
+                case "QUEUE_UPDATE":
+                    int at = Queue.FindIndex(q => q.Id == Current) + (root.TryGetProperty("jump", out var j) ? j.GetInt32() : 0);
+                    if (root.TryGetProperty("currentItemId", out var c)) Current = c.GetInt32();
+                    else if (at >= 0 && at < Queue.Count) Current = Queue[at].Id;
+                    Time = 0; Send(s, m, MediaStatus(id)); break;
+                case "STOP": State = "IDLE"; Send(s, m, MediaStatus(id)); break;
+                case "QUEUE_GET_ITEM_IDS": Send(s, m, "{\"type\":\"QUEUE_ITEM_IDS\",\"requestId\":" + id + ",\"itemIds\":[" + string.Join(",", Queue.Select(q => q.Id)) + "]}"); break;
+                case "QUEUE_GET_ITEMS":
+                    var ids = root.GetProperty("itemIds").EnumerateArray().Select(e => e.GetInt32()).ToList();
+                    Send(s, m, "{\"type\":\"QUEUE_ITEMS\",\"requestId\":" + id + ",\"items\":[" + string.Join(",", Queue.Where(q => ids.Contains(q.Id))
+                        .Select(q => "{\"itemId\":" + q.Id + ",\"media\":{\"contentId\":\"" + q.Url + "\"}}")) + "]}"); break;
+            }
+        }
+    }
+
+    static CastItem Track(int n) => new() { Url = "C:\\Music\\track" + n + ".mp3", Title = "Track " + n, DurationMs = 200000,
+        StreamUrl = "http://127.0.0.1:8080/stream/track" + n, ContentType = MediaTypes.ContentTypeFor("track.mp3") };
+
+    static (CastCoordinator coordinator, List<CastStatusSnapshot> broadcasts, List<string> log, List<bool> paused) Build(FakeReceiver fake, int tracks)
+    {
+        var broadcasts = new List<CastStatusSnapshot>();
+        var log = new List<string>();
+        var paused = new List<bool>();
+        var seams = new CastCoordinator.Seams
+        {
+            OpenStream = r => new TcpClient(r.Address, r.Port).GetStream(),
+            ReadMusicBeeQueue = (from, take) => Enumerable.Range(1, tracks).Select(Track).ToList(),
+            IsMusicBeePlaying = () => true,
+            ReadMusicBeePositionMs = item => 12000,
+            PauseMusicBee = () => { lock (paused) paused.Add(true); },
+            LeaveMusicBeeOn = placement => { },
+            RecordPlay = report => false,
+            Broadcast = s => { lock (broadcasts) broadcasts.Add(s); },
+            Now = () => DateTime.UtcNow,
+        };
+        var coordinator = new CastCoordinator(seams, line => { lock (log) log.Add(line); });
+        return (coordinator, broadcasts, log, paused);
+    }
+
+    static CastReceiver Speaker(FakeReceiver fake) => new() { Id = "speaker-1", Name = "Kitchen", Address = "127.0.0.1", Port = fake.Port };
+
+    [Fact]
+    public async Task StartPlaysMusicBeesQueueOnTheSpeakerThenPauseResumeAndStop()
+    {
+        using var fake = new FakeReceiver();
+        var (coordinator, broadcasts, log, _) = Build(fake, 3);
+
+        await coordinator.StartAsync(Speaker(fake), TimeSpan.FromSeconds(5));
+        // The receiver's item ids are asked for on the pool once its first status names the queue.
+        for (int i = 0; i < 100 && coordinator.Status.CurrentItem == null; i++) await Task.Delay(50);
+        var status = coordinator.Status;
+        Assert.True(coordinator.IsActive, string.Join("\n", log));
+        Assert.Equal("PLAYING", status.PlayerState);
+        Assert.Equal(3, fake.Queue.Count);
+        Assert.Equal(12.0, fake.Time);
+        Assert.True("Track 1" == status.CurrentItem?.Title, string.Join("\n", log));
+        Assert.Contains("LAUNCH", fake.Seen);
+        Assert.True(coordinator.OwnsReceiver("speaker-1"));
+
+        await coordinator.PauseAsync();
+        Assert.Equal("PAUSED", fake.State);
+        await coordinator.PlayAsync();
+        Assert.Equal("PLAYING", fake.State);
+
+        await coordinator.StopAsync();
+        Assert.False(coordinator.IsActive);
+        Assert.False(fake.AppRunning);
+        Assert.NotEmpty(broadcasts);
+    }
+
+    [Fact]
+    public async Task RefusedLoadEndsTheStartAndFreesTheCoordinator()
+    {
+        using var fake = new FakeReceiver { LoadRefusal = "INVALID_REQUEST" };
+        var (coordinator, _, log, _) = Build(fake, 2);
+
+        await Assert.ThrowsAnyAsync<Exception>(() => coordinator.StartAsync(Speaker(fake), TimeSpan.FromSeconds(5)));
+        Assert.False(coordinator.IsActive, string.Join("\n", log));
+        Assert.DoesNotContain("QUEUE_UPDATE", fake.Seen);
+    }
+}
