@@ -111,25 +111,25 @@ public class CastTests
     static CastItem Track(int n) => new() { Url = "C:\\Music\\track" + n + ".mp3", Title = "Track " + n, DurationMs = 200000,
         StreamUrl = "http://127.0.0.1:8080/stream/track" + n, ContentType = MediaTypes.ContentTypeFor("track.mp3") };
 
-    static (CastCoordinator coordinator, List<CastStatusSnapshot> broadcasts, List<string> log, List<bool> paused) Build(FakeReceiver fake, int tracks)
+    static (CastCoordinator coordinator, List<CastStatusSnapshot> broadcasts, List<string> log, List<CastPlayReport> plays) Build(FakeReceiver fake, int tracks)
     {
         var broadcasts = new List<CastStatusSnapshot>();
         var log = new List<string>();
-        var paused = new List<bool>();
+        var plays = new List<CastPlayReport>();
         var seams = new CastCoordinator.Seams
         {
             OpenStream = r => new TcpClient(r.Address, r.Port).GetStream(),
             ReadMusicBeeQueue = (from, take) => Enumerable.Range(1, tracks).Select(Track).ToList(),
             IsMusicBeePlaying = () => true,
             ReadMusicBeePositionMs = item => 12000,
-            PauseMusicBee = () => { lock (paused) paused.Add(true); },
-            LeaveMusicBeeOn = placement => { },
-            RecordPlay = report => false,
+            PauseMusicBee = () => { },
+            LeaveMusicBeeOn = placement => { lock (plays) plays.Add(new CastPlayReport { Url = "left on " + placement.Url, PositionMs = placement.PositionMs }); },
+            RecordPlay = report => { lock (plays) plays.Add(report); return true; },
             Broadcast = s => { lock (broadcasts) broadcasts.Add(s); },
             Now = () => DateTime.UtcNow,
         };
         var coordinator = new CastCoordinator(seams, line => { lock (log) log.Add(line); });
-        return (coordinator, broadcasts, log, paused);
+        return (coordinator, broadcasts, log, plays);
     }
 
     static CastReceiver Speaker(FakeReceiver fake) => new() { Id = "speaker-1", Name = "Kitchen", Address = "127.0.0.1", Port = fake.Port };
@@ -161,6 +161,38 @@ public class CastTests
         Assert.False(coordinator.IsActive);
         Assert.False(fake.AppRunning);
         Assert.NotEmpty(broadcasts);
+    }
+
+    static async Task StartedAsync(CastCoordinator coordinator, FakeReceiver fake)
+    {
+        await coordinator.StartAsync(Speaker(fake), TimeSpan.FromSeconds(5));
+        for (int i = 0; i < 100 && coordinator.Status.CurrentItem == null; i++) await Task.Delay(50);
+    }
+
+    [Fact]
+    public async Task NextReportsTheTrackLeftWhereItWasAndStopReportsTheCurrentOneAbandoned()
+    {
+        using var fake = new FakeReceiver();
+        var (coordinator, _, log, plays) = Build(fake, 3);
+        await StartedAsync(coordinator, fake);
+
+        await coordinator.NextAsync();
+        Assert.True("Track 2" == coordinator.Status.CurrentItem?.Title, string.Join("\n", log));
+        var left = Assert.Single(plays);
+        Assert.Equal(Track(1).Url, left.Url);
+        Assert.False(left.Abandoned);
+        Assert.InRange(left.PositionMs, 12000, 20000);
+
+        await coordinator.SeekAsync(30000);
+        Assert.Equal(30.0, fake.Time);
+        await coordinator.StopAsync();
+        Assert.Equal(3, plays.Count);
+        Assert.Equal(Track(2).Url, plays[1].Url);
+        Assert.True(plays[1].Abandoned);
+        Assert.InRange(plays[1].PositionMs, 30000, 40000);
+        // MusicBee is left on the track the speaker played, where it stopped.
+        Assert.Equal("left on " + Track(2).Url, plays[2].Url);
+        Assert.InRange(plays[2].PositionMs, 30000, 40000);
     }
 
     [Fact]

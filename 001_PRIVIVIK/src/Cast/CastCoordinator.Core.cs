@@ -33,12 +33,11 @@ namespace PRIVIVIK.Cast
             }
         }
 
-        /// <summary>The play report for a receiver item left at a position, once per current item. Under _lock.</summary>
+        /// <summary>The play report for a receiver item left at a position; callers keep _reported. Under _lock.</summary>
         private CastPlayReport ReportLocked(int id, bool finished, bool abandoned, long positionMs)
         {
             var item = FindLocked(id);
-            if (item == null || (id == _curId && _reported)) return null;
-            if (id == _curId) _reported = true;
+            if (item == null) return null;
             long duration = CurrentDurationLocked(item) ?? item.DurationMs;
             long position = Math.Max(0, positionMs - item.CueStartMs);
             if (finished && duration > 0) position = duration;
@@ -236,21 +235,19 @@ namespace PRIVIVIK.Cast
             changed = next != _curId || st.PlayerState != _state;
             if (next != _curId)
             {
-                var left = FindLocked(_curId);
-                if (left != null)
-                {
-                    // An item the receiver moved past on its own played to its end.
-                    var finished = st.PlayerState != "IDLE" || st.IdleReason == "FINISHED";
-                    Add(reports, ReportLocked(_curId, finished, !finished, PositionNowLocked(now)));
-                }
+                // The item left behind is reported where it was left; the hub judges whether it counts.
+                if (!_reported && FindLocked(_curId) != null) Add(reports, ReportLocked(_curId, false, false, PositionNowLocked(now)));
                 _curId = next;
                 _reported = false;
                 _curContentId = st.ContentId;
                 DisarmCueEndLocked();
             }
             else if (st.HasMediaInformation && st.ContentId != null) _curContentId = st.ContentId;
-            if (st.PlayerState == "IDLE" && st.IdleReason == "FINISHED" && FindLocked(_curId) != null)
+            if (st.PlayerState == "IDLE" && st.IdleReason == "FINISHED" && !_reported && FindLocked(_curId) != null)
+            {
+                _reported = true;
                 Add(reports, ReportLocked(_curId, true, false, PositionNowLocked(now)));
+            }
             _state = st.PlayerState;
             _posMs = (long)(st.CurrentTimeSeconds * 1000);
             _posAt = now;

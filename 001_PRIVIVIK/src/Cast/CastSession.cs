@@ -211,19 +211,16 @@ namespace PRIVIVIK.Cast
             };
         }
 
-        /// <summary>Stops our own application (or, joined, just the media) and retires the session.</summary>
+        /// <summary>Stops our own application (or, joined, just the media). The session stays ours, so
+        /// the stop's own end of the application is no loss of ownership.</summary>
         public async Task StopAsync()
         {
             string app;
-            lock (_gate) { _endRequested = true; app = _launched ? SessionId : null; }
-            try
-            {
-                if (app != null)
-                    Expect(await _channel.RequestAsync(ReceiverId, ReceiverNamespace, "{\"type\":\"STOP\",\"sessionId\":\"" + app + "\"}", _ => true, CommandWait).ConfigureAwait(false),
-                        "STOP", "RECEIVER_STATUS");
-                else await StopPlaybackAsync().ConfigureAwait(false);
-            }
-            finally { Retire(); }
+            lock (_gate) { _endRequested = true; _leaving = true; app = _launched ? SessionId : null; }
+            if (app != null)
+                Expect(await _channel.RequestAsync(ReceiverId, ReceiverNamespace, "{\"type\":\"STOP\",\"sessionId\":\"" + app + "\"}", _ => true, CommandWait).ConfigureAwait(false),
+                    "STOP", "RECEIVER_STATUS");
+            else await StopPlaybackAsync().ConfigureAwait(false);
         }
 
         /// <summary>Marks a leave; true when media we dispatched may still be playing from our streams.</summary>
