@@ -98,6 +98,12 @@ public class CastTests
                     if (root.TryGetProperty("currentItemId", out var c)) Current = c.GetInt32();
                     else if (at >= 0 && at < Queue.Count) Current = Queue[at].Id;
                     Time = 0; Send(s, m, MediaStatus(id)); break;
+                case "QUEUE_INSERT":
+                    int next = Queue.Count == 0 ? 1 : Queue.Max(q => q.Id) + 1;
+                    var added = root.GetProperty("items").EnumerateArray().Select(i => (next++, i.GetProperty("media").GetProperty("contentId").GetString())).ToList();
+                    int before = root.TryGetProperty("insertBefore", out var b) ? Queue.FindIndex(q => q.Id == b.GetInt32()) : -1;
+                    Queue.InsertRange(before < 0 ? Queue.Count : before, added);
+                    Send(s, m, MediaStatus(id)); break;
                 case "STOP": State = "IDLE"; Send(s, m, MediaStatus(id)); break;
                 case "QUEUE_GET_ITEM_IDS": Send(s, m, "{\"type\":\"QUEUE_ITEM_IDS\",\"requestId\":" + id + ",\"itemIds\":[" + string.Join(",", Queue.Select(q => q.Id)) + "]}"); break;
                 case "QUEUE_GET_ITEMS":
@@ -112,11 +118,14 @@ public class CastTests
         StreamUrl = "http://127.0.0.1:8080/stream/track" + n, ContentType = MediaTypes.ContentTypeFor("track.mp3") };
 
     static (CastCoordinator coordinator, List<CastStatusSnapshot> broadcasts, List<string> log, List<CastPlayReport> plays) Build(FakeReceiver fake, int tracks)
+        => Build(fake, tracks, out _);
+
+    static (CastCoordinator coordinator, List<CastStatusSnapshot> broadcasts, List<string> log, List<CastPlayReport> plays) Build(FakeReceiver fake, int tracks, out CastCoordinator.Seams seams)
     {
         var broadcasts = new List<CastStatusSnapshot>();
         var log = new List<string>();
         var plays = new List<CastPlayReport>();
-        var seams = new CastCoordinator.Seams
+        seams = new CastCoordinator.Seams
         {
             OpenStream = r => new TcpClient(r.Address, r.Port).GetStream(),
             ReadMusicBeeQueue = (from, take) => Enumerable.Range(1, tracks).Select(Track).ToList(),
@@ -193,6 +202,35 @@ public class CastTests
         // MusicBee is left on the track the speaker played, where it stopped.
         Assert.Equal("left on " + Track(2).Url, plays[2].Url);
         Assert.InRange(plays[2].PositionMs, 30000, 40000);
+    }
+
+    // MusicBee's queue as the Shell's seams read it: rows, the current one, play order and the hydrated window.
+    static NativeCastQueueObservation Native(List<int> tracks, int version, int offset, int take)
+    {
+        var rows = tracks.Select(n => new NativeCastQueueSource(Track(n).Url, "")).ToList();
+        var order = Enumerable.Range(0, tracks.Count).ToList();
+        var items = order.Skip(offset).Take(take).Select(i => { var t = Track(tracks[i]); t.MbIndex = i; return t; }).ToList();
+        return new NativeCastQueueObservation("obs-" + version, version, 0, rows, order, offset, items);
+    }
+
+    [Fact]
+    public async Task NativeStartLoadsMusicBeesQueueAndTheMirrorSendsARowAddedLater()
+    {
+        using var fake = new FakeReceiver();
+        var (coordinator, _, log, _) = Build(fake, 0, out var seams);
+        var tracks = new List<int> { 1, 2, 3 };
+        int version = 1;
+        seams.ReadNativeQueueObservation = (expected, offset, take) => Native(tracks, version, offset, take);
+        await StartedAsync(coordinator, fake);
+        Assert.Equal(new[] { Track(1).Url, Track(2).Url, Track(3).Url }, coordinator.Status.Items.Select(i => i.Url));
+        Assert.Equal(3, fake.Queue.Count);
+        Assert.Contains(log, l => l.StartsWith("cast: native startup captured 3"));
+
+        tracks.Add(4); version = 2;
+        await coordinator.OnMusicBeeQueueChangedAsync();
+        for (int i = 0; i < 100 && fake.Queue.Count < 4; i++) await Task.Delay(50);
+        Assert.True(fake.Queue.Count == 4, string.Join("\n", log));
+        Assert.StartsWith(Track(4).StreamUrl, fake.Queue[3].Url);
     }
 
     [Fact]
