@@ -50,8 +50,6 @@ namespace PRIVIVIK.Cast
             internal NativeBinding Binding { get; set; }
             public string ContentId { get; internal set; }
             public bool NeedsInsertion { get; internal set; }
-            /// <summary>The receiver item the insertion goes before; null appends.</summary>
-            public int? BeforeIndex { get; internal set; }
         }
 
         /// <summary>One logical queue occurrence and what is known of its MusicBee row and receiver copy.</summary>
