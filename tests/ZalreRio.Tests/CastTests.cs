@@ -17,7 +17,7 @@ public class CastTests
         readonly TcpListener _listener = new(IPAddress.Loopback, 0);
         public readonly ConcurrentQueue<string> Seen = new();
         public string State = "IDLE";
-        public bool AppRunning;
+        public bool AppRunning, ForeignApp;
         public List<(int Id, string Url)> Queue = new();
         public int Current;
         public double Time;
@@ -61,7 +61,8 @@ public class CastTests
         }
 
         string ReceiverStatus(int id) => "{\"type\":\"RECEIVER_STATUS\",\"requestId\":" + id + ",\"status\":{\"applications\":["
-            + (AppRunning ? "{\"appId\":\"CC1AD845\",\"sessionId\":\"app-1\",\"transportId\":\"transport-1\",\"displayName\":\"Default Media Receiver\"}" : "")
+            + (AppRunning ? "{\"appId\":\"CC1AD845\",\"sessionId\":\"app-1\",\"transportId\":\"transport-1\",\"displayName\":\"Default Media Receiver\"}"
+                : ForeignApp ? "{\"appId\":\"0F5096E8\",\"sessionId\":\"other-1\",\"transportId\":\"other-t\",\"displayName\":\"Another app\"}" : "")
             + "],\"volume\":{\"level\":0.5,\"muted\":false}}}";
 
         string MediaStatus(int id) => "{\"type\":\"MEDIA_STATUS\",\"requestId\":" + id + ",\"status\":[" + (Queue.Count == 0 ? "" :
@@ -79,7 +80,7 @@ public class CastTests
             switch (type)
             {
                 case "PING": Send(s, m, "{\"type\":\"PONG\"}"); break;
-                case "LAUNCH": AppRunning = true; Send(s, m, ReceiverStatus(id)); break;
+                case "LAUNCH": AppRunning = true; ForeignApp = false; Send(s, m, ReceiverStatus(id)); break;
                 case "GET_STATUS" when m.Namespace.EndsWith("receiver"): Send(s, m, ReceiverStatus(id)); break;
                 case "STOP" when m.Namespace.EndsWith("receiver"): AppRunning = false; Queue.Clear(); Send(s, m, ReceiverStatus(id)); break;
                 case "SET_VOLUME": Send(s, m, ReceiverStatus(id)); break;
@@ -231,6 +232,28 @@ public class CastTests
         for (int i = 0; i < 100 && fake.Queue.Count < 4; i++) await Task.Delay(50);
         Assert.True(fake.Queue.Count == 4, string.Join("\n", log));
         Assert.StartsWith(Track(4).StreamUrl, fake.Queue[3].Url);
+    }
+
+    [Fact]
+    public async Task AnOccupiedSpeakerIsTakenOverOnlyWithItsConfirmationFromTheSameCaller()
+    {
+        using var fake = new FakeReceiver { ForeignApp = true };
+        var (coordinator, _, log, _) = Build(fake, 2);
+
+        var asked = await Assert.ThrowsAsync<CastTakeoverException>(() => coordinator.StartAsync(Speaker(fake), TimeSpan.FromSeconds(5), TimeSpan.Zero, callerContext: "phone"));
+        Assert.Equal("CAST_TAKEOVER_REQUIRED", asked.Code);
+        Assert.NotNull(asked.Confirmation);
+        Assert.DoesNotContain("LAUNCH", fake.Seen);
+        Assert.False(coordinator.IsActive);
+
+        var other = await Assert.ThrowsAsync<CastTakeoverException>(() => coordinator.StartAsync(Speaker(fake), TimeSpan.FromSeconds(5), TimeSpan.Zero,
+            takeoverConfirmation: asked.Confirmation, callerContext: "laptop"));
+        Assert.Equal("CAST_TAKEOVER_INVALID", other.Code);
+        Assert.DoesNotContain("LAUNCH", fake.Seen);
+
+        await coordinator.StartAsync(Speaker(fake), TimeSpan.FromSeconds(5), TimeSpan.Zero, takeoverConfirmation: asked.Confirmation, callerContext: "phone");
+        Assert.True(coordinator.IsActive, string.Join("\n", log));
+        Assert.Equal(2, fake.Queue.Count);
     }
 
     [Fact]
