@@ -235,6 +235,24 @@ public class CastTests
     }
 
     [Fact]
+    public async Task AConnectedIdleSpeakerPlaysMusicBeesCurrentRowOnPlay()
+    {
+        using var fake = new FakeReceiver();
+        var (coordinator, _, log, _) = Build(fake, 0, out var seams);
+        var tracks = new List<int> { 5, 6 };
+        seams.ReadNativeQueueObservation = (expected, offset, take) => Native(tracks, 1, offset, take);
+        await coordinator.StartAsync(Speaker(fake), TimeSpan.FromSeconds(5), TimeSpan.Zero, connectOnly: true, musicBeeOwned: true);
+        Assert.True(coordinator.Status.IdlePlaybackAvailable, string.Join("\n", log));
+        Assert.Empty(fake.Queue);
+
+        await coordinator.PlayAsync();
+        Assert.True(fake.State == "PLAYING", string.Join("\n", log));
+        Assert.Equal(2, fake.Queue.Count);
+        Assert.StartsWith(Track(5).StreamUrl, fake.Queue[0].Url);
+        Assert.False(coordinator.Status.IdlePlaybackAvailable);
+    }
+
+    [Fact]
     public async Task AnOccupiedSpeakerIsTakenOverOnlyWithItsConfirmationFromTheSameCaller()
     {
         using var fake = new FakeReceiver { ForeignApp = true };

@@ -155,6 +155,12 @@ namespace PRIVIVIK.Cast
                 if (items[0].DurationMs > 0) position = Math.Min(position, items[0].DurationMs);
 
                 CastMediaStatus answer = null;
+                lock (_lock)
+                {
+                    RegisterNativeLoadLocked(items);
+                    target.Binding = _nativeByPhysical[target.PhysicalIndex];
+                    target.ContentId = target.Binding.Metadata.StreamUrl;
+                }
                 loadSent = true;
                 await WithinAsync(async t =>
                     answer = await session.LoadAsync(items, position / 1000.0, t),
@@ -217,6 +223,7 @@ namespace PRIVIVIK.Cast
                             "The speaker selection is no longer pending.");
                     commands.CompleteSelection(sessionId, requestId,
                         CastSelectionOutcome.Acknowledged);
+                    _connectedIdle = false;
                 }
                 _log("cast: idle Play confirmed destination generation=" + gen +
                     "; command session=" + sessionId + "; item=" + current);
