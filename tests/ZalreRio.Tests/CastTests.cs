@@ -206,12 +206,13 @@ public class CastTests
     }
 
     // MusicBee's queue as the Shell's seams read it: rows, the current one, play order and the hydrated window.
-    static NativeCastQueueObservation Native(List<int> tracks, int version, int offset, int take)
+    static NativeCastQueueObservation Native(List<int> tracks, int version, int offset, int take, int current = 0)
     {
         var rows = tracks.Select(n => new NativeCastQueueSource(Track(n).Url, "")).ToList();
         var order = Enumerable.Range(0, tracks.Count).ToList();
-        var items = order.Skip(offset).Take(take).Select(i => { var t = Track(tracks[i]); t.MbIndex = i; return t; }).ToList();
-        return new NativeCastQueueObservation("obs-" + version, version, 0, rows, order, offset, items);
+        var window = order.Where(i => i != current).Prepend(current).Skip(offset).Take(take);
+        var items = window.Select(i => { var t = Track(tracks[i]); t.MbIndex = i; return t; }).ToList();
+        return new NativeCastQueueObservation("obs-" + version, version, current, rows, order, offset, items);
     }
 
     [Fact]
@@ -232,6 +233,30 @@ public class CastTests
         for (int i = 0; i < 100 && fake.Queue.Count < 4; i++) await Task.Delay(50);
         Assert.True(fake.Queue.Count == 4, string.Join("\n", log));
         Assert.StartsWith(Track(4).StreamUrl, fake.Queue[3].Url);
+    }
+
+    [Fact]
+    public async Task PlayingAMusicBeeRowSelectsItsCopyOnTheSpeaker()
+    {
+        using var fake = new FakeReceiver();
+        var (coordinator, _, log, _) = Build(fake, 0, out var seams);
+        var tracks = new List<int> { 1, 2, 3 };
+        int current = 0;
+        seams.ReadNativeQueueObservation = (expected, offset, take) => Native(tracks, 1, offset, take, current);
+        await coordinator.StartAsync(Speaker(fake), TimeSpan.FromSeconds(5), TimeSpan.Zero, musicBeeOwned: true);
+        for (int i = 0; i < 100 && coordinator.Status.CurrentItem == null; i++) await Task.Delay(50);
+
+        current = 2;   // MusicBee's user double-clicks the third row
+        var status = coordinator.Status;
+        string request = CastRequestId.Create(status.AdmissionSequence);
+        var receipt = await coordinator.PlayNativeAsync(status.SessionId, request, "obs-1", 2);
+        Assert.True(fake.Queue.Find(q => q.Id == fake.Current).Url.StartsWith(Track(3).StreamUrl), string.Join("\n", log));
+        Assert.Equal(fake.Current, receipt.SelectedItemId);
+        Assert.Equal(CastSelectionOutcome.Acknowledged, receipt.SelectionOutcome);
+        // The same request again is answered from the ledger, not sent twice.
+        var again = await coordinator.PlayNativeAsync(status.SessionId, request, "obs-1", 2);
+        Assert.Equal(CastQueueDecision.Duplicate, again.Decision);
+        Assert.Equal(receipt.SelectedItemId, again.SelectedItemId);
     }
 
     [Fact]
