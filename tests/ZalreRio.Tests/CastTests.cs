@@ -104,6 +104,7 @@ public class CastTests
                     var added = root.GetProperty("items").EnumerateArray().Select(i => (next++, i.GetProperty("media").GetProperty("contentId").GetString())).ToList();
                     int before = root.TryGetProperty("insertBefore", out var b) ? Queue.FindIndex(q => q.Id == b.GetInt32()) : -1;
                     Queue.InsertRange(before < 0 ? Queue.Count : before, added);
+                    if (root.TryGetProperty("currentItemIndex", out var ci)) { Current = added[ci.GetInt32()].Item1; Time = 0; State = "PLAYING"; }
                     Send(s, m, MediaStatus(id)); break;
                 case "STOP": State = "IDLE"; Send(s, m, MediaStatus(id)); break;
                 case "QUEUE_GET_ITEM_IDS": Send(s, m, "{\"type\":\"QUEUE_ITEM_IDS\",\"requestId\":" + id + ",\"itemIds\":[" + string.Join(",", Queue.Select(q => q.Id)) + "]}"); break;
@@ -253,6 +254,14 @@ public class CastTests
         Assert.True(fake.Queue.Find(q => q.Id == fake.Current).Url.StartsWith(Track(3).StreamUrl), string.Join("\n", log));
         Assert.Equal(fake.Current, receipt.SelectedItemId);
         Assert.Equal(CastSelectionOutcome.Acknowledged, receipt.SelectionOutcome);
+        // A row MusicBee has but the speaker has not yet is inserted after the current item and played.
+        tracks.Add(7); current = 3;
+        status = coordinator.Status;
+        var inserted = await coordinator.PlayNativeAsync(status.SessionId, CastRequestId.Create(status.AdmissionSequence), "obs-1", 3);
+        Assert.True(fake.Queue.Find(q => q.Id == fake.Current).Url.StartsWith(Track(7).StreamUrl), string.Join("\n", log));
+        Assert.Equal(fake.Current, inserted.SelectedItemId);
+        Assert.Equal(fake.Queue.FindIndex(q => q.Id == receipt.SelectedItemId) + 1, fake.Queue.FindIndex(q => q.Id == fake.Current));
+
         // The same request again is answered from the ledger, not sent twice.
         var again = await coordinator.PlayNativeAsync(status.SessionId, request, "obs-1", 2);
         Assert.Equal(CastQueueDecision.Duplicate, again.Decision);
