@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using PRIVIVIK.Messaging;
 
 namespace PRIVIVIK.Cast
 {
@@ -18,9 +17,9 @@ namespace PRIVIVIK.Cast
         /// whole of it; when it expires the run aborts. <paramref name="takeoverConfirmation"/> goes to
         /// the receiver admission check.
         /// </summary>
-        private async Task StartAsync(CastReceiver receiver, long gen, CastResume resume, bool connectOnly,
-            bool followMusicBeePlayback, bool joinExisting, CastTakeoverConfirmation takeoverConfirmation,
-            CastCallerContext callerContext, TimeSpan timeout, StartClock clock, Task waitFor)
+        private async Task StartAsync(CastReceiver receiver, int gen, RetainedCast resume, bool connectOnly,
+            bool followMusicBeePlayback, bool joinExisting, string takeoverConfirmation,
+            string callerContext, TimeSpan timeout, StartClock clock, Task waitFor)
         {
             _log("cast: " + (connectOnly
                 ? "connecting without playback on " + Describe(receiver)
@@ -147,18 +146,18 @@ namespace PRIVIVIK.Cast
                     EnterPhase("Connecting", gen);
                     if (clock.Left <= TimeSpan.Zero) throw PastTheDeadline(clock, gen);
                     Stream stream = _s.OpenStream(receiver);
-                    var channel = new CastChannel(stream, SenderId, _log, idleFor: null, peerName: receiver.Name);
+                    var channel = new CastChannel(stream, SenderId, _log, heartbeat: null, peer: receiver.Name);
 
                     var run = new CastRun(channel);
                     var runToken = run.Cts.Token;
                     var created = new CastSession(channel, _log);
                     created.StatusChanged += status => OnStatus(created, status);
-                    created.OwnershipLost += reason => OnOwnershipLost(created, reason);
-                    created.MediaEnded += () => OnMediaEnded(created);
-                    created.ApplicationEnded += () => OnApplicationEnded(created);
+                    created.OwnershipLost += reason => OnOwnershipLost(created, gen, reason);
+                    created.MediaEnded += () => OnMediaEnded(created, gen);
+                    created.ApplicationEnded += () => OnIdleApplicationEnded(created, gen);
                     // A volume the receiver tells of — a change commanded by its own buttons or by another
                     // controller — is passed on as the speaker's level.
-                    created.ReceiverVolume += (level, muted) => _s.OnAudioVolume?.Invoke(level, muted);
+                    created.ReceiverVolume += (level, muted) => OnReceiverVolume(created, level, muted);
                     bool runAborted;
                     lock (_lock)
                     {
@@ -331,7 +330,7 @@ namespace PRIVIVIK.Cast
                                 lock (_lock) CountTrimmedLocked(queue.GetRange(0, firstConvertible));
                                 queue = queue.GetRange(firstConvertible, queue.Count - firstConvertible);
                             }
-                            var items = Window(queue);
+                            var items = Window(queue, 0);
                             foreach (var it in items) it.NewReceiverOccurrence();
                             if (items.Count < queue.Count)
                                 _log("cast: MusicBee's queue has " + queue.Count + " items; the receiver gets the first " + items.Count +
@@ -354,7 +353,7 @@ namespace PRIVIVIK.Cast
                             long startPositionMs = 0;
                             if (firstConvertible == 0 && _s.ReadMusicBeePositionMs != null)
                             {
-                                await WithinAsync(t => Task.Run(() => startPositionMs = _s.ReadMusicBeePositionMs()), timeout, clock, gen)
+                                await WithinAsync(t => Task.Run(() => startPositionMs = _s.ReadMusicBeePositionMs(Copy(items[0]))), timeout, clock, gen)
                                     .ConfigureAwait(false);
                             }
                             EnsureStarting(session, gen);
