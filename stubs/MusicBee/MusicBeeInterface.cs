@@ -4,6 +4,7 @@
 // same-named ZalreRio.Core enums, because MusicBeeApiAdapter converts between them by numeric cast.
 // A field the host does not supply stays null (the adapter tests NowPlaying_GetPeak, Library_GetNoArtworkUrl, MB_Evaluate).
 using System;
+using System.Runtime.InteropServices;
 
 namespace MusicBeePlugin
 {
@@ -168,7 +169,36 @@ namespace MusicBeePlugin
             public Func<string, WindowState, bool> MB_ShowVisualiser;
             public MB_GetPluginViewInformationDelegate MB_GetPluginViewInformation;
             public Func<string, string, WindowState, bool> MB_ShowPluginView;
+            public MB_AddMenuItemDelegate MB_AddMenuItem;
+
+            // The plugin copies the struct the host hands to Plugin.Initialise; this stand-in's host
+            // passes a GCHandle to the boxed struct.
+            public void Initialise(IntPtr apiInterfacePtr)
+            {
+                this = (MusicBeeApiInterface)GCHandle.FromIntPtr(apiInterfacePtr).Target;
+            }
         }
+
+        public delegate System.Windows.Forms.ToolStripItem MB_AddMenuItemDelegate(string menuPath, string hotkeyDescription, EventHandler handler);
+
+        public class PluginInfo
+        {
+            public PluginType Type;
+            public string Name;
+            public string Description;
+            public string Author;
+            public short VersionMajor;
+            public short VersionMinor;
+            public short Revision;
+            public short MinApiRevision;
+            public ReceiveNotificationFlags ReceiveNotifications;
+            public int ConfigurationPanelHeight;
+        }
+
+        public enum PluginType { General = 1 }
+        [Flags] public enum ReceiveNotificationFlags { StartupOnly = 0x0, PlayerEvents = 0x1, TagEvents = 0x4 }
+        public enum NotificationType { PluginStartup = 0, TrackChanged = 1, PlayStateChanged = 2, VolumeMuteChanged = 5, VolumeLevelChanged = 6, NowPlayingListChanged = 7, TagsChanged = 11, RatingChanged = 13 }
+        public enum PluginCloseReason { MusicBeeClosing = 1, UserDisabled = 2 }
 
         public delegate bool Player_GetOutputDevicesDelegate(out string[] deviceNames, out string activeDeviceName);
         public delegate bool NowPlaying_GetFileTagsDelegate(MetaDataType[] fields, out string[] results);
