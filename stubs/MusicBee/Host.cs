@@ -1,0 +1,505 @@
+// Stand-in for MusicBee, the host program of the ZalreRio plugins (MusicBee itself is not rebuilt).
+// It loads Plugins/mb_*.dll, fills each plugin's API struct (MusicBeePlugin.Plugin.MusicBeeApiInterface)
+// with delegates to the methods below, matched by field name, and sends the notifications. Its library is
+// a folder of audio files (tags read with TagLibSharp); the now-playing list and the player live in memory
+// and the position moves with the clock; no sound is played. API fields with no method here stay null.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace MusicBeeStandIn
+{
+    public sealed class Track
+    {
+        public string Url;
+        public int DurationMs;
+        public readonly Dictionary<string, string> Tags = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public readonly Dictionary<string, string> Properties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+    }
+
+    public sealed class LoadedPlugin
+    {
+        public string Name;
+        public object Instance;
+        internal GCHandle Api;
+    }
+
+    public sealed class MusicBeeHost : IDisposable
+    {
+        private static readonly string[] AudioExtensions = { ".mp3", ".flac", ".ogg", ".m4a", ".wav", ".wma", ".opus" };
+        private readonly object _gate = new object();
+        private readonly Dictionary<string, Track> _library = new Dictionary<string, Track>(StringComparer.OrdinalIgnoreCase);
+        private readonly List<string> _nowPlaying = new List<string>();
+        private readonly Stopwatch _clock = new Stopwatch();
+        private readonly System.Threading.Timer _ticker;
+        private int _current = -1;
+        private int _positionBase;
+        private string _state = "Stopped";
+        private float _volume = 1f;
+        private bool _muted, _shuffle;
+        private string _repeat = "None";
+        private int _closed;
+
+        public MusicBeeHost(string libraryFolder, string storagePath)
+        {
+            StoragePath = Path.GetFullPath(storagePath);
+            Directory.CreateDirectory(StoragePath);
+            if (!string.IsNullOrEmpty(libraryFolder))
+                foreach (string file in Directory.EnumerateFiles(libraryFolder, "*", SearchOption.AllDirectories)
+                    .Where(f => AudioExtensions.Contains(Path.GetExtension(f).ToLowerInvariant())).OrderBy(f => f))
+                    _library[Path.GetFullPath(file)] = ReadTrack(Path.GetFullPath(file));
+            _ticker = new System.Threading.Timer(_ => Tick(), null, 250, 250);
+        }
+
+        public string StoragePath { get; }
+        public IntPtr WindowHandle { get; set; }
+        /// <summary>Notifications are posted here (the main window's thread) when set; else sent inline.</summary>
+        public SynchronizationContext NotifyContext { get; set; }
+        public List<LoadedPlugin> Plugins { get; } = new List<LoadedPlugin>();
+        public List<KeyValuePair<string, ToolStripMenuItem>> MenuItems { get; } = new List<KeyValuePair<string, ToolStripMenuItem>>();
+        public string BackgroundMessage { get; private set; }
+        public event Action<string> MenuItemAdded;
+
+        public IReadOnlyList<Track> Library { get { lock (_gate) return _library.Values.ToList(); } }
+        public Track Find(string url) { lock (_gate) return url != null && _library.TryGetValue(url, out Track t) ? t : null; }
+        public IReadOnlyList<string> NowPlaying { get { lock (_gate) return _nowPlaying.ToList(); } }
+
+        private static Track ReadTrack(string path)
+        {
+            var track = new Track { Url = path };
+            try
+            {
+                using (var file = TagLib.File.Create(path))
+                {
+                    TagLib.Tag tag = file.Tag;
+                    track.DurationMs = (int)file.Properties.Duration.TotalMilliseconds;
+                    track.Tags["TrackTitle"] = tag.Title;
+                    track.Tags["Artist"] = tag.JoinedPerformers;
+                    track.Tags["Album"] = tag.Album;
+                    track.Tags["AlbumArtist"] = tag.JoinedAlbumArtists;
+                    track.Tags["Composer"] = tag.JoinedComposers;
+                    track.Tags["Genre"] = tag.JoinedGenres;
+                    track.Tags["Year"] = tag.Year > 0 ? tag.Year.ToString() : "";
+                    track.Tags["TrackNo"] = tag.Track > 0 ? tag.Track.ToString() : "";
+                    track.Tags["DiscNo"] = tag.Disc > 0 ? tag.Disc.ToString() : "";
+                    track.Tags["Comment"] = tag.Comment;
+                    track.Properties["Bitrate"] = file.Properties.AudioBitrate + "k";
+                    track.Properties["SampleRate"] = file.Properties.AudioSampleRate + " Hz";
+                }
+            }
+            catch (Exception e) when (e is TagLib.UnsupportedFormatException || e is TagLib.CorruptFileException || e is IOException)
+            {
+                Console.Error.WriteLine("no tags read from " + path + ": " + e.Message);
+            }
+            if (string.IsNullOrEmpty(track.Tags.TryGetValue("TrackTitle", out string title) ? title : null))
+                track.Tags["TrackTitle"] = Path.GetFileNameWithoutExtension(path);
+            var info = new FileInfo(path);
+            track.Properties["Duration"] = TimeSpan.FromMilliseconds(track.DurationMs).ToString(@"m\:ss");
+            track.Properties["Kind"] = "Audio file";
+            track.Properties["Format"] = info.Extension.TrimStart('.').ToUpperInvariant();
+            track.Properties["Size"] = info.Length.ToString();
+            track.Properties["DateAdded"] = info.CreationTime.ToString("s");
+            track.Properties["PlayCount"] = "0";
+            return track;
+        }
+
+        // ---- plugins ----
+
+        public void LoadPlugins(string folder)
+        {
+            if (!Directory.Exists(folder)) return;
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
+            {
+                string candidate = Path.Combine(folder, new AssemblyName(e.Name).Name + ".dll");
+                return File.Exists(candidate) ? Assembly.LoadFrom(candidate) : null;
+            };
+            foreach (string dll in Directory.GetFiles(folder, "mb_*.dll").OrderBy(f => f))
+                LoadPlugin(dll);
+        }
+
+        public LoadedPlugin LoadPlugin(string dll)
+        {
+            Type type = Assembly.LoadFrom(dll).GetType("MusicBeePlugin.Plugin");
+            if (type?.GetMethod("Initialise") == null)
+            {
+                Console.Error.WriteLine("not a plugin (no Plugin.Initialise): " + dll);
+                return null;
+            }
+            var plugin = new LoadedPlugin { Instance = Activator.CreateInstance(type) };
+            Type apiType = type.GetNestedType("MusicBeeApiInterface");
+            object api = Activator.CreateInstance(apiType);
+            foreach (FieldInfo field in apiType.GetFields())
+            {
+                MethodInfo method = typeof(MusicBeeHost).GetMethod(field.Name, BindingFlags.Public | BindingFlags.Instance);
+                if (method != null) field.SetValue(api, Bind(field.FieldType, method));
+            }
+            plugin.Api = GCHandle.Alloc(api);
+            object info = type.GetMethod("Initialise").Invoke(plugin.Instance, new object[] { GCHandle.ToIntPtr(plugin.Api) });
+            plugin.Name = info?.GetType().GetField("Name")?.GetValue(info) as string ?? Path.GetFileNameWithoutExtension(dll);
+            Plugins.Add(plugin);
+            Console.WriteLine("plugin loaded: " + plugin.Name + " (" + Path.GetFileName(dll) + ")");
+            return plugin;
+        }
+
+        // A delegate of the plugin's field type over a method of this host. Enums cross as their names
+        // (the host keeps no copy of the SDK's numbers); everything else passes as it is.
+        private Delegate Bind(Type delegateType, MethodInfo method)
+        {
+            MethodInfo invoke = delegateType.GetMethod("Invoke");
+            ParameterExpression[] ps = invoke.GetParameters().Select(p => Expression.Parameter(p.ParameterType, p.Name)).ToArray();
+            ParameterInfo[] hostPs = method.GetParameters();
+            Expression[] args = ps.Select((p, i) => p.Type.IsEnum && hostPs[i].ParameterType == typeof(string)
+                ? Expression.Call(Expression.Convert(p, typeof(object)), typeof(object).GetMethod("ToString"))
+                : (Expression)p).ToArray();
+            Expression call = Expression.Call(Expression.Constant(this), method, args);
+            if (invoke.ReturnType.IsEnum && method.ReturnType == typeof(string))
+                call = Expression.Convert(Expression.Call(typeof(Enum).GetMethod("Parse", new[] { typeof(Type), typeof(string) }),
+                    Expression.Constant(invoke.ReturnType), call), invoke.ReturnType);
+            return Expression.Lambda(delegateType, call, ps).Compile();
+        }
+
+        public void Notify(string notification, string url = null)
+        {
+            if (Volatile.Read(ref _closed) != 0) return;
+            SendOrPostCallback send = _ =>
+            {
+                foreach (LoadedPlugin plugin in Plugins.ToList())
+                {
+                    MethodInfo receive = plugin.Instance.GetType().GetMethod("ReceiveNotification");
+                    Type kind = receive?.GetParameters()[1].ParameterType;
+                    if (kind == null || !Enum.IsDefined(kind, notification)) continue;
+                    try { receive.Invoke(plugin.Instance, new[] { url, Enum.Parse(kind, notification) }); }
+                    catch (TargetInvocationException e) { Console.Error.WriteLine(plugin.Name + " " + notification + ": " + e.InnerException); }
+                }
+            };
+            SynchronizationContext context = NotifyContext;
+            if (context != null) context.Post(send, null);
+            else send(null);
+        }
+
+        public void Configure(LoadedPlugin plugin)
+        {
+            plugin.Instance.GetType().GetMethod("Configure")?.Invoke(plugin.Instance, new object[] { IntPtr.Zero });
+        }
+
+        /// <summary>Saves and closes every plugin once, as MusicBee does when it shuts down.</summary>
+        public void Close()
+        {
+            if (Interlocked.Exchange(ref _closed, 1) != 0) return;
+            _ticker.Dispose();
+            foreach (LoadedPlugin plugin in Plugins)
+            {
+                Type type = plugin.Instance.GetType();
+                try
+                {
+                    type.GetMethod("SaveSettings")?.Invoke(plugin.Instance, null);
+                    MethodInfo close = type.GetMethod("Close");
+                    close?.Invoke(plugin.Instance, new[] { Enum.Parse(close.GetParameters()[0].ParameterType, "MusicBeeClosing") });
+                }
+                catch (TargetInvocationException e) { Console.Error.WriteLine(plugin.Name + " close: " + e.InnerException); }
+                plugin.Api.Free();
+            }
+        }
+
+        public void Dispose() { Close(); }
+
+        // ---- the player ----
+
+        private void Tick()
+        {
+            bool ended;
+            lock (_gate) ended = _state == "Playing" && _current >= 0 && Position() >= DurationOf(_current);
+            if (ended) Advance(1, true);
+        }
+
+        private int Position() { return _positionBase + (int)_clock.ElapsedMilliseconds; }
+
+        private int DurationOf(int index) { return Find(_nowPlaying[index])?.DurationMs ?? 0; }
+
+        private void SetState(string state)
+        {
+            _positionBase = Position();
+            _clock.Reset();
+            _state = state;
+            if (state == "Playing") _clock.Start();
+        }
+
+        private void Select(int index)
+        {
+            _current = index;
+            _positionBase = 0;
+            _clock.Reset();
+            if (_state == "Playing") _clock.Start();
+        }
+
+        private bool Advance(int step, bool atEnd)
+        {
+            string before;
+            lock (_gate)
+            {
+                if (_current < 0 || _nowPlaying.Count == 0) return false;
+                before = _state;
+                int next = _current + step;
+                if (_repeat == "One" && atEnd) next = _current;
+                else if (next >= _nowPlaying.Count || next < 0)
+                    next = _repeat == "All" ? (next + _nowPlaying.Count) % _nowPlaying.Count : -1;
+                if (next < 0)
+                {
+                    if (!atEnd) return false;
+                    SetState("Stopped");
+                    _positionBase = 0;
+                }
+                else Select(next);
+            }
+            Notify("TrackChanged", Player_GetFileUrl());
+            if (before != _state) Notify("PlayStateChanged");
+            return true;
+        }
+
+        private string Player_GetFileUrl() { lock (_gate) return _current >= 0 && _current < _nowPlaying.Count ? _nowPlaying[_current] : null; }
+
+        public string Player_GetPlayState() { lock (_gate) return _state; }
+        public int Player_GetPosition() { lock (_gate) return _current < 0 ? 0 : Math.Min(Position(), DurationOf(_current)); }
+
+        public bool Player_SetPosition(int ms)
+        {
+            lock (_gate)
+            {
+                if (_current < 0) return false;
+                _positionBase = Math.Max(0, Math.Min(ms, DurationOf(_current)));
+                _clock.Reset();
+                if (_state == "Playing") _clock.Start();
+                return true;
+            }
+        }
+
+        public bool Player_PlayPause()
+        {
+            lock (_gate)
+            {
+                if (_nowPlaying.Count == 0) return false;
+                if (_current < 0) _current = 0;
+                SetState(_state == "Playing" ? "Paused" : "Playing");
+            }
+            Notify("PlayStateChanged");
+            return true;
+        }
+
+        public bool Player_Stop()
+        {
+            lock (_gate)
+            {
+                if (_state == "Stopped") return true;
+                SetState("Stopped");
+                _positionBase = 0;
+            }
+            Notify("PlayStateChanged");
+            return true;
+        }
+
+        public bool Player_PlayNextTrack() { return Advance(1, false); }
+
+        public bool Player_PlayPreviousTrack()
+        {
+            lock (_gate)
+            {
+                if (_current >= 0 && Position() > 3000) { Select(_current); return true; }
+            }
+            return Advance(-1, false);
+        }
+
+        public float Player_GetVolume() { lock (_gate) return _volume; }
+        public bool Player_SetVolume(float volume) { lock (_gate) _volume = Math.Max(0f, Math.Min(1f, volume)); Notify("VolumeLevelChanged"); return true; }
+        public bool Player_GetMute() { lock (_gate) return _muted; }
+        public bool Player_SetMute(bool mute) { lock (_gate) _muted = mute; Notify("VolumeMuteChanged"); return true; }
+        public bool Player_GetShuffle() { lock (_gate) return _shuffle; }
+        public bool Player_SetShuffle(bool shuffle) { lock (_gate) _shuffle = shuffle; return true; }
+        public string Player_GetRepeat() { lock (_gate) return _repeat; }
+        public bool Player_SetRepeat(string mode) { lock (_gate) _repeat = mode; return true; }
+
+        // ---- now playing ----
+
+        public string NowPlaying_GetFileUrl() { return Player_GetFileUrl(); }
+        public int NowPlaying_GetDuration() { lock (_gate) return _current < 0 ? 0 : DurationOf(_current); }
+        public string NowPlaying_GetFileTag(string field) { return Library_GetFileTag(Player_GetFileUrl(), field); }
+        public string NowPlaying_GetFileProperty(string type) { return Library_GetFileProperty(Player_GetFileUrl(), type); }
+
+        public int NowPlayingList_GetCurrentIndex() { lock (_gate) return _current; }
+
+        public int NowPlayingList_GetNextIndex(int offset)
+        {
+            lock (_gate)
+            {
+                if (_current < 0 || _nowPlaying.Count == 0) return -1;
+                int next = _current + offset;
+                if (_repeat == "All") return ((next % _nowPlaying.Count) + _nowPlaying.Count) % _nowPlaying.Count;
+                return next >= 0 && next < _nowPlaying.Count ? next : -1;
+            }
+        }
+
+        public string NowPlayingList_GetListFileUrl(int index) { lock (_gate) return index >= 0 && index < _nowPlaying.Count ? _nowPlaying[index] : null; }
+        public string NowPlayingList_GetFileTag(int index, string field) { return Library_GetFileTag(NowPlayingList_GetListFileUrl(index), field); }
+        public string NowPlayingList_GetFileProperty(int index, string type) { return Library_GetFileProperty(NowPlayingList_GetListFileUrl(index), type); }
+        public bool NowPlayingList_IsAnyPriorTracks() { lock (_gate) return _current > 0; }
+        public bool NowPlayingList_IsAnyFollowingTracks() { lock (_gate) return _current >= 0 && _current < _nowPlaying.Count - 1; }
+
+        public bool NowPlayingList_QueryFilesEx(string query, out string[] files)
+        {
+            lock (_gate) files = _nowPlaying.ToArray();
+            return true;
+        }
+
+        public bool NowPlayingList_Clear()
+        {
+            bool stopped;
+            lock (_gate)
+            {
+                stopped = _state != "Stopped";
+                _nowPlaying.Clear();
+                _current = -1;
+                SetState("Stopped");
+                _positionBase = 0;
+            }
+            Notify("NowPlayingListChanged");
+            if (stopped) Notify("PlayStateChanged");
+            return true;
+        }
+
+        public bool NowPlayingList_PlayNow(string url)
+        {
+            bool wasPlaying;
+            lock (_gate)
+            {
+                if (Find(url) == null) return false;
+                wasPlaying = _state == "Playing";
+                int at = _current + 1;
+                _nowPlaying.Insert(at, url);
+                _state = "Playing";
+                Select(at);
+            }
+            Notify("NowPlayingListChanged");
+            Notify("TrackChanged", url);
+            if (!wasPlaying) Notify("PlayStateChanged");
+            return true;
+        }
+
+        public bool NowPlayingList_QueueNext(string url) { return NowPlayingList_QueueFilesNext(new[] { url }); }
+        public bool NowPlayingList_QueueLast(string url) { return NowPlayingList_QueueFilesLast(new[] { url }); }
+        public bool NowPlayingList_QueueFilesNext(string[] urls) { return Insert(urls, true); }
+        public bool NowPlayingList_QueueFilesLast(string[] urls) { return Insert(urls, false); }
+
+        private bool Insert(string[] urls, bool next)
+        {
+            lock (_gate)
+            {
+                if (urls == null || urls.Length == 0 || urls.Any(u => Find(u) == null)) return false;
+                _nowPlaying.InsertRange(next ? _current + 1 : _nowPlaying.Count, urls);
+            }
+            Notify("NowPlayingListChanged");
+            return true;
+        }
+
+        public bool NowPlayingList_RemoveAt(int index)
+        {
+            bool trackChanged;
+            lock (_gate)
+            {
+                if (index < 0 || index >= _nowPlaying.Count) return false;
+                _nowPlaying.RemoveAt(index);
+                trackChanged = index == _current;
+                if (index < _current) _current--;
+                else if (trackChanged)
+                {
+                    if (_current >= _nowPlaying.Count) { _current = _nowPlaying.Count - 1; SetState("Stopped"); }
+                    Select(_current);
+                }
+            }
+            Notify("NowPlayingListChanged");
+            if (trackChanged) Notify("TrackChanged", Player_GetFileUrl());
+            return true;
+        }
+
+        public bool NowPlayingList_MoveFiles(int[] from, int to)
+        {
+            lock (_gate)
+            {
+                if (from == null || from.Length == 0 || from.Any(i => i < 0 || i >= _nowPlaying.Count) || to < 0 || to > _nowPlaying.Count)
+                    return false;
+                var moved = from.Distinct().OrderBy(i => i).ToList();
+                var order = Enumerable.Range(0, _nowPlaying.Count).Where(i => !moved.Contains(i)).ToList();
+                order.InsertRange(to - moved.Count(i => i < to), moved);
+                var urls = order.Select(i => _nowPlaying[i]).ToList();
+                _nowPlaying.Clear();
+                _nowPlaying.AddRange(urls);
+                if (_current >= 0) _current = order.IndexOf(_current);
+            }
+            Notify("NowPlayingListChanged");
+            return true;
+        }
+
+        // ---- library ----
+
+        public bool Library_QueryFilesEx(string query, out string[] files)
+        {
+            lock (_gate) files = _library.Keys.ToArray();
+            return true;
+        }
+
+        public string Library_GetFileTag(string url, string field)
+        {
+            Track track = Find(url);
+            if (track == null) return null;
+            lock (_gate) return track.Tags.TryGetValue(field, out string value) ? value ?? "" : "";
+        }
+
+        public bool Library_SetFileTag(string url, string field, string value)
+        {
+            Track track = Find(url);
+            if (track == null) return false;
+            lock (_gate) track.Tags[field] = value;
+            return true;
+        }
+
+        public bool Library_CommitTagsToFile(string url)
+        {
+            if (Find(url) == null) return false;
+            Notify("TagsChanged", url);
+            return true;
+        }
+
+        public string Library_GetFileProperty(string url, string type)
+        {
+            Track track = Find(url);
+            if (track == null) return null;
+            return track.Properties.TryGetValue(type, out string value) ? value : "";
+        }
+
+        // ---- settings and window ----
+
+        public string Setting_GetPersistentStoragePath() { return StoragePath; }
+        public string Setting_GetFieldName(string field) { return field; }
+        public IntPtr MB_GetWindowHandle() { return WindowHandle; }
+
+        public void MB_SetBackgroundTaskMessage(string message)
+        {
+            BackgroundMessage = message;
+            Console.WriteLine("background task: " + message);
+        }
+
+        public ToolStripItem MB_AddMenuItem(string menuPath, string hotkeyDescription, EventHandler onClick)
+        {
+            var item = new ToolStripMenuItem(menuPath.Substring(menuPath.LastIndexOf('/') + 1));
+            item.Click += onClick;
+            lock (_gate) MenuItems.Add(new KeyValuePair<string, ToolStripMenuItem>(menuPath, item));
+            MenuItemAdded?.Invoke(menuPath);
+            return item;
+        }
+    }
+}
