@@ -13,6 +13,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml.Linq;
 
 namespace MusicBeeStandIn
 {
@@ -157,6 +158,8 @@ namespace MusicBeeStandIn
             ParameterInfo[] hostPs = method.GetParameters();
             Expression[] args = ps.Select((p, i) => p.Type.IsEnum && hostPs[i].ParameterType == typeof(string)
                 ? Expression.Call(Expression.Convert(p, typeof(object)), typeof(object).GetMethod("ToString"))
+                : p.Type.IsArray && p.Type.GetElementType().IsEnum && hostPs[i].ParameterType == typeof(string[])
+                ? Expression.Call(typeof(MusicBeeHost).GetMethod(nameof(Names), BindingFlags.NonPublic | BindingFlags.Static), p)
                 : (Expression)p).ToArray();
             Expression call = Expression.Call(Expression.Constant(this), method, args);
             if (invoke.ReturnType.IsEnum && method.ReturnType == typeof(string))
@@ -164,6 +167,8 @@ namespace MusicBeeStandIn
                     Expression.Constant(invoke.ReturnType), call), invoke.ReturnType);
             return Expression.Lambda(delegateType, call, ps).Compile();
         }
+
+        private static string[] Names(Array values) { return values?.Cast<object>().Select(v => v.ToString()).ToArray(); }
 
         public void Notify(string notification, string url = null)
         {
@@ -330,6 +335,7 @@ namespace MusicBeeStandIn
         public int NowPlaying_GetDuration() { lock (_gate) return _current < 0 ? 0 : DurationOf(_current); }
         public string NowPlaying_GetFileTag(string field) { return Library_GetFileTag(Player_GetFileUrl(), field); }
         public string NowPlaying_GetFileProperty(string type) { return Library_GetFileProperty(Player_GetFileUrl(), type); }
+        public bool NowPlaying_GetFileTags(string[] fields, out string[] results) { return Library_GetFileTags(Player_GetFileUrl(), fields, out results); }
 
         public int NowPlayingList_GetCurrentIndex() { lock (_gate) return _current; }
 
@@ -346,6 +352,7 @@ namespace MusicBeeStandIn
 
         public string NowPlayingList_GetListFileUrl(int index) { lock (_gate) return index >= 0 && index < _nowPlaying.Count ? _nowPlaying[index] : null; }
         public string NowPlayingList_GetFileTag(int index, string field) { return Library_GetFileTag(NowPlayingList_GetListFileUrl(index), field); }
+        public bool NowPlayingList_GetFileTags(int index, string[] fields, out string[] results) { return Library_GetFileTags(NowPlayingList_GetListFileUrl(index), fields, out results); }
         public string NowPlayingList_GetFileProperty(int index, string type) { return Library_GetFileProperty(NowPlayingList_GetListFileUrl(index), type); }
         public bool NowPlayingList_IsAnyPriorTracks() { lock (_gate) return _current > 0; }
         public bool NowPlayingList_IsAnyFollowingTracks() { lock (_gate) return _current >= 0 && _current < _nowPlaying.Count - 1; }
@@ -446,10 +453,51 @@ namespace MusicBeeStandIn
 
         // ---- library ----
 
+        // query: null or "" for every file, else MusicBee's XML (<Source><Conditions CombineMethod="All|Any">
+        // with <Condition Field Comparison Value/> and nested <Conditions>).
         public bool Library_QueryFilesEx(string query, out string[] files)
         {
-            lock (_gate) files = _library.Keys.ToArray();
+            files = null;
+            XElement conditions = null;
+            if (!string.IsNullOrWhiteSpace(query))
+            {
+                try { conditions = XElement.Parse(query).DescendantsAndSelf("Conditions").FirstOrDefault(); }
+                catch (System.Xml.XmlException) { return false; }
+            }
+            lock (_gate) files = _library.Values.Where(t => conditions == null || Matches(t, conditions)).Select(t => t.Url).ToArray();
             return true;
+        }
+
+        private static readonly Dictionary<string, string> QueryFields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["Title"] = "TrackTitle", ["ArtistPeople"] = "Artist", ["Artist"] = "Artist", ["AlbumArtist"] = "AlbumArtist",
+            ["TrackNo"] = "TrackNo", ["DiscNo"] = "DiscNo"
+        };
+
+        private static bool Matches(Track track, XElement conditions)
+        {
+            var results = conditions.Elements().Where(e => e.Name.LocalName == "Condition" || e.Name.LocalName == "Conditions")
+                .Select(e => e.Name.LocalName == "Conditions" ? Matches(track, e) : Compare(track, e));
+            return (string)conditions.Attribute("CombineMethod") == "Any" ? results.Any(r => r) : results.All(r => r);
+        }
+
+        private static bool Compare(Track track, XElement condition)
+        {
+            string field = (string)condition.Attribute("Field") ?? "";
+            string wanted = (string)condition.Attribute("Value") ?? "";
+            string value = track.Tags.TryGetValue(QueryFields.TryGetValue(field, out string tag) ? tag : field, out string v) ? v ?? "" : "";
+            bool numbers = double.TryParse(value, out double a) & double.TryParse(wanted, out double b);
+            int order = numbers ? a.CompareTo(b) : string.Compare(value, wanted, StringComparison.OrdinalIgnoreCase);
+            switch ((string)condition.Attribute("Comparison"))
+            {
+                case "IsNot": return order != 0;
+                case "Contains": return value.IndexOf(wanted, StringComparison.OrdinalIgnoreCase) >= 0;
+                case "DoesNotContain": return value.IndexOf(wanted, StringComparison.OrdinalIgnoreCase) < 0;
+                case "StartsWith": return value.StartsWith(wanted, StringComparison.OrdinalIgnoreCase);
+                case "GreaterThan": return order > 0;
+                case "LessThan": return order < 0;
+                default: return order == 0;
+            }
         }
 
         public string Library_GetFileTag(string url, string field)
@@ -457,6 +505,12 @@ namespace MusicBeeStandIn
             Track track = Find(url);
             if (track == null) return null;
             lock (_gate) return track.Tags.TryGetValue(field, out string value) ? value ?? "" : "";
+        }
+
+        public bool Library_GetFileTags(string url, string[] fields, out string[] results)
+        {
+            results = Find(url) == null || fields == null ? null : fields.Select(f => Library_GetFileTag(url, f)).ToArray();
+            return results != null;
         }
 
         public bool Library_SetFileTag(string url, string field, string value)
