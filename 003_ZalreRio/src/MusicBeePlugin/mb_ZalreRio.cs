@@ -272,6 +272,7 @@ namespace MusicBeePlugin
 
         // The window parts of the plugin implement these: MusicBee's window as UI context
         // (MusicBeeWindowContext), and the Settings, AutoQ Workbench and Client Management windows.
+        // CloseWindows runs in the teardown, possibly on the start worker: it may Post to the UI, never Send.
         partial void CreateWindowContext(SynchronizationContext? initialiseContext, ref SynchronizationContext? ui);
         partial void ShowSettingsWindow(ref bool shown);
         partial void ToggleWorkbench(ref bool shown);
