@@ -122,7 +122,10 @@ namespace MusicBeeStandIn
                 return File.Exists(candidate) ? Assembly.LoadFrom(candidate) : null;
             };
             foreach (string dll in Directory.GetFiles(folder, "mb_*.dll").OrderBy(f => f))
-                LoadPlugin(dll);
+            {
+                try { LoadPlugin(dll); }
+                catch (Exception e) { Console.Error.WriteLine("plugin not loaded: " + dll + ": " + (e.InnerException ?? e)); }
+            }
         }
 
         public LoadedPlugin LoadPlugin(string dll)
