@@ -6,6 +6,7 @@ using System.Net;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
+#if !ZALRERIO_PLUGIN
 namespace PRIVIVIK.Cast {
     public sealed class NativeCastQueueProjection {
         public NativeCastQueueObservation Expected { get; }
@@ -152,6 +153,7 @@ namespace PRIVIVIK.Cast {
     }
 }
 
+#endif
 namespace ZalreRio.Core {
     public abstract class ProfileSelectionConverter<T> : JsonConverter<T?> where T : struct, Enum {
         public override T? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) {

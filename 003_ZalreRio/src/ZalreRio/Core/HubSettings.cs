@@ -52,6 +52,14 @@ namespace ZalreRio.Core
         public int FilterLastOctetMax { get; set; }
         public List<string> FilterAllowedIps { get; set; } = new List<string>();
         public string[] BannedPeers { get; set; }
+        public ClientBan[] ClientBans { get; set; }
+        [JsonConverter(typeof(NetworkAccessProfileConverter))] public NetworkAccessProfile? AccessProfile { get; set; }
+        [JsonConverter(typeof(PartyAdmissionModeConverter))] public PartyAdmissionMode? PartyAdmission { get; set; }
+        public bool BasicAuthEnabled { get; set; }
+        public string BasicAuthPasswordHash { get; set; }
+        public List<ApiKeyRecord> ApiKeys { get; set; } = new List<ApiKeyRecord>();
+        [JsonIgnore] public bool IsBasicAuthEffective => BasicAuthEnabled && !string.IsNullOrEmpty(BasicAuthPasswordHash);
+        [JsonIgnore] public bool IsApiKeyEffective => ApiKeys != null && ApiKeys.Count > 0;
         public Dictionary<string, string> ClientNames { get; set; }
         public WebSocketAuthMode WebSocketAuth { get; set; }
         public int RateLimitPinAttemptsPerMinute { get; set; } = 5;

@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Runtime.CompilerServices;
 using ZalreRio.Core;
+using ZalreRio.REST.Handlers;
 
 namespace ZalreRio.REST
 {

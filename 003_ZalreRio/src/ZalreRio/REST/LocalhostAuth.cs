@@ -29,6 +29,7 @@ namespace ZalreRio.REST
         PlaylistDelete = 18,
         PlaylistModify = 19,
         FleetAdmin = 20,
+        Passive = 21,
     }
     public enum ApiKeyRouteAccess
     {

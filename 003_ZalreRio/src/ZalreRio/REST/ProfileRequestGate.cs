@@ -12,6 +12,7 @@
 using System.Net;
 using System.Collections.Generic;
 using ZalreRio.Core;
+using ZalreRio.REST.Handlers;
 
 namespace ZalreRio.REST
 {

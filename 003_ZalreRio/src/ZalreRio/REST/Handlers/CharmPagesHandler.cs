@@ -502,6 +502,30 @@ namespace ZalreRio.REST.Handlers
             return CharmPresentation.Key("page", wid.StartsWith("page.", StringComparison.OrdinalIgnoreCase) ? wid.Substring("page.".Length) : wid);
         }
 
+        /// <summary>GET /charms/pages: the near bar's members, {members:[...]}: the projected charms,
+        /// then the loose pages some charm declares as a webapp page, in the bar's declared order.
+        /// A running party projects no charm members.</summary>
+        public void Handle(HttpListenerRequest request, HttpListenerResponse response)
+        {
+            var charms = _charms() ?? new List<CharmManifest>();
+            bool partyActive = _partyState?.IsActive == true;
+            var bar = _settings.CharmBar;
+            var members = Project(charms, partyActive, bar, _settings.AriaEnabled);
+            if (!partyActive)
+            {
+                var declared = new List<string>();
+                foreach (var c in charms)
+                {
+                    if (c == null) continue;
+                    var pages = new List<string> { WebappPageOrNull(c.Action) };
+                    if (c.Expand != null) foreach (var act in c.Expand) pages.Add(WebappPageOrNull(act?.Action));
+                    foreach (var page in pages) if (page != null) declared.Add(SlugFor(page));
+                }
+                members.AddRange(LoosePages(ListPageFiles(), members, declared, bar?.Hidden));
+            }
+            ResponseHelper.SendSuccess(response, new { members = ForRail(members, bar) });
+        }
+
         public CharmPagesHandler(Func<List<CharmManifest>> charms, HubSettings settings,
             PartyModeState partyState = null, string pagesPath = null)
         {

@@ -28,6 +28,16 @@ namespace ZalreRio.REST.Handlers
         private readonly AccessControl _access;
         private readonly CueTrackResolver _cueResolver;
         private volatile string _identityEpoch;
+
+        public QueueHandlers(IMusicBeeApi api, AccessControl access = null, CueTrackResolver cueResolver = null,
+            HubSettings settings = null, SacNonceBook projectionNonces = null)
+        {
+            _api = api ?? throw new ArgumentNullException(nameof(api));
+            _access = access;
+            _cueResolver = cueResolver;
+            _projectionSettings = settings;
+            _projectionNonces = projectionNonces;
+        }
         internal const string PlayView = "play";
         internal Func<string, byte[]> ProjectionSecretSource { get; set; }
 

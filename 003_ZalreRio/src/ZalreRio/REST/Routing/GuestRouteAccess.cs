@@ -6,6 +6,7 @@ namespace ZalreRio.REST.Routing
     public enum GuestRouteAccess
     {
         None = 0,
+        Refused = None,
 
         Bootstrap = 1,
 
