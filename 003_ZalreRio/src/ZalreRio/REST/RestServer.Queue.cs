@@ -16,6 +16,8 @@ namespace ZalreRio.REST
                 ProjectionSecretSource = hubId => SacSecret.TryCurrent(hubId, out var secret, null) ? secret : null,
             };
             QueueHandlers.ClientRegistry = Clients;
+            QueueHandlers.Journal = Journal;
+            QueueHandlers.NativeProjectionUiContext = UiContext;
             Routes.Get("/queue", q.GetQueue);
             Routes.Get("/queue/current", (req, res) => q.GetCurrentIndex(res));
             Routes.Get("/queue/next-index", q.GetNextIndex);

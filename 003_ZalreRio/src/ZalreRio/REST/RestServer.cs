@@ -29,10 +29,12 @@ namespace ZalreRio.REST
         private int _generation;
         private volatile bool _stopping;
 
-        public RestServer(HubSettings settings, IMusicBeeApi api, PartyModeState party = null, ClientActivityRegistry clients = null)
+        public RestServer(HubSettings settings, IMusicBeeApi api, SynchronizationContext ui = null,
+            PartyModeState party = null, ClientActivityRegistry clients = null)
         {
             Settings = settings ?? throw new ArgumentNullException(nameof(settings));
             Api = api;
+            UiContext = ui;
             Party = party ?? new PartyModeState();
             Clients = clients ?? new ClientActivityRegistry();
             Access = new AccessControl(settings, Party);
@@ -42,6 +44,8 @@ namespace ZalreRio.REST
 
         public HubSettings Settings { get; }
         public IMusicBeeApi Api { get; }
+        /// <summary>MusicBee's UI thread, where native queue edits run.</summary>
+        public SynchronizationContext UiContext { get; }
         public PartyModeState Party { get; }
         public AccessControl Access { get; }
         public ClientActivityRegistry Clients { get; }
