@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
@@ -140,5 +141,50 @@ public class RestServerTests
         var message = JsonDocument.Parse(Encoding.UTF8.GetString(buffer, 0, got.Count)).RootElement;
         Assert.Equal("QueueChanged", message.GetProperty("event").GetString());
         Assert.Equal(3, message.GetProperty("data").GetProperty("totalTracks").GetInt32());
+    }
+}
+
+// The server as the plugin starts it in the MusicBee stand-in: a queue edit in MusicBee reaches a /ws client.
+[Collection("Plugin start")]
+public class HubServerTests
+{
+    [Fact]
+    public async Task ThePluginsServerAnswersAndPushesQueueEditsToItsSockets()
+    {
+        string music = Path.Combine(Path.GetTempPath(), "zalrerio-music-" + Guid.NewGuid().ToString("N"));
+        string storage = Path.Combine(Path.GetTempPath(), "zalrerio-hub-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(music);
+        File.WriteAllText(Path.Combine(music, "a.mp3"), "not audio");
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Assert.True(new HubSettings { RestPort = port }.Save(HubSettings.PathFor(storage)));
+
+        using var host = new MusicBeeStandIn.MusicBeeHost(music, storage);
+        var plugin = host.LoadPlugin(typeof(HubSettings).Assembly.Location);
+        host.Notify("PluginStartup");
+        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+        string storagePath = null;
+        for (int i = 0; i < 100 && storagePath == null; i++)
+        {
+            try { storagePath = JsonDocument.Parse(await http.GetStringAsync("/api/v1/settings/storage-path")).RootElement.GetProperty("data").ToString(); }
+            catch (HttpRequestException) { await Task.Delay(100); }
+        }
+        Assert.Contains(Path.GetFileName(storage), storagePath);
+
+        using var socket = new ClientWebSocket();
+        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/ws"), CancellationToken.None);
+        Assert.True(host.NowPlayingList_QueueFilesLast(new[] { Path.Combine(music, "a.mp3") }));
+        var buffer = new byte[4096];
+        using var timeout = new CancellationTokenSource(5000);
+        var got = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), timeout.Token);
+        var message = JsonDocument.Parse(Encoding.UTF8.GetString(buffer, 0, got.Count)).RootElement;
+        Assert.Equal("QueueChanged", message.GetProperty("event").GetString());
+        Assert.Equal(1, message.GetProperty("data").GetProperty("totalTracks").GetInt32());
+
+        host.Close();
+        var close = plugin.Instance.GetType().GetMethod("Close")!;
+        close.Invoke(plugin.Instance, new[] { Enum.Parse(close.GetParameters()[0].ParameterType, "MusicBeeClosing") });
     }
 }
