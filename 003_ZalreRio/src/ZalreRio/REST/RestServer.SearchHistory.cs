@@ -1,4 +1,3 @@
-using System.IO;
 using ZalreRio.Core;
 using ZalreRio.Core.SearchHistory;
 using ZalreRio.REST.Handlers;
@@ -9,8 +8,7 @@ namespace ZalreRio.REST
     {
         partial void RegisterSearchHistoryRoutes()
         {
-            var folder = string.IsNullOrEmpty(Settings.SettingsPath) ? null : Path.GetDirectoryName(Settings.SettingsPath);
-            var h = new SearchHistoryHandler(new SearchHistoryStore(folder), Settings);
+            var h = new SearchHistoryHandler(new SearchHistoryStore(DataFolder), Settings);
             Routes.Get("/search/history", h.HandleGet);
             Routes.Post("/search/history", h.HandlePost);
             Routes.Delete("/search/history", h.HandleDelete);

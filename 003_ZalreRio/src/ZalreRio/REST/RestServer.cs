@@ -27,6 +27,7 @@ namespace ZalreRio.REST
         private HttpListener _listener;
         private Thread _retry;
         private int _generation;
+        private int _registered;
         private volatile bool _stopping;
 
         public RestServer(HubSettings settings, IMusicBeeApi api, SynchronizationContext ui = null,
@@ -39,7 +40,6 @@ namespace ZalreRio.REST
             Clients = clients ?? new ClientActivityRegistry();
             Access = new AccessControl(settings, Party);
             Broadcaster = new EventBroadcaster(settings);
-            RegisterRoutes();
         }
 
         public HubSettings Settings { get; }
@@ -59,12 +59,17 @@ namespace ZalreRio.REST
         public ActionJournal Journal { get; } = new ActionJournal();
         /// <summary>The MBX queue and Clouseau plugins when MusicBee has them loaded, else their stubs.</summary>
         public PluginDiscovery Plugins { get; } = new PluginDiscovery(message => Log.Debug("{Message}", message));
+        /// <summary>The folder of zalrerio.json, where the hub's stores keep their files.</summary>
+        public string DataFolder => string.IsNullOrEmpty(Settings.SettingsPath) ? null : Path.GetDirectoryName(Settings.SettingsPath);
+        public string CharmsFolder => Path.Combine(DataFolder ?? ".", "charms");
         public BindKind Kind { get; private set; }
         public bool IsListening { get { lock (_gate) return _listener != null && _listener.IsListening; } }
 
         /// <summary>Binds now, or keeps retrying in the background on RestRetrySchedule until Stop.</summary>
         public void Start()
         {
+            // Routes are registered at the first start, so the hub can hand over its engine and stores first.
+            if (Interlocked.Exchange(ref _registered, 1) == 0) RegisterRoutes();
             _stopping = false;
             if (TryBind()) return;
             Log.Warn("REST port {Port} not bound; retrying every {Ms} ms", Settings.RestPort, RestRetrySchedule.FastMs);
