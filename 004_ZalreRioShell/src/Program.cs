@@ -47,6 +47,7 @@ public static partial class Program
         var context = new ApplicationContext();
         var ui = new Control();
         ui.CreateControl();
+        _ = Toasted.ToastManager.Instance; // 13. Toasts: made on this thread, shown from listener threads.
         var waiter = new Thread(() =>
         {
             shutdown.WaitOne();

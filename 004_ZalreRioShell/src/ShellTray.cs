@@ -30,6 +30,8 @@ internal sealed class ShellTray : IDisposable
             var outcome = MusicBeeRestarter.ViaProcess(15000);
             if (!outcome.Succeeded) _log.Warn("MusicBee restart: {0}", outcome.ErrorMessage);
         }));
+        menu.Items.Add(OverlayMenu());
+        menu.Items.Add("Pair with hub…", null, (_, _) => Sac.ShellPairing.PromptAndPair(_config));
         menu.Items.Add("Forget pairing", null, (_, _) => Sac.ShellSacSecret.Forget());
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add("Exit", null, (_, _) => exit());
@@ -47,6 +49,39 @@ internal sealed class ShellTray : IDisposable
         var colon = target.LastIndexOf(':');
         HubPages.Open(page, target.Substring(0, colon), int.Parse(target.Substring(colon + 1)),
             url => _log.Info("Opened {0}", url), (url, why) => _log.Warn("Could not open {0}: {1}", url, why));
+    }
+
+    // The overlay views as checkboxes; each view's bounds persist under overlay.windows.
+    private ToolStripMenuItem OverlayMenu()
+    {
+        Overlay.OverlayWindowManager? manager = null;
+        int[]? Saved(string id) => _config.OverlayWindowBounds.TryGetValue(id, out var b) ? b : null;
+        var factory = new Overlay.OverlayWindowFactory(_config, (id, b) => manager!.NotifyMoved(id, b),
+            onOpenRequested: (id, page, anchor, additive) => manager!.ToggleFromLauncher(id, page, Saved(id)!, anchor, additive, null),
+            onOpenMusicBee: () => MusicBeeLaunchFeedback.Report(MusicBeeLauncher.OpenOrFocus(false, false), true),
+            onSwitchTarget: target =>
+            {
+                ShellConfig.Mutate(ShellConfig.DefaultPath, c => c.OverlayTarget = target);
+                var (host, port) = Overlay.OverlayTarget.Resolve(target, _config.Host, _config.Port);
+                manager!.RetargetAll(host, port);
+            });
+        factory.OpenCastControlRequested = (id, page) => !manager!.OpenOrRaise(id, page).IsClosed;
+        manager = new Overlay.OverlayWindowManager(factory, (id, b) => ShellConfig.Mutate(ShellConfig.DefaultPath, c => c.OverlayWindowBounds[id] = b));
+        OobeForm.QuiesceOverlays = manager.CloseAll;
+        var item = new ToolStripMenuItem("Overlay");
+        foreach (var view in Overlay.OverlayViews.Known)
+            item.DropDownItems.Add(new ToolStripMenuItem(view.Label, null, (_, _) => manager.Toggle(view.Key, "/?mode=" + view.Key, Saved(view.Key))) { Tag = view.Key });
+        item.DropDownItems.Add("Reset overlay layout", null, (_, _) =>
+        {
+            manager.CloseAll();
+            ShellConfig.Mutate(ShellConfig.DefaultPath, c => Overlay.OverlayReset.ApplyLayout(c));
+        });
+        item.DropDownOpening += (_, _) =>
+        {
+            foreach (var entry in item.DropDownItems.OfType<ToolStripMenuItem>().Where(e => e.Tag is string))
+                entry.Checked = manager.IsVisible((string)entry.Tag);
+        };
+        return item;
     }
 
     // The "Connect:" line from the hub's advertised LAN address.

@@ -75,7 +75,7 @@ public sealed class OverlayWindow : Form
         {
             _browser = new WebBrowser { Dock = DockStyle.Fill, ScriptErrorsSuppressed = true, ObjectForScripting = new PageBridge(this) };
             _body.Controls.Add(_browser);
-            _browser.BringToFront();
+            _browser.DocumentCompleted += (_, _) => { if (!_offline.Visible) _browser.BringToFront(); };
         }
         catch (Exception ex)
         {
@@ -234,8 +234,10 @@ public sealed class OverlayWindow : Form
     private void LoadContent()
     {
         _offline.Visible = false;
-        if (_browser != null) { _browser.BringToFront(); _browser.Navigate(_url); }
-        else _state.Text = "This page can't be drawn here (no web engine):\n" + _url;
+        // The address shows until the page has loaded (under Mono's WebBrowser, with no engine, it never does).
+        _state.Text = (_browser != null ? "Loading " : "This page can't be drawn here (no web engine):\n") + _url;
+        _state.BringToFront();
+        _browser?.Navigate(_url);
         var url = _url;
         Task.Run(async () =>
         {
