@@ -56,6 +56,15 @@ internal sealed class ShellTray : IDisposable
     {
         Overlay.OverlayWindowManager? manager = null;
         int[]? Saved(string id) => _config.OverlayWindowBounds.TryGetValue(id, out var b) ? b : null;
+        // A view never moved opens at its design size, centred (the Charm Bar docks instead).
+        int[]? Preset(Overlay.OverlayViewCapabilities view)
+        {
+            if (view.Mode is null) return null;
+            var area = Screen.PrimaryScreen.WorkingArea;
+            var scale = Overlay.MonitorScale.ForRect(area);
+            int w = Overlay.OverlayRules.Scale(view.DesignWidth, scale), h = Overlay.OverlayRules.Scale(view.DesignHeight, scale);
+            return new[] { area.X + (area.Width - w) / 2, area.Y + (area.Height - h) / 2, w, h };
+        }
         var factory = new Overlay.OverlayWindowFactory(_config, (id, b) => manager!.NotifyMoved(id, b),
             onOpenRequested: (id, page, anchor, additive) => manager!.ToggleFromLauncher(id, page, Saved(id)!, anchor, additive, null),
             onOpenMusicBee: () => MusicBeeLaunchFeedback.Report(MusicBeeLauncher.OpenOrFocus(false, false), true),
@@ -70,7 +79,7 @@ internal sealed class ShellTray : IDisposable
         OobeForm.QuiesceOverlays = manager.CloseAll;
         var item = new ToolStripMenuItem("Overlay");
         foreach (var view in Overlay.OverlayViews.Known)
-            item.DropDownItems.Add(new ToolStripMenuItem(view.Label, null, (_, _) => manager.Toggle(view.Key, "/?mode=" + view.Key, Saved(view.Key))) { Tag = view.Key });
+            item.DropDownItems.Add(new ToolStripMenuItem(view.Label, null, (_, _) => manager.Toggle(view.Key, "/?mode=" + view.Key, Saved(view.Key) ?? Preset(view))) { Tag = view.Key });
         item.DropDownItems.Add("Reset overlay layout", null, (_, _) =>
         {
             manager.CloseAll();
