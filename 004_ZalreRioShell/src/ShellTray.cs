@@ -67,6 +67,7 @@ internal sealed class ShellTray : IDisposable
         }
         var factory = new Overlay.OverlayWindowFactory(_config, (id, b) => manager!.NotifyMoved(id, b),
             onOpenRequested: (id, page, anchor, additive) => manager!.ToggleFromLauncher(id, page, Saved(id)!, anchor, additive, null),
+            onVisibilityChanged: id => manager!.NotifyVisibility(id),
             onOpenMusicBee: () => MusicBeeLaunchFeedback.Report(MusicBeeLauncher.OpenOrFocus(false, false), true),
             onSwitchTarget: target =>
             {
@@ -76,6 +77,7 @@ internal sealed class ShellTray : IDisposable
             });
         factory.OpenCastControlRequested = (id, page) => !manager!.OpenOrRaise(id, page).IsClosed;
         manager = new Overlay.OverlayWindowManager(factory, (id, b) => ShellConfig.Mutate(ShellConfig.DefaultPath, c => c.OverlayWindowBounds[id] = b));
+        manager.VisibleChanged += ids => { foreach (var window in manager.OpenWindows.Values) window.PostWindowState(ids); };
         OobeForm.QuiesceOverlays = manager.CloseAll;
         var item = new ToolStripMenuItem("Overlay");
         foreach (var view in Overlay.OverlayViews.Known)
