@@ -31,25 +31,27 @@ namespace ZalreRio.Core
         public EstimationSettings Estimation { get; set; } = new EstimationSettings();
 
         // ---- Picking (GET/PUT /autoq/settings) ----
-        public int QueueThreshold { get; set; }
-        public int BatchSize { get; set; }
+        /// <summary>How picks are made (the settings window's list; Weighted is its default).</summary>
+        public AutoQPickMode PickMode { get; set; } = AutoQPickMode.Weighted;
+        public int QueueThreshold { get; set; } = 3;
+        public int BatchSize { get; set; } = 5;
         public int VibeListSize { get; set; }
         public int GenreQuota { get; set; }
         public int ArtistQuota { get; set; }
         public int MaxTrackLengthSeconds { get; set; }
-        public int SlideEvery { get; set; }
+        public int SlideEvery { get; set; } = 10;
         public int MinReplayMinutes { get; set; }
         public int DiversityWindowSize { get; set; }
         public int SendWaypointCap { get; set; }
         public int SendQueueCap { get; set; }
         public int SendMaxSeeds { get; set; }
         public double FunnelReach01 { get; set; }
-        public double GlideTightness { get; set; }
-        public double ContinuityKeyWeight { get; set; }
+        public double GlideTightness { get; set; } = 0.6;
+        public double ContinuityKeyWeight { get; set; } = 0.25;
         public double ContinuityHarmonicTextureWeight { get; set; }
         public double ContinuityDynamicsWeight { get; set; }
         public double ContinuityLevelStepWeight { get; set; }
-        public double SlideReach { get; set; }
+        public double SlideReach { get; set; } = 0.35;
         public double MoodMatchWeight { get; set; }
         public double RecencyDecayLambda { get; set; }
         public double RecencyPenaltyDecay { get; set; }
@@ -59,9 +61,9 @@ namespace ZalreRio.Core
         public bool ExcludeSpeechTracks { get; set; }
         public bool ServeRatedTracks { get; set; }
         public bool DisableEdgeTransitions { get; set; }
-        public bool ContinuityPreferKeyCompatible { get; set; }
-        public bool ContinuityHarmonicTextureAuto { get; set; }
-        public bool ContinuityDynamicsAuto { get; set; }
+        public bool ContinuityPreferKeyCompatible { get; set; } = true;
+        public bool ContinuityHarmonicTextureAuto { get; set; } = true;
+        public bool ContinuityDynamicsAuto { get; set; } = true;
 
         /// <summary>"strict" or "blended" (EdgePoint.ParseMode).</summary>
         public string EdgeKeyMode { get; set; }

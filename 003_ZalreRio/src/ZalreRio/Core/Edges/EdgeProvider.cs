@@ -45,7 +45,9 @@ namespace ZalreRio.Core.Edges
         NoRow,
         Malformed,
         Found,
-        Unreadable
+        Unreadable,
+        /// <summary>The store carries no edge stamp: read the companion file instead.</summary>
+        Unstamped
     }
 
 }

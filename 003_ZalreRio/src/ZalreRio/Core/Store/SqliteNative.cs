@@ -33,6 +33,9 @@ namespace ZalreRio.Core.Store
         internal const int SQLITE_BLOB = 4;
         internal const int SQLITE_NULL = 5;
 
+        // The short names the edge reader uses.
+        internal const int OK = SQLITE_OK, ROW = SQLITE_ROW, DONE = SQLITE_DONE, TEXT = SQLITE_TEXT, NULL = SQLITE_NULL;
+
         [DllImport(Lib, CallingConvention = CallingConvention.StdCall)]
         internal static extern IntPtr sqlite3_libversion();
 
