@@ -97,6 +97,7 @@ namespace MusicBeePlugin
                         _resume!.NotifyTrackChanged();
                         _resume.OnTrackChanged(sourceFileUrl, _adapter!.NowPlaying_GetDuration());
                         _controller.Publish("TrackChanged", new { fileUrl = sourceFileUrl });
+                        _controller.AutoQEngine.RefreshAndQueue();
                         break;
                     case NotificationType.NowPlayingListChanged:
                         int index = _adapter!.NowPlayingList_GetCurrentIndex();

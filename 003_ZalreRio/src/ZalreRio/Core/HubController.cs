@@ -27,6 +27,7 @@ namespace ZalreRio.Core
             StoragePath = storagePath;
             Settings = HubSettings.Load(storagePath);
             HubLogger.Configure(Settings);
+            AutoQEngine = new AutoQEngine(api, Settings, Path.GetDirectoryName(Settings.SettingsPath));
         }
 
         public IMusicBeeApi MusicBee { get; }
@@ -35,6 +36,8 @@ namespace ZalreRio.Core
         public string StoragePath { get; }
 
         public HubSettings Settings { get; }
+
+        public AutoQEngine AutoQEngine { get; }
 
         /// <summary>MusicBee's UI thread, for the queue edits that must run there (QueueHandlers.NativeProjectionUiContext).</summary>
         public SynchronizationContext UiContext { get; }

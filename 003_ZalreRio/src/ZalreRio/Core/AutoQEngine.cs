@@ -1,0 +1,506 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using PRIVIVIK;
+using ZalreRio.Core.Observability;
+
+namespace ZalreRio.Core
+{
+    /// <summary>Whether AutoQ fills the queue on its own (AutoPilot) or only suggests (DjAssist).</summary>
+    public enum AutoQMode { Off, AutoPilot, DjAssist }
+
+    /// <summary>A radio start keeps the queued tracks (Continue) or replaces what is queued ahead (Fresh).</summary>
+    public enum RadioStartMode { Continue, Fresh }
+
+    /// <summary>
+    /// The AutoQ engine: scores the library against the run's centre (a mood or seed tracks),
+    /// drops what the gates refuse (bans, recent plays, the queue, station exclusions, length,
+    /// speech), keeps the artist/genre quota, orders the picks along the run's flow and queues
+    /// them in MusicBee through IMusicBeeApi. Radio runs, sends and journeys ride on it.
+    /// </summary>
+    public sealed class AutoQEngine : ISendEngine
+    {
+        private static readonly Logger _logger = HubLogger.GetLogger("AutoQ");
+        private static readonly string[] FlowNames = { "smooth", "wave", "build", "winddown" };
+
+        private readonly IMusicBeeApi _api;
+        private readonly HubSettings _hub;
+        private readonly QueueProvenance _provenance = new QueueProvenance();
+        private readonly List<string> _session = new List<string>();
+        private readonly Random _rng;
+        private List<string> _stagedSeeds;
+        private string _lastNowPlaying;
+
+        /// <summary>What a /send came to (SendDispatcher); ErrorCode set means refused.</summary>
+        public sealed class SendOutcome
+        {
+            public string Action;
+            public int Seeds;
+            public int Queued;
+            public int Filled;
+            public string Mode;
+            public int Waypoints;
+            public string ErrorCode;
+            public string ErrorMessage;
+        }
+
+        public AutoQEngine(IMusicBeeApi api, HubSettings settings, string dataFolder, string moodsPath = null, Random rng = null)
+        {
+            _api = api ?? throw new ArgumentNullException(nameof(api));
+            _hub = settings ?? new HubSettings();
+            DataFolder = dataFolder;
+            _rng = rng ?? new Random();
+            Bans = new BanList(dataFolder);
+            MoodCache = new MoodCache(PathHelper.FindMoodsFile(moodsPath, dataFolder));
+            MoodCache.Load();
+            ApplyTuningToActiveRun();
+        }
+
+        public string DataFolder { get; }
+        public BanList Bans { get; }
+        internal MoodCache MoodCache { get; }
+        public AutoQSettings Settings => _hub.AutoQ ?? (_hub.AutoQ = new AutoQSettings());
+        public RadioRuntime Radio { get; } = new RadioRuntime();
+        private AutoQMode _mode;
+
+        /// <summary>Turning AutoPilot on tops the queue up at once.</summary>
+        public AutoQMode Mode
+        {
+            get => _mode;
+            set { _mode = value; if (value == AutoQMode.AutoPilot) RefreshAndQueue(); }
+        }
+
+        public bool SoloMode { get; set; } = true;
+        public MoodChannel TargetMood { get; private set; }
+        public bool HasTargetMood => TargetMood != null;
+        public bool IsRadioActive => Radio.StartedUtc.HasValue;
+        public bool HasStationInfluences => Radio.StationId != null;
+        public bool IsPlaying => _api.Player_GetPlayState() == PlayState.Playing;
+        public double? RunBudgetMinutes => Radio.RunBudgetMinutes;
+
+        /// <summary>The tracks heard this session, newest last.</summary>
+        public List<string> SessionRecentlyPlayed { get { lock (_session) return new List<string>(_session); } }
+
+        public List<MoodChannel> GetMoodChannels() => Settings.GetMoodChannels();
+        public List<string> GetFlowNames() => FlowNames.ToList();
+        public ProvenanceEntry? ProvenanceFor(string url) => _provenance.Lookup(url);
+        public bool IsTrackBanned(string url) => Bans.IsBanned(url);
+        public bool UnbanTrack(string url) => !string.IsNullOrEmpty(url) && Bans.Unban(url);
+        public string NowPlayingUrl() => _api.NowPlaying_GetFileUrl();
+
+        /// <summary>Aims the run at a mood channel by name (any case); null or unknown clears it.</summary>
+        public void SetMood(string name)
+        {
+            TargetMood = string.IsNullOrWhiteSpace(name) ? null
+                : GetMoodChannels().FirstOrDefault(c => string.Equals(c.Name, name.Trim(), StringComparison.OrdinalIgnoreCase));
+            if (TargetMood != null && IsRadioActive && Radio.Source == RadioSource.Mood)
+                Radio.AimAt((TargetMood.Valence, TargetMood.Arousal));
+        }
+
+        public void ClearTargetMood() => TargetMood = null;
+
+        public void ResetSession()
+        {
+            lock (_session) _session.Clear();
+            _lastNowPlaying = null;
+        }
+
+        public void InvalidateMoodCache() => MoodCache.Load();
+
+        /// <summary>(entries, with measured features, with a mood point only).</summary>
+        public (int total, int full, int fallback) GetCacheStats()
+        {
+            var all = MoodCache.GetSnapshot();
+            int full = all.Values.Count(e => e.HasRawFeatures);
+            return (all.Count, full, all.Count - full);
+        }
+
+        public (double Valence, double Arousal)? ScannedVaOrNull(string url)
+        {
+            var e = MoodCache.LookupMoodCache(url);
+            return e == null ? ((double, double)?)null : (e.Valence, e.Arousal);
+        }
+
+        public (double Valence, double Arousal)? GetScannedVa(string url) => ScannedVaOrNull(url);
+
+        /// <summary>The mean mood point of the scanned tracks among urls; null when none is scanned.</summary>
+        public (double, double)? ComputeCentroid(IReadOnlyList<string> urls)
+        {
+            var points = (urls ?? new List<string>()).Select(ScannedVaOrNull).Where(p => p.HasValue).Select(p => p.Value).ToList();
+            if (points.Count == 0) return null;
+            return (points.Average(p => p.Valence), points.Average(p => p.Arousal));
+        }
+
+        // ---- the run ----
+
+        public void SetRunFlow(string name)
+        {
+            Radio.SetFlow(FlowState.Parse(name));
+            ApplyTuningToActiveRun();
+        }
+
+        public void SetRunTightness(double tightness) => Radio.SetTightness(tightness);
+        public void SetRunBudgetMinutes(double? minutes) => Radio.SetRunBudget(minutes);
+
+        /// <summary>Carries the continuity and slide settings onto the run's flow.</summary>
+        public void ApplyTuningToActiveRun()
+        {
+            var s = Settings;
+            var f = Radio.Flow;
+            f.KeyWeight = s.ContinuityKeyWeight;
+            f.PreferKeyCompatible = s.ContinuityPreferKeyCompatible;
+            f.HarmonicTextureWeight = s.ContinuityHarmonicTextureWeight;
+            f.DynamicsWeight = s.ContinuityDynamicsWeight;
+            f.LevelStepWeight = s.ContinuityLevelStepWeight;
+            if (s.GlideTightness > 0) f.GlideTightness = Radio.GlideOverride ?? s.GlideTightness;
+            f.SlideEvery = s.SlideEvery;
+            if (s.SlideReach > 0) f.SlideReach = s.SlideReach;
+        }
+
+        public void StageSeedUrls(IReadOnlyList<string> urls)
+        {
+            _stagedSeeds = urls?.Where(u => !string.IsNullOrEmpty(u)).ToList();
+        }
+
+        /// <summary>
+        /// Starts a radio run from the staged seeds (Seed) or the target mood (Mood) and queues a
+        /// batch; Fresh first removes what is queued ahead. Returns the number queued.
+        /// </summary>
+        public int StartRadio(RadioStartMode mode, RadioSource? source = null)
+        {
+            var seeds = _stagedSeeds;
+            _stagedSeeds = null;
+            var src = source ?? (seeds != null && seeds.Count > 0 ? RadioSource.Seed : HasTargetMood ? RadioSource.Mood : Radio.LastSource);
+            if (src == RadioSource.Seed && (seeds == null || seeds.Count == 0))
+            {
+                string now = NowPlayingUrl();
+                seeds = !string.IsNullOrEmpty(now) ? new List<string> { now } : GetQueueAheadUrls(Math.Max(1, Settings.QueueThreshold));
+            }
+            (double, double)? center = src == RadioSource.Mood && TargetMood != null
+                ? (TargetMood.Valence, TargetMood.Arousal) : ComputeCentroid(seeds);
+            Radio.ConfigureRun(src == RadioSource.Seed ? seeds : new List<string>(), center);
+            Radio.SetGenreQuotaExempt(src == RadioSource.Seed);
+            Radio.MarkStarted(src, DateTime.UtcNow);
+            ApplyTuningToActiveRun();
+            if (_mode == AutoQMode.Off) _mode = AutoQMode.AutoPilot;
+            if (mode == RadioStartMode.Fresh) RemoveAhead(i => true);
+            int queued = FillNow(0);
+            _logger.Info("Radio started: source={Source} seeds={Seeds} queued={Queued}", src, Radio.SeedUrls.Count, queued);
+            return queued;
+        }
+
+        /// <summary>Starts a seeded run (the sends' start) and plays when the player is idle.</summary>
+        public int StartRadioSeed()
+        {
+            int queued = StartRadio(RadioStartMode.Continue, RadioSource.Seed);
+            StartPlayback();
+            return queued;
+        }
+
+        public void StopRadio()
+        {
+            Radio.MarkStopped(Settings.PickMode);
+            _mode = AutoQMode.Off;
+            RadioRunStateStore.Delete(DataFolder);
+            _logger.Info("Radio stopped");
+        }
+
+        public void StartPlayback()
+        {
+            if (!IsPlaying) _api.Player_PlayPause();
+        }
+
+        // ---- picking ----
+
+        /// <summary>Every candidate that passes the gates, best score first (count 0 = all).</summary>
+        public List<ScoredTrack> GetVibeList(int count)
+        {
+            var ranked = Candidates(null).OrderByDescending(t => t.Score).ToList();
+            return count > 0 ? ranked.Take(count).ToList() : ranked;
+        }
+
+        public void RefreshVibeList() => MoodCache.Load();
+
+        /// <summary>The one track AutoQ would queue next, or null.</summary>
+        public string PickNextTrack() => Pick(1, "next").Select(t => t.Url).FirstOrDefault();
+
+        /// <summary>The score the active run would give a track; double.MinValue when it has no mood data.</summary>
+        public double ScoreTrack(string url)
+        {
+            var e = MoodCache.LookupMoodCache(url);
+            return e == null ? double.MinValue : Score(e, url, RunCenter());
+        }
+
+        /// <summary>Notes what is playing, then tops the queue up when fewer than the threshold are ahead.</summary>
+        public int RefreshAndQueue()
+        {
+            NotePlaying();
+            if (Mode != AutoQMode.AutoPilot && !IsRadioActive) return 0;
+            if (Settings.PickMode == AutoQPickMode.Off && !IsRadioActive) return 0;
+            if (GetQueueAheadUrls(Math.Max(1, Settings.QueueThreshold)).Count >= Math.Max(1, Settings.QueueThreshold)) return 0;
+            return FillNow(0);
+        }
+
+        /// <summary>Queues count picks (0 = the batch size) at the end; returns how many were queued.</summary>
+        public int FillNow(int count)
+        {
+            NotePlaying();
+            var picks = Pick(count > 0 ? count : Math.Max(1, Settings.BatchSize), "fill");
+            if (picks.Count == 0) return 0;
+            var urls = picks.Select(t => t.Url).ToArray();
+            if (!_api.NowPlayingList_QueueFilesLast(urls)) return 0;
+            var driver = IsRadioActive ? ProvenanceDriver.Radio : ProvenanceDriver.AutoQ;
+            foreach (var u in urls) _provenance.Record(u, driver, "fill", DateTime.UtcNow);
+            Radio.CountOrdered(urls.Length);
+            return urls.Length;
+        }
+
+        internal List<ScoredTrack> Pick(int count, string trigger)
+        {
+            var rec = new PickRecord { Trigger = trigger, Mode = Settings.PickMode.ToString(), Flow = Radio.Flow.Name };
+            var center = RunCenter();
+            var pool = Candidates(rec);
+            rec.Pool = pool.Count;
+            if (center.HasValue)
+            {
+                var funnel = FunnelPoolSelector.Select(pool.Select(t => (t.Url, t.Point.HasData ? (t.Point.Valence, t.Point.Arousal) : ((double, double)?)null)).ToList(),
+                    center.Value, Radio.ReachOverride ?? (Settings.FunnelReach01 > 0 ? Settings.FunnelReach01 : 0.2), Math.Max(count * 4, 20), Radio.BoostedUrls);
+                var keep = new HashSet<string>(funnel.Selected, PathComparer.Instance);
+                int before = pool.Count;
+                pool = pool.Where(t => keep.Contains(t.Url)).ToList();
+                rec.Gates.Add(new GateDrop { Name = "funnel", Dropped = before - pool.Count, Left = pool.Count });
+            }
+            var ahead = GetQueueAheadUrls(Math.Max(1, Settings.QueueThreshold))
+                .Select(u => (_api.Library_GetFileTag(u, MetaDataType.Artist), _api.Library_GetFileTag(u, MetaDataType.Genre)));
+            var quota = new SelectionQuotaState(Settings.ArtistQuota, Radio.GenreQuotaExempt ? 0 : Settings.GenreQuota, ahead,
+                (t, cap, key, n, q) => rec.QuotaDrops.Add(new QuotaDrop { Url = t.Url, Cap = cap, Key = key, Count = n, Quota = q }));
+            List<ScoredTrack> picks;
+            if (center.HasValue && pool.Any(t => t.Point.HasData))
+            {
+                var policy = new PfsSelectionPolicy<ScoredTrack> { CanTake = quota.Allows, OnTake = quota.Take, RankWithinKey = t => t.Score };
+                picks = PfsOrderer.Select(pool, count, t => t.Point, center.Value, Radio.Flow, Radio.OrderedCount, LastPoint(), policy);
+            }
+            else
+            {
+                picks = new List<ScoredTrack>();
+                foreach (var t in Ranked(pool))
+                {
+                    if (picks.Count >= count) break;
+                    if (!quota.Allows(t)) continue;
+                    quota.Take(t);
+                    picks.Add(t);
+                }
+            }
+            if (Settings.PickMode == AutoQPickMode.Mix && picks.Count > 1)
+                picks = MixChainOrderer.Order(picks.Select(t => new MixChainOrderer.MixItem(t.Point.CamelotCode, t.Point.RawBpm)).ToList())
+                    .Select(i => picks[i]).ToList();
+            foreach (var t in picks)
+                rec.Queued.Add(new QueuedEntry { Url = t.Url, Artist = t.Artist, Title = t.Title, Score = t.Score, Driver = IsRadioActive ? "radio" : "autoq" });
+            PickJournal.Record(rec);
+            return picks;
+        }
+
+        // The pick mode's order over the pool (no flow ordering: no centre or no mood data).
+        private IEnumerable<ScoredTrack> Ranked(List<ScoredTrack> pool)
+        {
+            switch (Radio.ResolveStartPickMode(Settings.PickMode))
+            {
+                case AutoQPickMode.Favorites:
+                    return pool.OrderByDescending(t => t.Score);
+                case AutoQPickMode.Random:
+                    return pool.OrderBy(t => _rng.Next());
+                case AutoQPickMode.Fresh:
+                    var now = DateTime.UtcNow;
+                    return pool.OrderByDescending(t => FreshnessScore.DaysSincePlayed(_api.Library_GetFileProperty(t.Url, FilePropertyType.LastPlayed), now));
+                default:
+                    // Score-proportional: each draw's key is u^(1/score), the largest keys win.
+                    return pool.OrderByDescending(t => Math.Pow(_rng.NextDouble(), 1.0 / Math.Max(0.01, t.Score)));
+            }
+        }
+
+        // The library through the gates, each track scored.
+        private List<ScoredTrack> Candidates(PickRecord rec)
+        {
+            if (!CursorLock.QueryFilesEx(_api, "", out var all) || all == null) all = new string[0];
+            var list = all.Where(u => !string.IsNullOrEmpty(u)).Distinct(PathComparer.Instance).ToList();
+            var ahead = new HashSet<string>(UpcomingUrlsRaw(500), PathComparer.Instance);
+            string now = NowPlayingUrl();
+            if (!string.IsNullOrEmpty(now)) ahead.Add(now);
+            var recent = new HashSet<string>(SessionRecentlyPlayed.Skip(Math.Max(0, _session.Count - Math.Max(1, Settings.DiversityWindowSize > 0 ? Settings.DiversityWindowSize : 50))), PathComparer.Instance);
+            Gate(rec, "banned", list, u => Bans.IsBanned(u));
+            Gate(rec, "queued", list, u => ahead.Contains(u));
+            Gate(rec, "recent", list, u => recent.Contains(u));
+            Gate(rec, "station", list, u => Radio.ExcludedUrls.Contains(u));
+            if (Settings.MaxTrackLengthSeconds > 0)
+                Gate(rec, "length", list, u => Seconds(_api.Library_GetFileProperty(u, FilePropertyType.Duration)) > Settings.MaxTrackLengthSeconds);
+            if (Settings.ExcludeSpeechTracks)
+                Gate(rec, "speech", list, u => MoodCacheEntry.IsSpeechExcluded(MoodCache.LookupMoodCache(u)?.SpeechLikely));
+            var center = RunCenter();
+            return list.Select(u =>
+            {
+                var e = MoodCache.LookupMoodCache(u);
+                return new ScoredTrack
+                {
+                    Url = u,
+                    Artist = _api.Library_GetFileTag(u, MetaDataType.Artist),
+                    Title = _api.Library_GetFileTag(u, MetaDataType.TrackTitle),
+                    Genre = e?.Genre ?? _api.Library_GetFileTag(u, MetaDataType.Genre),
+                    Score = e == null ? 50 : Score(e, u, center),
+                    Point = PointOf(e)
+                };
+            }).ToList();
+        }
+
+        private static void Gate(PickRecord rec, string name, List<string> list, Func<string, bool> drops)
+        {
+            int dropped = list.RemoveAll(u => drops(u));
+            rec?.Gates.Add(new GateDrop { Name = name, Dropped = dropped, Left = list.Count });
+        }
+
+        // 0..100: closeness to the run's centre (50 without one), plus the station's boost.
+        private double Score(MoodCacheEntry e, string url, (double, double)? center)
+        {
+            double s = 50;
+            if (center.HasValue)
+            {
+                double dv = e.Valence - center.Value.Item1, da = e.Arousal - center.Value.Item2;
+                s = 100 * (1 - Math.Min(1, Math.Sqrt(dv * dv + da * da) / Math.Sqrt(2)));
+            }
+            if (Radio.BoostedUrls.Contains(url)) s += 25;
+            return s;
+        }
+
+        private (double valence, double arousal)? RunCenter()
+        {
+            if (IsRadioActive && Radio.Center.HasValue) return Radio.Center.Value;
+            if (TargetMood != null) return (TargetMood.Valence, TargetMood.Arousal);
+            return null;
+        }
+
+        private PfsPoint? LastPoint()
+        {
+            var last = GetQueueAheadUrls(500).LastOrDefault() ?? NowPlayingUrl();
+            var p = PointOf(MoodCache.LookupMoodCache(last));
+            return p.HasData ? p : (PfsPoint?)null;
+        }
+
+        internal static PfsPoint PointOf(MoodCacheEntry e)
+        {
+            if (e == null) return new PfsPoint();
+            return new PfsPoint
+            {
+                Valence = e.Valence, Arousal = e.Arousal, HasData = true,
+                BpmNorm = e.Bpm > 0 ? Math.Max(0, Math.Min(1, (e.Bpm - 60) / 140)) : 0.5,
+                CamelotCode = e.CamelotCode, KeyAgreement = e.KeyAgreement, KeyVotesPresent = e.KeyVotesPresent,
+                RawBpm = e.Bpm > 0 ? e.Bpm : (double?)null, BpmHistogram = e.BpmHistogram,
+                SpectralCentroid = e.SpectralCentroid > 0 ? e.SpectralCentroid : (double?)null,
+                Dissonance = e.Dissonance > 0 ? e.Dissonance : (double?)null
+            };
+        }
+
+        private static double Seconds(string duration)
+        {
+            if (string.IsNullOrEmpty(duration)) return 0;
+            double total = 0;
+            foreach (var part in duration.Split(':'))
+                total = total * 60 + (double.TryParse(part, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0);
+            return total;
+        }
+
+        // A now-playing change goes into the session's recent plays.
+        private void NotePlaying()
+        {
+            string now = NowPlayingUrl();
+            if (string.IsNullOrEmpty(now) || PathComparer.Instance.Equals(now, _lastNowPlaying)) return;
+            _lastNowPlaying = now;
+            lock (_session) _session.Add(now);
+        }
+
+        // ---- the queue ----
+
+        public List<string> GetQueueAheadUrls(int max) => QueueAhead.Upcoming(_api, max).Select(x => x.Url).ToList();
+        public IReadOnlyList<string> UpcomingUrlsRaw(int max) => GetQueueAheadUrls(max);
+        public void QueueFilesNext(string[] urls) { if (urls != null && urls.Length > 0) _api.NowPlayingList_QueueFilesNext(urls); }
+        public void QueueFilesLast(string[] urls) { if (urls != null && urls.Length > 0) _api.NowPlayingList_QueueFilesLast(urls); }
+
+        // Removes upcoming rows the predicate names, last row first so indices hold; returns how many went.
+        private int RemoveAhead(Func<string, bool> remove)
+        {
+            int removed = 0;
+            foreach (var (index, url) in QueueAhead.Upcoming(_api, 500).OrderByDescending(x => x.Index))
+                if (remove(url) && _api.NowPlayingList_RemoveAt(index)) removed++;
+            return removed;
+        }
+
+        /// <summary>Takes AutoQ's own fills out of the queue ahead and fills again behind the sent tracks.</summary>
+        public int ReplaceFillsAroundSends(int sentCount, bool atEnd)
+        {
+            int removed = RemoveAhead(u =>
+            {
+                var p = _provenance.Lookup(u);
+                return p.HasValue && (p.Value.Driver == ProvenanceDriver.AutoQ || p.Value.Driver == ProvenanceDriver.Radio);
+            });
+            return removed > 0 ? FillNow(removed) : 0;
+        }
+
+        /// <summary>Puts urls right after the playing track; truncateFromCursor first clears what was ahead.</summary>
+        public SendOutcome SpliceQueueAhead(List<string> urls, bool truncateFromCursor)
+        {
+            if (urls == null || urls.Count == 0)
+                return new SendOutcome { ErrorCode = "JOURNEY_EMPTY", ErrorMessage = "Nothing to splice" };
+            if (truncateFromCursor) RemoveAhead(u => true);
+            if (!_api.NowPlayingList_QueueFilesNext(urls.ToArray()))
+                return new SendOutcome { ErrorCode = "QUEUE_REFUSED", ErrorMessage = "MusicBee refused the queue edit" };
+            foreach (var u in urls) _provenance.Record(u, ProvenanceDriver.Send, "journey", DateTime.UtcNow);
+            return new SendOutcome { Action = "spliced", Queued = urls.Count };
+        }
+
+        public void RecordStationReaction(string stationId, string url, bool saved)
+        {
+            if (stationId == null || stationId != Radio.StationId || string.IsNullOrEmpty(url)) return;
+            if (saved) Radio.BoostedUrls.Add(url); else Radio.ExcludedUrls.Add(url);
+        }
+
+        /// <summary>A flow-ordered arc through 2-5 waypoint tracks, filled from the scanned library to count tracks.</summary>
+        public List<ScoredTrack> GenerateJourney(IReadOnlyList<string> path, FlowState flow, int count)
+        {
+            if (path == null || path.Count < 2 || path.Count > 5) return new List<ScoredTrack>();
+            var wps = path.Select(u => new ScoredTrack { Url = u, Point = PointOf(MoodCache.LookupMoodCache(u)),
+                Artist = _api.Library_GetFileTag(u, MetaDataType.Artist), Title = _api.Library_GetFileTag(u, MetaDataType.TrackTitle) }).ToList();
+            if (wps.Any(w => !w.Point.HasData)) return new List<ScoredTrack>();
+            var inPath = new HashSet<string>(path, PathComparer.Instance);
+            var interior = Candidates(null).Where(t => t.Point.HasData && !inPath.Contains(t.Url)).ToList();
+            var quota = new SelectionQuotaState(Settings.ArtistQuota, 0);
+            var policy = new PfsSelectionPolicy<ScoredTrack> { CanTake = quota.Allows, OnTake = quota.Take };
+            return PfsOrderer.SelectJourney(interior, wps, count, t => t.Point, flow ?? Radio.Flow, policy);
+        }
+
+        public SendOutcome SendToAutoQ(IReadOnlyList<string> files, string intent) => new SendDispatcher(this).Dispatch(files, intent);
+
+        // ---- mood views ----
+
+        public MoodMapData GetMoodMap()
+        {
+            if (!CursorLock.QueryFilesEx(_api, "", out var all) || all == null) all = new string[0];
+            return MoodMapBuilder.Build(all, u =>
+            {
+                var e = MoodCache.LookupMoodCache(u);
+                return e == null ? ((double, double, string)?)null : (e.Valence, e.Arousal, e.Genre ?? _api.Library_GetFileTag(u, MetaDataType.Genre));
+            }, GetMoodChannels(), (p, c) => 1 - Math.Min(1, Math.Sqrt(Math.Pow(p.V - c.Valence, 2) + Math.Pow(p.A - c.Arousal, 2)) / Math.Sqrt(2)));
+        }
+
+        /// <summary>The track's mood row for the mood routes; null when the cache has none.</summary>
+        public Dictionary<string, object> GetTrackMoodData(string url)
+        {
+            var e = MoodCache.LookupMoodCache(url);
+            if (e == null) return null;
+            return new Dictionary<string, object>
+            {
+                ["valence"] = Math.Round(e.Valence, 4), ["arousal"] = Math.Round(e.Arousal, 4), ["genre"] = e.Genre,
+                ["bpm"] = e.Bpm, ["key"] = e.Key, ["mode"] = e.Mode, ["camelot"] = e.CamelotCode, ["fullData"] = e.HasRawFeatures
+            };
+        }
+    }
+}
