@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using PRIVIVIK;
 using ZalreRio.Core.Observability;
+using ZalreRio.Core.Stations;
 
 namespace ZalreRio.Core
 {
@@ -32,6 +33,7 @@ namespace ZalreRio.Core
         private readonly Random _rng;
         private List<string> _stagedSeeds;
         private string _lastNowPlaying;
+        private readonly StationStore _stations;
 
         /// <summary>What a /send came to (SendDispatcher); ErrorCode set means refused.</summary>
         public sealed class SendOutcome
@@ -53,6 +55,7 @@ namespace ZalreRio.Core
             DataFolder = dataFolder;
             _rng = rng ?? new Random();
             Bans = new BanList(dataFolder);
+            _stations = new StationStore(dataFolder);
             MoodCache = new MoodCache(PathHelper.FindMoodsFile(moodsPath, dataFolder));
             MoodCache.Load();
             ApplyTuningToActiveRun();
@@ -210,6 +213,70 @@ namespace ZalreRio.Core
         public void StartPlayback()
         {
             if (!IsPlaying) _api.Player_PlayPause();
+        }
+
+        /// <summary>
+        /// Plays a station: its seeds (or its mood), flow, tightness, quota exemption and budget
+        /// become the run, what was queued ahead goes, and a batch is queued; a journey station
+        /// queues its arc through the waypoints instead. Returns the number queued.
+        /// </summary>
+        public int PlayStation(Station station)
+        {
+            if (station == null) return 0;
+            var seeds = station.SeedUrls ?? new List<string>();
+            if (!string.IsNullOrEmpty(station.Mood)) SetMood(station.Mood);
+            var source = seeds.Count > 0 || TargetMood == null ? RadioSource.Seed : RadioSource.Mood;
+            Radio.SetFlow(FlowState.Parse(station.Flow));
+            Radio.ConfigureRun(seeds, source == RadioSource.Mood ? (TargetMood.Valence, TargetMood.Arousal) : ComputeCentroid(seeds));
+            Radio.SetStationRun(station.Id, new HashSet<string>(PathComparer.Instance), new HashSet<string>(seeds, PathComparer.Instance));
+            Radio.SetGenreQuotaExempt(station.GenreQuotaExempt);
+            Radio.SetTightness(station.Tightness);
+            Radio.SetRunBudget(station.TargetMinutes);
+            Radio.MarkStarted(source, DateTime.UtcNow);
+            ApplyTuningToActiveRun();
+            if (_mode == AutoQMode.Off) _mode = AutoQMode.AutoPilot;
+            var journey = station.Journey;
+            if (journey != null && journey.Waypoints.Count >= 2)
+            {
+                if (journey.Fresh) RemoveAhead(u => true);
+                int minutes = journey.TargetMinutes ?? station.TargetMinutes ?? 0;
+                var arc = GenerateJourney(journey.Waypoints, Radio.Flow, minutes > 0 ? Math.Max(journey.Waypoints.Count, minutes / 4) : 20);
+                if (arc.Count == 0 || SpliceQueueAhead(arc.Select(t => t.Url).ToList(), false).ErrorCode != null) return 0;
+                Radio.SetJourney(journey.Waypoints[journey.Waypoints.Count - 1]);
+                return arc.Count;
+            }
+            RemoveAhead(u => true);
+            return FillNow(0);
+        }
+
+        /// <summary>Plays the first entry of a program whose station exists; -1 when none does.</summary>
+        public int PlayProgram(Program program)
+        {
+            var entries = program?.Entries ?? new List<ProgramEntry>();
+            for (int i = 0; i < entries.Count; i++)
+            {
+                var station = string.IsNullOrWhiteSpace(entries[i].StationId) ? null : _stations.Get(entries[i].StationId);
+                if (station == null) continue;
+                int queued = PlayStation(station);
+                Radio.SetProgramRun(program.Id, i);
+                return queued;
+            }
+            return -1;
+        }
+
+        /// <summary>The running radio as a station recipe over the given seeds.</summary>
+        public StationRecipe RecipeFromRun(List<string> seeds)
+        {
+            return new StationRecipe(Radio.Flow.Name, seeds, Radio.GenreQuotaExempt, Radio.Tightness, null,
+                Radio.RunBudgetMinutes.HasValue ? (int)Math.Round(Radio.RunBudgetMinutes.Value) : (int?)null, TargetMood?.Name);
+        }
+
+        /// <summary>A track's title (its file name when untagged) and artist.</summary>
+        public (string title, string artist) GetTrackDisplay(string url)
+        {
+            string title = _api.Library_GetFileTag(url, MetaDataType.TrackTitle);
+            if (string.IsNullOrEmpty(title)) title = Path.GetFileNameWithoutExtension(url ?? "");
+            return (title, _api.Library_GetFileTag(url, MetaDataType.Artist) ?? "");
         }
 
         // ---- picking ----
