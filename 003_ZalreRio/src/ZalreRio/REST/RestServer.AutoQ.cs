@@ -1,5 +1,6 @@
 using System.IO;
 using ZalreRio.Core;
+using ZalreRio.Core.Stations;
 using ZalreRio.REST.Handlers;
 
 namespace ZalreRio.REST
