@@ -15,6 +15,13 @@ namespace ZalreRio.Core
     /// <summary>A radio start keeps the queued tracks (Continue) or replaces what is queued ahead (Fresh).</summary>
     public enum RadioStartMode { Continue, Fresh }
 
+    /// <summary>A playback step MusicBee refused; Code names it for the caller's reply.</summary>
+    public sealed class AutoQPlaybackException : Exception
+    {
+        public AutoQPlaybackException(string code, string message) : base(message) { Code = code; }
+        public string Code { get; }
+    }
+
     /// <summary>
     /// The AutoQ engine: scores the library against the run's centre (a mood or seed tracks),
     /// drops what the gates refuse (bans, recent plays, the queue, station exclusions, length,
@@ -34,6 +41,7 @@ namespace ZalreRio.Core
         private List<string> _stagedSeeds;
         private string _lastNowPlaying;
         private readonly StationStore _stations;
+        private readonly MoodTagger _tagger;
 
         /// <summary>What a /send came to (SendDispatcher); ErrorCode set means refused.</summary>
         public sealed class SendOutcome
@@ -58,6 +66,7 @@ namespace ZalreRio.Core
             _stations = new StationStore(dataFolder);
             MoodCache = new MoodCache(PathHelper.FindMoodsFile(moodsPath, dataFolder));
             MoodCache.Load();
+            _tagger = new MoodTagger(api, Settings, _hub, MoodCache, new MoodComputer(), TopMatches);
             ApplyTuningToActiveRun();
         }
 
@@ -212,7 +221,8 @@ namespace ZalreRio.Core
 
         public void StartPlayback()
         {
-            if (!IsPlaying) _api.Player_PlayPause();
+            if (!IsPlaying && !_api.Player_PlayPause())
+                throw new AutoQPlaybackException("PLAYBACK_REFUSED", "MusicBee did not start playback");
         }
 
         /// <summary>
@@ -531,7 +541,10 @@ namespace ZalreRio.Core
         }
 
         /// <summary>A flow-ordered arc through 2-5 waypoint tracks, filled from the scanned library to count tracks.</summary>
-        public List<ScoredTrack> GenerateJourney(IReadOnlyList<string> path, FlowState flow, int count)
+        public List<ScoredTrack> GenerateJourney(IReadOnlyList<string> path, FlowState flow, int count) => GenerateJourney(path, flow, count, null);
+
+        /// <summary>The arc, cut where it passes targetMinutes of music when that is given.</summary>
+        public List<ScoredTrack> GenerateJourney(IReadOnlyList<string> path, FlowState flow, int count, int? targetMinutes)
         {
             if (path == null || path.Count < 2 || path.Count > 5) return new List<ScoredTrack>();
             var wps = path.Select(u => new ScoredTrack { Url = u, Point = PointOf(MoodCache.LookupMoodCache(u)),
@@ -541,12 +554,65 @@ namespace ZalreRio.Core
             var interior = Candidates(null).Where(t => t.Point.HasData && !inPath.Contains(t.Url)).ToList();
             var quota = new SelectionQuotaState(Settings.ArtistQuota, 0);
             var policy = new PfsSelectionPolicy<ScoredTrack> { CanTake = quota.Allows, OnTake = quota.Take };
-            return PfsOrderer.SelectJourney(interior, wps, count, t => t.Point, flow ?? Radio.Flow, policy);
+            var arc = PfsOrderer.SelectJourney(interior, wps, count, t => t.Point, flow ?? Radio.Flow, policy);
+            return targetMinutes > 0
+                ? QueueConnect.TakeUntilBudget(arc, t => (int)Seconds(_api.Library_GetFileProperty(t.Url, FilePropertyType.Duration)), targetMinutes.Value * 60)
+                : arc;
         }
 
         public SendOutcome SendToAutoQ(IReadOnlyList<string> files, string intent) => new SendDispatcher(this).Dispatch(files, intent);
 
         // ---- mood views ----
+
+        private double Coverage(Func<MoodCacheEntry, bool> has)
+        {
+            var all = MoodCache.GetSnapshot();
+            return all.Count == 0 ? 0 : (double)all.Values.Count(has) / all.Count;
+        }
+
+        /// <summary>Shares of the cached tracks carrying chroma (HPCP), dynamic complexity and average loudness.</summary>
+        public double Hpcp12Coverage => Coverage(e => e.Hpcp12 != null && e.Hpcp12.Length == 12);
+        public double DynamicComplexityCoverage => Coverage(e => e.DynamicComplexity.HasValue);
+        public double AverageLoudnessCoverage => Coverage(e => e.AverageLoudness.HasValue);
+
+        /// <summary>Cached tracks that carry an audio hash.</summary>
+        public int HashIndexedCount => MoodCache.GetSnapshot().Values.Count(e => !string.IsNullOrEmpty(e.AudioStreamSha256));
+
+        /// <summary>The weights in force: set by hand, or auto-tuned to the share of the library that carries the data.</summary>
+        public double EffectiveHarmonicTextureWeight => Settings.ContinuityHarmonicTextureAuto ? 0.2 * Hpcp12Coverage : Settings.ContinuityHarmonicTextureWeight;
+        public double EffectiveDynamicsWeight => Settings.ContinuityDynamicsAuto ? 0.1 * DynamicComplexityCoverage : Settings.ContinuityDynamicsWeight;
+
+        /// <summary>(artist, album) of a track, for the dice's announcement.</summary>
+        public (string artist, string album) TrackLabel(string url) =>
+            (_api.Library_GetFileTag(url, MetaDataType.Artist) ?? "", _api.Library_GetFileTag(url, MetaDataType.Album) ?? "");
+
+        private static double Similarity((double V, double A) p, MoodChannel c) =>
+            1 - Math.Min(1, Math.Sqrt(Math.Pow(p.V - c.Valence, 2) + Math.Pow(p.A - c.Arousal, 2)) / Math.Sqrt(2));
+
+        // The channels a track matches above the map's floor, closest first (at most three).
+        private List<(MoodChannel channel, double confidence)> TopMatches(string url)
+        {
+            var va = ScannedVaOrNull(url);
+            if (!va.HasValue) return new List<(MoodChannel, double)>();
+            return GetMoodChannels().Select(c => (channel: c, confidence: Similarity(va.Value, c)))
+                .Where(m => m.confidence > 0.5).OrderByDescending(m => m.confidence).Take(3).ToList();
+        }
+
+        /// <summary>The cached tracks closest to a channel, (url, similarity 0..100), best first.</summary>
+        public List<(string, double)> GetTracksForChannel(string channelName, int limit)
+        {
+            var channel = GetMoodChannels().FirstOrDefault(c => string.Equals(c.Name, channelName, StringComparison.OrdinalIgnoreCase));
+            if (channel == null) return new List<(string, double)>();
+            return MoodCache.GetSnapshot().Where(kv => !Bans.IsBanned(kv.Key))
+                .Select(kv => (kv.Key, 100 * Similarity((kv.Value.Valence, kv.Value.Arousal), channel)))
+                .OrderByDescending(x => x.Item2).Take(limit > 0 ? limit : 50).ToList();
+        }
+
+        internal int RetagAllMoods(string trigger, out long elapsedMs, out string blockedReason) => _tagger.RetagAllMoods(trigger, out elapsedMs, out blockedReason);
+        internal int RetagAllMoods(string trigger) => _tagger.RetagAllMoods(trigger);
+        internal int ClearAllMoodTags(string trigger, out long elapsedMs) => _tagger.ClearAllMoodTags(trigger, out elapsedMs);
+        internal (bool sweeping, string op, int processed, int total, int affected) GetMoodBulkProgress() => _tagger.GetBulkProgress();
+
 
         public MoodMapData GetMoodMap()
         {
@@ -555,7 +621,7 @@ namespace ZalreRio.Core
             {
                 var e = MoodCache.LookupMoodCache(u);
                 return e == null ? ((double, double, string)?)null : (e.Valence, e.Arousal, e.Genre ?? _api.Library_GetFileTag(u, MetaDataType.Genre));
-            }, GetMoodChannels(), (p, c) => 1 - Math.Min(1, Math.Sqrt(Math.Pow(p.V - c.Valence, 2) + Math.Pow(p.A - c.Arousal, 2)) / Math.Sqrt(2)));
+            }, GetMoodChannels(), Similarity);
         }
 
         /// <summary>The track's mood row for the mood routes; null when the cache has none.</summary>
