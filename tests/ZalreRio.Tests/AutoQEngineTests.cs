@@ -226,4 +226,28 @@ public class AutoQEngineTests
         Assert.False(engine.IsRadioActive);
         Assert.Equal(AutoQMode.Off, engine.Mode);
     }
+
+    [Fact]
+    public void Sends_start_collect_or_refuse_by_the_engines_state()
+    {
+        var moods = new Dictionary<string, (double V, double A)> { ["s0.mp3"] = (0.6, 0.6) };
+        var (engine, api) = NewEngine(a => { for (int i = 0; i < 8; i++) a.Add("s" + i + ".mp3", "Artist " + i, "Pop"); }, moods,
+            s => s.SendIdleStart = "tray");
+
+        var collected = engine.SendToAutoQ(new[] { "s1.mp3" }, "auto");
+        Assert.Equal("collect", collected.Action);
+        Assert.Empty(api.List);
+
+        Assert.Equal("WAYPOINT_NOT_SCANNED", engine.SendToAutoQ(new[] { "s2.mp3", "s3.mp3" }, "destination").ErrorCode);
+        Assert.Equal("NO_JOURNEY", engine.SendToAutoQ(new[] { "s2.mp3" }, "waypoint").ErrorCode);
+
+        engine.Settings.SendIdleStart = "play";
+        var started = engine.SendToAutoQ(new[] { "s0.mp3" }, "start");
+        Assert.Equal("started", started.Action);
+        Assert.True(engine.IsRadioActive);
+        Assert.Equal(PlayState.Playing, api.State);
+        Assert.Equal("s0.mp3", api.List[0]);
+        Assert.Equal(1 + started.Filled, api.List.Count);
+        Assert.Equal(new[] { "s0.mp3" }, engine.Radio.SeedUrls);
+    }
 }
