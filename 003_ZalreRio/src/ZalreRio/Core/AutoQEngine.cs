@@ -64,7 +64,7 @@ namespace ZalreRio.Core
             _rng = rng ?? new Random();
             Bans = new BanList(dataFolder);
             _stations = new StationStore(dataFolder);
-            MoodCache = new MoodCache(PathHelper.FindMoodsFile(moodsPath, dataFolder));
+            MoodCache = new MoodCache(moodsPath ?? _hub.ResolveMoodsPath(dataFolder));
             MoodCache.Load();
             _tagger = new MoodTagger(api, Settings, _hub, MoodCache, new MoodComputer(), TopMatches);
             ApplyTuningToActiveRun();
@@ -119,7 +119,12 @@ namespace ZalreRio.Core
             _lastNowPlaying = null;
         }
 
-        public void InvalidateMoodCache() => MoodCache.Load();
+        /// <summary>Reads the mood catalog again, from where the settings now resolve it.</summary>
+        public void InvalidateMoodCache()
+        {
+            MoodCache.CatalogPath = _hub.ResolvedMoodsFilePath ?? MoodCache.CatalogPath;
+            MoodCache.Load();
+        }
 
         /// <summary>(entries, with measured features, with a mood point only).</summary>
         public (int total, int full, int fallback) GetCacheStats()
@@ -298,7 +303,7 @@ namespace ZalreRio.Core
             return count > 0 ? ranked.Take(count).ToList() : ranked;
         }
 
-        public void RefreshVibeList() => MoodCache.Load();
+        public void RefreshVibeList() => InvalidateMoodCache();
 
         /// <summary>The one track AutoQ would queue next, or null.</summary>
         public string PickNextTrack() => Pick(1, "next").Select(t => t.Url).FirstOrDefault();

@@ -86,6 +86,31 @@ namespace ZalreRio.Core
         /// <summary>The user's mood channels; null = the defaults.</summary>
         public List<MoodChannel> MoodChannels { get; set; }
 
+        // The dice (POST /autoq/dice) defaults; null = library, play, album.
+        public string DiceScope { get; set; }
+        public string DiceOnPress { get; set; }
+        public string DiceRolls { get; set; }
+
+        /// <summary>Brings every knob back into the range the settings routes accept, sections included.</summary>
+        public void Validate()
+        {
+            QueueThreshold = System.Math.Max(1, System.Math.Min(50, QueueThreshold));
+            BatchSize = System.Math.Max(1, System.Math.Min(50, BatchSize));
+            GenreQuota = System.Math.Max(0, GenreQuota);
+            ArtistQuota = System.Math.Max(0, ArtistQuota);
+            MaxTrackLengthSeconds = System.Math.Max(0, MaxTrackLengthSeconds);
+            SlideEvery = System.Math.Max(0, System.Math.Min(50, SlideEvery));
+            MinReplayMinutes = System.Math.Max(0, System.Math.Min(1440, MinReplayMinutes));
+            DiversityWindowSize = System.Math.Max(0, System.Math.Min(100, DiversityWindowSize));
+            FunnelReach01 = System.Math.Max(0, System.Math.Min(1, FunnelReach01));
+            GlideTightness = System.Math.Max(0, System.Math.Min(1, GlideTightness));
+            SlideReach = System.Math.Max(0, System.Math.Min(1, SlideReach));
+            Estimation?.Validate();
+            ScoringWeights?.Validate();
+            ReactionScores?.Validate();
+            InfluenceScores?.Validate();
+        }
+
         public List<MoodChannel> GetMoodChannels() => MoodChannels != null && MoodChannels.Count > 0 ? MoodChannels : MoodChannel.DefaultChannels;
     }
 }

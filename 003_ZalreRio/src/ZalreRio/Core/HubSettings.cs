@@ -144,6 +144,19 @@ namespace ZalreRio.Core
         // ---- Runtime, not saved ----
         [JsonIgnore] public string SettingsPath { get; set; }
         [JsonIgnore] public string LogPath { get; set; }
+
+        /// <summary>The mood catalog (mbxmoods.json) named by hand; empty = found under the storage path.</summary>
+        public string MoodsFilePath { get; set; }
+
+        /// <summary>Where the mood catalog is, as ResolveMoodsPath last found it.</summary>
+        [JsonIgnore] public string ResolvedMoodsFilePath { get; private set; }
+
+        /// <summary>Resolves the mood catalog: MoodsFilePath when set, else mbxmoods.json beside these settings or in MusicBee's storage.</summary>
+        public string ResolveMoodsPath(string storagePath)
+        {
+            return ResolvedMoodsFilePath = PRIVIVIK.PathHelper.FindMoodsFile(MoodsFilePath,
+                string.IsNullOrEmpty(SettingsPath) ? storagePath : Path.GetDirectoryName(SettingsPath), storagePath);
+        }
         [JsonIgnore] public NativeQueueAuthority CastQueueAuthority { get; } = new NativeQueueAuthority();
 
         public static string PathFor(string storagePath) => Path.Combine(storagePath, FolderName, FileName);

@@ -36,7 +36,7 @@ namespace ZalreRio.Core
             CatalogPath = catalogPath;
         }
 
-        public string CatalogPath { get; }
+        public string CatalogPath { get; set; }
         public string LastStorePath { get; private set; }
         public long CurrentGeneration => Interlocked.Read(ref _generation);
         public long RetagGeneration => Interlocked.Read(ref _retagGeneration);
@@ -45,12 +45,28 @@ namespace ZalreRio.Core
         public StoreNotice StaleNotice { get; private set; }
         public StoreResultParse LastStoreResult { get; private set; }
         public int Count => Volatile.Read(ref _entries).Count;
+        public long? LastJsonLoadMs { get; private set; }
+        public int LastJsonLoadCount { get; private set; }
+        public bool Loaded { get; private set; }
+
+        /// <summary>
+        /// The published state in one read: (ready, source, oversize bytes, served, store generation,
+        /// latest generation, stale, export generation). Only the catalog is read here, so the store's
+        /// parts come from its result file.
+        /// </summary>
+        public (bool, string, long?, string, long?, long?, bool?, long?) GetPublishedStatus()
+        {
+            long? store = LastStoreResult?.Record?.Store?.Generation;
+            bool? stale = CatalogGeneration.HasValue && store.HasValue ? store.Value > CatalogGeneration.Value : (bool?)null;
+            return (Loaded, "json", null, "json", store, store, stale, CatalogGeneration);
+        }
 
         /// <summary>Reads the catalog again; a missing or unreadable file leaves an empty cache. Returns the entry count.</summary>
         public int Load()
         {
             var entries = new Dictionary<string, MoodCacheEntry>(PathComparer.Instance);
             long? generation = null;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
             try
             {
                 if (!string.IsNullOrEmpty(CatalogPath) && File.Exists(CatalogPath))
@@ -70,6 +86,9 @@ namespace ZalreRio.Core
                 _logger.Warn("Mood catalog {Path} unreadable: {Error}", CatalogPath, e.Message);
             }
             Volatile.Write(ref _entries, entries);
+            LastJsonLoadMs = clock.ElapsedMilliseconds;
+            LastJsonLoadCount = entries.Count;
+            Loaded = true;
             CatalogGeneration = generation;
             Interlocked.Increment(ref _generation);
             RefreshStoreObservation();
