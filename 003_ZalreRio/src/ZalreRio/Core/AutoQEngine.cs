@@ -126,6 +126,10 @@ namespace ZalreRio.Core
             MoodCache.Load();
         }
 
+        /// <summary>The last catalog read: how long it took and how many tracks it gave.</summary>
+        public long? LastJsonLoadMs => MoodCache.LastJsonLoadMs;
+        public int? LastJsonLoadCount => MoodCache.LastJsonLoadCount;
+
         /// <summary>(entries, with measured features, with a mood point only).</summary>
         public (int total, int full, int fallback) GetCacheStats()
         {

@@ -46,7 +46,7 @@ namespace ZalreRio.Core
         public StoreResultParse LastStoreResult { get; private set; }
         public int Count => Volatile.Read(ref _entries).Count;
         public long? LastJsonLoadMs { get; private set; }
-        public int LastJsonLoadCount { get; private set; }
+        public int? LastJsonLoadCount { get; private set; }
         public bool Loaded { get; private set; }
 
         /// <summary>
@@ -100,6 +100,15 @@ namespace ZalreRio.Core
         {
             if (string.IsNullOrEmpty(url)) return null;
             return Volatile.Read(ref _entries).TryGetValue(url, out var e) ? e : null;
+        }
+
+        /// <summary>The entry with its fingerprint fields; a catalog entry carries them already.</summary>
+        public MoodCacheEntry LookupMoodCacheWithFingerprint(string url) => LookupMoodCache(url);
+
+        /// <summary>A catalog entry is read whole, so it only needs marking as such.</summary>
+        public void EnsureWideFeatures(MoodCacheEntry entry)
+        {
+            if (entry != null) entry.WideHydrated = true;
         }
 
         /// <summary>True when the track has features measured by the analyser, not just a mood point.</summary>
