@@ -100,6 +100,15 @@ namespace ZalreRio.Core
             return kind.ToLowerInvariant() + ":" + id.Trim().ToLowerInvariant();
         }
 
+        /// <summary>True for a typed item key as <see cref="Key"/> writes it ("kind:id").</summary>
+        public static bool IsKey(string? key)
+        {
+            int colon = key == null ? -1 : key.IndexOf(':');
+            if (colon <= 0) return false;
+            try { return Comparer.Equals(Key(key.Substring(0, colon), key.Substring(colon + 1)), key); }
+            catch (ArgumentException) { return false; }
+        }
+
         public static bool DefaultShown(CharmManifest? charm, string location, bool fallback)
         {
             Location(location);

@@ -39,6 +39,7 @@ namespace ZalreRio.Core
         public DashboardLayoutSettings DashboardLayout { get; set; } = new DashboardLayoutSettings();
         public AutoQSettings AutoQ { get; set; } = new AutoQSettings();
         public ThemeSettings Theme { get; set; } = new ThemeSettings();
+        public CharmBarSettings CharmBar { get; set; } = new CharmBarSettings();
         public List<EndpointConfig> Endpoints { get; set; } = new List<EndpointConfig>();
         public List<AriaAllowedProgram> AriaAllowedPrograms { get; set; }
 
