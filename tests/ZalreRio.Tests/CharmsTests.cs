@@ -1,5 +1,10 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
+using Moq;
 using ZalreRio.Core;
+using ZalreRio.REST;
 using Xunit;
 
 namespace ZalreRio.Tests;
@@ -117,5 +122,67 @@ public class CharmsTests : IDisposable
         code = nowhere.Arm(t0);
         Assert.Equal(PairOutcome.Unavailable, nowhere.Redeem(code, t0, out _));
         Assert.True(nowhere.IsArmed(t0));
+    }
+
+    static (int Status, JsonElement Body) Call(RestServer server, string method, string path, string body = null, string ticket = null)
+    {
+        var request = (HttpWebRequest)WebRequest.Create($"http://127.0.0.1:{server.Settings.RestPort}{path}");
+        request.Method = method;
+        if (ticket != null) request.Headers["X-ZalreRio-Ticket"] = ticket;
+        if (body != null)
+        {
+            request.ContentType = "application/json";
+            var bytes = Encoding.UTF8.GetBytes(body);
+            using (var stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
+        }
+        HttpWebResponse response;
+        try { response = (HttpWebResponse)request.GetResponse(); }
+        catch (WebException ex) when (ex.Response != null) { response = (HttpWebResponse)ex.Response; }
+        using (response)
+        using (var reader = new StreamReader(response.GetResponseStream()))
+            return ((int)response.StatusCode, JsonDocument.Parse(reader.ReadToEnd()).RootElement.Clone());
+    }
+
+    // Through the running hub: a charm registers from its manifest, is described, listed once approved, and its
+    // store opens to its own ticket only; a pairing window the hub arms is redeemed once.
+    [Fact]
+    public void HubRegistersListsAndStoresACharmAndPairsOnce()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var settings = new HubSettings { RestPort = port, HubId = Guid.NewGuid().ToString("N"), SettingsPath = Path.Combine(_dir, "zalrerio.json") };
+        using var server = new RestServer(settings, new Mock<IMusicBeeApi>().Object);
+        server.Start();
+        var charms = Path.Combine(_dir, "charms");
+        string manifest = "{\"id\":\"com.example.notes\",\"label\":\"Notes\",\"kind\":\"page\",\"action\":\"webapp /pages/notes.html\",\"publisher\":\"Example\",\"scopes\":[\"store\"],\"scopeReasons\":{\"store\":\"Keeps your notes.\"}}";
+
+        var first = Call(server, "POST", "/charms/register", manifest);
+        Assert.Equal(200, first.Status);
+        Assert.Equal("pending", first.Body.GetProperty("data").GetProperty("status").GetString());
+        Assert.Equal(400, Call(server, "POST", "/charms/register", "{\"id\":\"notes\"}").Status);
+        Assert.Equal("pending", Call(server, "GET", "/charms/com.example.notes").Body.GetProperty("data").GetProperty("status").GetString());
+        Assert.DoesNotContain("com.example.notes", Call(server, "GET", "/charms/pages").Body.GetRawText());
+
+        File.WriteAllText(Path.Combine(charms, "registrations", "com.example.notes.json"), File.ReadAllText(Path.Combine(charms, "registrations", "com.example.notes.json"))
+            .Replace("\"status\": \"pending\"", "\"status\": \"active\"").Replace("\"grantedScopes\": []", "\"grantedScopes\": [\"store\"]"));
+        Assert.Equal("active", Call(server, "POST", "/charms/register", manifest).Body.GetProperty("data").GetProperty("status").GetString());
+        Assert.Contains("com.example.notes", Call(server, "GET", "/charms/pages").Body.GetRawText());
+        Assert.Contains("\"store\"", Call(server, "GET", "/charms/capabilities").Body.GetRawText());
+
+        var ticket = CharmRegistry.ClaimTicket(charms, "com.example.notes");
+        Assert.Equal(200, Call(server, "PUT", "/charms/com.example.notes/store", "{\"n\":1}", ticket).Status);
+        Assert.Equal(1, Call(server, "GET", "/charms/com.example.notes/store", null, ticket).Body.GetProperty("data").GetProperty("n").GetInt32());
+        Assert.Equal(403, Call(server, "GET", "/charms/com.example.other/store", null, ticket).Status);
+        Assert.Equal(403, Call(server, "GET", "/charms/com.example.notes/store", null, "not-a-ticket").Status);
+
+        var code = server.SacPair.Arm();
+        Assert.Equal(403, Call(server, "POST", "/system/sac/pair", "{\"token\":\"00000-00000\"}").Status);
+        var paired = Call(server, "POST", "/system/sac/pair", "{\"token\":\"" + code + "\"}");
+        Assert.Equal(200, paired.Status);
+        Assert.Equal(settings.HubId, paired.Body.GetProperty("data").GetProperty("hubId").GetString());
+        Assert.Equal("SAC_PAIRING_CLOSED", Call(server, "POST", "/system/sac/pair", "{\"token\":\"" + code + "\"}").Body.GetProperty("error").GetProperty("code").GetString());
+        SacSecret.Unpair(settings.HubId);
     }
 }
