@@ -91,6 +91,25 @@ public class CharmsTests : IDisposable
     }
 
     [Fact]
+    public void TicketNamesItsCharmOnlyFromThisMachineAndThisHub()
+    {
+        CharmRegistry.Upsert(_dir, Manifest(), "hub-1");
+        Approve();
+        var ticket = CharmRegistry.ClaimTicket(_dir, "com.example.notes");
+        Func<string, CharmManifest> byDigest = digest => CharmRegistry.FindByTicketDigest(_dir, digest);
+        ScopeDecision Decide(string path, string method, string t, string query = null, bool local = true, string hub = "hub-1")
+            => ScopeGate.Decide(path, method, t, query, local, hub, byDigest);
+
+        Assert.True(Decide("/charms/com.example.notes/store", "GET", ticket).Allow);
+        Assert.Equal("TICKET_IN_QUERY", Decide("/charms/com.example.notes/store", "GET", null, ticket).ErrorCode);
+        Assert.Equal("TICKET_NOT_LOCAL", Decide("/charms/com.example.notes/store", "GET", ticket, local: false).ErrorCode);
+        Assert.Equal("TICKET_UNKNOWN", Decide("/charms/com.example.notes/store", "GET", ticket, hub: "hub-2").ErrorCode);
+        Assert.Equal("CAPABILITY_NOT_GRANTED", Decide("/api/proxy", "POST", ticket).ErrorCode);
+        CharmRegistry.ClaimTicket(_dir, "com.example.notes");
+        Assert.Equal("TICKET_UNKNOWN", Decide("/charms/com.example.notes/store", "GET", ticket).ErrorCode);
+    }
+
+    [Fact]
     public void PairingExpiresAndSpendsItsAttempts()
     {
         var t0 = new DateTimeOffset(2026, 12, 11, 2, 0, 0, TimeSpan.Zero);
