@@ -74,6 +74,9 @@ public class RestServerTests
             Assert.Equal(403, banned.Status);
             Assert.Equal("CLIENT_BANNED", Code(banned));
             Assert.Equal(200, Call(server, "GET", "/sync/status", from: "127.0.0.3").Status);
+            var foreign = Call(server, "POST", "/sync/start", "127.0.0.3", "{}", ("Origin", "http://example.invalid"));
+            Assert.Equal(403, foreign.Status);
+            Assert.Equal("ORIGIN_REFUSED", Code(foreign));
         }
     }
 
