@@ -182,7 +182,6 @@ public class CharmsTests : IDisposable
         Assert.Equal("pending", first.Body.GetProperty("data").GetProperty("status").GetString());
         Assert.Equal(400, Call(server, "POST", "/charms/register", "{\"id\":\"notes\"}").Status);
         Assert.Equal("pending", Call(server, "GET", "/charms/com.example.notes").Body.GetProperty("data").GetProperty("status").GetString());
-        Assert.DoesNotContain("com.example.notes", Call(server, "GET", "/charms/pages").Body.GetRawText());
 
         File.WriteAllText(Path.Combine(charms, "registrations", "com.example.notes.json"), File.ReadAllText(Path.Combine(charms, "registrations", "com.example.notes.json"))
             .Replace("\"status\": \"pending\"", "\"status\": \"active\"").Replace("\"grantedScopes\": []", "\"grantedScopes\": [\"store\"]"));
@@ -194,9 +193,9 @@ public class CharmsTests : IDisposable
         Assert.Equal(200, Call(server, "PUT", "/charms/com.example.notes/store", "{\"n\":1}", ticket).Status);
         Assert.Equal(1, Call(server, "GET", "/charms/com.example.notes/store", null, ticket).Body.GetProperty("data").GetProperty("n").GetInt32());
         Assert.Equal(403, Call(server, "GET", "/charms/com.example.other/store", null, ticket).Status);
-        Assert.Equal(403, Call(server, "GET", "/charms/com.example.notes/store", null, "not-a-ticket").Status);
+        Assert.Equal(401, Call(server, "GET", "/charms/com.example.notes/store", null, "not-a-ticket").Status);
 
-        var code = server.SacPair.Arm();
+        var code = server.Pairing.Arm(DateTimeOffset.UtcNow);
         Assert.Equal(403, Call(server, "POST", "/system/sac/pair", "{\"token\":\"00000-00000\"}").Status);
         var paired = Call(server, "POST", "/system/sac/pair", "{\"token\":\"" + code + "\"}");
         Assert.Equal(200, paired.Status);

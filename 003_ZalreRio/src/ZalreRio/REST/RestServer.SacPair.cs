@@ -1,3 +1,4 @@
+using System;
 using ZalreRio.Core;
 using ZalreRio.REST.Handlers;
 
@@ -5,13 +6,16 @@ namespace ZalreRio.REST
 {
     public sealed partial class RestServer
     {
-        /// <summary>The pairing window: the settings dialog arms it, POST /system/sac/pair redeems it.</summary>
-        public SacPairHandler SacPair { get; private set; }
+        /// <summary>The Shell pairing the settings window arms; while armed the pair route needs no other credential.</summary>
+        public SacPairing Pairing { get; private set; }
 
         partial void RegisterSacPairRoutes()
         {
-            SacPair = new SacPairHandler(new SacPairing(() => SacSecret.Rotate(Settings.HubId)), Settings);
-            Routes.Post("/system/sac/pair", SacPair.HandlePair);
+            Pairing = new SacPairing(() => SacSecret.Rotate(Settings.HubId));
+            var p = new SacPairHandler(Pairing, Settings);
+            Routes.Post(SacGate.PairRoute, p.HandlePair);
         }
+
+        partial void IsPairingArmed(ref bool armed) => armed = Pairing != null && Pairing.IsArmed(DateTimeOffset.UtcNow);
     }
 }

@@ -3,14 +3,19 @@ using ZalreRio.REST.Handlers;
 
 namespace ZalreRio.REST
 {
+    // The charm store Patterns go before the /charms/ catch-all that describes a charm.
     public sealed partial class RestServer
     {
+        partial void RegisterCharmStoreRoutes()
+        {
+            var s = new CharmStoreHandler(new CharmStore(System.IO.Path.Combine(CharmsFolder, "store")), CharmsFolder, () => Settings.HubId, Settings);
+            Routes.Pattern("^/charms/([^/]+)/store$", "GET", s.HandleGet);
+            Routes.Pattern("^/charms/([^/]+)/store$", "PUT", s.HandlePut);
+        }
+
         partial void RegisterCharmRegisterRoutes()
         {
-            // The pages list the charms the loader renders, unless the host gave another source.
-            if (CharmSource == null) CharmSource = () => CharmLoader.LoadAll(CharmsFolder, Settings.CharmBar);
             Routes.Post("/charms/register", (req, res) => CharmRegisterHandler.Register(req, res, CharmsFolder, Settings.HubId, Settings));
-            // The catch-all describe: after the store patterns and the static /charms/* routes.
             Routes.Prefix("/charms/", "GET", (id, req, res) => CharmRegisterHandler.Describe(id, req, res, CharmsFolder));
         }
     }
