@@ -6,6 +6,10 @@ using ZalreRio.Core;
 using ZalreRio.REST;
 using Xunit;
 
+// The REST handlers keep the journal and the undo performer in statics that each started RestServer sets,
+// so tests that start servers must not run side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZalreRio.Tests;
 
 // Through the running hub: a journalled queue edit is listed on /actions and POST /undo/last puts the queue back, once.

@@ -426,7 +426,7 @@ namespace MusicBeePlugin
                 var entry = entries[traffic.Address];
                 var row = _top.Rows[i];
                 row.Tag = entry;
-                var cells = new object[] { i + 1, ClientName(entry), FormatBytes(traffic.BytesIn), FormatBytes(traffic.BytesOut), FormatBytes(traffic.TotalBytes) };
+                var cells = new object[] { i + 1, ClientName(entry), FormatBytes(traffic.BytesIn), FormatBytes(traffic.BytesOut), FormatBytes((double)traffic.TotalBytes) };
                 for (int c = 0; c < cells.Length; c++) if (!Equals(row.Cells[c].Value, cells[c])) row.Cells[c].Value = cells[c];
                 row.Cells["Client"].ToolTipText = entry.Address + " — " + Access(entry);
                 SetActions(row, entry);

@@ -58,7 +58,7 @@ namespace ZalreRio.Core
         /// Returns a new ban list with <paramref name="canonicalAddress"/>'s previous
         /// entry replaced — freshest decision wins when the same peer is banned twice.
         public static ClientBan[] Record(HubSettings settings, string canonicalAddress,
-            string reason, ClientBanSource source, DateTime nowUtc, DateTime? expiresUtc)
+            string reason, ClientBanSource source, DateTime nowUtc, DateTime? expiresUtc = null)
         {
             return ((settings == null ? Array.Empty<ClientBan>() : settings.ClientBans) ?? Array.Empty<ClientBan>())
                 .Where(b => b != null && !string.Equals(b.Address, canonicalAddress, StringComparison.OrdinalIgnoreCase))
