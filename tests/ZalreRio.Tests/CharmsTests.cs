@@ -5,6 +5,7 @@ using System.Text.Json;
 using Moq;
 using ZalreRio.Core;
 using ZalreRio.REST;
+using ZalreRio.REST.Handlers;
 using Xunit;
 
 namespace ZalreRio.Tests;
@@ -68,9 +69,14 @@ public class CharmsTests : IDisposable
     {
         CharmRegistry.Upsert(_dir, Manifest(), "hub-1");
         var banned = Path.Combine(_dir, "registrations", "banned.json");
+        string Body(string publisher, string scope = "store") => "{\"id\":\"com.example.notes\",\"publisher\":\"" + publisher
+            + "\",\"scopes\":[\"" + scope + "\"],\"scopeReasons\":{\"" + scope + "\":\"Keeps notes.\"}}";
+        Assert.Equal("NOT_LOCAL", CharmRegisterHandler.BuildResponse(false, Body("Example"), _dir, "hub-1").ErrorCode);
+        Assert.Equal("UNKNOWN_SCOPE", CharmRegisterHandler.BuildResponse(true, Body("Example", "nope"), _dir, "hub-1").ErrorCode);
+        Assert.Equal("ID_CLAIMED", CharmRegisterHandler.BuildResponse(true, Body("Someone"), _dir, "hub-1").ErrorCode);
 
         File.WriteAllText(banned, "{\"schemaVersion\":1,\"entries\":[{\"publisher\":\"Example\",\"id\":\"com.example.notes\"}]}");
-        Assert.Equal("CHARM_BANNED", CharmRegistry.Upsert(_dir, Manifest("2"), "hub-1").Refusal);
+        Assert.Equal("CHARM_BANNED", CharmRegisterHandler.BuildResponse(true, Body("Example"), _dir, "hub-1").ErrorCode);
         Assert.Equal("banned", CharmRegistry.TryGet(_dir, "com.example.notes")!.Exclusion);
         // A ban names a publisher: another publisher's charm of that id is not on it.
         var other = Manifest();
