@@ -39,6 +39,7 @@ namespace ZalreRio.Core
         public DashboardLayoutSettings DashboardLayout { get; set; } = new DashboardLayoutSettings();
         public AutoQSettings AutoQ { get; set; } = new AutoQSettings();
         public ThemeSettings Theme { get; set; } = new ThemeSettings();
+        public CharmBarSettings CharmBar { get; set; } = new CharmBarSettings();
         public List<EndpointConfig> Endpoints { get; set; } = new List<EndpointConfig>();
         public List<AriaAllowedProgram> AriaAllowedPrograms { get; set; }
 
@@ -157,6 +158,7 @@ namespace ZalreRio.Core
             return ResolvedMoodsFilePath = PRIVIVIK.PathHelper.FindMoodsFile(MoodsFilePath,
                 string.IsNullOrEmpty(SettingsPath) ? storagePath : Path.GetDirectoryName(SettingsPath), storagePath);
         }
+        [JsonIgnore] public string ResolvedPagesPath => string.IsNullOrEmpty(SettingsPath) ? null : Path.Combine(Path.GetDirectoryName(SettingsPath), "pages");
         [JsonIgnore] public NativeQueueAuthority CastQueueAuthority { get; } = new NativeQueueAuthority();
 
         public static string PathFor(string storagePath) => Path.Combine(storagePath, FolderName, FileName);

@@ -8,7 +8,7 @@ namespace ZalreRio.REST
     {
         partial void RegisterCharmStoreRoutes()
         {
-            var s = new CharmStoreHandler(new CharmStore(CharmsFolder), CharmsFolder, () => Settings.HubId, Settings);
+            var s = new CharmStoreHandler(new CharmStore(System.IO.Path.Combine(CharmsFolder, "store")), CharmsFolder, () => Settings.HubId, Settings);
             Routes.Pattern("^/charms/([^/]+)/store$", "GET", s.HandleGet);
             Routes.Pattern("^/charms/([^/]+)/store$", "PUT", s.HandlePut);
         }
