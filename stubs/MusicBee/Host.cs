@@ -538,6 +538,20 @@ namespace MusicBeeStandIn
             return track.Properties.TryGetValue(type, out string value) ? value : "";
         }
 
+        // A play or skip heard elsewhere: counts it on the track, as MusicBee's statistics would.
+        public bool Player_UpdatePlayStatistics(string url, string type, bool disableScrobble)
+        {
+            Track track = Find(url);
+            string key = type == "IncreasePlayCount" ? "PlayCount" : type == "IncreaseSkipCount" ? "SkipCount" : null;
+            if (track == null || key == null) return track != null;
+            lock (_gate)
+            {
+                track.Properties[key] = ((int.TryParse(track.Properties.TryGetValue(key, out string n) ? n : null, out int count) ? count : 0) + 1).ToString();
+                if (key == "PlayCount") track.Properties["LastPlayed"] = DateTime.Now.ToString("s");
+            }
+            return true;
+        }
+
         // ---- settings and window ----
 
         public string Setting_GetPersistentStoragePath() { return StoragePath; }

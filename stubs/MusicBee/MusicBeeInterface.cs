@@ -228,7 +228,7 @@ namespace MusicBeePlugin
         public enum FileCodec { Mp3 }
         public enum EncodeQuality { HighQuality }
         public enum PlayButtonType { }
-        public enum PlayStatisticType { }
+        public enum PlayStatisticType { NoChange, IncreasePlayCount, IncreaseSkipCount }
         public enum LyricsType { }
         public enum PictureLocations { }
         public enum LibraryCategory { }

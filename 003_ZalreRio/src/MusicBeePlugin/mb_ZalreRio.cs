@@ -61,6 +61,7 @@ namespace MusicBeePlugin
             _ui = SynchronizationContext.Current;
             CreateWindowContext(_ui, ref _ui);
             _controller = new HubController(_adapter, _storagePath, _ui);
+            _controller.OpenSettings = () => { if (_ui != null) _ui.Post(_ => ShowSettings(), null); else ShowSettings(); };
             Log.Info("ZalreRio {Version} set up; storage {Path}", version, _storagePath);
             _playState = new PluginPlayStateObserver(() => _adapter.Player_GetPlayState());
             _resume = new PluginResumeManager(_controller, _adapter);

@@ -7,9 +7,12 @@ namespace ZalreRio.Core
     {
         private RestServer _server;
 
+        /// <summary>The plugin's Settings window opener (it posts to MusicBee's UI thread), for POST /system/open-settings.</summary>
+        public System.Action OpenSettings { get; set; }
+
         partial void StartServer()
         {
-            _server = new RestServer(Settings, MusicBee, UiContext);
+            _server = new RestServer(Settings, MusicBee, UiContext) { OpenSettings = OpenSettings };
             _server.Broadcaster.ClientCountChanged += count => ClientCountChanged?.Invoke(count);
             _server.Start();
         }

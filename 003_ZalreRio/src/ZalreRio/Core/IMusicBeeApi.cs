@@ -20,6 +20,7 @@ namespace ZalreRio.Core
         bool Player_SetMute(bool mute);
         PlayState Player_GetPlayState();
         bool Player_GetStopAfterCurrentEnabled();
+        bool Player_UpdatePlayStatistics(string url, PlayStatisticType countType, bool disableScrobble);
         bool Player_GetOutputDevices(out string[] deviceNames, out string activeDeviceName);
         string NowPlaying_GetFileUrl();
         int NowPlaying_GetDuration();

@@ -24,7 +24,7 @@ namespace ZalreRio.Core
     public enum EncodeQuality { HighQuality }
 
     public enum PlayButtonType { }
-    public enum PlayStatisticType { }
+    public enum PlayStatisticType { NoChange, IncreasePlayCount, IncreaseSkipCount }
     public enum LyricsType { }
     public enum PictureLocations { }
     public enum LibraryCategory { }

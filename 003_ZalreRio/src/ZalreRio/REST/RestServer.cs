@@ -398,6 +398,7 @@ namespace ZalreRio.REST
             RegisterPendingRoutes();
             RegisterMBSyncRoutes();
             RegisterDebugRoutes();
+            RegisterSystemRoutes();
         }
 
         partial void RegisterQueueRoutes();
@@ -427,6 +428,7 @@ namespace ZalreRio.REST
         partial void RegisterPendingRoutes();
         partial void RegisterMBSyncRoutes();
         partial void RegisterDebugRoutes();
+        partial void RegisterSystemRoutes();
         /// <summary>Hands a two-group Pattern's "first/rest" parameter on as its two parts.</summary>
         private static void Split(string joined, Action<string, string> call)
         {
