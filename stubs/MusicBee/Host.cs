@@ -157,6 +157,10 @@ namespace MusicBeeStandIn
         private Delegate Bind(Type delegateType, MethodInfo method)
         {
             MethodInfo invoke = delegateType.GetMethod("Invoke");
+            // An out enum of the plugin's SDK copy: the host method is generic over that enum.
+            if (method.IsGenericMethodDefinition)
+                method = method.MakeGenericMethod(invoke.GetParameters().Select(p => p.ParameterType.IsByRef ? p.ParameterType.GetElementType() : p.ParameterType)
+                    .Where(t => t.IsEnum).ToArray());
             ParameterExpression[] ps = invoke.GetParameters().Select(p => Expression.Parameter(p.ParameterType, p.Name)).ToArray();
             ParameterInfo[] hostPs = method.GetParameters();
             Expression[] args = ps.Select((p, i) => p.Type.IsEnum && hostPs[i].ParameterType == typeof(string)
@@ -536,6 +540,31 @@ namespace MusicBeeStandIn
             Track track = Find(url);
             if (track == null) return null;
             return track.Properties.TryGetValue(type, out string value) ? value : "";
+        }
+
+        // The file's embedded picture (MusicBee's PictureLocations.EmbedInFile = 1), read with TagLib.
+        public bool Library_GetArtworkEx<TLocation>(string url, int index, bool retrievePictureData, out TLocation pictureLocations,
+            out string pictureUrl, out byte[] imageData)
+        {
+            pictureLocations = default(TLocation);
+            pictureUrl = null;
+            imageData = null;
+            if (Find(url) == null) return false;
+            try
+            {
+                using (var file = TagLib.File.Create(url))
+                {
+                    TagLib.IPicture[] pictures = file.Tag.Pictures;
+                    if (pictures == null || index < 0 || index >= pictures.Length) return false;
+                    pictureLocations = (TLocation)Enum.ToObject(typeof(TLocation), 1);
+                    if (retrievePictureData) imageData = pictures[index].Data.Data;
+                    return true;
+                }
+            }
+            catch (Exception e) when (e is TagLib.UnsupportedFormatException || e is TagLib.CorruptFileException || e is IOException)
+            {
+                return false;
+            }
         }
 
         // A play or skip heard elsewhere: counts it on the track, as MusicBee's statistics would.

@@ -60,7 +60,7 @@ namespace ZalreRio.REST.Handlers
 
         public void GetCapabilities(HttpListenerRequest request, HttpListenerResponse response)
         {
-            var caps = new[] { "rest-api", "websocket", "cast-status" }.ToList();
+            var caps = new[] { "rest-api", "websocket" }.ToList();
             if (TranscodeReady()) caps.Add("transcode");
             ResponseHelper.SendSuccess(response, new { name = Environment.MachineName, version = Version, capabilities = caps });
         }
