@@ -26,6 +26,7 @@ internal sealed class FakeAutoQApi : IMusicBeeApi
     public bool Player_GetMute() => throw new NotSupportedException();
     public bool Player_SetMute(bool mute) => throw new NotSupportedException();
     public PlayState Player_GetPlayState() => State;
+    public bool Player_UpdatePlayStatistics(string url, PlayStatisticType countType, bool disableScrobble) => false;
     public bool Player_GetStopAfterCurrentEnabled() => throw new NotSupportedException();
     public bool Player_GetOutputDevices(out string[] deviceNames, out string activeDeviceName) => throw new NotSupportedException();
     public string NowPlaying_GetFileUrl() => Current >= 0 && Current < List.Count ? List[Current] : null;
