@@ -20,6 +20,7 @@ public sealed class NotifyPayload
     public string Agreeing { get; set; }
     public string Target { get; set; }
     public string Rationale { get; set; }
+    public string Nonce { get; set; }
 
     private static readonly JsonSerializerOptions Options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
 

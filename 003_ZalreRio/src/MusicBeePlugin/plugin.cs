@@ -376,28 +376,28 @@ namespace MusicBeePlugin
                 method = "POST";
                 path = "/meta/cast/stop";
                 body = System.Text.Json.JsonSerializer.Serialize(
-                    new { expectedDestinationId = expectedSession });
+                    new { expectedDestination = expectedSession });
             }
             else if (action == "stop")
             {
                 method = "POST";
                 path = "/meta/cast/stop";
                 body = System.Text.Json.JsonSerializer.Serialize(
-                    new { expectedSessionId = expectedSession });
+                    new { expectedSession });
             }
             else if (action == "volume")
             {
                 method = "PUT";
                 path = "/meta/cast/volume";
                 body = System.Text.Json.JsonSerializer.Serialize(
-                    new { value, expectedSessionId = expectedSession });
+                    new { level = value, expectedSession });
             }
             else if (action == "mute")
             {
                 method = "PUT";
                 path = "/meta/cast/mute";
                 body = System.Text.Json.JsonSerializer.Serialize(
-                    new { muted = value != 0, expectedSessionId = expectedSession });
+                    new { muted = value != 0, expectedSession });
             }
             else
                 throw new ArgumentOutOfRangeException(nameof(action));

@@ -321,7 +321,7 @@ namespace ZalreRio.Shell.Cast
         internal static string RouteFor(string method, string path)
         {
             string p = (path ?? "").ToLowerInvariant();
-            if (p.Length > 1 && p.EndsWith('/'))
+            if (p.Length > 1 && p.EndsWith("/"))
                 p = p.TrimEnd('/');
             if (!p.StartsWith(Prefix, StringComparison.Ordinal))
                 return null;
@@ -663,16 +663,16 @@ namespace ZalreRio.Shell.Cast
                 try
                 {
                     var receipt = host.Enqueue(sessionId, requestId, position, sources);
-                    if (receipt.Decision == CastQueueDecision.Conflict)
+                    if (receipt.Decision == CastQueueDecision.RequestConflict)
                         throw new CastQueueCommandException("CAST_REQUEST_CONFLICT",
                             "That request ID already names a different command.");
-                    if (receipt.Decision == CastQueueDecision.LimitExceeded)
+                    if (receipt.Decision == CastQueueDecision.Capacity)
                         throw new CastQueueCommandException("CAST_REQUEST_LIMIT",
                             "Too much Cast work remains unresolved. Wait for its result before adding more.");
-                    if (receipt.Decision == CastQueueDecision.Expired)
+                    if (receipt.Decision == CastQueueDecision.RequestExpired)
                         throw new CastQueueCommandException("CAST_REQUEST_EXPIRED",
                             "This request's retry history expired. It was not executed again; refresh the queue before a new action.");
-                    if (receipt.Decision == CastQueueDecision.Invalid)
+                    if (receipt.Decision == CastQueueDecision.RequestInvalid)
                         throw new CastQueueCommandException("CAST_REQUEST_INVALID",
                             "Refresh Cast status and use its admissionSequence for a new request.");
                     if (receipt.Decision != CastQueueDecision.Accepted

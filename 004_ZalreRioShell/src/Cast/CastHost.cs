@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using PRIVIVIK.Cast;
 using SsdpCore;
+using Timer = System.Threading.Timer;
 
 namespace ZalreRio.Shell.Cast;
 

@@ -532,13 +532,13 @@ namespace ZalreRio.Core
                     var config = _settings.Cast;
                     body = JsonSerializer.Serialize(new
                     {
-                        lifetime = _lifetime.Id, revision, hostEnabled = config.Enabled && config.PreferredSpeakerEnabled,
+                        lifetime = _lifetime.Id, revision, enabled = config.Enabled && config.PreferredSpeakerEnabled,
                         controller = PRIVIVIK.Cast.CastControllerIdentity.Create(System.Environment.MachineName, _settings.AllowRemoteConnections ? PRIVIVIK.LanUrl.PreferredIPv4() : null, _settings.RestPort, _settings.DiscoveryName)?.ToPayload(),
-                        id = config.PreferredSpeakerId ?? "", name = config.PreferredSpeakerName ?? "",
+                        receiverId = config.PreferredSpeakerId ?? "", receiverName = config.PreferredSpeakerName ?? "",
                         connectRequested = _lifetime.ConnectRequested, suppressed = _lifetime.Suppressed,
                         queueMode = NativeCastQueueConfiguration.ModeText(config.QueueMode),
                         remoteQueuePolicy = NativeCastQueueConfiguration.PolicyText(config.RemoteQueuePolicy),
-                        connectionDeadlineUtc = OpenWindowLocked()?.ToString("o"), requestId = _lifetime.AttemptNow
+                        wakeWindowUntil = OpenWindowLocked()?.ToString("o"), attemptNow = _lifetime.AttemptNow
                     });
                 }
                 var sent = await Task.Run(() => _send("POST", "/meta/cast/preferred", body, 10000)).ConfigureAwait(false);
