@@ -27,6 +27,9 @@ public sealed class HubClient
         _identity = SacIdentity.For(new ShellConfig { Host = host, Port = port });
     }
 
+    /// <summary>The ws:// address of a hub path (the event socket).</summary>
+    public string WebSocketUrl(string pathAndQuery) => "ws" + _identity.UrlFor(pathAndQuery).Substring(4);
+
     public Task<(int Status, string Body)> GetForBodyAsync(string path)
         => SendAsync(HttpMethod.Get, path, null, false, CallTimeout, CancellationToken.None);
 

@@ -117,6 +117,7 @@ internal sealed class CastHost : IDisposable
     readonly PRIVIVIK.Cast.CastCoordinator _coordinator;
     readonly CastHubState _state = new();
     readonly PreferredSpeakerController _preferred;
+    readonly HubEventSocket _events;
     Timer? _checkIns;
     readonly object _timerLock = new();
     static readonly TimeSpan CacheFor = TimeSpan.FromSeconds(60);
@@ -144,6 +145,7 @@ internal sealed class CastHost : IDisposable
     {
         _hub = hub;
         _discoverReceivers = discoverReceivers ?? DiscoverReceiversAsync;
+        _events = new HubEventSocket(hub, OnHubEvent, "QueueChanged");
         _coordinator = new PRIVIVIK.Cast.CastCoordinator(
             CastHubSeams.Build(hub, Route, _state, null),
             Route);
@@ -346,6 +348,7 @@ internal sealed class CastHost : IDisposable
         {
             if (Volatile.Read(ref _disposed) != 0 || _checkIns is not null) return;
             _checkIns = new Timer(_ => CheckInTickNow(), null, CheckInTick, CheckInTick);
+            _events.Start();
         }
     }
 
@@ -355,6 +358,7 @@ internal sealed class CastHost : IDisposable
         {
             _checkIns?.Dispose();
             _checkIns = null;
+            _events.Stop();
         }
     }
 
