@@ -172,7 +172,7 @@ namespace MBXCast
                 };
                 settingsButton.FlatAppearance.BorderSize = 0;
                 settingsButton.Paint += PaintSettingsGlyph;
-                settingsButton.DpiChangedAfterParent += (s, e) => settingsButton.Invalidate();
+                Dpi.OnChanged(settingsButton, (s, e) => settingsButton.Invalidate());
                 _toolTip.SetToolTip(settingsButton, "MBXCast settings");
                 header.Controls.Add(settingsButton, 2, 0);
             }
@@ -574,7 +574,7 @@ namespace MBXCast
             _primary.Invalidate();
         }
 
-        private int S(int value) => (int)Math.Round(value * DeviceDpi / 96F);
+        private int S(int value) => (int)Math.Round(value * Dpi.Of(this) / 96F);
 
         private void PaintSettingsGlyph(object sender, PaintEventArgs e)
         {

@@ -2382,10 +2382,10 @@ namespace MBXCast
                 if (_disposed) return TryAgainOutcome.Refused;
                 if (_outage == null)
                 {
-                    var outcome = _outageEnd == OutageEnd.SpeakerAnswered ? TryAgainOutcome.SpeakerAnswered :
-                        _outageEnd == OutageEnd.CastLive ? TryAgainOutcome.CastLive :
+                    var outcome = _outageEnd == OutageEnd.SpeakerAnswered ? TryAgainOutcome.SpeakerBack :
+                        _outageEnd == OutageEnd.CastLive ? TryAgainOutcome.OtherCastLive :
                         _outageEnd == OutageEnd.OutputChanged ? TryAgainOutcome.OutputChanged :
-                        _outageEnd == OutageEnd.Occupied ? TryAgainOutcome.SpeakerOccupied :
+                        _outageEnd == OutageEnd.Occupied ? TryAgainOutcome.Occupied :
                         TryAgainOutcome.NoOutage;
                     Log("Debug", "try again: no speaker outage now (" +
                         (_outageEnd?.ToString() ?? "end not recorded") + "); nothing sent");

@@ -150,7 +150,7 @@ namespace MBXCast
             Cursor = Cursors.Hand;
         }
 
-        int S(int value) => (int)Math.Round(value * DeviceDpi / 96.0);
+        int S(int value) => (int)Math.Round(value * Dpi.Of(this) / 96.0);
 
         public override System.Drawing.Size GetPreferredSize(System.Drawing.Size proposedSize)
         {

@@ -170,6 +170,7 @@ namespace MusicBeePlugin
             public MB_GetPluginViewInformationDelegate MB_GetPluginViewInformation;
             public Func<string, string, WindowState, bool> MB_ShowPluginView;
             public MB_AddMenuItemDelegate MB_AddMenuItem;
+            public MB_SendNotificationDelegate MB_SendNotification;
 
             // The plugin copies the struct the host hands to Plugin.Initialise; this stand-in's host
             // passes a GCHandle to the boxed struct.
@@ -179,6 +180,7 @@ namespace MusicBeePlugin
             }
         }
 
+        public delegate void MB_SendNotificationDelegate(CallbackType type);
         public delegate System.Windows.Forms.ToolStripItem MB_AddMenuItemDelegate(string menuPath, string hotkeyDescription, EventHandler handler);
 
         public class PluginInfo
@@ -195,9 +197,10 @@ namespace MusicBeePlugin
             public int ConfigurationPanelHeight;
         }
 
-        public enum PluginType { General = 1 }
+        public enum PluginType { General = 1, Upnp = 12 }
         [Flags] public enum ReceiveNotificationFlags { StartupOnly = 0x0, PlayerEvents = 0x1, TagEvents = 0x4 }
         public enum NotificationType { PluginStartup = 0, TrackChanged = 1, PlayStateChanged = 2, VolumeMuteChanged = 5, VolumeLevelChanged = 6, NowPlayingListChanged = 7, TagsChanged = 11, RatingChanged = 13 }
+        public enum CallbackType { RenderingDevicesChanged = 13 }
         public enum PluginCloseReason { MusicBeeClosing = 1, UserDisabled = 2 }
 
         public delegate bool Player_GetOutputDevicesDelegate(out string[] deviceNames, out string activeDeviceName);
