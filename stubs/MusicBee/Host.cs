@@ -3,6 +3,8 @@
 // with delegates to the methods below, matched by field name, and sends the notifications. Its library is
 // a folder of audio files (tags read with TagLibSharp); the now-playing list and the player live in memory
 // and the position moves with the clock; no sound is played. API fields with no method here stay null.
+// Output plugins' rendering devices join the output list; the active one gets each starting track (PlayToDevice)
+// and seeks, and a plugin's dockable panel is placed at the bottom of the main window.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -176,6 +178,7 @@ namespace MusicBeeStandIn
         public void Notify(string notification, string url = null)
         {
             if (Volatile.Read(ref _closed) != 0) return;
+            if (notification == "TrackChanged" || notification == "PlayStateChanged") RouteToRenderer();
             SendOrPostCallback send = _ =>
             {
                 foreach (LoadedPlugin plugin in Plugins.ToList())
@@ -278,6 +281,9 @@ namespace MusicBeeStandIn
 
         public bool Player_SetPosition(int ms)
         {
+            LoadedPlugin renderer;
+            lock (_gate) renderer = _renderer;
+            if (renderer != null) Call(renderer, "SetPlayPosition", ms);
             lock (_gate)
             {
                 if (_current < 0) return false;
@@ -543,6 +549,81 @@ namespace MusicBeeStandIn
         public string Setting_GetPersistentStoragePath() { return StoragePath; }
         public string Setting_GetFieldName(string field) { return field; }
         public IntPtr MB_GetWindowHandle() { return WindowHandle; }
+
+        // ---- outputs: the sound device, plus the rendering devices of output plugins ----
+
+        public const string DefaultOutput = "Default Sound Device";
+        private string _output = DefaultOutput, _routed;
+        private LoadedPlugin _renderer;
+        private int _stream;
+
+        private static object Call(LoadedPlugin plugin, string method, params object[] args)
+        {
+            return plugin.Instance.GetType().GetMethod(method)?.Invoke(plugin.Instance, args);
+        }
+
+        private static string[] RenderingDevices(LoadedPlugin plugin) { return Call(plugin, "GetRenderingDevices") as string[] ?? new string[0]; }
+
+        public bool Player_GetOutputDevices(out string[] deviceNames, out string activeDeviceName)
+        {
+            deviceNames = new[] { DefaultOutput }.Concat(Plugins.ToList().SelectMany(RenderingDevices)).ToArray();
+            lock (_gate) activeDeviceName = _output;
+            return true;
+        }
+
+        // A plugin's device is taken only when the plugin accepts it; the plugin that had the output is told to let go.
+        public bool Player_SetOutputDevice(string name)
+        {
+            LoadedPlugin owner = name == DefaultOutput ? null : Plugins.ToList().FirstOrDefault(p => RenderingDevices(p).Contains(name));
+            if (owner == null && name != DefaultOutput) return false;
+            LoadedPlugin previous;
+            lock (_gate) previous = _renderer;
+            if (previous != null && previous != owner) Call(previous, "SetActiveRenderingDevice", new object[] { null });
+            if (owner != null && !(bool)Call(owner, "SetActiveRenderingDevice", name)) name = DefaultOutput;
+            lock (_gate)
+            {
+                _output = name;
+                _renderer = name == DefaultOutput ? null : owner;
+                _routed = null;
+            }
+            Console.WriteLine("output: " + name);
+            RouteToRenderer();
+            return name != DefaultOutput || owner == null;
+        }
+
+        public void MB_SendNotification(string type)
+        {
+            Player_GetOutputDevices(out string[] names, out string active);
+            Console.WriteLine(type + ": " + string.Join(", ", names) + " (active: " + active + ")");
+        }
+
+        // Each track that starts playing goes to the active plugin device as a new stream, on a worker thread.
+        private void RouteToRenderer()
+        {
+            LoadedPlugin renderer;
+            string url;
+            int stream;
+            lock (_gate)
+            {
+                url = Player_GetFileUrl();
+                if (_state == "Stopped") _routed = null;
+                renderer = _renderer;
+                if (renderer == null || _state != "Playing" || url == null || url == _routed) return;
+                _routed = url;
+                stream = ++_stream;
+            }
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                try { Console.WriteLine("PlayToDevice " + url + ": " + Call(renderer, "PlayToDevice", url, stream)); }
+                catch (TargetInvocationException e) { Console.Error.WriteLine("PlayToDevice: " + e.InnerException); }
+            });
+        }
+
+        public int CreateDockablePanel(LoadedPlugin plugin, Control panel)
+        {
+            try { return Call(plugin, "OnDockablePanelCreated", panel) as int? ?? 0; }
+            catch (TargetInvocationException e) { Console.Error.WriteLine(plugin.Name + " panel: " + e.InnerException); return 0; }
+        }
 
         public void MB_SetBackgroundTaskMessage(string message)
         {

@@ -62,6 +62,16 @@ namespace MusicBeeStandIn
             menu.Items.Add(file);
             menu.Items.Add(_tools);
             menu.Items.Add(_configure);
+            var output = new ToolStripMenuItem("Output");
+            output.DropDownItems.Add("-");
+            output.DropDownOpening += (s, e) =>
+            {
+                output.DropDownItems.Clear();
+                _host.Player_GetOutputDevices(out string[] names, out string active);
+                foreach (string name in names)
+                    output.DropDownItems.Add(new ToolStripMenuItem(name, null, (o, a) => _host.Player_SetOutputDevice(name)) { Checked = name == active });
+            };
+            menu.Items.Add(output);
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 34 };
             AddButton(buttons, "Previous", () => _host.Player_PlayPreviousTrack());
             AddButton(buttons, "Play/Pause", () => _host.Player_PlayPause());
@@ -104,6 +114,15 @@ namespace MusicBeeStandIn
                 _configure.DropDownItems.Add("Configure " + plugin.Name, null, (s, a) => _host.Configure(target));
             }
             PlaceMenuItems();
+            foreach (LoadedPlugin plugin in _host.Plugins)
+            {
+                var dock = new Panel { Dock = DockStyle.Bottom };
+                Controls.Add(dock);
+                Controls.SetChildIndex(dock, 1);
+                int height = _host.CreateDockablePanel(plugin, dock);
+                if (height > 0) dock.Height = height;
+                else Controls.Remove(dock);
+            }
             _host.Notify("PluginStartup");
             _refresh.Start();
         }
