@@ -364,8 +364,8 @@ namespace MusicBeePlugin
             if (action == "arm")
             {
                 _pickerIntent = _startIntent.Arm(
-                    value == 0 ? CastQueueMode.Linear
-                        : CastQueueMode.NextTime);
+                    value == 0 ? CastQueueMode.Shared
+                        : CastQueueMode.Dedicated);
                 return Task.FromResult<IReadOnlyDictionary<string, object?>>(Read());
             }
             string? method = null;

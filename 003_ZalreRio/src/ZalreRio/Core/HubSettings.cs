@@ -145,6 +145,7 @@ namespace ZalreRio.Core
         [JsonIgnore] public string SettingsPath { get; set; }
         [JsonIgnore] public string LogPath { get; set; }
         [JsonIgnore] public NativeQueueAuthority CastQueueAuthority { get; } = new NativeQueueAuthority();
+        [JsonIgnore] public NativeCastPreferredSpeaker PreferredSpeakerRuntime { get; set; }
 
         public static string PathFor(string storagePath) => Path.Combine(storagePath, FolderName, FileName);
 

@@ -99,7 +99,7 @@ namespace ZalreRio.Core.Wake
             bool awake;
             try { awake = await _tcpProbe(rec.Ip, CastPort, ProbeTimeout).ConfigureAwait(false); }
             catch { awake = false; }
-            var s = awake ? WakeState.Awake : WakeState.Standby;
+            var s = awake ? WakeState.Awake : WakeState.Asleep;
             Log.Debug("Wake state {Name}: {State} (tcp {Port})", rec.Name, s, CastPort);
             return s;
         }
