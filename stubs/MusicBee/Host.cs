@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
@@ -548,6 +549,15 @@ namespace MusicBeeStandIn
 
         public string Setting_GetPersistentStoragePath() { return StoragePath; }
         public string Setting_GetFieldName(string field) { return field; }
+
+        // The stand-in's skin is the system palette.
+        public int Setting_GetSkinElementColour(string element, string state, string component)
+        {
+            bool input = element.StartsWith("SkinInput", StringComparison.Ordinal) && element != "SkinInputPanelLabel";
+            return (component == "ComponentBorder" ? SystemColors.ControlDark
+                : component == "ComponentForeground" ? (input ? SystemColors.WindowText : SystemColors.ControlText)
+                : input ? SystemColors.Window : SystemColors.Control).ToArgb();
+        }
         public IntPtr MB_GetWindowHandle() { return WindowHandle; }
 
         // ---- outputs: the sound device, plus the rendering devices of output plugins ----
