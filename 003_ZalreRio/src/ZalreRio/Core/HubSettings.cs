@@ -160,6 +160,7 @@ namespace ZalreRio.Core
         }
         [JsonIgnore] public string ResolvedPagesPath => string.IsNullOrEmpty(SettingsPath) ? null : Path.Combine(Path.GetDirectoryName(SettingsPath), "pages");
         [JsonIgnore] public NativeQueueAuthority CastQueueAuthority { get; } = new NativeQueueAuthority();
+        [JsonIgnore] public NativeCastPreferredSpeaker PreferredSpeakerRuntime { get; set; }
 
         public static string PathFor(string storagePath) => Path.Combine(storagePath, FolderName, FileName);
 
