@@ -149,7 +149,7 @@ namespace MusicBeePlugin
             RefreshClients();
             ApplyTheme();
             Activated += (s, e) => ApplyTheme();
-            DpiChanged += (s, e) => BeginInvoke((Action)UpdateColumnSizes);
+            if (Type.GetType("Mono.Runtime") == null) HookDpiChanged(); void HookDpiChanged() => DpiChanged += (s, e) => BeginInvoke((Action)UpdateColumnSizes);
             ResumeLayout(true);
             _timer.Start();
         }
@@ -185,7 +185,7 @@ namespace MusicBeePlugin
             Location = new System.Drawing.Point(Math.Max(area.Left, Math.Min(Location.X, area.Right - Width)), Math.Max(area.Top, Math.Min(Location.Y, area.Bottom - Height)));
             UpdateColumnSizes();
             WrapConsoleLabels();
-            Log.Info("Client management opened at {Width}x{Height}, DPI {Dpi}", Width, Height, DeviceDpi);
+            Log.Info("Client management opened at {Width}x{Height}, DPI {Dpi}", Width, Height, (int)CreateGraphics().DpiX);
             _names.Start();
         }
 
@@ -358,7 +358,7 @@ namespace MusicBeePlugin
                     else Change("Ban", entry.Address, (settings, address) =>
                     {
                         settings.BannedPeers = (settings.BannedPeers ?? Array.Empty<string>()).Where(p => Canonical(p) != address).Concat(new[] { address }).ToArray();
-                        settings.ClientBans = ClientBanRules.Record(settings, address, "", ClientBanSource.ConsoleAdmin, DateTime.UtcNow);
+                        settings.ClientBans = ClientBanRules.Record(settings, address, "", ClientBanSource.ConsoleAdmin, DateTime.UtcNow, null);
                         ClientBanRules.Sync(settings, DateTime.UtcNow);
                     }); }
                     break;
@@ -426,7 +426,7 @@ namespace MusicBeePlugin
                 var entry = entries[traffic.Address];
                 var row = _top.Rows[i];
                 row.Tag = entry;
-                var cells = new object[] { i + 1, ClientName(entry), FormatBytes(traffic.BytesIn), FormatBytes(traffic.BytesOut), FormatBytes(traffic.TotalBytes) };
+                var cells = new object[] { i + 1, ClientName(entry), FormatBytes(traffic.BytesIn), FormatBytes(traffic.BytesOut), FormatBytes((double)traffic.TotalBytes) };
                 for (int c = 0; c < cells.Length; c++) if (!Equals(row.Cells[c].Value, cells[c])) row.Cells[c].Value = cells[c];
                 row.Cells["Client"].ToolTipText = entry.Address + " — " + Access(entry);
                 SetActions(row, entry);

@@ -33,6 +33,8 @@ namespace ZalreRio.Core
         // ---- Picking (GET/PUT /autoq/settings) ----
         /// <summary>How picks are made (the settings window's list; Weighted is its default).</summary>
         public AutoQPickMode PickMode { get; set; } = AutoQPickMode.Weighted;
+        public bool FreshStrict { get; set; }
+        public AutoHeartSettings AutoHeart { get; set; } = new AutoHeartSettings();
         public int QueueThreshold { get; set; } = 3;
         public int BatchSize { get; set; } = 5;
         public int VibeListSize { get; set; }

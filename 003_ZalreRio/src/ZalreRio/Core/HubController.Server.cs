@@ -6,6 +6,7 @@ namespace ZalreRio.Core
     public sealed partial class HubController
     {
         private RestServer _server;
+        public RestServer Server => _server;
 
         partial void StartServer()
         {

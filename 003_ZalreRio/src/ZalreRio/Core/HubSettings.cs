@@ -140,6 +140,9 @@ namespace ZalreRio.Core
         public bool RearmSleepTimerAfterStop { get; set; }
         public bool DebugMode { get; set; }
         public string LogLevel { get; set; } = "Debug";
+        public bool HideFooterLinks { get; set; }
+        public List<FooterLink> FooterLinks { get; set; }
+        public static List<FooterLink> GetDefaultFooterLinks() => new List<FooterLink> { new FooterLink { Label = "Dashboard", Url = "/dashboard" }, new FooterLink { Label = "Diagnostics", Url = "/diag" } };
 
         // ---- Runtime, not saved ----
         [JsonIgnore] public string SettingsPath { get; set; }
