@@ -56,6 +56,8 @@ namespace MusicBeeStandIn
                 foreach (string file in Directory.EnumerateFiles(libraryFolder, "*", SearchOption.AllDirectories)
                     .Where(f => AudioExtensions.Contains(Path.GetExtension(f).ToLowerInvariant())).OrderBy(f => f))
                     _library[Path.GetFullPath(file)] = ReadTrack(Path.GetFullPath(file));
+            if (!string.IsNullOrEmpty(libraryFolder))
+                _playlists.AddRange(Directory.EnumerateFiles(libraryFolder, "*.m3u*", SearchOption.AllDirectories).Select(Path.GetFullPath).OrderBy(f => f));
             _ticker = new System.Threading.Timer(_ => Tick(), null, 250, 250);
         }
 
@@ -537,6 +539,14 @@ namespace MusicBeeStandIn
             if (track == null) return null;
             return track.Properties.TryGetValue(type, out string value) ? value : "";
         }
+
+        // ---- playlists: the .m3u/.m3u8 files in the library folder ----
+
+        private readonly List<string> _playlists = new List<string>();
+        private int _playlistCursor;
+        public bool Playlist_QueryPlaylists() { lock (_gate) _playlistCursor = 0; return true; }
+        public string Playlist_QueryGetNextPlaylist() { lock (_gate) return _playlistCursor < _playlists.Count ? _playlists[_playlistCursor++] : null; }
+        public string Playlist_GetName(string url) { return Path.GetFileNameWithoutExtension(url); }
 
         // ---- settings and window ----
 

@@ -635,7 +635,7 @@ namespace MusicBeePlugin
             }
             var selected = _selectedAddress;
             _names.Observe(entries.Keys);
-            var firstVisible = _grid.FirstDisplayedScrollingRowIndex >= 0 ? (_grid.Rows[_grid.FirstDisplayedScrollingRowIndex].Tag as Entry)?.Address : null;
+            var firstVisible = _grid.FirstDisplayedScrollingRowIndex >= 0 && _grid.FirstDisplayedScrollingRowIndex < _grid.Rows.Count ? (_grid.Rows[_grid.FirstDisplayedScrollingRowIndex].Tag as Entry)?.Address : null;
             var horizontal = _grid.HorizontalScrollingOffset;
             _refreshing = true;
             try

@@ -69,7 +69,7 @@ namespace MusicBeePlugin
                     _playlists.Add(_mbApi.Playlist_GetName(url));
 
             Text = "ZalreRio Settings";
-            StartPosition = FormStartPosition.CenterParent;
+            StartPosition = FormStartPosition.CenterScreen;
             ShowInTaskbar = false;
             MinimizeBox = false;
             Font = new Font("Segoe UI", 9F);
