@@ -20,31 +20,31 @@ namespace MusicBeePlugin
             if (LiveAutoQ != null && LiveEstimation != null)
             {
             AddNum("Mood Match", "How much mood similarity counts in candidate scoring (0-1). Higher = picks hug the target mood tighter; lower = taste and variety matter more.", 0.0, 1.0, 0.01, 2,
-                () => LiveAutoQ.AutoMoodWeight, v => LiveAutoQ.AutoMoodWeight = v);
+                () => LiveAutoQ.MoodMatchWeight, v => LiveAutoQ.MoodMatchWeight = v);
             AddNum("Min Similarity", "Gate: a track must be at least this similar to a mood channel to count as matching it at all (0-1).", 0.0, 1.0, 0.01, 2,
-                () => LiveEstimation.MinSimilarity, v => LiveEstimation.MinSimilarity = v);
+                () => LiveEstimation.MoodMatchMinSimilarity, v => LiveEstimation.MoodMatchMinSimilarity = v);
             AddNum("Combo Min Score", "How close (relative to the best match) a second mood must score to join a combo label like Drive + Upbeat (0-1).", 0.0, 1.0, 0.01, 2,
-                () => LiveEstimation.ComboMinScore, v => LiveEstimation.ComboMinScore = v);
+                () => LiveEstimation.MoodComboMinScore, v => LiveEstimation.MoodComboMinScore = v);
             AddNum("Combo Max", "Most mood labels a track can carry in a combo classification (1 = single mood only).", 1, 5, 1, 0,
-                () => LiveEstimation.ComboMax, v => LiveEstimation.ComboMax = (int)v);
+                () => LiveEstimation.MoodComboMaxResults, v => LiveEstimation.MoodComboMaxResults = (int)v);
             AddNum("Conf: mood data", "Base confidence when the track has real audio-analysis features from a library scan - the best case.", 0.0, 1.0, 0.01, 2,
-                () => LiveEstimation.ConfidenceBase, v => LiveEstimation.ConfidenceBase = v);
+                () => LiveEstimation.ConfidenceEssentiaBase, v => LiveEstimation.ConfidenceEssentiaBase = v);
             AddNum("Conf: Fallback+Genre", "Base confidence when there is no scan data but the genre matched a genre-defaults entry.", 0.0, 1.0, 0.01, 2,
                 () => LiveEstimation.ConfidenceFallbackGenre, v => LiveEstimation.ConfidenceFallbackGenre = v);
             AddNum("Conf: Fallback Only", "Base confidence when there is no scan data AND no genre match - the track sits at neutral mood.", 0.0, 1.0, 0.01, 2,
-                () => LiveEstimation.ConfidenceFallbackOnly, v => LiveEstimation.ConfidenceFallbackOnly = v);
+                () => LiveEstimation.ConfidenceFallbackNone, v => LiveEstimation.ConfidenceFallbackNone = v);
             AddNum("Conf: Min for Tag", "Below this confidence the mood label is NOT written to the tag field during retag - uncertain guesses stay out of your files.", 0.0, 1.0, 0.01, 2,
-                () => LiveEstimation.MinConfidenceForTag, v => LiveEstimation.MinConfidenceForTag = v);
+                () => LiveEstimation.ConfidenceMinForTag, v => LiveEstimation.ConfidenceMinForTag = v);
             AddNum("Reaction Decay", "How fast a reaction's boost fades over time (lambda). Higher = reactions wear off sooner; lower = old reactions keep steering picks.", 0.01, 1.0, 0.01, 2,
-                () => LiveAutoQ.ReactionDecay, v => LiveAutoQ.ReactionDecay = v);
+                () => LiveAutoQ.RecencyDecayLambda, v => LiveAutoQ.RecencyDecayLambda = v);
             AddNum("Penalty Decay", "How fast the recently-played penalty fades (mu). Higher = tracks become eligible again sooner.", 0.001, 1.0, 0.001, 3,
-                () => LiveAutoQ.PenaltyDecay, v => LiveAutoQ.PenaltyDecay = v);
+                () => LiveAutoQ.RecencyPenaltyDecay, v => LiveAutoQ.RecencyPenaltyDecay = v);
             AddNum("Min Replay (min)", "Minimum minutes before the same track can be picked again (0 = off). Same setting as the web console's Behavior slider.", 0, 120, 1, 0,
-                () => LiveAutoQ.MinReplayMinutes, v => LiveAutoQ.MinReplayMinutes = v);
+                () => LiveAutoQ.MinReplayMinutes, v => LiveAutoQ.MinReplayMinutes = (int)v);
             AddNum("Min Entropy", "Session-variety floor (0-5). When recent picks get too same-y (below this), diversity boosting kicks in.", 0.0, 5.0, 0.1, 1,
-                () => LiveAutoQ.MinEntropy, v => LiveAutoQ.MinEntropy = v);
+                () => LiveAutoQ.MinSessionEntropy, v => LiveAutoQ.MinSessionEntropy = v);
             AddNum("Diversity Window", "How many recently played tracks count when measuring variety and repeat penalties.", 1, 50, 1, 0,
-                () => LiveAutoQ.DiversityWindow, v => LiveAutoQ.DiversityWindow = (int)v);
+                () => LiveAutoQ.DiversityWindowSize, v => LiveAutoQ.DiversityWindowSize = (int)v);
             AddNum("Genre Quota", "Max consecutive same-genre picks (0 = off). Suspended per-run on genre-free stations and seeded starts.", 0, 20, 1, 0,
                 () => LiveAutoQ.GenreQuota, v => LiveAutoQ.GenreQuota = (int)v);
             AddNum("Queue Threshold", "Fill the queue when fewer than this many tracks are queued ahead; also the fallback seed window - a seeded start seeds from the track playing now, and from this many queued-ahead tracks only when nothing is playing.", 1, 20, 1, 0,
@@ -54,23 +54,23 @@ namespace MusicBeePlugin
             AddNum("Artist Quota", "Max tracks from the same artist per fill batch (0 = off).", 0, 10, 1, 0,
                 () => LiveAutoQ.ArtistQuota, v => LiveAutoQ.ArtistQuota = (int)v);
             AddNum("Reach (funnel width)", "How wide the candidate pool is drawn around the run center (0-1). Higher = looser, more variety; lower = tighter, hugs the mood.", 0.0, 1.0, 0.01, 2,
-                () => LiveAutoQ.Reach, v => LiveAutoQ.Reach = v);
+                () => LiveAutoQ.FunnelReach01, v => LiveAutoQ.FunnelReach01 = v);
             AddNum("Continuity (flow from last)", "How hard each pick flows from the previous track - harmonic key, tempo, timbre (0-1). Higher = tighter DJ-style mixing; lower = free to roam.", 0.0, 1.0, 0.01, 2,
-                () => LiveAutoQ.Continuity, v => LiveAutoQ.Continuity = v);
+                () => LiveAutoQ.GlideTightness, v => LiveAutoQ.GlideTightness = v);
             AddNum("Slide Every (0 = off)", "Every Nth pick deliberately steps outside the neighbourhood, so a run does not close in on itself. 0 disables the slide.", 0, 50, 1, 0,
-                () => LiveAutoQ.SlideInterval, v => LiveAutoQ.SlideInterval = (int)v);
+                () => LiveAutoQ.SlideEvery, v => LiveAutoQ.SlideEvery = (int)v);
             AddNum("Slide Reach", "How far that slide pick jumps from the previous track in mood/tempo space (0-1). Higher = a bigger jolt.", 0.0, 1.0, 0.01, 2,
-                () => LiveAutoQ.SlideStep, v => LiveAutoQ.SlideStep = v);
+                () => LiveAutoQ.SlideReach, v => LiveAutoQ.SlideReach = v);
             AddNum("Max Track Length (s, 0 = off)", "Keep tracks longer than this out of the auto-pick pool - DJ sets, sleep pieces, hour-long live recordings. 0 = no limit. Tracks you queue yourself are unaffected.", 0, 3600, 30, 0,
-                () => LiveAutoQ.MaxTrackSeconds, v => LiveAutoQ.MaxTrackSeconds = (int)v);
+                () => LiveAutoQ.MaxTrackLengthSeconds, v => LiveAutoQ.MaxTrackLengthSeconds = (int)v);
             builder.AddCheck("Exclude speech tracks", "Keep tracks truedat judged to be speech (podcasts, interviews, spoken word) out of the auto-pick pool. Tracks you queue yourself, journey waypoints and station seeds are unaffected.",
-                () => LiveAutoQ.AutoQExcludeSpeech, v => LiveAutoQ.AutoQExcludeSpeech = v);
+                () => LiveAutoQ.ExcludeSpeechTracks, v => LiveAutoQ.ExcludeSpeechTracks = v);
             builder.AddCheck("Play rated tracks at their rating", "A track you rated on the annotation page plays at your rating; the model only fills in unrated tracks, and that rating is the point AutoQ matches, picks and maps the track by. Off: every track plays at the model's number. Ratings are kept, not applied.",
-                () => LiveAutoQ.UseUserRating, v => LiveAutoQ.UseUserRating = v);
+                () => LiveAutoQ.ServeRatedTracks, v => LiveAutoQ.ServeRatedTracks = v);
             builder.AddCheck("Edge transitions", "Order each fill tail-to-head from truedat's edge file (the outgoing track's last 30 s against each candidate's first 30 s). Off = the whole-track point everywhere. Needs mbxedges.v1.json beside the catalog.",
-                () => LiveAutoQ.ContinuityUseEdge, v => LiveAutoQ.ContinuityUseEdge = v);
+                () => !LiveAutoQ.DisableEdgeTransitions, v => LiveAutoQ.DisableEdgeTransitions = !v);
             builder.AddChoice("Edge key", "strict = the edge key replaces the whole-track key at the join; blended = the harmonic term averages the edge pair and the whole-track pair.", new[] { "Strict", "Blended" }, new[] { "strict", "blended" },
-                () => LiveAutoQ.ContinuityEdgeKeyMode, v => LiveAutoQ.ContinuityEdgeKeyMode = v);
+                () => LiveAutoQ.EdgeKeyMode, v => LiveAutoQ.EdgeKeyMode = v);
             }
             return builder.Group;
         }
