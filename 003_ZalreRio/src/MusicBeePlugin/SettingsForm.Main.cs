@@ -76,8 +76,9 @@ namespace MusicBeePlugin
             ClientSize = new Size(S(720), S(760));
             SuspendLayout();
             _charmTabs = new SettingsTabControl { Dock = DockStyle.Fill };
+            _charmTabs.SetPalette(BackColor, ForeColor, SystemColors.Window, SystemColors.Highlight);
             _charmTabs.TabPages.Add(Page("General", BuildShuffleGroup(), BuildAutoQGroup(), BuildMaintenanceGroup()));
-            _charmTabs.TabPages.Add(Page("Network && API", BuildNetworkGroup(), CreateApiSettingsGroup(), BuildApiKeysGroup(), BuildFooterLinksGroup()));
+            _charmTabs.TabPages.Add(Page("Network and API", BuildNetworkGroup(), CreateApiSettingsGroup(), BuildApiKeysGroup(), BuildFooterLinksGroup()));
             AddCharmTabs(_charmTabs);
             var bottom = new Panel { Dock = DockStyle.Bottom, Height = S(76), Padding = new Padding(S(8), 0, S(8), 0) };
             bottom.Controls.Add(BuildBottomPanel());
@@ -96,7 +97,7 @@ namespace MusicBeePlugin
                 if (group is GroupBox box) { box.AutoSize = true; box.AutoSizeMode = AutoSizeMode.GrowAndShrink; box.MinimumSize = new Size(S(660), 0); }
                 stack.Controls.Add(group);
             }
-            var page = new TabPage(title.Replace("&&", "&"));
+            var page = new TabPage(title);
             page.Controls.Add(stack);
             return page;
         }
@@ -104,7 +105,7 @@ namespace MusicBeePlugin
         private GroupBox BuildNetworkGroup()
         {
             var group = new GroupBox { Text = "Network", Padding = new Padding(10, 4, 10, 6) };
-            var row = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = true };
+            var row = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Top, WrapContents = true };
             _restPortNumeric = new NumericUpDown { Minimum = 1024, Maximum = 65535, Value = Math.Max(1024, Math.Min(65535, _settings.RestPort)), Width = S(80) };
             _remoteAppEnabledCheckBox = new CheckBox { Text = "Remote app (RDP) enabled", Checked = _settings.RemoteAppEnabled, AutoSize = true, Margin = new Padding(S(12), 3, 0, 0) };
             var script = new Button { Text = "Firewall script…", AutoSize = true, Margin = new Padding(S(12), 0, 0, 0) };
@@ -119,7 +120,7 @@ namespace MusicBeePlugin
         private GroupBox BuildApiKeysGroup()
         {
             var group = new GroupBox { Text = "API keys", Padding = new Padding(10, 4, 10, 6) };
-            var row = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill };
+            var row = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Top };
             var list = new ListBox { Width = S(360), Height = S(70) };
             var add = new Button { Text = "New key…", AutoSize = true };
             var revoke = new Button { Text = "Revoke", AutoSize = true };
@@ -154,7 +155,7 @@ namespace MusicBeePlugin
         private GroupBox BuildFooterLinksGroup()
         {
             var group = new GroupBox { Text = "Dashboard footer links", Padding = new Padding(10, 4, 10, 6) };
-            var row = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill };
+            var row = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Top };
             _hideFooterLinksCheckBox = new CheckBox { Text = "Hide footer links", Checked = _settings.HideFooterLinks, AutoSize = true };
             _hideFooterLinksCheckBox.CheckedChanged += OnHideFooterLinksChanged;
             _footerLinksListBox = new CheckedListBox { Width = S(360), Height = S(90), CheckOnClick = true };
