@@ -149,7 +149,7 @@ namespace MusicBeePlugin
             RefreshClients();
             ApplyTheme();
             Activated += (s, e) => ApplyTheme();
-            DpiChanged += (s, e) => BeginInvoke((Action)UpdateColumnSizes);
+            if (Type.GetType("Mono.Runtime") == null) HookDpiChanged(); void HookDpiChanged() => DpiChanged += (s, e) => BeginInvoke((Action)UpdateColumnSizes);
             ResumeLayout(true);
             _timer.Start();
         }
@@ -185,7 +185,7 @@ namespace MusicBeePlugin
             Location = new System.Drawing.Point(Math.Max(area.Left, Math.Min(Location.X, area.Right - Width)), Math.Max(area.Top, Math.Min(Location.Y, area.Bottom - Height)));
             UpdateColumnSizes();
             WrapConsoleLabels();
-            Log.Info("Client management opened at {Width}x{Height}, DPI {Dpi}", Width, Height, DeviceDpi);
+            Log.Info("Client management opened at {Width}x{Height}, DPI {Dpi}", Width, Height, (int)CreateGraphics().DpiX);
             _names.Start();
         }
 
@@ -358,7 +358,7 @@ namespace MusicBeePlugin
                     else Change("Ban", entry.Address, (settings, address) =>
                     {
                         settings.BannedPeers = (settings.BannedPeers ?? Array.Empty<string>()).Where(p => Canonical(p) != address).Concat(new[] { address }).ToArray();
-                        settings.ClientBans = ClientBanRules.Record(settings, address, "", ClientBanSource.ConsoleAdmin, DateTime.UtcNow);
+                        settings.ClientBans = ClientBanRules.Record(settings, address, "", ClientBanSource.ConsoleAdmin, DateTime.UtcNow, null);
                         ClientBanRules.Sync(settings, DateTime.UtcNow);
                     }); }
                     break;
@@ -635,7 +635,7 @@ namespace MusicBeePlugin
             }
             var selected = _selectedAddress;
             _names.Observe(entries.Keys);
-            var firstVisible = _grid.FirstDisplayedScrollingRowIndex >= 0 ? (_grid.Rows[_grid.FirstDisplayedScrollingRowIndex].Tag as Entry)?.Address : null;
+            var firstVisible = _grid.FirstDisplayedScrollingRowIndex >= 0 && _grid.FirstDisplayedScrollingRowIndex < _grid.Rows.Count ? (_grid.Rows[_grid.FirstDisplayedScrollingRowIndex].Tag as Entry)?.Address : null;
             var horizontal = _grid.HorizontalScrollingOffset;
             _refreshing = true;
             try

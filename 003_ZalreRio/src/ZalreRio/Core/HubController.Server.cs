@@ -6,6 +6,7 @@ namespace ZalreRio.Core
     public sealed partial class HubController
     {
         private RestServer _server;
+        public RestServer Server => _server;
 
         /// <summary>The plugin's Settings window opener (it posts to MusicBee's UI thread), for POST /system/open-settings.</summary>
         public System.Action OpenSettings { get; set; }
