@@ -14,7 +14,7 @@ namespace ZalreRio.Core
         Changed,
         Superseded,
         Applied,
-        Confirmed,
+        Confirmed = Applied, // NativeQueueTransaction writes Confirmed, QueueHandlers reads Applied
         Divergent
     }
 
