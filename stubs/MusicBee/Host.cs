@@ -352,6 +352,12 @@ namespace MusicBeeStandIn
         public string NowPlaying_GetFileTag(string field) { return Library_GetFileTag(Player_GetFileUrl(), field); }
         public string NowPlaying_GetFileProperty(string type) { return Library_GetFileProperty(Player_GetFileUrl(), type); }
         public bool NowPlaying_GetFileTags(string[] fields, out string[] results) { return Library_GetFileTags(Player_GetFileUrl(), fields, out results); }
+        // MusicBee gives the playing file's picture as base64 text, or null when it has none.
+        public string NowPlaying_GetArtwork()
+        {
+            return Library_GetArtworkEx(Player_GetFileUrl(), 0, true, out int _, out string _, out byte[] data) && data != null
+                ? Convert.ToBase64String(data) : null;
+        }
 
         public int NowPlayingList_GetCurrentIndex() { lock (_gate) return _current; }
 
