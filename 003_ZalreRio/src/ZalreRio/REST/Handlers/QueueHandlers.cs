@@ -37,6 +37,7 @@ namespace ZalreRio.REST.Handlers
             _cueResolver = cueResolver;
             _projectionSettings = settings;
             _projectionNonces = projectionNonces;
+            _identityEpoch = Guid.NewGuid().ToString("N");
         }
         internal const string PlayView = "play";
         internal Func<string, byte[]> ProjectionSecretSource { get; set; }
