@@ -29,13 +29,16 @@ public class QueueRoutesTests
         api.Setup(a => a.Library_GetFileTag(It.IsAny<string>(), MetaDataType.TrackTitle))
             .Returns<string, MetaDataType>((url, _) => titles.TryGetValue(url, out var t) ? t : "");
         api.Setup(a => a.NowPlayingList_QueueFilesLast(It.IsAny<string[]>())).Returns<string[]>(u => { queue.AddRange(u); return true; });
+        api.Setup(a => a.NowPlayingList_QueueFilesNext(It.IsAny<string[]>())).Returns<string[]>(u => { queue.InsertRange(1, u); return true; });
+        api.Setup(a => a.NowPlayingList_RemoveAt(It.IsAny<int>())).Returns<int>(i => { queue.RemoveAt(i); return true; });
+        api.Setup(a => a.NowPlayingList_GetFileTag(It.IsAny<int>(), MetaDataType.TrackNo)).Returns("");
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         var settings = new HubSettings { RestPort = port, HubId = Guid.NewGuid().ToString("N") };
         configure?.Invoke(settings);
-        var server = new RestServer(settings, api.Object);
+        var server = new RestServer(settings, api.Object, new SynchronizationContext());
         server.Start();
         return (server, queue, api);
     }
@@ -84,5 +87,31 @@ public class QueueRoutesTests
         Assert.Single(queue);
         api.Verify(a => a.NowPlayingList_QueueLast(It.IsAny<string>()), Times.Never);
         roApi.Verify(a => a.NowPlayingList_QueueLast(It.IsAny<string>()), Times.Never);
+    }
+
+    static string Observation(RestServer server) => Send(server, HttpMethod.Get, "/api/v1/queue?view=play&identity=complete")
+        .Body.GetProperty("data").GetProperty("identity").GetProperty("observation").GetString();
+
+    [Fact]
+    public void ProjectionEditsOnlyTheObservedQueueAndRequeuesRowsMovedAfterThePlayingRow()
+    {
+        var (server, queue, api) = Start();
+        using (server)
+        {
+            queue.AddRange(new[] { "C:\\m\\b.mp3", "C:\\m\\c.mp3" });
+            string seen = Observation(server);
+            var move = Send(server, HttpMethod.Post, "/api/v1/queue/projection",
+                "{\"operation\":\"move\",\"expectedObservation\":\"" + seen + "\",\"indices\":[2],\"beforeIndex\":1}");
+            Assert.Equal("applied", move.Body.GetProperty("data").GetProperty("outcome").GetString());
+            Assert.Equal(new[] { "C:\\m\\a.mp3", "C:\\m\\c.mp3", "C:\\m\\b.mp3" }, queue);
+            api.Verify(a => a.NowPlayingList_MoveFiles(It.IsAny<int[]>(), It.IsAny<int>()), Times.Never);
+            var stale = Send(server, HttpMethod.Post, "/api/v1/queue/projection",
+                "{\"operation\":\"remove\",\"expectedObservation\":\"" + seen + "\",\"index\":1}");
+            Assert.Equal(409, stale.Status);
+            var remove = Send(server, HttpMethod.Post, "/api/v1/queue/projection",
+                "{\"operation\":\"remove\",\"expectedObservation\":\"" + Observation(server) + "\",\"index\":1}");
+            Assert.Equal(2, remove.Body.GetProperty("data").GetProperty("total").GetInt32());
+            Assert.Equal(new[] { "C:\\m\\a.mp3", "C:\\m\\b.mp3" }, queue);
+        }
     }
 }
