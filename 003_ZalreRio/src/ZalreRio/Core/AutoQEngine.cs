@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using PRIVIVIK;
+using ZalreRio.Core.Edges;
 using ZalreRio.Core.Observability;
 using ZalreRio.Core.Stations;
 
@@ -42,6 +43,9 @@ namespace ZalreRio.Core
         private string _lastNowPlaying;
         private readonly StationStore _stations;
         private readonly MoodTagger _tagger;
+        private readonly EdgeStore _edges;
+        private readonly List<ReactionEntry> _reactions = new List<ReactionEntry>();
+        private readonly Dictionary<string, double> _influence = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>What a /send came to (SendDispatcher); ErrorCode set means refused.</summary>
         public sealed class SendOutcome
@@ -66,6 +70,7 @@ namespace ZalreRio.Core
             _stations = new StationStore(dataFolder);
             MoodCache = new MoodCache(moodsPath ?? _hub.ResolveMoodsPath(dataFolder));
             MoodCache.Load();
+            _edges = new EdgeStore(() => MoodCache.CatalogPath, () => MoodCache.CatalogGeneration);
             _tagger = new MoodTagger(api, Settings, _hub, MoodCache, new MoodComputer(), TopMatches);
             ApplyTuningToActiveRun();
         }
@@ -455,6 +460,7 @@ namespace ZalreRio.Core
                 s = 100 * (1 - Math.Min(1, Math.Sqrt(dv * dv + da * da) / Math.Sqrt(2)));
             }
             if (Radio.BoostedUrls.Contains(url)) s += 25;
+            s += InfluenceOf("artist:" + _api.Library_GetFileTag(url, MetaDataType.Artist)) + InfluenceOf("genre:" + e.Genre);
             return s;
         }
 
@@ -644,5 +650,220 @@ namespace ZalreRio.Core
                 ["bpm"] = e.Bpm, ["key"] = e.Key, ["mode"] = e.Mode, ["camelot"] = e.CamelotCode, ["fullData"] = e.HasRawFeatures
             };
         }
-    }
+    
+        // ---- reactions ----
+
+        private double InfluenceOf(string key) { lock (_influence) return _influence.TryGetValue(key, out var v) ? v : 0; }
+
+        /// <summary>Records a guest's reaction to a track; a ban reaction bans the track.</summary>
+        public void OnReaction(string url, ReactionType type, string nickname)
+        {
+            lock (_reactions) _reactions.Add(new ReactionEntry { TrackUrl = url, Type = type, Nickname = nickname, Timestamp = DateTime.UtcNow });
+            if (type == ReactionType.Ban) Bans.Ban(url, BanSource.User, "reaction from " + nickname);
+        }
+
+        /// <summary>Moves the reacted track's artist and genre by the reaction's score, signed into the positive or negative influence weights.</summary>
+        public void AddReactionInfluence(ReactionType type, string artist, string genre)
+        {
+            var r = Settings.ReactionScores ?? new ReactionScores();
+            var inf = Settings.InfluenceScores ?? new InfluenceScores();
+            int score = type == ReactionType.Fire ? r.Fire : type == ReactionType.Heart ? r.Heart : type == ReactionType.Like ? r.Like : type == ReactionType.Dislike ? r.Dislike : r.Ban;
+            lock (_influence)
+            {
+                if (!string.IsNullOrEmpty(artist)) _influence["artist:" + artist] = InfluenceOf("artist:" + artist) + Math.Sign(score) * (score > 0 ? inf.PositiveArtist : -inf.NegativeArtist);
+                if (!string.IsNullOrEmpty(genre)) _influence["genre:" + genre] = InfluenceOf("genre:" + genre) + Math.Sign(score) * (score > 0 ? inf.PositiveGenre : -inf.NegativeGenre);
+            }
+        }
+
+        /// <summary>The newest reactions first, for one track when trackUrl is given.</summary>
+        public ReactionEntry[] GetReactions(string trackUrl, int limit)
+        {
+            lock (_reactions)
+                return _reactions.Where(r => string.IsNullOrEmpty(trackUrl) || PathComparer.Instance.Equals(r.TrackUrl, trackUrl))
+                    .OrderByDescending(r => r.Timestamp).Take(limit).ToArray();
+        }
+
+        public int TotalReactionCount { get { lock (_reactions) return _reactions.Count; } }
+
+        /// <summary>Per-nickname reaction counts.</summary>
+        public Dictionary<string, GuestStats> GetGuestStats()
+        {
+            var stats = new Dictionary<string, GuestStats>(StringComparer.OrdinalIgnoreCase);
+            lock (_reactions)
+                foreach (var r in _reactions)
+                {
+                    var key = r.Nickname ?? "";
+                    if (!stats.TryGetValue(key, out var g)) stats[key] = g = new GuestStats { Nickname = r.Nickname };
+                    g.TotalReactions++;
+                    if (r.Type == ReactionType.Fire) g.FireCount++;
+                    else if (r.Type == ReactionType.Heart) g.HeartCount++;
+                    else if (r.Type == ReactionType.Like) g.LikeCount++;
+                    else if (r.Type == ReactionType.Dislike) g.DislikeCount++;
+                    else g.BanCount++;
+                }
+            return stats;
+        }
+
+        /// <summary>The most reacted-to tracks.</summary>
+        public List<(string Url, int Count)> GetTopTracks(int limit)
+        {
+            lock (_reactions)
+                return _reactions.GroupBy(r => r.TrackUrl, PathComparer.Instance).Select(g => (Url: g.Key, Count: g.Count()))
+                    .OrderByDescending(t => t.Count).Take(limit).ToList();
+        }
+
+        // ---- taste, similar, seeds, connect ----
+
+        public sealed class TasteWeight { public string Name; public double Weight; }
+        public sealed class TasteSummary
+        {
+            public List<TasteWeight> TopGenres, TopArtists;
+            public string BpmRange, Mood;
+            public double MoodConfidence;
+            public int InfluenceCount, ReactionCount;
+        }
+        public sealed class TasteTrack { public string Url, Title, Artist, Genre; public double Score; public List<string> Reasons; }
+        public sealed class TasteGroup { public string Label, Reason; public int Count; public List<TasteTrack> Tracks; }
+        public sealed class SimilarTrack { public string Url, Title, Artist, Genre; public double Similarity, Distance; public List<string> Reasons; }
+
+        /// <summary>What AutoQ currently favours (influences, reactions, run mood) and its best candidates grouped by artist or genre.</summary>
+        public (TasteSummary, List<TasteGroup>, int) GetTasteExplorer(int limit, string groupBy)
+        {
+            List<KeyValuePair<string, double>> inf;
+            lock (_influence) inf = _influence.Where(kv => kv.Value > 0).OrderByDescending(kv => kv.Value).ToList();
+            var top = GetVibeList(limit);
+            var center = RunCenter();
+            var bpms = top.Select(t => MoodCache.LookupMoodCache(t.Url)?.Bpm).Where(b => b > 0).Select(b => b.Value).ToList();
+            var match = center.HasValue ? GetMoodChannels().OrderByDescending(c => Similarity(center.Value, c)).FirstOrDefault() : null;
+            var summary = new TasteSummary
+            {
+                TopGenres = inf.Where(kv => kv.Key.StartsWith("genre:")).Take(5).Select(kv => new TasteWeight { Name = kv.Key.Substring(6), Weight = kv.Value }).ToList(),
+                TopArtists = inf.Where(kv => kv.Key.StartsWith("artist:")).Take(5).Select(kv => new TasteWeight { Name = kv.Key.Substring(7), Weight = kv.Value }).ToList(),
+                BpmRange = bpms.Count == 0 ? null : string.Format(CultureInfo.InvariantCulture, "{0:0}-{1:0}", bpms.Min(), bpms.Max()),
+                Mood = match?.Name,
+                MoodConfidence = match == null ? 0 : Math.Round(Similarity(center.Value, match), 2),
+                InfluenceCount = inf.Count,
+                ReactionCount = TotalReactionCount
+            };
+            if (groupBy == "auto") groupBy = top.Select(t => t.Artist).Distinct().Count() * 2 < top.Count ? "artist" : "genre";
+            Func<ScoredTrack, string> key = groupBy == "artist" ? t => t.Artist ?? "" : groupBy == "genre" ? (Func<ScoredTrack, string>)(t => t.Genre ?? "") : t => "";
+            var groups = top.GroupBy(key).Select(g => new TasteGroup
+            {
+                Label = groupBy == "none" ? "all" : g.Key,
+                Reason = groupBy == "none" ? "best candidates" : "same " + groupBy,
+                Count = g.Count(),
+                Tracks = g.Select(t => new TasteTrack { Url = t.Url, Title = t.Title, Artist = t.Artist, Genre = t.Genre, Score = Math.Round(t.Score, 2), Reasons = Reasons(t) }).ToList()
+            }).ToList();
+            return (summary, groups, groups.Count);
+        }
+
+        private List<string> Reasons(ScoredTrack t)
+        {
+            var r = new List<string>();
+            if (Radio.BoostedUrls.Contains(t.Url)) r.Add("station favourite");
+            if (InfluenceOf("artist:" + t.Artist) > 0) r.Add("liked artist");
+            if (InfluenceOf("genre:" + t.Genre) > 0) r.Add("liked genre");
+            if (t.Point.HasData && RunCenter().HasValue) r.Add("near the run's mood");
+            return r;
+        }
+
+        /// <summary>The cached tracks nearest a track on the mood plane (and BPM), within radius (percent of the plane's diagonal) when given.</summary>
+        public (ScoredTrack, List<SimilarTrack>) GetSimilarTracks(string url, int limit, double? radius)
+        {
+            var src = new ScoredTrack { Url = url, Title = _api.Library_GetFileTag(url, MetaDataType.TrackTitle), Artist = _api.Library_GetFileTag(url, MetaDataType.Artist),
+                Genre = _api.Library_GetFileTag(url, MetaDataType.Genre), Point = PointOf(MoodCache.LookupMoodCache(url)) };
+            var list = new List<SimilarTrack>();
+            if (!src.Point.HasData) return (src, list);
+            foreach (var kv in MoodCache.GetSnapshot())
+            {
+                if (PathComparer.Instance.Equals(kv.Key, url) || Bans.IsBanned(kv.Key)) continue;
+                var p = PointOf(kv.Value);
+                if (!p.HasData) continue;
+                double dv = p.Valence - src.Point.Valence, da = p.Arousal - src.Point.Arousal, db = p.BpmNorm - src.Point.BpmNorm;
+                double dist = 100 * Math.Sqrt(dv * dv + da * da + db * db) / Math.Sqrt(3);
+                if (radius.HasValue && dist > radius.Value) continue;
+                var reasons = new List<string> { "close mood" };
+                if (Math.Abs(db) < 0.05) reasons.Add("similar tempo");
+                if (p.CamelotCode != null && p.CamelotCode == src.Point.CamelotCode) reasons.Add("same key");
+                if (string.Equals(kv.Value.Genre, src.Genre, StringComparison.OrdinalIgnoreCase)) reasons.Add("same genre");
+                list.Add(new SimilarTrack { Url = kv.Key, Genre = kv.Value.Genre, Distance = Math.Round(dist, 2), Similarity = Math.Round(100 - dist, 2), Reasons = reasons });
+            }
+            list = list.OrderBy(t => t.Distance).Take(limit).ToList();
+            foreach (var t in list) { t.Title = _api.Library_GetFileTag(t.Url, MetaDataType.TrackTitle); t.Artist = _api.Library_GetFileTag(t.Url, MetaDataType.Artist); }
+            return (src, list);
+        }
+
+        /// <summary>A mix of count tracks around 1-3 seed tracks: the seeds' mood centre, ordered by the flow.</summary>
+        public List<ScoredTrack> GenerateFromSeeds(List<string> seedUrls, FlowState flow, int count, int? targetMinutes, IReadOnlyCollection<string> exclude)
+        {
+            var centre = ComputeCentroid(seedUrls);
+            var seeds = new HashSet<string>(seedUrls, PathComparer.Instance);
+            var pool = Candidates(null).Where(t => t.Point.HasData && !seeds.Contains(t.Url) && (exclude == null || !exclude.Contains(t.Url))).ToList();
+            if (!centre.HasValue || pool.Count == 0) return new List<ScoredTrack>();
+            foreach (var t in pool) t.Score = Score(MoodCache.LookupMoodCache(t.Url), t.Url, centre);
+            var quota = new SelectionQuotaState(Settings.ArtistQuota, Settings.GenreQuota);
+            var policy = new PfsSelectionPolicy<ScoredTrack> { CanTake = quota.Allows, OnTake = quota.Take, RankWithinKey = t => t.Score };
+            var mix = PfsOrderer.Select(pool, count, t => t.Point, centre.Value, flow ?? Radio.Flow, 0, PointOf(MoodCache.LookupMoodCache(seedUrls.Last())), policy);
+            return targetMinutes > 0
+                ? QueueConnect.TakeUntilBudget(mix, t => (int)Seconds(_api.Library_GetFileProperty(t.Url, FilePropertyType.Duration)), targetMinutes.Value * 60)
+                : mix;
+        }
+
+        public sealed class ConnectOutcome { public string ErrorCode, ErrorMessage, FlowName; public int Replaced; public List<ScoredTrack> Tracks = new List<ScoredTrack>(); }
+
+        /// <summary>Queue Connect: the 2-3 tracks queued next become the journey's waypoints and the journey replaces them.</summary>
+        public ConnectOutcome ConnectFromQueue(FlowState flow, int? count, int? targetMinutes)
+        {
+            var ahead = GetQueueAheadUrls(4);
+            var shape = QueueConnect.ShapeError(ahead.Count);
+            if (shape != null) return new ConnectOutcome { ErrorCode = "QUEUE_SHAPE", ErrorMessage = shape };
+            var journey = GenerateJourney(ahead, flow, count ?? 25, targetMinutes);
+            if (journey.Count == 0) return new ConnectOutcome { ErrorCode = "NO_MOOD_DATA", ErrorMessage = "The queued tracks have no mood data to connect" };
+            var urls = new List<string> { ahead[0] };
+            foreach (var t in journey) urls.Add(t.Url);
+            if (!PathComparer.Instance.Equals(urls.Last(), ahead.Last())) urls.Add(ahead.Last());
+            var outcome = SpliceQueueAhead(urls, true);
+            if (outcome.ErrorCode != null) return new ConnectOutcome { ErrorCode = outcome.ErrorCode, ErrorMessage = outcome.ErrorMessage };
+            return new ConnectOutcome { Tracks = journey, Replaced = ahead.Count, FlowName = (flow ?? Radio.Flow).Name };
+        }
+
+        /// <summary>The genre weight profiles used when the estimation settings give none: MoodComputer applies no per-genre profile by default.</summary>
+        public static Dictionary<string, GenreWeightProfile> GetDefaultGenreProfiles() => new Dictionary<string, GenreWeightProfile>();
+
+        /// <summary>The channel set changed: the mood target is looked up again by name.</summary>
+        public void OnChannelsChanged()
+        {
+            if (TargetMood != null) TargetMood = GetMoodChannels().FirstOrDefault(c => string.Equals(c.Name, TargetMood.Name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        internal IReadOnlyDictionary<string, MoodCacheEntry> SnapshotMoodEntries() => MoodCache.GetSnapshot();
+
+        /// <summary>The mood row of the cached track whose audio hash matches.</summary>
+        public Dictionary<string, object> GetTrackMoodDataByHash(string hash)
+        {
+            var hit = MoodCache.GetSnapshot().FirstOrDefault(kv => string.Equals(kv.Value.AudioStreamSha256, hash, StringComparison.OrdinalIgnoreCase));
+            if (hit.Key == null) return null;
+            var data = GetTrackMoodData(hit.Key);
+            data["url"] = hit.Key;
+            return data;
+        }
+
+        // ---- edges and load diagnostics ----
+
+        public EdgeCoverage EdgeCoverage() => _edges.Coverage();
+        public bool EdgeTransitionsActive => !Settings.DisableEdgeTransitions && _edges.ServingState == EdgeLookup.Ready;
+
+        public EdgeSegmentsView EdgeSegmentsFor(string url)
+        {
+            var lookup = _edges.TryGet(MoodCache.LookupMoodCache(url)?.AudioStreamSha256, out var row);
+            return EdgeSegments.From(lookup, row, EdgeTransitionsActive);
+        }
+
+        // The cache reads only the JSON catalog: no sidecar or store load has been made, so these stay unknown.
+        public long? LastSidecarLoadMs => null;
+        public int? LastSidecarLoadCount => null;
+        public long? LastStoreLoadMs => null;
+        public int? LastStoreLoadCount => null;
+        public (int? version, string status) SidecarVerdict => (null, null);
+}
 }

@@ -48,6 +48,14 @@ namespace ZalreRio.Core
         public long? LastJsonLoadMs { get; private set; }
         public int? LastJsonLoadCount { get; private set; }
         public bool Loaded { get; private set; }
+        public StoreState? LastStoreState { get; private set; }
+        public int? LastStoreVersion { get; private set; }
+        public string LastStoreReason { get; private set; }
+        public SqliteProbeFailure? LastStoreProbeFailure { get; private set; }
+        public StoreResultKnowledge? LastStoreResultKnowledge { get; private set; }
+        public string LastStoreResultWhy { get; private set; }
+        /// <summary>The cache watches no store process, so its state is never known here.</summary>
+        public StoreProcessState LastStoreResultProcessState => StoreProcessState.Unknown;
 
         /// <summary>
         /// The published state in one read: (ready, source, oversize bytes, served, store generation,
@@ -132,6 +140,18 @@ namespace ZalreRio.Core
             bool? stale = CatalogGeneration.HasValue && storeGeneration.HasValue
                 ? storeGeneration.Value > CatalogGeneration.Value : (bool?)null;
             StaleNotice = StoreNotices.ForStale(stale, CatalogGeneration, storeGeneration);
+            string why = parse?.Refusal;
+            LastStoreResultKnowledge = parse?.Record != null ? StoreResultRules.Classify(parse.Record, LastStoreResultProcessState, out why) : (StoreResultKnowledge?)null;
+            LastStoreResultWhy = why;
+            string reason;
+            var storePath = StoreLocation.Resolve(CatalogPath, out reason);
+            using (var handshake = StoreHandshake.Open(storePath))
+            {
+                LastStoreState = handshake.State;
+                LastStoreVersion = handshake.Version;
+                LastStoreReason = storePath == null ? reason : handshake.Reason;
+                LastStoreProbeFailure = handshake.State == StoreState.Unreadable && File.Exists(handshake.Path ?? "") ? SqliteProbe.Current.Failure : (SqliteProbeFailure?)null;
+            }
         }
 
         /// <summary>The catalog's export generation, read from its head; null when the file has none.</summary>

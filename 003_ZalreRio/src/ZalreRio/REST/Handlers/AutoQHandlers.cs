@@ -1286,7 +1286,7 @@ namespace ZalreRio.REST.Handlers
         private object BuildResultBlock()
         {
             var mc = _engine.MoodCache;
-            return Core.Store.StoreStatusView.Result(mc?.LastStoreResult, mc?.LastStoreResultKnowledge, mc?.LastStoreResultWhy,
+            return Core.Store.StoreStatusView.Result(mc?.LastStoreResult?.Record, mc?.LastStoreResultKnowledge, mc?.LastStoreResultWhy,
                 mc?.LastStoreResultProcessState ?? Core.Store.StoreProcessState.Unknown);
         }
 
