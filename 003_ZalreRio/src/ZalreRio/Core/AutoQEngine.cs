@@ -460,7 +460,7 @@ namespace ZalreRio.Core
                 s = 100 * (1 - Math.Min(1, Math.Sqrt(dv * dv + da * da) / Math.Sqrt(2)));
             }
             if (Radio.BoostedUrls.Contains(url)) s += 25;
-            s += InfluenceOf("artist:" + _api.Library_GetFileTag(url, MetaDataType.Artist)) + InfluenceOf("genre:" + e.Genre);
+            s += InfluenceOf("artist:" + _api.Library_GetFileTag(url, MetaDataType.Artist)) + InfluenceOf("genre:" + (e.Genre ?? _api.Library_GetFileTag(url, MetaDataType.Genre)));
             return s;
         }
 

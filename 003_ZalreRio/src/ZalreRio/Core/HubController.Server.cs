@@ -13,7 +13,7 @@ namespace ZalreRio.Core
 
         partial void StartServer()
         {
-            _server = new RestServer(Settings, MusicBee, UiContext) { OpenSettings = OpenSettings };
+            _server = new RestServer(Settings, MusicBee, UiContext) { OpenSettings = OpenSettings, AutoQEngine = AutoQEngine };
             _server.Broadcaster.ClientCountChanged += count => ClientCountChanged?.Invoke(count);
             _server.Start();
         }
