@@ -99,4 +99,24 @@ public class AutoQRoutesTests
         Assert.Equal(("t3.mp3", 2), engine.GetTopTracks(1)[0]);
         Assert.Equal(new[] { "t3.mp3", "t3.mp3" }, engine.GetReactions("t3.mp3", 10).Select(r => r.TrackUrl));
     }
+
+    [Fact]
+    public void Connect_fills_between_two_or_three_queued_tracks_and_refuses_other_shapes()
+    {
+        var (engine, api, _) = NewEngine(10);
+        api.List.AddRange(new[] { "t0.mp3", "t9.mp3" });
+        api.Current = 0;
+        Assert.Equal("QUEUE_SHAPE", engine.ConnectFromQueue(null, 5, null).ErrorCode); // one track ahead
+        Assert.Equal(new[] { "t0.mp3", "t9.mp3" }, api.List);
+
+        api.List.Insert(0, "t5.mp3"); // playing t5; t0 and t9 ahead
+        var outcome = engine.ConnectFromQueue(null, 5, null);
+        Assert.Null(outcome.ErrorCode);
+        Assert.Equal(2, outcome.Replaced);
+        Assert.Equal(api.List.Skip(1), outcome.Tracks.Select(t => t.Url));
+        Assert.Equal(5, api.List.Count - 1);
+        Assert.Equal("t0.mp3", api.List[1]);
+        Assert.Equal("t9.mp3", api.List.Last());
+        Assert.DoesNotContain("t5.mp3", api.List.Skip(1));
+    }
 }

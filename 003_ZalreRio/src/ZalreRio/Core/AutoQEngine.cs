@@ -819,10 +819,7 @@ namespace ZalreRio.Core
             if (shape != null) return new ConnectOutcome { ErrorCode = "QUEUE_SHAPE", ErrorMessage = shape };
             var journey = GenerateJourney(ahead, flow, count ?? 25, targetMinutes);
             if (journey.Count == 0) return new ConnectOutcome { ErrorCode = "NO_MOOD_DATA", ErrorMessage = "The queued tracks have no mood data to connect" };
-            var urls = new List<string> { ahead[0] };
-            foreach (var t in journey) urls.Add(t.Url);
-            if (!PathComparer.Instance.Equals(urls.Last(), ahead.Last())) urls.Add(ahead.Last());
-            var outcome = SpliceQueueAhead(urls, true);
+            var outcome = SpliceQueueAhead(journey.Select(t => t.Url).ToList(), true); // the arc holds the waypoints
             if (outcome.ErrorCode != null) return new ConnectOutcome { ErrorCode = outcome.ErrorCode, ErrorMessage = outcome.ErrorMessage };
             return new ConnectOutcome { Tracks = journey, Replaced = ahead.Count, FlowName = (flow ?? Radio.Flow).Name };
         }
