@@ -785,11 +785,11 @@ namespace ZalreRio.Core
                 var reasons = new List<string> { "close mood" };
                 if (Math.Abs(db) < 0.05) reasons.Add("similar tempo");
                 if (p.CamelotCode != null && p.CamelotCode == src.Point.CamelotCode) reasons.Add("same key");
-                if (string.Equals(kv.Value.Genre, src.Genre, StringComparison.OrdinalIgnoreCase)) reasons.Add("same genre");
+                if (string.Equals(kv.Value.Genre ?? _api.Library_GetFileTag(kv.Key, MetaDataType.Genre), src.Genre, StringComparison.OrdinalIgnoreCase)) reasons.Add("same genre");
                 list.Add(new SimilarTrack { Url = kv.Key, Genre = kv.Value.Genre, Distance = Math.Round(dist, 2), Similarity = Math.Round(100 - dist, 2), Reasons = reasons });
             }
             list = list.OrderBy(t => t.Distance).Take(limit).ToList();
-            foreach (var t in list) { t.Title = _api.Library_GetFileTag(t.Url, MetaDataType.TrackTitle); t.Artist = _api.Library_GetFileTag(t.Url, MetaDataType.Artist); }
+            foreach (var t in list) { t.Title = _api.Library_GetFileTag(t.Url, MetaDataType.TrackTitle); t.Artist = _api.Library_GetFileTag(t.Url, MetaDataType.Artist); t.Genre = t.Genre ?? _api.Library_GetFileTag(t.Url, MetaDataType.Genre); }
             return (src, list);
         }
 
