@@ -23,6 +23,17 @@ namespace MBXU.Search
     /// <summary>Search.SavedSearch: saved searches.</summary>
     public class SavedSearchSettings
     {
+        /// <summary>Runs the saved-search scheduler's ticks.</summary>
+        public bool Enabled { get; set; } = true;
+
+        /// <summary>Mutes every saved search's SearchMatched push at once.</summary>
+        public bool AllMuted { get; set; }
+
+        /// <summary>Scheduler tick interval (floor 30 s).</summary>
+        public int EvaluateIntervalSeconds { get; set; } = 60;
+
+        /// <summary>Broadcast cap per hour for a saved search that sets none of its own.</summary>
+        public int DefaultThrottlePerHour { get; set; } = 10;
     }
 
     /// <summary>Search.FieldBoosts: per-field ranking weights.</summary>

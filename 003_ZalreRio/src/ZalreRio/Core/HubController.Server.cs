@@ -6,6 +6,7 @@ namespace ZalreRio.Core
     public sealed partial class HubController
     {
         private RestServer _server;
+        private SavedSearch.SavedSearchScheduler _savedSearches;
         public RestServer Server => _server;
 
         /// <summary>The plugin's Settings window opener (it posts to MusicBee's UI thread), for POST /system/open-settings.</summary>
@@ -16,10 +17,12 @@ namespace ZalreRio.Core
             _server = new RestServer(Settings, MusicBee, UiContext) { OpenSettings = OpenSettings, AutoQEngine = AutoQEngine };
             _server.Broadcaster.ClientCountChanged += count => ClientCountChanged?.Invoke(count);
             _server.Start();
+            (_savedSearches = new SavedSearch.SavedSearchScheduler(_server.SavedSearches, _server.SavedSearchEvaluator, _server.Broadcaster, () => Settings)).Start();
         }
 
         partial void StopServer()
         {
+            _savedSearches?.Dispose();
             _server?.Stop();
             _server = null;
         }

@@ -391,6 +391,7 @@ namespace ZalreRio.REST
             RegisterSacPairRoutes();
             RegisterProxyRoutes();
             RegisterSearchHistoryRoutes();
+            RegisterSearchRoutes();
             RegisterUndoRoutes();
             RegisterActionsRoutes();
             RegisterSyncRoutes();
@@ -421,6 +422,7 @@ namespace ZalreRio.REST
         partial void RegisterSacPairRoutes();
         partial void RegisterProxyRoutes();
         partial void RegisterSearchHistoryRoutes();
+        partial void RegisterSearchRoutes();
         partial void RegisterUndoRoutes();
         partial void RegisterActionsRoutes();
         partial void RegisterSyncRoutes();
