@@ -42,6 +42,11 @@ public class CharmManagerTests : IDisposable
         Assert.Single(CharmLoader.LoadAll(_dir, null));
         Assert.NotNull(CharmRegistry.ClaimTicket(_dir, "com.example.notes"));
 
+        // A banned scope is taken away and not granted again by a later approval.
+        Assert.True(CharmManagerViewModel.Ban(_dir, "com.example.notes", "store").Ok);
+        CharmManagerViewModel.Approve(_dir, "com.example.notes", new[] { "store" }, HashOf(_dir, "com.example.notes"));
+        Assert.Empty(CharmRegistry.Upsert(_dir, Manifest("com.example.notes"), "hub-1").GrantedScopes);
+
         // Banned: approval is refused, and so is registering again, until it is unbanned.
         CharmRegistry.Upsert(_dir, Manifest("com.example.other"), "hub-1");
         Assert.True(CharmManagerViewModel.BanCharm(_dir, "com.example.other", null).Ok);

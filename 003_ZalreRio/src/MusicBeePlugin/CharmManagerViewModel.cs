@@ -83,6 +83,46 @@ namespace MusicBeePlugin
             return RemoveFromList(charmsFolder, publisher, id, CharmRecords.RevokedListName, "restored");
         }
 
+        // One scope refused: no longer granted, and asked about again only by a changed definition.
+        public static CharmActionResult Decline(string charmsFolder, string id, string scope)
+        {
+            return EditScopes(charmsFolder, id, reg => reg.Declined = Add(reg.Declined, scope), scope + " declined");
+        }
+
+        // One scope never to be granted to this definition, whatever is ticked.
+        public static CharmActionResult Ban(string charmsFolder, string id, string scope)
+        {
+            return EditScopes(charmsFolder, id, reg => reg.Banned = Add(reg.Banned, scope), scope + " banned");
+        }
+
+        public static CharmActionResult Unban(string charmsFolder, string id, string scope)
+        {
+            return EditScopes(charmsFolder, id, reg => reg.Banned?.Remove(scope), scope + " unbanned");
+        }
+
+        private static List<string> Add(List<string> scopes, string scope)
+        {
+            scopes = scopes ?? new List<string>();
+            if (!scopes.Contains(scope)) scopes.Add(scope);
+            return scopes;
+        }
+
+        private static CharmActionResult EditScopes(string charmsFolder, string id, Action<CharmRegistration> edit, string done)
+        {
+            CharmRegistry.EnsureMigrated(charmsFolder);
+            CharmRecord record;
+            if (CharmRegistry.ReadRecordToReport(charmsFolder, id, out record) != CharmRecordRead.Record)
+            {
+                return CharmActionResult.Refused("'" + id + "' has no readable registration.");
+            }
+            edit(record.Registration);
+            record.Registration.GrantedScopes?.RemoveAll(s =>
+                (record.Registration.Declined != null && record.Registration.Declined.Contains(s))
+                || (record.Registration.Banned != null && record.Registration.Banned.Contains(s)));
+            CharmRecords.WriteRecord(charmsFolder, record);
+            return CharmActionResult.Done("'" + id + "': " + done + ".");
+        }
+
         private static CharmActionResult AddToList(string charmsFolder, string id, string listName, bool thisVersion, string reason, string done)
         {
             CharmRegistry.EnsureMigrated(charmsFolder);
