@@ -55,8 +55,8 @@ internal sealed class FakeAutoQApi : IMusicBeeApi
     public string NowPlayingList_GetListFileUrl(int index) => index >= 0 && index < List.Count ? List[index] : null;
     public string NowPlayingList_GetFileTag(int index, MetaDataType field) => throw new NotSupportedException();
     public string NowPlayingList_GetFileProperty(int index, FilePropertyType type) => throw new NotSupportedException();
-    public bool NowPlayingList_Clear() => throw new NotSupportedException();
-    public bool NowPlayingList_PlayNow(string fileUrl) => throw new NotSupportedException();
+    public bool NowPlayingList_Clear() { List.Clear(); Current = -1; return true; }
+    public bool NowPlayingList_PlayNow(string fileUrl) { List.Add(fileUrl); Current = List.Count - 1; State = PlayState.Playing; return true; }
     public bool NowPlayingList_QueueNext(string fileUrl) => throw new NotSupportedException();
     public bool NowPlayingList_QueueLast(string fileUrl) => throw new NotSupportedException();
     public bool NowPlayingList_QueueFilesNext(string[] fileUrls) { List.InsertRange(Current + 1, fileUrls); return true; }
@@ -67,7 +67,7 @@ internal sealed class FakeAutoQApi : IMusicBeeApi
     public bool NowPlayingList_QueryFilesEx(string query, out string[] files) { files = List.ToArray(); return true; }
     public string Library_GetFileProperty(string fileUrl, FilePropertyType type) => Library.TryGetValue(fileUrl, out var t) && t.TryGetValue(type.ToString(), out var v) ? v : "";
     public string Library_GetFileTag(string fileUrl, MetaDataType field) => Library.TryGetValue(fileUrl, out var t) && t.TryGetValue(field.ToString(), out var v) ? v : "";
-    public bool Library_GetFileTags(string fileUrl, MetaDataType[] fields, out string[] results) => throw new NotSupportedException();
+    public bool Library_GetFileTags(string fileUrl, MetaDataType[] fields, out string[] results) { results = fields.Select(f => Library_GetFileTag(fileUrl, f)).ToArray(); return true; }
     public bool Library_SetFileTag(string fileUrl, MetaDataType field, string value) => throw new NotSupportedException();
     public bool Library_CommitTagsToFile(string fileUrl) => throw new NotSupportedException();
     public bool Library_GetArtworkEx(string fileUrl, int index, bool retrievePictureData, out PictureLocations pictureLocations, out string pictureUrl, out byte[] imageData) => throw new NotSupportedException();

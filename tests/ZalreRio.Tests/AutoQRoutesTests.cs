@@ -77,6 +77,25 @@ public class AutoQRoutesTests
     }
 
     [Fact]
+    public void Dice_rolls_an_album_from_the_library_index_the_server_hands_on()
+    {
+        var (engine, api, settings) = NewEngine(3);
+        foreach (var tags in api.Library.Values) tags["Album"] = "Loop";
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        settings.RestPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        settings.HubId = Guid.NewGuid().ToString("N");
+        using var server = new RestServer(settings, api) { AutoQEngine = engine };
+        server.Start();
+
+        var dice = Call(server, "POST", "/autoq/dice", "{}"); // the first roll starts the index build
+        for (int i = 0; i < 50 && dice.Status != 200; i++) { Thread.Sleep(100); dice = Call(server, "POST", "/autoq/dice", "{}"); }
+        Assert.Equal(200, dice.Status);
+        Assert.Equal("Loop", dice.Body.GetProperty("data").GetProperty("album").GetString());
+    }
+
+    [Fact]
     public void Reactions_ban_count_per_guest_and_move_the_artist_and_genre()
     {
         var (engine, _, _) = NewEngine(4);

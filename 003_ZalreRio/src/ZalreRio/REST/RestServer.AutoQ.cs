@@ -13,7 +13,7 @@ namespace ZalreRio.REST
         partial void RegisterAutoQRoutes()
         {
             if (AutoQEngine == null) return;
-            var a = new AutoQHandlers(AutoQEngine, Api, Settings, Access, Party, Broadcaster, RateLimiter);
+            var a = new AutoQHandlers(AutoQEngine, Api, Settings, Access, Party, Broadcaster, RateLimiter, albumIndex: new AlbumIndex(Api));
             Routes.Get("/autoq/status", (req, res) => a.GetStatus(res));
             Routes.Post("/autoq/start", a.Start);
             Routes.Post("/autoq/stop", a.Stop);
