@@ -40,6 +40,7 @@ namespace ZalreRio.Core
         public AutoQSettings AutoQ { get; set; } = new AutoQSettings();
         public ThemeSettings Theme { get; set; } = new ThemeSettings();
         public CharmBarSettings CharmBar { get; set; } = new CharmBarSettings();
+        public CustomFieldsSettings CustomFields { get; set; } = new CustomFieldsSettings();
         public MBXU.Search.SearchSettings Search { get; set; } = new MBXU.Search.SearchSettings();
         public List<EndpointConfig> Endpoints { get; set; } = new List<EndpointConfig>();
         public List<AriaAllowedProgram> AriaAllowedPrograms { get; set; }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using System.Threading;
@@ -222,6 +223,7 @@ namespace ZalreRio.Core
                     if (u == typeof(long) && v.TryGetInt64(out long l)) return l;
                     return null;
                 case JsonValueKind.Array:
+                    if (u == typeof(int[])) return v.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Number && x.TryGetInt32(out _)).Select(x => x.GetInt32()).ToArray();
                     if (u != typeof(double[])) return null;
                     var list = new List<double>();
                     foreach (var x in v.EnumerateArray()) if (x.ValueKind == JsonValueKind.Number) list.Add(x.GetDouble());

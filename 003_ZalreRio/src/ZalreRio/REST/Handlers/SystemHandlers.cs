@@ -55,6 +55,10 @@ namespace ZalreRio.REST.Handlers
                 && until > nowUtc);
         }
 
+        /// <summary>The full theme the caller sees, and whether it is that device's own override or the hub's.</summary>
+        public void WriteThemePayload(HttpListenerResponse response, ThemeSettings theme, bool isOverride, HttpListenerRequest request)
+            => ResponseHelper.SendSuccess(response, new { theme.ActiveMode, theme.Mode1, theme.Mode2, theme.DisablePinchZoomLock, isOverride });
+
         public void Ping(HttpListenerRequest request, HttpListenerResponse response)
             => ResponseHelper.SendSuccess(response, new { service = PingIdentity.HubService, version = Version, hubId = _settings.HubId });
 
