@@ -1,3 +1,4 @@
+using System.IO;
 using ZalreRio.REST;
 
 namespace ZalreRio.Core
@@ -7,6 +8,7 @@ namespace ZalreRio.Core
     {
         private RestServer _server;
         private SavedSearch.SavedSearchScheduler _savedSearches;
+        private InfluenceList _influences;
         public RestServer Server => _server;
 
         /// <summary>The plugin's Settings window opener (it posts to MusicBee's UI thread), for POST /system/open-settings.</summary>
@@ -15,6 +17,10 @@ namespace ZalreRio.Core
         partial void StartServer()
         {
             _server = new RestServer(Settings, MusicBee, UiContext) { OpenSettings = OpenSettings, AutoQEngine = AutoQEngine };
+            string data = Path.GetDirectoryName(Settings.SettingsPath), shuffleState = Path.Combine(data, "shuffle-state.json");
+            MusicBee.Library_QueryFilesEx(null, out var pool);
+            _server.Plugins.Native = new JALMEVIOQueueApiNative(new ShuffleEngine(pool, ShuffleState.Load(shuffleState)),
+                AutoQEngine.Bans, _influences = new InfluenceList(data), Settings, MusicBee, shuffleState);
             _server.Broadcaster.ClientCountChanged += count => ClientCountChanged?.Invoke(count);
             _server.Start();
             (_savedSearches = new SavedSearch.SavedSearchScheduler(_server.SavedSearches, _server.SavedSearchEvaluator, _server.Broadcaster, () => Settings)).Start();
@@ -25,6 +31,7 @@ namespace ZalreRio.Core
             _savedSearches?.Dispose();
             _server?.Stop();
             _server = null;
+            _influences?.Dispose();
         }
 
         partial void BroadcastEvent(string eventName, object data) => _server?.Broadcaster.BroadcastEvent(eventName, data);

@@ -23,9 +23,12 @@ namespace ZalreRio.Core
             get
             {
                 if (!_discovered) Discover();
-                return _mbxqApi ?? new MBXQueueApiStub();
+                return _mbxqApi ?? Native ?? new MBXQueueApiStub();
             }
         }
+
+        /// <summary>The hub's own queue API (JALMEVIOQueueApiNative), used when no MBXQ plugin is loaded.</summary>
+        public IMBXQueueApi Native { get; set; }
 
         public IClouseauApi ClouseauApi
         {
