@@ -24,7 +24,7 @@ namespace MusicBeePlugin
 
     // The Charm Manager's decisions, written to the charm's record and the revoked and banned
     // lists the registry reads; nothing else changes what a charm may do.
-    public static class CharmManagerViewModel
+    public static partial class CharmManagerViewModel
     {
         // Grants exactly the ticked scopes the charm asked for and has not had banned, for the
         // definition that was on screen; a charm on the ban or revoked list is refused.
