@@ -78,7 +78,7 @@ namespace MusicBeePlugin
             _charmTabs = new SettingsTabControl { Dock = DockStyle.Fill };
             _charmTabs.SetPalette(BackColor, ForeColor, SystemColors.Window, SystemColors.Highlight);
             _charmTabs.TabPages.Add(Page("General", BuildShuffleGroup(), BuildAutoQGroup(), BuildMaintenanceGroup()));
-            _charmTabs.TabPages.Add(Page("Network and API", BuildNetworkGroup(), CreateApiSettingsGroup(), BuildApiKeysGroup(), BuildFooterLinksGroup()));
+            _charmTabs.TabPages.Add(Page("Network and API", BuildNetworkGroup(), BuildPairingGroup(), CreateApiSettingsGroup(), BuildApiKeysGroup(), BuildFooterLinksGroup()));
             AddCharmTabs(_charmTabs);
             var bottom = new Panel { Dock = DockStyle.Bottom, Height = S(76), Padding = new Padding(S(8), 0, S(8), 0) };
             bottom.Controls.Add(BuildBottomPanel());

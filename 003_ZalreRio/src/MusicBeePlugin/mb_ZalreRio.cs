@@ -70,6 +70,7 @@ namespace MusicBeePlugin
             _controller.ClientCountChanged += _timers.OnClientCountChanged;
             _controller.Settings.Changed += SettingsChanged;
             AddMenuItems();
+            StartCharms();
             return _about;
         }
 
