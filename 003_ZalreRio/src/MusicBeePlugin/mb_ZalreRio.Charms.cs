@@ -44,15 +44,14 @@ namespace MusicBeePlugin
                 }
         }
 
-        // Re-reads the charm at the click: only a charm still active is acted on, and only the launch verb.
+        // Re-reads the charm at the click: only a charm still active is acted on, by the launch verb or its hub page.
         private void ClickCharmEntry(MenuRegistration reg, bool requireRegistration)
         {
             MenuClickPlan plan = MenuPlan.ResolveClick(reg, id => CharmRegistry.TryGet(CharmsFolder, id), requireRegistration);
             if (plan.IgnoredLaunchTarget != null)
                 Log.Warn("Charm {Id}: entry '{Label}' names '{Target}' after launch; only the manifest's launch target is launched", reg.CharmId, reg.EntryLabel, plan.IgnoredLaunchTarget);
-            string said = plan.Refusal ?? (!plan.Launch
-                ? "'" + reg.EntryLabel + "' of " + reg.CharmId + " declares '" + reg.Action + "', which the menu does not carry out"
-                : LaunchCharm(plan.Charm!));
+            string said = plan.Refusal ?? (plan.Launch ? LaunchCharm(plan.Charm!) : OpenCharmPage(plan.Charm!, new[] { reg.Action })
+                ?? "'" + reg.EntryLabel + "' of " + reg.CharmId + " declares '" + reg.Action + "', which the menu does not carry out");
             Log.Info("Charm menu {Id}/{Label}: {Said}", reg.CharmId, reg.EntryLabel, said);
             _api.MB_SetBackgroundTaskMessage?.Invoke("ZalreRio: " + said);
         }
@@ -62,7 +61,11 @@ namespace MusicBeePlugin
         private string LaunchCharm(CharmManifest charm)
         {
             HubSettings settings = _controller!.Settings;
-            foreach (string target in new[] { charm.Launch, charm.LaunchFallback }.Where(t => !string.IsNullOrWhiteSpace(t)))
+            string[] targets = new[] { charm.Launch, charm.LaunchFallback }.Where(t => !string.IsNullOrWhiteSpace(t)).ToArray();
+            if (targets.Length == 0)
+                return OpenCharmPage(charm, new[] { charm.Action }.Concat((charm.Expand ?? new List<CharmAction>()).Where(a => a != null).Select(a => a.Action)))
+                    ?? charm.Id + " has nothing this menu can launch";
+            foreach (string target in targets)
             {
                 string refusal = CharmManagerViewModel.LaunchRefusal(target, settings.CharmLaunchAllowedSchemes);
                 if (refusal != null)
@@ -77,11 +80,16 @@ namespace MusicBeePlugin
                 }
                 catch (Exception ex) { Log.Warn("Charm {Id}: launching {Target} failed: {Message}", charm.Id, target, ex.Message); }
             }
-            string page = new[] { charm.Action }.Concat((charm.Expand ?? new List<CharmAction>()).Where(a => a != null).Select(a => a.Action))
-                .Where(a => a != null && a.Trim().StartsWith("webapp /", StringComparison.Ordinal)).Select(a => a.Trim().Substring(7).Trim()).FirstOrDefault();
-            if (page == null)
-                return charm.Id + " has nothing this menu can launch";
-            string url = "http://127.0.0.1:" + settings.RestPort + page;
+            return charm.Id + ": neither launch target could be launched";
+        }
+
+        // The first "webapp /pages/..." of the actions, opened on this hub in the browser; null when there is none.
+        private string? OpenCharmPage(CharmManifest charm, IEnumerable<string?> actions)
+        {
+            string? page = actions.Where(a => a != null && a.Trim().StartsWith("webapp /", StringComparison.Ordinal))
+                .Select(a => a!.Trim().Substring(7).Trim()).FirstOrDefault();
+            if (page == null) return null;
+            string url = "http://127.0.0.1:" + _controller!.Settings.RestPort + page;
             try { Process.Start(url); }
             catch (Exception ex) { return charm.Id + ": " + url + " could not be opened: " + ex.Message; }
             return charm.Id + " opened " + url;
