@@ -58,6 +58,8 @@ namespace MusicBeePlugin
                         || CharmRegistry.ReadRecordToReport(charmsFolder, id, out record) != CharmRecordRead.Record) continue;
                     var row = RowFor(charmsFolder, new CharmManifest { Id = id, Registration = record.Registration }, lists, launchAllowedSchemes, offersSettings);
                     row.ManifestOnFile = false;
+                    row.CanApprove = false;
+                    row.CannotApproveReason = "Its charm file is gone, so there is no definition to approve.";
                     row.NoCharmFileNote = "Its charm file " + id + ".json is gone; the registration stays until it is revoked or banned.";
                     rows.Add(row);
                 }
