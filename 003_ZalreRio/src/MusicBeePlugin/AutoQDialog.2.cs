@@ -185,8 +185,8 @@ namespace MusicBeePlugin
             builder.Add("Chords Rate Max", "Chord-change rate that counts as the top of the scale.", 0.1, 10.0, 0.1, 1, () => LiveEstimation.ChordsRateMax, v => LiveEstimation.ChordsRateMax = v);
             builder.Add("MFCC Min", "Bottom of the fixed MFCC range.", -500, 500, 1, 0, () => LiveEstimation.MfccMin, v => LiveEstimation.MfccMin = v);
             builder.Add("MFCC Max", "Top of the fixed MFCC range.", 0, 500, 1, 0, () => LiveEstimation.MfccMax, v => LiveEstimation.MfccMax = v);
-            builder.Add("Mode Major", "Valence credit a major-key track gets from mode alone.", 0.0, 1.0, 0.05, 2, () => LiveEstimation.ModeMajor, v => LiveEstimation.ModeMajor = v);
-            builder.Add("Mode Minor", "Valence credit a minor-key track gets from mode alone.", 0.0, 1.0, 0.05, 2, () => LiveEstimation.ModeMinor, v => LiveEstimation.ModeMinor = v);
+            builder.Add("Mode Major", "Valence credit a major-key track gets from mode alone.", 0.0, 1.0, 0.05, 2, () => LiveEstimation.ModeScoreMajor, v => LiveEstimation.ModeScoreMajor = v);
+            builder.Add("Mode Minor", "Valence credit a minor-key track gets from mode alone.", 0.0, 1.0, 0.05, 2, () => LiveEstimation.ModeScoreMinor, v => LiveEstimation.ModeScoreMinor = v);
             }
             return builder.Group;
         }
