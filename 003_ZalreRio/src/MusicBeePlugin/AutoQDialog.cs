@@ -56,7 +56,7 @@ namespace MusicBeePlugin
         private static extern bool GetWindowRect(IntPtr hWnd, out NativeRect rect);
 
         /// <summary>Whether the main grid mirrors MusicBee's upcoming queue.</summary>
-        private bool QueueViewWanted => _embedded;
+        private bool QueueViewWanted => _view == ViewMode.Queue;
 
         protected override void OnFormClosing(FormClosingEventArgs e)
         {

@@ -18,7 +18,7 @@ namespace MusicBeePlugin
             public KnobGroup(AutoQDialog owner, string title)
             {
                 _owner = owner;
-                _rows = new TableLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, ColumnCount = 2 };
+                _rows = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, ColumnCount = 2 };
                 Group = new GroupBox { Text = title, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(8, 4, 8, 6) };
                 Group.Controls.Add(_rows);
             }

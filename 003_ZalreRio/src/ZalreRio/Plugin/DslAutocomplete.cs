@@ -241,7 +241,8 @@ namespace ZalreRio.Plugin
 
             public void ShowNoActivate()
             {
-                if (!Visible) { ShowWindow(Handle, SW_SHOWNOACTIVATE); Visible = true; }
+                // Mono has no user32 ShowWindow: there Visible shows it (ShowWithoutActivation).
+                if (!Visible) { try { ShowWindow(Handle, SW_SHOWNOACTIVATE); } catch (EntryPointNotFoundException) { } Visible = true; }
             }
         }
     }
