@@ -90,6 +90,7 @@ namespace MusicBeePlugin
                 _queueMirrorTimer.Dispose();
                 _columnDebounce.Dispose();
             };
+            if (!TryRestoreBounds()) CenterOverMusicBee();
             PopulateBehavior();
             LoadCombos();
             RefreshRadioState();
