@@ -169,6 +169,7 @@ namespace MusicBeePlugin
                     var clock = Stopwatch.StartNew();
                     StartupOutcome outcome = new PluginStartupSequence()
                         .Add("hub", _controller!.Start)
+                        .Add("cast", () => StartCastOutput())
                         .Add("timers", () => _timers!.SetPlayState(_adapter!.Player_GetPlayState() == ZalreRio.Core.PlayState.Playing))
                         .Add("resume", () =>
                         {
@@ -214,6 +215,7 @@ namespace MusicBeePlugin
             Step("resume", () => _resume?.SaveFinalPosition());
             Step("timers", () => _timers?.Dispose());
             Step("play state", () => _playState?.Dispose());
+            Step("cast", () => StopCastOutput());
             Step("windows", () => CloseWindows());
             Step("hub", () =>
             {
@@ -280,5 +282,7 @@ namespace MusicBeePlugin
         partial void ToggleWorkbench(ref bool shown);
         partial void ShowClientManagement(ref bool shown);
         partial void CloseWindows();
+        partial void StartCastOutput();
+        partial void StopCastOutput();
     }
 }

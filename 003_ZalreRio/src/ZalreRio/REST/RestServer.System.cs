@@ -10,7 +10,7 @@ namespace ZalreRio.REST
 
         partial void RegisterSystemRoutes()
         {
-            var s = new SystemHandlers(Settings, Api, CastAllowance, SacNonces, Broadcaster, () => OpenSettings);
+            var s = new SystemHandlers(Settings, Api, CastAllowance, SacNonces, Broadcaster, () => OpenSettings) { Clients = Clients };
             Routes.Get("/ping", s.Ping);
             Routes.Get("/system/capabilities", s.GetCapabilities);
             Routes.Get("/system/features", s.GetFeatures);

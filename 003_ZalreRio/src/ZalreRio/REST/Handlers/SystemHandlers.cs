@@ -38,6 +38,9 @@ namespace ZalreRio.REST.Handlers
             _openSettings = openSettings;
         }
 
+        /// <summary>The client registry the CastStatus event reports the cast to (MBXCast's bridge reads it).</summary>
+        public ClientActivityRegistry Clients { get; set; }
+
         private static string Version => typeof(SystemHandlers).Assembly.GetName().Version.ToString();
 
         /// <summary>
@@ -150,6 +153,7 @@ namespace ZalreRio.REST.Handlers
                     IPAddress ip = null;
                     if (address != null) IPAddress.TryParse(address, out ip);
                     admitted = Admit(root, active, ip, receiverName);
+                    ReportCast(root, active, address, receiverName);
                     _events?.BroadcastEvent("CastStatus", JsonSerializer.Deserialize<object>(body));
                 }
             }
@@ -177,6 +181,32 @@ namespace ZalreRio.REST.Handlers
                 return _cast.RetainPlaybackUntil(ip, untilUtc.ToUniversalTime());
             _cast.ClearCurrent(ip);
             return false;
+        }
+
+        // The Shell's status payload (CastHubSeams.StatusPayload) as the client registry's cast observation.
+        private void ReportCast(JsonElement root, bool active, string address, string receiverName)
+        {
+            string Text(JsonElement e, string name) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+            long? Number(JsonElement e, string name) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out long n) ? n : (long?)null;
+            bool? Flag(string name) => root.TryGetProperty(name, out var v) && (v.ValueKind == JsonValueKind.True || v.ValueKind == JsonValueKind.False) ? v.GetBoolean() : (bool?)null;
+            if (Clients == null) return;
+            string session = Text(root, "sessionId");
+            root.TryGetProperty("receiver", out var receiver);
+            root.TryGetProperty("currentItem", out var item);
+            root.TryGetProperty("controller", out var controller);
+            CastPlaybackSnapshot playback = null;
+            long? itemId = Number(item, "itemId");
+            if (CastPlaybackSnapshot.ValidSession(session) && itemId > 0 && itemId <= int.MaxValue)
+                playback = new CastPlaybackSnapshot(session, (int)itemId, Math.Max(0, Number(root, "positionMs") ?? 0),
+                    Math.Max(0, Number(root, "durationMs") ?? Number(item, "durationMs") ?? 0), (int?)Number(item, "mbIndex"),
+                    Math.Max(0, Number(item, "cueStartMs") ?? 0));
+            Clients.ReportCast(active, address, receiverName, Text(receiver, "id"), session, Text(root, "playerState"), playback,
+                root.TryGetProperty("volume", out var volume) && volume.ValueKind == JsonValueKind.Number ? volume.GetDouble() : (double?)null,
+                Flag("muted"), Text(root, "queueMode"), Number(root, "admissionSequence"), Text(root, "remoteQueuePolicy"),
+                Flag("musicBeeOwned"), (int)(Number(root, "connectedIdleVersion") ?? 0), Flag("idlePlaybackAvailable") == true,
+                Text(root, "destinationId"), PRIVIVIK.Cast.CastControllerIdentity.Create(Text(controller, "machineName"), Text(controller, "address"),
+                    (int)(Number(controller, "port") ?? 0), Text(controller, "displayName")),
+                Text(root, "startSource") ?? "unknown", Flag("musicBeeOwned"));
         }
 
         /// <summary>POST /system/open-settings: the plugin's Settings window, on MusicBee's UI thread.</summary>
