@@ -77,6 +77,8 @@ namespace MusicBeeStandIn
             AddButton(buttons, "Play/Pause", () => _host.Player_PlayPause());
             AddButton(buttons, "Stop", () => _host.Player_Stop());
             AddButton(buttons, "Next", () => _host.Player_PlayNextTrack());
+            AddButton(buttons, "Vol -", () => _host.Player_SetVolume(_host.Player_GetVolume() - 0.1f));
+            AddButton(buttons, "Vol +", () => _host.Player_SetVolume(_host.Player_GetVolume() + 0.1f));
             AddButton(buttons, "Play library", () =>
             {
                 _host.NowPlayingList_Clear();

@@ -701,15 +701,15 @@ namespace ZalreRio.REST.Handlers
                 {
                     view = PlayView,
                     window = physical ? "physical" : PlayView,
-                    total = order.Count,
+                    viewTotal = order.Count,
                     currentIndex = currentIndex,
-                    queueTotal = files.Length,
-                    currentPosition = capture.CurrentPosition,
+                    total = files.Length,
+                    currentPositionMs = capture.CurrentPosition,
                     upcomingCount = upcomingIndices.Count,
-                    upcoming = playOrder,
+                    playOrder = playOrder,
                     offset = offset,
                     limit = pagination.Limit,
-                    queue = rows,
+                    tracks = rows,
                     identity = CompleteNativeIdentity(capture, identityFingerprint)
                 });
                 return;
@@ -717,14 +717,14 @@ namespace ZalreRio.REST.Handlers
             ResponseHelper.SendSuccess(response, new
             {
                 view = PlayView,
-                total = order.Count,
+                viewTotal = order.Count,
                 currentIndex = currentIndex,
-                queueTotal = files.Length,
+                total = files.Length,
                 upcomingCount = upcomingIndices.Count,
-                upcoming = playOrder,
+                playOrder = playOrder,
                 offset = offset,
                 limit = pagination.Limit,
-                queue = rows
+                tracks = rows
             });
         }
 
