@@ -1261,12 +1261,12 @@ namespace ZalreRio.REST.Handlers
                     }
                     ResponseHelper.SendSuccess(response, new
                     {
-                        success = ok,
+                        result = ok,
                         url = url,
                         cueTrack = cueTrack,
                         seekPosition = seekPosition,
-                        outcome = "paused",
-                        confirmedPositionMs = confirmedPosition
+                        state = "paused",
+                        positionMs = confirmedPosition
                     });
                 }
                 else
