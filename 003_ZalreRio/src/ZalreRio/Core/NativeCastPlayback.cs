@@ -160,10 +160,10 @@ namespace ZalreRio.Core
                 throw new InvalidOperationException("ZalreRio changed or closed. Refresh Cast status before trying again.");
         }
 
+        // Every refusal throws here: only native play has a refusal that is an answer.
         private JsonElement Send(string path, Dictionary<string, object> body, int timeoutMs)
         {
-            if (!TrySend(path, body, timeoutMs, out JsonElement data, out string? code))
-                throw new InvalidOperationException("The Cast controller refused: " + code);
+            TrySend(path, body, timeoutMs, out JsonElement data, out _);
             return data;
         }
 
