@@ -1305,7 +1305,7 @@ namespace MBXCast
                         selection == null ? "no accepted output selection" :
                         !Matches(selection, state) ? "cast observation changed or unavailable" :
                         state.AdmissionSequence == null ? "admission sequence unavailable" :
-                        action == "play" && !state.PlaybackAvailable ? "media unavailable" :
+                        action == "play" && !state.PlaybackAvailable && !state.IdlePlaybackAvailable ? "media unavailable" :
                         requireItem && (selection.ItemId == null || selection.ItemId != state.ItemId) ? "receiver item changed" :
                         action == "play" && string.IsNullOrWhiteSpace(source) ? "empty source identity" : null;
                     if (refusal != null)

@@ -103,4 +103,37 @@ public class NativeCastPlaybackTests
         Assert.Equal("The speaker advanced.", error.Message);
         await Assert.ThrowsAsync<InvalidOperationException>(() => playback.FollowApplyAsync("session-1", "4:r", () => current));
     }
+
+    [Fact]
+    public async Task MBXCast_plays_onto_a_connected_idle_speaker_that_has_no_item_yet()
+    {
+        string storage = NewFolder();
+        var status = new Dictionary<string, object?>
+        {
+            ["enabled"] = true, ["active"] = true, ["fresh"] = true, ["pending"] = false, ["mode"] = "dedicated",
+            ["policy"] = "fifo", ["receivedUtcTicks"] = DateTime.UtcNow.Ticks, ["receiverName"] = "Speaker",
+            ["receiverAddress"] = "127.0.0.1", ["playerState"] = "IDLE", ["message"] = null, ["musicBeeOwned"] = true,
+            ["sessionId"] = "session-1", ["admissionSequence"] = 0L, ["playbackCapable"] = true, ["playbackAvailable"] = false,
+            ["connectedIdleVersion"] = 1, ["destinationId"] = Guid.NewGuid().ToString("N"), ["idlePlaybackAvailable"] = true,
+        };
+        var played = new List<string>();
+        IReadOnlyDictionary<string, object?> Status() => new Dictionary<string, object?>(status);
+        using var client = new BridgeClient(storage);
+        using var adapter = new NativeOutputAdapter(client.Read, client.PlaybackAsync, () => false);
+        using (CastNativeOutputBridge.Publish(storage, Status, () => Task.CompletedTask, (m, p) => Task.FromResult(Status()),
+            () => Task.FromResult(Status()), control: (a, s, v) => Task.FromResult(Status()),
+            playback: (action, session, request, source, position) =>
+            {
+                played.Add(action + " " + source);
+                return Task.FromResult<IReadOnlyDictionary<string, object?>>(new Dictionary<string, object?>
+                {
+                    ["sessionId"] = session, ["requestId"] = request, ["itemId"] = 1, ["acknowledged"] = true,
+                });
+            }))
+        {
+            Assert.True(adapter.SetActiveRenderingDevice(NativeOutputAdapter.DeviceName));
+            Assert.True(await Task.Run(() => adapter.PlayToDevice("/m/a.mp3", 1)));
+            Assert.Equal(new[] { "play /m/a.mp3" }, played);
+        }
+    }
 }
