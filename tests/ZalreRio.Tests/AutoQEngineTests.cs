@@ -71,7 +71,12 @@ internal sealed class FakeAutoQApi : IMusicBeeApi
     public bool Library_SetFileTag(string fileUrl, MetaDataType field, string value) => throw new NotSupportedException();
     public bool Library_CommitTagsToFile(string fileUrl) => throw new NotSupportedException();
     public bool Library_GetArtworkEx(string fileUrl, int index, bool retrievePictureData, out PictureLocations pictureLocations, out string pictureUrl, out byte[] imageData) => throw new NotSupportedException();
-    public bool Library_QueryFilesEx(string query, out string[] files) { files = Library.Keys.ToArray(); return true; }
+    public bool Library_QueryFilesEx(string query, out string[] files)
+    {
+        var conditions = string.IsNullOrEmpty(query) ? null : System.Xml.Linq.XElement.Parse(query).Element("Conditions");
+        files = Library.Where(t => conditions == null || SearchRoutesTests.Matches(t.Value, conditions)).Select(t => t.Key).ToArray();
+        return true;
+    }
     public bool Library_QueryLookupTable(string keyTags, string valueTags, string query) => throw new NotSupportedException();
     public string Library_QueryGetLookupTableValue(string key) => throw new NotSupportedException();
     public bool Playlist_QueryPlaylists() => throw new NotSupportedException();
@@ -165,6 +170,8 @@ public class AutoQEngineTests
         Assert.Equal(new[] { "t0.mp3", "t3.mp3", "t5.mp3", "t6.mp3", "t7.mp3" }, picked.OrderBy(u => u));
         Assert.True(engine.UnbanTrack("t1.mp3"));
         Assert.Equal("t1.mp3", engine.PickNextTrack());
+        engine.Settings.Filter = "artist:\"Artist 5\"";  // the player filter: every pick passes it (t5 is queued already)
+        Assert.Null(engine.PickNextTrack());
     }
 
     [Fact]

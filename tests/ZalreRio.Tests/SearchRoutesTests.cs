@@ -23,7 +23,7 @@ public class SearchRoutesTests
     };
 
     // MusicBee's condition test, enough for Is/Contains/GreaterThan/LessThan in All/Any groups.
-    static bool Matches(Dictionary<string, string> tags, XElement group)
+    internal static bool Matches(Dictionary<string, string> tags, XElement group)
     {
         var results = group.Elements().Select(e => e.Name.LocalName == "Conditions" ? Matches(tags, e) : Compare(tags, e));
         return (string)group.Attribute("CombineMethod") == "Any" ? results.Any(r => r) : results.All(r => r);

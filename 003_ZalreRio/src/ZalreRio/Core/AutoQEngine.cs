@@ -428,6 +428,14 @@ namespace ZalreRio.Core
                 Gate(rec, "length", list, u => Seconds(_api.Library_GetFileProperty(u, FilePropertyType.Duration)) > Settings.MaxTrackLengthSeconds);
             if (Settings.ExcludeSpeechTracks)
                 Gate(rec, "speech", list, u => MoodCacheEntry.IsSpeechExcluded(MoodCache.LookupMoodCache(u)?.SpeechLikely));
+            // The player filter and the running station's filter: every pick passes both (a search over the library).
+            foreach (string text in new[] { Settings.Filter, Radio.StationId == null ? null : _stations.Get(Radio.StationId)?.Filter })
+                if (CandidateFilter.TryParse(text, out var filter, out _) && filter != null)
+                {
+                    var passing = new HashSet<string>(new SavedSearch.SavedSearchEvaluator(new ZalreRio.REST.MbLibrarySource(_api), _hub.Search)
+                        .Evaluate(new SavedSearch.SavedSearch { Query = text }).MatchedUrls, PathComparer.Instance);
+                    Gate(rec, "filter", list, u => !passing.Contains(u));
+                }
             var center = RunCenter();
             return list.Select(u =>
             {
