@@ -49,9 +49,11 @@ namespace MusicBeePlugin
 
         // One request to the Shell's /meta endpoints, SAC-signed with this hub's paired secret; (0, null) when
         // the Shell does not answer.
-        private (int, string?) ShellRequest(string method, string path, string? body, int timeoutMs)
+        private (int, string?) ShellRequest(string method, string path, string? body, int timeoutMs) =>
+            ShellRequest(_controller!.Settings, method, path, body, timeoutMs);
+
+        internal static (int, string?) ShellRequest(HubSettings settings, string method, string path, string? body, int timeoutMs)
         {
-            HubSettings settings = _controller!.Settings;
             ShellTarget shell = ShellAddressRules.Resolve(settings.ShellAddress, settings.RestPort);
             byte[] bytes = body == null ? new byte[0] : Encoding.UTF8.GetBytes(body);
             var request = (HttpWebRequest)WebRequest.Create("http://" + shell.Host + ":" + shell.Port + path);

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Text;
 using System.Text.Json;
 using PRIVIVIK;
 using ZalreRio.Core;
@@ -95,46 +93,41 @@ namespace MusicBeePlugin
             return charm.Id + " opened " + url;
         }
 
-        // The Shell is at shellAddress ("host[:port]"; this machine when unset, the port beside the
-        // REST port by default). A hub without a secret asks only a Shell on this machine and takes
+        // The Shell is where ShellAddressRules puts it. A hub without a secret asks only a Shell on this machine and takes
         // an unsigned answer; a paired hub signs the request and takes only an answer signed back.
         internal static GrantPromptOutcome AskShell(HubSettings settings, GrantPromptRequest request, PromptWaiter waiter)
         {
             bool paired = SacSecret.TryCurrent(settings.HubId, out byte[] secret);
-            string address = string.IsNullOrWhiteSpace(settings.ShellAddress) ? "127.0.0.1" : settings.ShellAddress.Trim();
-            var target = new UriBuilder("http://" + address + (address.Contains(":") ? "" : ":" + (settings.RestPort + 1))) { Path = SacNotifyContract.Path };
-            if (!paired && !SacPushRules.IsLoopback(target.Host))
+            ShellTarget shell = ShellAddressRules.Resolve(settings.ShellAddress, settings.RestPort);
+            if (!paired && !SacPushRules.IsLoopback(shell.Host))
             {
-                Log.Info("Grant prompt for {Id} not sent: the Shell at {Host} is not on this machine and this hub is not paired", request.CharmId, target.Host);
+                Log.Info("Grant prompt for {Id} not sent: the Shell at {Host} is not on this machine and this hub is not paired", request.CharmId, shell.Host);
                 return GrantPromptOutcome.NotAsked;
             }
-            byte[] body = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new NotifyPayload
+            string body = JsonSerializer.Serialize(new NotifyPayload
             {
                 Kind = NotifyKinds.GrantPrompt, Nonce = request.Nonce, TimeoutMs = request.TimeoutMs, Tier = request.Tier,
                 CharmId = request.CharmId, CharmLabel = request.CharmLabel, Capability = request.Capability,
                 CapabilityName = request.CapabilityName, Agreeing = request.Agreeing, Target = request.Target, Rationale = request.Rationale
-            }));
-            var http = (HttpWebRequest)WebRequest.Create(target.Uri);
-            http.Method = SacNotifyContract.Method;
-            http.ContentType = "application/json";
-            http.Timeout = http.ReadWriteTimeout = Math.Min(Math.Max(request.TimeoutMs, 5000), 120000) + 5000;
-            string header = SacPushRules.HeaderFor(secret, SacNonce.Mint(), SacNotifyContract.Method, SacNotifyContract.Path, body);
-            if (header != null) http.Headers[SacMac.HeaderName] = header;
+            });
             waiter.Expect(request.Nonce);
             try
             {
-                using (Stream stream = http.GetRequestStream()) stream.Write(body, 0, body.Length);
-                string text;
-                using (WebResponse response = http.GetResponse())
-                using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) text = reader.ReadToEnd();
-                var answer = JsonSerializer.Deserialize<NotifyAnswer>(text, AnswerJson);
+                (int status, string? text) = ShellRequest(settings, SacNotifyContract.Method, SacNotifyContract.Path, body,
+                    Math.Min(Math.Max(request.TimeoutMs, 5000), 120000) + 5000);
+                if (status != 200)
+                {
+                    Log.Info("Grant prompt for {Id}: the Shell at {Host}:{Port} was not reached or refused it ({Status})", request.CharmId, shell.Host, shell.Port, status);
+                    return GrantPromptOutcome.NotAsked;
+                }
+                var answer = JsonSerializer.Deserialize<NotifyAnswer>(text!, AnswerJson);
                 if (GrantAnswerRules.SignatureDisagrees(secret, request.Nonce, answer))
                     Log.Warn("Grant prompt for {Id}: the Shell's answer is signed with another key; taken as no answer", request.CharmId);
                 return GrantAnswerRules.Accept(secret, request.Nonce, answer, paired, waiter.TryAccept);
             }
-            catch (Exception ex) when (ex is WebException || ex is IOException || ex is JsonException)
+            catch (Exception ex) when (ex is IOException || ex is JsonException)
             {
-                Log.Info("Grant prompt for {Id}: the Shell at {Uri} was not reached or refused it: {Message}", request.CharmId, target.Uri, ex.Message);
+                Log.Info("Grant prompt for {Id}: the Shell's answer was not read: {Message}", request.CharmId, ex.Message);
                 return GrantPromptOutcome.NotAsked;
             }
             finally { waiter.Forget(request.Nonce); }
