@@ -51,10 +51,7 @@ public class AutoQRoutesTests
     public void Start_queues_from_the_library_status_reports_the_run_and_stop_ends_it()
     {
         var (engine, api, settings) = NewEngine(12);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        settings.RestPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        settings.RestPort = TestNet.FreePort();
         settings.HubId = Guid.NewGuid().ToString("N");
         using var server = new RestServer(settings, api) { AutoQEngine = engine };
         server.Start();
@@ -81,10 +78,7 @@ public class AutoQRoutesTests
     {
         var (engine, api, settings) = NewEngine(3);
         foreach (var tags in api.Library.Values) tags["Album"] = "Loop";
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        settings.RestPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        settings.RestPort = TestNet.FreePort();
         settings.HubId = Guid.NewGuid().ToString("N");
         using var server = new RestServer(settings, api) { AutoQEngine = engine };
         server.Start();

@@ -27,10 +27,7 @@ public class CastQueueJoinTests
         api.Setup(a => a.NowPlayingList_GetListFileUrl(It.IsAny<int>())).Returns<int>(i => i < queue.Length ? queue[i] : null);
         api.Setup(a => a.NowPlayingList_GetFileTag(It.IsAny<int>(), MetaDataType.TrackNo)).Returns("");
         api.Setup(a => a.Player_GetPosition()).Returns(4000);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = TestNet.FreePort();
         using var server = new RestServer(new HubSettings { RestPort = port, HubId = Guid.NewGuid().ToString("N") }, api.Object, new SynchronizationContext());
         server.Start();
         using var http = new HttpClient();

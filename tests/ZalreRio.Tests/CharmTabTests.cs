@@ -78,10 +78,7 @@ public class CharmTabTests : IDisposable
     {
         var resolver = SacPaths.LocalAppDataResolver;
         SacPaths.LocalAppDataResolver = () => _dir;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = TestNet.FreePort();
         string storage = Path.Combine(_dir, "storage");
         Assert.True(new HubSettings { HubId = "hub-1", ShellAddress = "127.0.0.1:" + port }.Save(HubSettings.PathFor(storage)));
         byte[] secret = SacSecret.Rotate("hub-1");

@@ -151,21 +151,8 @@ public class CharmsTests : IDisposable
 
     static (int Status, JsonElement Body) Call(RestServer server, string method, string path, string body = null, string ticket = null)
     {
-        var request = (HttpWebRequest)WebRequest.Create($"http://127.0.0.1:{server.Settings.RestPort}{path}");
-        request.Method = method;
-        if (ticket != null) request.Headers["X-ZalreRio-Ticket"] = ticket;
-        if (body != null)
-        {
-            request.ContentType = "application/json";
-            var bytes = Encoding.UTF8.GetBytes(body);
-            using (var stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
-        }
-        HttpWebResponse response;
-        try { response = (HttpWebResponse)request.GetResponse(); }
-        catch (WebException ex) when (ex.Response != null) { response = (HttpWebResponse)ex.Response; }
-        using (response)
-        using (var reader = new StreamReader(response.GetResponseStream()))
-            return ((int)response.StatusCode, JsonDocument.Parse(reader.ReadToEnd()).RootElement.Clone());
+        var (status, text) = TestNet.Call(server.Settings.RestPort, method, path, body, ticket);
+        return (status, JsonDocument.Parse(text).RootElement.Clone());
     }
 
     // Through the running hub: a charm registers from its manifest, is described, listed once approved, and its
@@ -173,10 +160,7 @@ public class CharmsTests : IDisposable
     [Fact]
     public void HubRegistersListsAndStoresACharmAndPairsOnce()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = TestNet.FreePort();
         var settings = new HubSettings { RestPort = port, HubId = Guid.NewGuid().ToString("N"), SettingsPath = Path.Combine(_dir, "zalrerio.json") };
         using var server = new RestServer(settings, new Mock<IMusicBeeApi>().Object);
         server.Start();

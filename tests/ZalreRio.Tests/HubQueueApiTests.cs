@@ -18,10 +18,7 @@ public class HubQueueApiTests : IDisposable
     [Fact]
     public async Task InfluencesBansAndShuffleAnswerThroughTheHubsOwnQueueApi()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = TestNet.FreePort();
         Directory.CreateDirectory(Path.Combine(_dir, "ZalreRio"));
         File.WriteAllText(Path.Combine(_dir, "ZalreRio", "zalrerio.json"),
             "{\"restPort\":" + port + ",\"discoveryEnabled\":false,\"autoQ\":{\"enabled\":true}}");

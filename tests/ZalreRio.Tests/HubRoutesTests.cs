@@ -15,10 +15,7 @@ public class HubRoutesTests
 {
     static RestServer Start(Mock<IMusicBeeApi> api, Action<HubSettings> configure = null, PartyModeState party = null)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = TestNet.FreePort();
         var settings = new HubSettings { RestPort = port, HubId = Guid.NewGuid().ToString("N") };
         configure?.Invoke(settings);
         var server = new RestServer(settings, api.Object, party: party);

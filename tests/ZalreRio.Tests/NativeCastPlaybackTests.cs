@@ -19,22 +19,13 @@ public class NativeCastPlaybackTests
         return path;
     }
 
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
     [Fact]
     public void The_started_plugin_publishes_playback_to_MBXCast_refuses_it_while_casting_is_off_and_revokes_it_at_close()
     {
         string storage = NewFolder();
         Directory.CreateDirectory(Path.Combine(storage, "ZalreRio"));
         File.WriteAllText(HubSettings.PathFor(storage),
-            "{\"restPort\":" + FreePort() + ",\"discoveryEnabled\":false,\"cast\":{\"enabled\":false}}");
+            "{\"restPort\":" + TestNet.FreePort() + ",\"discoveryEnabled\":false,\"cast\":{\"enabled\":false}}");
         using var client = new BridgeClient(storage);
         using var host = new MusicBeeHost(NewFolder(), storage);
         LoadedPlugin plugin = host.LoadPlugin(typeof(HubSettings).Assembly.Location);

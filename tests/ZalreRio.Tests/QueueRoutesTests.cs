@@ -32,10 +32,7 @@ public class QueueRoutesTests
         api.Setup(a => a.NowPlayingList_QueueFilesNext(It.IsAny<string[]>())).Returns<string[]>(u => { queue.InsertRange(1, u); return true; });
         api.Setup(a => a.NowPlayingList_RemoveAt(It.IsAny<int>())).Returns<int>(i => { queue.RemoveAt(i); return true; });
         api.Setup(a => a.NowPlayingList_GetFileTag(It.IsAny<int>(), MetaDataType.TrackNo)).Returns("");
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = TestNet.FreePort();
         var settings = new HubSettings { RestPort = port, HubId = Guid.NewGuid().ToString("N") };
         configure?.Invoke(settings);
         var server = new RestServer(settings, api.Object, new SynchronizationContext());

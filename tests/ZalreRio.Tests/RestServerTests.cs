@@ -16,18 +16,10 @@ namespace ZalreRio.Tests;
 // and the WebSocket push. A "remote" peer is a client bound to another loopback address (127.0.0.2).
 public class RestServerTests
 {
-    static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 
     static RestServer Start(Action<HubSettings> configure = null)
     {
-        var settings = new HubSettings { RestPort = FreePort(), HubId = Guid.NewGuid().ToString("N") };
+        var settings = new HubSettings { RestPort = TestNet.FreePort(), HubId = Guid.NewGuid().ToString("N") };
         configure?.Invoke(settings);
         var server = new RestServer(settings, new Mock<IMusicBeeApi>().Object);
         server.Start();
@@ -158,10 +150,7 @@ public class HubServerTests
         string storage = Path.Combine(Path.GetTempPath(), "zalrerio-hub-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(music);
         File.WriteAllText(Path.Combine(music, "a.mp3"), "not audio");
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = TestNet.FreePort();
         Assert.True(new HubSettings { RestPort = port }.Save(HubSettings.PathFor(storage)));
 
         using var host = new MusicBeeStandIn.MusicBeeHost(music, storage);

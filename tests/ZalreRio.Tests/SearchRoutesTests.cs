@@ -62,10 +62,7 @@ public class SearchRoutesTests
             files = Library.Where(t => Matches(t.Value, root)).Select(t => t.Key).ToArray();
             return true;
         }));
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = TestNet.FreePort();
         var settings = new HubSettings { RestPort = port, HubId = "h", SettingsPath = Path.Combine(folder, HubSettings.FileName) };
         using var server = new RestServer(settings, api.Object);
         server.Start();

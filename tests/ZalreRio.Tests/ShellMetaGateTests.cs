@@ -27,20 +27,11 @@ public class ShellMetaGateTests
         return (int.Parse(text.Split(' ')[1]), text.Substring(text.IndexOf("\r\n\r\n", StringComparison.Ordinal) + 4));
     }
 
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     [Fact]
     public void ExitIsTakenFromLoopbackAndExitOrStartRefusedFromElsewhere()
     {
-        var port = FreePort();
-        var config = new ShellConfig { Port = FreePort() };
+        var port = TestNet.FreePort();
+        var config = new ShellConfig { Port = TestNet.FreePort() };
         config.Smtc.Port = port;
         using var bridge = new BridgeHost(config);
         using var server = new ShellServer(port, new SmtcEndpointHandler(config, bridge, () => null));

@@ -18,10 +18,7 @@ public class ShellPairingTests : IDisposable
     [Fact]
     public async Task EachHubAnswerIsNamedAndOnlyAGoodSecretIsStored()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = TestNet.FreePort();
         var secret = SacStore.Mint();
         var answers = new Queue<(int Status, string Body)>(new[]
         {

@@ -20,10 +20,7 @@ public class ThemeAndFieldsTests : IDisposable
 
     static RestServer Start(HubSettings settings, IMusicBeeApi api, AutoQEngine engine = null)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        settings.RestPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        settings.RestPort = TestNet.FreePort();
         settings.HubId = Guid.NewGuid().ToString("N");
         var server = new RestServer(settings, api, new SynchronizationContext()) { AutoQEngine = engine };
         server.Start();

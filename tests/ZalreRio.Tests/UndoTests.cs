@@ -15,24 +15,6 @@ namespace ZalreRio.Tests;
 // Through the running hub: a journalled queue edit is listed on /actions and POST /undo/last puts the queue back, once.
 public class UndoTests
 {
-    static (int Status, string Body) Call(int port, string method, string path, string body = null)
-    {
-        var request = (HttpWebRequest)WebRequest.Create($"http://127.0.0.1:{port}{path}");
-        request.Method = method;
-        if (body != null)
-        {
-            request.ContentType = "application/json";
-            var bytes = Encoding.UTF8.GetBytes(body);
-            using (var stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
-        }
-        HttpWebResponse response;
-        try { response = (HttpWebResponse)request.GetResponse(); }
-        catch (WebException ex) when (ex.Response != null) { response = (HttpWebResponse)ex.Response; }
-        using (response)
-        using (var reader = new StreamReader(response.GetResponseStream()))
-            return ((int)response.StatusCode, reader.ReadToEnd());
-    }
-
     [Fact]
     public void QueueEditIsListedAndUndoneOnce()
     {
@@ -46,19 +28,16 @@ public class UndoTests
         api.Setup(a => a.NowPlayingList_RemoveAt(It.IsAny<int>())).Returns((int i) => { list.RemoveAt(i); return true; });
         api.Setup(a => a.NowPlayingList_QueueFilesNext(It.IsAny<string[]>())).Returns((string[] urls) => { list.InsertRange(1, urls); return true; });
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = TestNet.FreePort();
         using var server = new RestServer(new HubSettings { RestPort = port, HubId = "hub-1" }, api.Object);
         server.Start();
         server.Journal.Record(ActionEntry.Queue(new[] { "b.mp3" }, "queued c.mp3 next", ActionOrigin.Ui, ActionSource.WebUi));
 
-        var actions = Call(port, "GET", "/actions");
+        var actions = TestNet.Call(port, "GET", "/actions");
         Assert.Equal(200, actions.Status);
         Assert.Contains("queued c.mp3 next", actions.Body);
-        Assert.Equal(200, Call(port, "POST", "/undo/last", "{}").Status);
+        Assert.Equal(200, TestNet.Call(port, "POST", "/undo/last", "{}").Status);
         Assert.Equal(new[] { "a.mp3", "b.mp3" }, list);
-        Assert.Equal(409, Call(port, "POST", "/undo/last", "{}").Status);
+        Assert.Equal(409, TestNet.Call(port, "POST", "/undo/last", "{}").Status);
     }
 }
