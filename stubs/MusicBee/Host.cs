@@ -12,6 +12,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
+using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -96,6 +97,7 @@ namespace MusicBeeStandIn
                     track.Tags["TrackNo"] = tag.Track > 0 ? tag.Track.ToString() : "";
                     track.Tags["DiscNo"] = tag.Disc > 0 ? tag.Disc.ToString() : "";
                     track.Tags["Comment"] = tag.Comment;
+                    track.Tags["Lyrics"] = tag.Lyrics;
                     track.Properties["Bitrate"] = file.Properties.AudioBitrate + "k";
                     track.Properties["SampleRate"] = file.Properties.AudioSampleRate + " Hz";
                 }
@@ -355,9 +357,46 @@ namespace MusicBeeStandIn
         // MusicBee gives the playing file's picture as base64 text, or null when it has none.
         public string NowPlaying_GetArtwork()
         {
-            return Library_GetArtworkEx(Player_GetFileUrl(), 0, true, out int _, out string _, out byte[] data) && data != null
-                ? Convert.ToBase64String(data) : null;
+            byte[] data = NowPlayingPicture();
+            return data != null ? Convert.ToBase64String(data) : null;
         }
+
+        private byte[] NowPlayingPicture() { return Library_GetArtworkEx(Player_GetFileUrl(), 0, true, out int _, out string _, out byte[] data) ? data : null; }
+
+        // The embedded picture written to a file in the storage folder (MusicBee writes a temporary file too).
+        public string NowPlaying_GetArtworkUrl()
+        {
+            byte[] data = NowPlayingPicture();
+            if (data == null) return null;
+            string path = Path.Combine(StoragePath, "NowPlayingArtwork" + (data.Length > 0 && data[0] == 0x89 ? ".png" : ".jpg"));
+            File.WriteAllBytes(path, data);
+            return path;
+        }
+
+        public string NowPlaying_GetLyrics() { return NowPlaying_GetFileTag("Lyrics"); }
+        public bool NowPlaying_IsSoundtrack() { return (NowPlaying_GetFileTag("Genre") ?? "").IndexOf("Soundtrack", StringComparison.OrdinalIgnoreCase) >= 0; }
+
+        // It downloads nothing and holds no artist or soundtrack pictures.
+        public string NowPlaying_GetDownloadedLyrics() { return null; }
+        public string NowPlaying_GetDownloadedArtwork() { return null; }
+        public string NowPlaying_GetDownloadedArtworkUrl() { return null; }
+        public string NowPlaying_GetArtistPicture(int fadingPercent) { return null; }
+        public string NowPlaying_GetArtistPictureThumb() { return null; }
+        public bool NowPlaying_GetArtistPictureUrls(bool localOnly, out string[] urls) { urls = new string[0]; return Player_GetFileUrl() != null; }
+        public bool NowPlaying_GetSoundtrackPictureUrls(bool localOnly, out string[] urls) { return NowPlaying_GetArtistPictureUrls(localOnly, out urls); }
+
+        // It plays no sound: the buffers get silence while a track is loaded, else nothing is current.
+        private bool Silence(params float[][] buffers)
+        {
+            if (Player_GetFileUrl() == null) return false;
+            foreach (float[] buffer in buffers) if (buffer != null) Array.Clear(buffer, 0, buffer.Length);
+            return true;
+        }
+
+        public int NowPlaying_GetSpectrumData(float[] fftData) { return Silence(fftData) ? fftData.Length : 0; }
+        public bool NowPlaying_GetSoundGraph(float[] graphData) { return Silence(graphData); }
+        public bool NowPlaying_GetSoundGraphEx(float[] graphData, float[] peakData) { return Silence(graphData, peakData); }
+        public bool NowPlaying_GetPeak(float[] peak, bool rms) { return Silence(peak); }
 
         public int NowPlayingList_GetCurrentIndex() { lock (_gate) return _current; }
 
@@ -473,6 +512,15 @@ namespace MusicBeeStandIn
             return true;
         }
 
+        public bool NowPlayingList_PlayLibraryShuffled()
+        {
+            var random = new Random();
+            string[] urls = Library.Select(t => t.Url).OrderBy(_ => random.Next()).ToArray();
+            if (urls.Length == 0) return false;
+            NowPlayingList_Clear();
+            return NowPlayingList_PlayNow(urls[0]) && (urls.Length == 1 || NowPlayingList_QueueFilesLast(urls.Skip(1).ToArray()));
+        }
+
         // ---- library ----
 
         // query: null or "" for every file, else MusicBee's XML (<Source><Conditions CombineMethod="All|Any">
@@ -503,11 +551,16 @@ namespace MusicBeeStandIn
             return (string)conditions.Attribute("CombineMethod") == "Any" ? results.Any(r => r) : results.All(r => r);
         }
 
+        private static string TagValue(Track track, string field)
+        {
+            return track.Tags.TryGetValue(QueryFields.TryGetValue(field, out string tag) ? tag : field, out string v) ? v ?? "" : "";
+        }
+
         private static bool Compare(Track track, XElement condition)
         {
             string field = (string)condition.Attribute("Field") ?? "";
             string wanted = (string)condition.Attribute("Value") ?? "";
-            string value = track.Tags.TryGetValue(QueryFields.TryGetValue(field, out string tag) ? tag : field, out string v) ? v ?? "" : "";
+            string value = TagValue(track, field);
             bool numbers = double.TryParse(value, out double a) & double.TryParse(wanted, out double b);
             int order = numbers ? a.CompareTo(b) : string.Compare(value, wanted, StringComparison.OrdinalIgnoreCase);
             switch ((string)condition.Attribute("Comparison"))
@@ -539,16 +592,41 @@ namespace MusicBeeStandIn
         {
             Track track = Find(url);
             if (track == null) return false;
-            lock (_gate) track.Tags[field] = value;
+            lock (_gate) { track.Tags[field] = value; _pending = url; }
             return true;
         }
 
         public bool Library_CommitTagsToFile(string url)
         {
             if (Find(url) == null) return false;
+            lock (_gate) _pending = url;
             Notify("TagsChanged", url);
             return true;
         }
+
+        // The pending file: that of the last tag write taken.
+        private string _pending;
+        public string Pending_GetFileUrl() { lock (_gate) return _pending; }
+        public string Pending_GetFileTag(string field) { return Library_GetFileTag(Pending_GetFileUrl(), field); }
+        public string Pending_GetFileProperty(string type) { return Library_GetFileProperty(Pending_GetFileUrl(), type); }
+
+        // The lookup table: the distinct values of one field across the files a query finds, handed out one per call.
+        private readonly Queue<string> _lookup = new Queue<string>();
+
+        public bool Library_QueryLookupTable(string keyTags, string valueTags, string query)
+        {
+            lock (_gate)
+            {
+                _lookup.Clear();
+                if (keyTags == null || !Library_QueryFilesEx(query, out string[] files)) return false;
+                foreach (string value in files.Select(f => TagValue(_library[f], keyTags)).Where(v => v != "")
+                    .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(v => v, StringComparer.OrdinalIgnoreCase))
+                    _lookup.Enqueue(value);
+                return _lookup.Count > 0;
+            }
+        }
+
+        public string Library_QueryGetLookupTableValue(string key) { lock (_gate) return _lookup.Count > 0 ? _lookup.Dequeue() : null; }
 
         public string Library_GetFileProperty(string url, string type)
         {
@@ -571,7 +649,7 @@ namespace MusicBeeStandIn
                 {
                     TagLib.IPicture[] pictures = file.Tag.Pictures;
                     if (pictures == null || index < 0 || index >= pictures.Length) return false;
-                    pictureLocations = (TLocation)Enum.ToObject(typeof(TLocation), 1);
+                    pictureLocations = (TLocation)(typeof(TLocation).IsEnum ? Enum.ToObject(typeof(TLocation), 1) : 1);
                     if (retrievePictureData) imageData = pictures[index].Data.Data;
                     return true;
                 }
@@ -615,7 +693,34 @@ namespace MusicBeeStandIn
                 : component == "ComponentForeground" ? (input ? SystemColors.WindowText : SystemColors.ControlText)
                 : input ? SystemColors.Window : SystemColors.Control).ToArgb();
         }
+        public string Setting_GetSkin() { return "System #" + (SystemColors.Control.ToArgb() & 0xFFFFFF).ToString("X6"); }
+        public bool Setting_IsWindowBordersSkinned() { return false; }
+        public string Setting_GetLastFmUserId() { return null; }
+        public string Setting_GetFileConvertCommandLine(string codec, string quality) { return null; }
+        // It holds no setting by id.
+        public bool Setting_GetValue(string settingId, out object value) { value = null; return false; }
+
+        // Number when every value the library holds for the field reads as one (as its queries compare them).
+        public string Setting_GetDataType(string field)
+        {
+            lock (_gate)
+            {
+                var values = _library.Values.Select(t => TagValue(t, field)).Where(v => v != "").ToList();
+                return values.Count > 0 && values.All(v => double.TryParse(v, out double _)) ? "Number" : "String";
+            }
+        }
+
+        // The system proxy, as this machine would take it for the web.
+        public string Setting_GetWebProxy()
+        {
+            var probe = new Uri("http://getmusicbee.com/");
+            IWebProxy proxy = WebRequest.GetSystemWebProxy();
+            return proxy.IsBypassed(probe) ? null : proxy.GetProxy(probe).Authority;
+        }
+
         public IntPtr MB_GetWindowHandle() { return WindowHandle; }
+        public event Action PanelsRefreshRequested;
+        public void MB_RefreshPanels() { PanelsRefreshRequested?.Invoke(); }
 
         // ---- outputs: the sound device, plus the rendering devices of output plugins ----
 
@@ -696,6 +801,19 @@ namespace MusicBeeStandIn
         {
             BackgroundMessage = message;
             Console.WriteLine("background task: " + message);
+        }
+
+        // Device sync: the library file held for that name; each step and its outcome show in the status line.
+        public string Sync_FileStart(string filename) { return SyncStep("copying", filename); }
+        public string Sync_FileDeleteStart(string filename) { return SyncStep("deleting", filename); }
+        public void Sync_FileEnd(string filename, bool success, string errorMessage) { SyncStep(success ? "copied" : "copy failed: " + errorMessage, filename); }
+        public void Sync_FileDeleteEnd(string filename, bool success, string errorMessage) { SyncStep(success ? "deleted" : "delete failed: " + errorMessage, filename); }
+
+        private string SyncStep(string step, string filename)
+        {
+            string file = Find(filename)?.Url;
+            MB_SetBackgroundTaskMessage("Sync " + Path.GetFileName(filename) + ": " + (file == null ? "not in the library" : step));
+            return file;
         }
 
         public ToolStripItem MB_AddMenuItem(string menuPath, string hotkeyDescription, EventHandler onClick)

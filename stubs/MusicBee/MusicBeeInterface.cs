@@ -240,7 +240,7 @@ namespace MusicBeePlugin
         public enum Command { }
         public enum ComparisonType { }
         public enum DownloadTarget { }
-        public enum DataType { }
+        public enum DataType { String, Number }
         public enum PlaylistFormat { }
     }
 }

@@ -95,13 +95,14 @@ namespace MusicBeeStandIn
             Controls.Add(statusBar);
             Controls.Add(menu);
             MainMenuStrip = menu;
-            _library.Items.AddRange(_host.Library.Select(t => (object)Describe(t.Url)).ToArray());
+            ShowLibrary();
             _library.DoubleClick += (s, e) =>
             {
                 if (_library.SelectedIndex >= 0) _host.NowPlayingList_PlayNow(_host.Library[_library.SelectedIndex].Url);
             };
             _refresh.Tick += (s, e) => RefreshView();
             _host.MenuItemAdded += path => BeginInvoke((Action)(() => PlaceMenuItems()));
+            _host.PanelsRefreshRequested += () => BeginInvoke((Action)(() => { ShowLibrary(); RefreshView(); }));
         }
 
         protected override void OnLoad(EventArgs e)
@@ -165,6 +166,12 @@ namespace MusicBeeStandIn
         {
             Track track = _host.Find(url);
             return track == null ? url : (track.Tags.TryGetValue("Artist", out string artist) ? artist : "") + " - " + track.Tags["TrackTitle"];
+        }
+
+        private void ShowLibrary()
+        {
+            _library.Items.Clear();
+            _library.Items.AddRange(_host.Library.Select(t => (object)Describe(t.Url)).ToArray());
         }
 
         private void RefreshView()

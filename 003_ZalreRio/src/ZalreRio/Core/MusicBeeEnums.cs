@@ -33,6 +33,6 @@ namespace ZalreRio.Core
     public enum Command { }
     public enum ComparisonType { }
     public enum DownloadTarget { }
-    public enum DataType { }
+    public enum DataType { String, Number }
     public enum PlaylistFormat { }
 }
