@@ -1,3 +1,6 @@
+using System.Net.Http;
+using System.Text.Json;
+using ZalreRio.Shell.Hubs;
 using ZalreRio.Shell.Oobe;
 using ZalreRio.Shell.Smtc;
 
@@ -30,7 +33,7 @@ internal sealed class ShellTray : IDisposable
             var outcome = MusicBeeRestarter.ViaProcess(15000);
             if (!outcome.Succeeded) _log.Warn("MusicBee restart: {0}", outcome.ErrorMessage);
         }));
-        menu.Items.Add(OverlayMenu());
+        menu.Items.Add(OverlayMenu(_config, _bridge));
         menu.Items.Add("Pair with hub…", null, (_, _) => Sac.ShellPairing.PromptAndPair(_config));
         menu.Items.Add("Forget pairing", null, (_, _) => Sac.ShellSacSecret.Forget());
         menu.Items.Add(new ToolStripSeparator());
@@ -51,11 +54,12 @@ internal sealed class ShellTray : IDisposable
             url => _log.Info("Opened {0}", url), (url, why) => _log.Warn("Could not open {0}: {1}", url, why));
     }
 
-    // The overlay views as checkboxes; each view's bounds persist under overlay.windows.
-    private ToolStripMenuItem OverlayMenu()
+    // The overlay views as checkboxes; each view's bounds persist under overlay.windows. A view whose hub does not
+    // answer offers the offline actions, each run by the Shell's own /meta endpoints and the hub probe.
+    internal static ToolStripMenuItem OverlayMenu(ShellConfig config, BridgeHost bridge)
     {
         Overlay.OverlayWindowManager? manager = null;
-        int[]? Saved(string id) => _config.OverlayWindowBounds.TryGetValue(id, out var b) ? b : null;
+        int[]? Saved(string id) => config.OverlayWindowBounds.TryGetValue(id, out var b) ? b : null;
         // A view never moved opens at its design size, centred (the Charm Bar docks instead).
         int[]? Preset(Overlay.OverlayViewCapabilities view)
         {
@@ -65,17 +69,38 @@ internal sealed class ShellTray : IDisposable
             int w = Overlay.OverlayRules.Scale(view.DesignWidth, scale), h = Overlay.OverlayRules.Scale(view.DesignHeight, scale);
             return new[] { area.X + (area.Width - w) / 2, area.Y + (area.Height - h) / 2, w, h };
         }
-        var factory = new Overlay.OverlayWindowFactory(_config, (id, b) => manager!.NotifyMoved(id, b),
+        var shell = new HubClient("127.0.0.1", config.Smtc.Port, config);
+        void Retarget(string target)
+        {
+            ShellConfig.Mutate(ShellConfig.DefaultPath, c => c.OverlayTarget = target);
+            var (host, port) = Overlay.OverlayTarget.Resolve(target, config.Host, config.Port);
+            manager!.RetargetAll(host, port);
+        }
+        var factory = new Overlay.OverlayWindowFactory(config, (id, b) => manager!.NotifyMoved(id, b),
             onOpenRequested: (id, page, anchor, additive) => manager!.ToggleFromLauncher(id, page, Saved(id)!, anchor, additive, null),
             onVisibilityChanged: id => manager!.NotifyVisibility(id),
             onOpenMusicBee: () => MusicBeeLaunchFeedback.Report(MusicBeeLauncher.OpenOrFocus(false, false), true),
-            onSwitchTarget: target =>
+            onChangeTarget: async () =>
             {
-                ShellConfig.Mutate(ShellConfig.DefaultPath, c => c.OverlayTarget = target);
-                var (host, port) = Overlay.OverlayTarget.Resolve(target, _config.Host, _config.Port);
-                manager!.RetargetAll(host, port);
-            });
+                if (Sac.ShellPairing.Ask("ZalreRio: change target", "The ZalreRio hub to follow (host:port):", "Change", bridge.CurrentTarget) is not string target) return;
+                var (status, body) = await shell.PostJsonForBodyAsync("/meta/smtc/target", JsonSerializer.Serialize(new { target = target.Trim() }));
+                if (status == 200) Retarget(target.Trim());
+                else _log.Warn("Change target to {0}: {1} {2}", target, status, body);
+            },
+            onOfflineHubs: () => OfflineHubsAsync(config, shell),
+            onStartHub: async (host, port) =>
+            {
+                var (status, body) = await new HubClient(host, port, config).PostJsonForBodyAsync("/meta/app/start", "{}");
+                _log.Info("Start ZalreRio on {0} (Shell port {1}): {2} {3}", host, port, status, body);
+            },
+            onSwitchTarget: Retarget,
+            isLocalTarget: url => PRIVIVIK.LocalRestPort.IsLoopback(new Uri(url).Host));
         factory.OpenCastControlRequested = (id, page) => !manager!.OpenOrRaise(id, page).IsClosed;
+        factory.OpenSourceRequested = async (id, sender, anchor, additive) =>
+        {
+            try { await manager!.ToggleSourceFromLauncherAsync(id, sender, Saved(id)!, anchor, additive, null); }
+            catch (Exception ex) { _log.Warn("Source window {0} ({1}) not opened: {2}", id, sender, ex.Message); }
+        };
         manager = new Overlay.OverlayWindowManager(factory, (id, b) => ShellConfig.Mutate(ShellConfig.DefaultPath, c => c.OverlayWindowBounds[id] = b));
         manager.VisibleChanged += ids => { foreach (var window in manager.OpenWindows.Values) window.PostWindowState(ids); };
         OobeForm.QuiesceOverlays = manager.CloseAll;
@@ -93,6 +118,31 @@ internal sealed class ShellTray : IDisposable
                 entry.Checked = manager.IsVisible((string)entry.Tag);
         };
         return item;
+    }
+
+    // The overlay target's verdict, and each hub /meta/smtc/apps lists, as HubProbe finds them (the target first).
+    private static async Task<(HubVerdict, IReadOnlyList<HubVerdict>)> OfflineHubsAsync(ShellConfig config, HubClient shell)
+    {
+        var candidates = new List<HubCandidate> { ToCandidate(config.OverlayTarget) };
+        var (status, body) = await shell.GetForBodyAsync("/meta/smtc/apps");
+        if (status == 200)
+            foreach (var endpoint in JsonDocument.Parse(body).RootElement.GetProperty("endpoints").EnumerateArray())
+                candidates.Add(ToCandidate(endpoint.GetProperty("address").GetString()));
+        HubCandidate ToCandidate(string? target)
+        {
+            var (host, port) = Overlay.OverlayTarget.Resolve(target, config.Host, config.Port);
+            return new HubCandidate(host, port);
+        }
+        using var http = new HttpClient { Timeout = HubProbe.Timeout };
+        async Task<string?> Get(string url)
+        {
+            try { return await http.GetStringAsync(url); }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { return null; }
+        }
+        var verdicts = new List<HubVerdict>();
+        foreach (var candidate in candidates.Distinct())
+            verdicts.Add(await HubProbe.ProbeAsync(candidate, candidate == ToCandidate(null) ? config.Smtc.Port : null, Get));
+        return (verdicts[0], verdicts);
     }
 
     // The "Connect:" line from the hub's advertised LAN address.

@@ -57,16 +57,21 @@ public static class ShellPairing
         _ => "ZalreRio's answer could not be used.",
     };
 
+    /// <summary>A one-line question in a small dialog; null when it is closed or left blank.</summary>
+    internal static string? Ask(string title, string question, string button, string answer = "")
+    {
+        using var form = new Form { Text = title, FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterScreen, ClientSize = new Size(340, 110), MaximizeBox = false, MinimizeBox = false };
+        var code = new TextBox { Bounds = new Rectangle(12, 40, 316, 24), Text = answer };
+        var ok = new Button { Text = button, DialogResult = DialogResult.OK, Bounds = new Rectangle(248, 74, 80, 28) };
+        form.Controls.AddRange(new Control[] { new Label { Text = question, Bounds = new Rectangle(12, 12, 316, 22) }, code, ok });
+        form.AcceptButton = ok;
+        return form.ShowDialog() == DialogResult.OK && code.Text.Trim().Length > 0 ? code.Text : null;
+    }
+
     /// <summary>The tray's "Pair with hub…": asks for the code, pairs, and says how it went.</summary>
     public static void PromptAndPair(ShellConfig config)
     {
-        using var form = new Form { Text = "ZalreRio: pair with hub", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterScreen, ClientSize = new Size(340, 110), MaximizeBox = false, MinimizeBox = false };
-        var code = new TextBox { Bounds = new Rectangle(12, 40, 316, 24) };
-        var ok = new Button { Text = "Pair", DialogResult = DialogResult.OK, Bounds = new Rectangle(248, 74, 80, 28) };
-        form.Controls.AddRange(new Control[] { new Label { Text = "Enter the code ZalreRio shows in its settings:", Bounds = new Rectangle(12, 12, 316, 22) }, code, ok });
-        form.AcceptButton = ok;
-        if (form.ShowDialog() != DialogResult.OK || code.Text.Trim().Length == 0) return;
-        var text = code.Text;
+        if (Ask("ZalreRio: pair with hub", "Enter the code ZalreRio shows in its settings:", "Pair") is not string text) return;
         Task.Run(() => PairAsync(config, text)).ContinueWith(t =>
         {
             var result = t.IsFaulted ? PairResult.Unusable : t.Result;
