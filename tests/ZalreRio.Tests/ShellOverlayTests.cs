@@ -1,7 +1,11 @@
 using System.Drawing;
+using System.Net;
+using System.Text;
 using System.Windows.Forms;
 using ZalreRio.Shell;
+using ZalreRio.Shell.Oobe;
 using ZalreRio.Shell.Overlay;
+using ZalreRio.Shell.Smtc;
 using Xunit;
 
 namespace ZalreRio.Tests;
@@ -31,6 +35,76 @@ public class ShellOverlayTests
         }
         finally { manager.CloseAll(); }
         Assert.Empty(manager.OpenWindows);
+    }
+
+    // Tray > Overlay > Normal with the hub down (MusicBee.exe beside the tests): the offline panel offers Start MusicBee,
+    // Change target and a start through the hub machine's Shell; once that started the hub, a page's source request opens through the manager (Spout unavailable here).
+    [Fact]
+    public void TrayOverlayOffersTheOfflineActionsAndOpensAPagesSource()
+    {
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var config = new ShellConfig { Host = "127.0.0.1", Port = TestNet.FreePort() };
+        config.Smtc.Port = TestNet.FreePort();
+        using var bridge = new BridgeHost(config);
+        HttpListener hub = null;
+        using var shell = Serve(config.Smtc.Port, call => call switch
+        {
+            "GET /meta/smtc/apps" => "{\"endpoints\":[]}",
+            "GET /meta/app/start" => "{\"canStart\":true}",
+            _ => (hub = Serve(config.Port, _ => "{\"members\":[{\"windowId\":\"cam\",\"sourceSpec\":\"spout:Cam\"}]}")).IsListening ? "{\"ok\":true}" : "",
+        });
+        ShellTray.OverlayMenu(config, bridge).DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == "Normal").PerformClick();
+        var window = Application.OpenForms.OfType<OverlayWindow>().Single();
+        try
+        {
+            var actions = Pump(() => All(window).OfType<Button>().ToList(), b => b.Count == 3);
+            Assert.Equal(new[] { "Start MusicBee", "Change target", "Start ZalreRio on 127.0.0.1" }, actions.Select(b => b.Text));
+            actions[2].PerformClick();
+            Pump(() => hub, h => h != null);
+
+            window.OpenSourceRequested("cam", "Cam", new int[0], true);
+            var source = Pump(() => Application.OpenForms.OfType<OverlayWindow>().FirstOrDefault(f => f.Text == "ZalreRio: Cam"), f => f != null);
+            Assert.Contains(All(source).OfType<Label>(), l => l.Text.Contains("can't be shown here"));
+        }
+        finally
+        {
+            OobeForm.QuiesceOverlays();
+            hub?.Close();
+            SynchronizationContext.SetSynchronizationContext(context);
+        }
+
+        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+        static T Pump<T>(Func<T> read, Func<T, bool> done)
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < until; Thread.Sleep(20))
+            {
+                Application.DoEvents();
+                if (done(read())) break;
+            }
+            return read();
+        }
+    }
+
+    // A loopback server answering each "METHOD /path" with the JSON the test gives.
+    static HttpListener Serve(int port, Func<string, string> answer)
+    {
+        var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = await server.GetContextAsync(); } catch (Exception) { return; }
+                var bytes = Encoding.UTF8.GetBytes(answer(ctx.Request.HttpMethod + " " + ctx.Request.Url!.AbsolutePath));
+                ctx.Response.ContentType = "application/json";
+                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                ctx.Response.Close();
+            }
+        });
+        return server;
     }
 
     [Fact]
