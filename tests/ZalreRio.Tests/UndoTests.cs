@@ -1,9 +1,5 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using Moq;
+using MusicBeeStandIn;
 using ZalreRio.Core;
-using ZalreRio.REST;
 using Xunit;
 
 // The REST handlers keep the journal and the undo performer in statics that each started RestServer sets,
@@ -12,32 +8,37 @@ using Xunit;
 
 namespace ZalreRio.Tests;
 
-// Through the running hub: a journalled queue edit is listed on /actions and POST /undo/last puts the queue back, once.
+// Through the plugin in the MusicBee stand-in: a queue edit MusicBee notifies is listed on /actions and POST /undo/last
+// puts the queue back, once; a volume change MusicBee notifies is undone the same way.
+[Collection("Plugin start")]
 public class UndoTests
 {
     [Fact]
     public void QueueEditIsListedAndUndoneOnce()
     {
-        // MusicBee's now-playing list: a.mp3 playing, b.mp3 was next, then c.mp3 was queued in front of it.
-        var list = new List<string> { "a.mp3", "c.mp3", "b.mp3" };
-        var api = new Mock<IMusicBeeApi>();
-        api.Setup(a => a.NowPlayingList_GetCurrentIndex()).Returns(0);
-        api.Setup(a => a.NowPlaying_GetFileUrl()).Returns("a.mp3");
-        api.Setup(a => a.NowPlayingList_GetNextIndex(It.IsAny<int>())).Returns((int offset) => offset < list.Count ? offset : -1);
-        api.Setup(a => a.NowPlayingList_GetListFileUrl(It.IsAny<int>())).Returns((int i) => list[i]);
-        api.Setup(a => a.NowPlayingList_RemoveAt(It.IsAny<int>())).Returns((int i) => { list.RemoveAt(i); return true; });
-        api.Setup(a => a.NowPlayingList_QueueFilesNext(It.IsAny<string[]>())).Returns((string[] urls) => { list.InsertRange(1, urls); return true; });
-
+        string music = Path.Combine(Path.GetTempPath(), "zalrerio-music-" + Guid.NewGuid().ToString("N"));
+        string storage = Path.Combine(Path.GetTempPath(), "zalrerio-hub-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(music);
+        string[] urls = new[] { "a.mp3", "b.mp3", "c.mp3" }.Select(name => Path.Combine(music, name)).ToArray();
+        foreach (string url in urls) File.WriteAllText(url, "not audio");
         int port = TestNet.FreePort();
-        using var server = new RestServer(new HubSettings { RestPort = port, HubId = "hub-1" }, api.Object);
-        server.Start();
-        server.Journal.Record(ActionEntry.Queue(new[] { "b.mp3" }, "queued c.mp3 next", ActionOrigin.Ui, ActionSource.WebUi));
+        Assert.True(new HubSettings { RestPort = port }.Save(HubSettings.PathFor(storage)));
+        using var host = new MusicBeeHost(music, storage);
+        foreach (var track in host.Library) track.DurationMs = 600000;
+        host.LoadPlugin(typeof(HubSettings).Assembly.Location);
+        host.Notify("PluginStartup");
+        PluginStartTests.WaitForLog(storage, "Start sequence completed");
+        host.NowPlayingList_QueueFilesLast(urls);
+        host.Player_PlayPause();
 
-        var actions = TestNet.Call(port, "GET", "/actions");
-        Assert.Equal(200, actions.Status);
-        Assert.Contains("queued c.mp3 next", actions.Body);
+        Assert.Equal(200, TestNet.Call(port, "DELETE", "/queue/1").Status);
+        Assert.Contains("removed 1 from the queue", TestNet.Call(port, "GET", "/actions").Body);
         Assert.Equal(200, TestNet.Call(port, "POST", "/undo/last", "{}").Status);
-        Assert.Equal(new[] { "a.mp3", "b.mp3" }, list);
+        Assert.Equal(urls, host.NowPlaying);
         Assert.Equal(409, TestNet.Call(port, "POST", "/undo/last", "{}").Status);
+
+        host.Player_SetVolume(0.5f);
+        Assert.Equal(200, TestNet.Call(port, "POST", "/undo/last", "{}").Status);
+        Assert.Equal(1f, host.Player_GetVolume());
     }
 }

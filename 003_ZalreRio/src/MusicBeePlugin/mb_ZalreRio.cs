@@ -87,6 +87,7 @@ namespace MusicBeePlugin
                         BeginStart(lifetime);
                         break;
                     case NotificationType.PlayStateChanged:
+                        _controller.NotePlayback();
                         _playState!.Observe(state =>
                         {
                             _resume!.OnPlayStateChanged(state, () => _playState.IsPlaying);
@@ -96,6 +97,7 @@ namespace MusicBeePlugin
                         });
                         break;
                     case NotificationType.TrackChanged:
+                        _controller.RecordSkip();
                         _resume!.NotifyTrackChanged();
                         _resume.OnTrackChanged(sourceFileUrl, _adapter!.NowPlaying_GetDuration());
                         _controller.Publish("TrackChanged", new { fileUrl = sourceFileUrl });
@@ -106,10 +108,12 @@ namespace MusicBeePlugin
                         int total = 0;
                         while (!string.IsNullOrEmpty(_adapter.NowPlayingList_GetListFileUrl(total))) total++;
                         _controller.Publish("QueueChanged", new QueueChangedData { Action = "changed", Index = index, TotalTracks = total });
+                        _controller.RecordQueueChange();
                         break;
                     case NotificationType.VolumeLevelChanged:
                     case NotificationType.VolumeMuteChanged:
                         _controller.Publish("VolumeChanged", new VolumeChangedData { Volume = _adapter!.Player_GetVolume(), Muted = _adapter.Player_GetMute() });
+                        _controller.RecordVolumeChange();
                         break;
                     case NotificationType.TagsChanged:
                     case NotificationType.RatingChanged:

@@ -77,6 +77,8 @@ namespace ZalreRio.Core
 
         public string DataFolder { get; }
         public BanList Bans { get; }
+        /// <summary>Attributes each queue change (the hub observes them); AutoQ's own writes are announced to it first.</summary>
+        public QueueUndoObserver QueueUndo { get; } = new QueueUndoObserver();
         internal MoodCache MoodCache { get; }
         public AutoQSettings Settings => _hub.AutoQ ?? (_hub.AutoQ = new AutoQSettings());
         public RadioRuntime Radio { get; } = new RadioRuntime();
@@ -341,6 +343,7 @@ namespace ZalreRio.Core
             var picks = Pick(count > 0 ? count : Math.Max(1, Settings.BatchSize), "fill");
             if (picks.Count == 0) return 0;
             var urls = picks.Select(t => t.Url).ToArray();
+            QueueUndo.NoteAutomaticAdds(urls);
             if (!_api.NowPlayingList_QueueFilesLast(urls)) return 0;
             var driver = IsRadioActive ? ProvenanceDriver.Radio : ProvenanceDriver.AutoQ;
             foreach (var u in urls) _provenance.Record(u, driver, "fill", DateTime.UtcNow);
@@ -540,7 +543,9 @@ namespace ZalreRio.Core
             int removed = RemoveAhead(u =>
             {
                 var p = _provenance.Lookup(u);
-                return p.HasValue && (p.Value.Driver == ProvenanceDriver.AutoQ || p.Value.Driver == ProvenanceDriver.Radio);
+                bool fill = p.HasValue && (p.Value.Driver == ProvenanceDriver.AutoQ || p.Value.Driver == ProvenanceDriver.Radio);
+                if (fill) QueueUndo.NoteAutomaticRemovals(new[] { u });
+                return fill;
             });
             return removed > 0 ? FillNow(removed) : 0;
         }

@@ -39,6 +39,9 @@ namespace ZalreRio.Core
 
         public int Version { get { lock (_lock) return _version; } }
 
+        /// <summary>Raised after each ban with the track's path (the hub journals it).</summary>
+        public event Action<string> Banned;
+
         public bool IsBanned(string trackPath)
         {
             if (string.IsNullOrEmpty(trackPath)) return false;
@@ -64,6 +67,7 @@ namespace ZalreRio.Core
                 Changed();
             }
             _logger.Info("Banned {Path} ({Source}): {Reason}", trackPath, source, reason);
+            Banned?.Invoke(trackPath);
         }
 
         /// <summary>False when the track was not banned.</summary>

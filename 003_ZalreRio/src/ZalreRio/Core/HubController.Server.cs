@@ -16,7 +16,7 @@ namespace ZalreRio.Core
 
         partial void StartServer()
         {
-            _server = new RestServer(Settings, MusicBee, UiContext) { OpenSettings = OpenSettings, AutoQEngine = AutoQEngine };
+            _server = new RestServer(Settings, MusicBee, UiContext) { OpenSettings = OpenSettings, AutoQEngine = AutoQEngine, VolumeRestored = NoteVolume };
             string data = Path.GetDirectoryName(Settings.SettingsPath), shuffleState = Path.Combine(data, "shuffle-state.json");
             MusicBee.Library_QueryFilesEx(null, out var pool);
             _server.Plugins.Native = new JALMEVIOQueueApiNative(new ShuffleEngine(pool, ShuffleState.Load(shuffleState)),

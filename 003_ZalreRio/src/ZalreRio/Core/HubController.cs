@@ -28,6 +28,8 @@ namespace ZalreRio.Core
             Settings = HubSettings.Load(storagePath);
             HubLogger.Configure(Settings);
             AutoQEngine = new AutoQEngine(api, Settings, Path.GetDirectoryName(Settings.SettingsPath));
+            AutoQEngine.Bans.Banned += RecordBan;
+            NotePlayer();
         }
 
         public IMusicBeeApi MusicBee { get; }

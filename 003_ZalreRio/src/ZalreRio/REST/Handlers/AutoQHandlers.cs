@@ -1115,6 +1115,7 @@ namespace ZalreRio.REST.Handlers
             bool cleared = false;
             if (_settings?.AutoQ?.ClearQueueOnMoodRefresh == true)
             {
+                _engine.QueueUndo.NoteAutomaticClear();
                 try { _mbApi.NowPlayingList_Clear(); cleared = true; }
                 catch (Exception ex) { _logger.Warn("NowPlayingList_Clear failed: {Msg}", ex.Message); }
             }
