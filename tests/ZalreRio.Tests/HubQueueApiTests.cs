@@ -51,4 +51,25 @@ public class HubQueueApiTests : IDisposable
         Assert.Contains("--|Artist|Polka Band|", File.ReadAllText(Path.Combine(data, "influences.txt")));
         Assert.True(new InfluenceList(data).HasNegativeInfluence(null, "polka band"));
     }
+
+    [Fact]
+    public void TheSettingsMaintenanceRowCountsTheHubsShuffleStateAndBanList()
+    {
+        int port = TestNet.FreePort();
+        Directory.CreateDirectory(Path.Combine(_dir, "ZalreRio"));
+        File.WriteAllText(Path.Combine(_dir, "ZalreRio", "zalrerio.json"),
+            "{\"restPort\":" + port + ",\"discoveryEnabled\":false,\"shuffle\":{\"enabled\":true}}");
+        var api = new Mock<IMusicBeeApi>();
+        var files = new[] { "/m/a.mp3", "/m/b.mp3" };
+        api.Setup(a => a.Library_QueryFilesEx(It.IsAny<string>(), out files)).Returns(true);
+        var hub = new HubController(api.Object, _dir, null);
+        hub.Start();
+        try { Assert.Equal(200, TestNet.Call(port, "POST", "/banlist", "{\"url\":\"/m/a.mp3\",\"reason\":\"loud\"}").Status); }
+        finally { hub.Stop(); }
+        using var form = new MusicBeePlugin.SettingsForm(hub.Settings);
+        form.Show();
+        Assert.Contains(SettingsWindowTests.All(form), c => c.Text == "Shuffle: 0 of 2 played");
+        // The row's Reset Banlist and Banlist link take banned.txt beside zalrerio.json.
+        Assert.Contains("|/m/a.mp3|loud", File.ReadAllText(Path.Combine(_dir, "ZalreRio", "banned.txt")));
+    }
 }

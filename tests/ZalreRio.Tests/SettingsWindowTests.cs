@@ -8,7 +8,7 @@ namespace ZalreRio.Tests;
 
 public class SettingsWindowTests
 {
-    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+    internal static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     [Fact]
     public void OkSavesAFieldChangedThroughItsControlToTheFileAndRaisesChanged()

@@ -19,7 +19,7 @@ namespace ZalreRio.Core
 
     /// <summary>
     /// The tracks the native queue never picks, keyed by path (compared as MusicBee paths), kept in
-    /// banlist.txt beside influences.txt: one TIMESTAMP|SOURCE|PATH|REASON line a track, written at
+    /// banned.txt beside influences.txt: one TIMESTAMP|SOURCE|PATH|REASON line a track, written at
     /// each change. <see cref="Version"/> moves on every change so pollers refetch only then.
     /// </summary>
     public class BanList
@@ -33,7 +33,7 @@ namespace ZalreRio.Core
 
         public BanList(string dataPath)
         {
-            _filePath = Path.Combine(dataPath, "banlist.txt");
+            _filePath = Path.Combine(dataPath, "banned.txt");
             Load();
         }
 
@@ -110,7 +110,7 @@ namespace ZalreRio.Core
 
         private void Load()
         {
-            // A missing banlist.txt is a normal first-run state.
+            // A missing banned.txt is a normal first-run state.
             if (!File.Exists(_filePath)) return;
             try
             {

@@ -17,9 +17,11 @@ namespace ZalreRio.Core
         partial void StartServer()
         {
             _server = new RestServer(Settings, MusicBee, UiContext) { OpenSettings = OpenSettings, AutoQEngine = AutoQEngine };
-            string data = Path.GetDirectoryName(Settings.SettingsPath), shuffleState = Path.Combine(data, "shuffle-state.json");
+            string data = Path.GetDirectoryName(Settings.SettingsPath), shuffleState = Path.Combine(data, "shuffle", "state_library");
             MusicBee.Library_QueryFilesEx(null, out var pool);
-            _server.Plugins.Native = new JALMEVIOQueueApiNative(new ShuffleEngine(pool, ShuffleState.Load(shuffleState)),
+            var shuffle = new ShuffleEngine(pool, ShuffleState.Load(shuffleState));
+            shuffle.State.Save(shuffleState);
+            _server.Plugins.Native = new JALMEVIOQueueApiNative(shuffle,
                 AutoQEngine.Bans, _influences = new InfluenceList(data), Settings, MusicBee, shuffleState);
             _server.Broadcaster.ClientCountChanged += count => ClientCountChanged?.Invoke(count);
             _server.Start();

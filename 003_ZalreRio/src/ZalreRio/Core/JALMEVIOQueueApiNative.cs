@@ -82,6 +82,7 @@ namespace ZalreRio.Core
             // Only a track that is a current member of the cycle pool may mark.
             if (!_engine.IsInCyclePool(fileUrl)) return false;
             _engine.MarkPlayed(fileUrl);
+            _engine.State?.Save(_stateFilePath);
             return true;
         }
 

@@ -7,30 +7,38 @@ using PRIVIVIK;
 
 namespace ZalreRio.Core
 {
-    /// <summary>TrueShuffle's saved cycle: the tracks played since the last reset.</summary>
+    /// <summary>
+    /// TrueShuffle's saved cycle: the tracks played since the last reset. A state path names
+    /// shuffle/state_&lt;name&gt; beside zalrerio.json: &lt;path&gt;.meta.json holds totalTracks and lastReset,
+    /// &lt;path&gt;.played the played tracks, one a line.
+    /// </summary>
     public class ShuffleState
     {
         public List<string> Played { get; set; } = new List<string>();
         public DateTime? LastReset { get; set; }
+        public int TotalTracks { get; set; }
 
         public void Save(string path)
         {
             if (string.IsNullOrEmpty(path)) return;
-            string tmp = path + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(this));
-            if (File.Exists(path)) File.Delete(path);
-            File.Move(tmp, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllLines(path + ".played", Played);
+            File.WriteAllText(path + ".meta.json", JsonSerializer.Serialize(new { totalTracks = TotalTracks, lastReset = LastReset }));
         }
 
         public static ShuffleState Load(string path)
         {
+            var state = new ShuffleState();
             try
             {
-                if (!string.IsNullOrEmpty(path) && File.Exists(path))
-                    return JsonSerializer.Deserialize<ShuffleState>(File.ReadAllText(path)) ?? new ShuffleState();
+                if (!string.IsNullOrEmpty(path) && File.Exists(path + ".meta.json"))
+                    using (var meta = JsonDocument.Parse(File.ReadAllText(path + ".meta.json")))
+                        if (meta.RootElement.TryGetProperty("lastReset", out var reset) && reset.TryGetDateTime(out var at)) state.LastReset = at;
+                if (!string.IsNullOrEmpty(path) && File.Exists(path + ".played"))
+                    state.Played = File.ReadAllLines(path + ".played").Where(l => l.Length > 0).ToList();
             }
             catch { }
-            return new ShuffleState();
+            return state;
         }
     }
 
@@ -64,6 +72,7 @@ namespace ZalreRio.Core
                 _pool.Clear();
                 foreach (var url in pool ?? Enumerable.Empty<string>()) if (!string.IsNullOrEmpty(url)) _pool.Add(url);
                 _played.IntersectWith(_pool);
+                State.TotalTracks = _pool.Count;
                 _version++;
             }
         }
