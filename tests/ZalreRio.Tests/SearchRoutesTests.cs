@@ -81,4 +81,29 @@ public class SearchRoutesTests
         var off = Assert.Throws<WebException>(() => http.DownloadString($"http://127.0.0.1:{port}/search?q=x"));
         Assert.Equal(404, (int)((HttpWebResponse)off.Response).StatusCode);
     }
+
+    [Fact]
+    public void MoodAndKeyFiltersReadTheHubsMoodCache()
+    {
+        string storage = Path.Combine(Path.GetTempPath(), "zalrerio-moodsearch-" + Guid.NewGuid().ToString("N")), data = Path.Combine(storage, "ZalreRio");
+        Directory.CreateDirectory(data);
+        int port = TestNet.FreePort();
+        File.WriteAllText(Path.Combine(data, "zalrerio.json"), "{\"restPort\":" + port + ",\"discoveryEnabled\":false}");
+        File.WriteAllText(Path.Combine(data, "mbxmoods.json"), "{\"tracks\":{\"a.mp3\":{\"valence\":0.61,\"arousal\":0.8,\"key\":\"C\",\"mode\":\"major\"},"
+            + "\"b.mp3\":{\"valence\":0.28,\"arousal\":0.15,\"key\":\"A\",\"mode\":\"minor\"}}}");
+        var api = new Mock<IMusicBeeApi>();
+        var files = Library.Keys.ToArray();
+        api.Setup(a => a.Library_QueryFilesEx(It.IsAny<string>(), out files)).Returns(true);
+        var hub = new HubController(api.Object, storage, null);
+        hub.Start();
+        try
+        {
+            string[] Urls(string q) => JsonDocument.Parse(TestNet.Call(port, "GET", "/search?q=" + Uri.EscapeDataString(q)).Body).RootElement
+                .GetProperty("data").GetProperty("matchedUrls").EnumerateArray().Select(u => u.GetString()).ToArray();
+            Assert.Equal(new[] { "a.mp3" }, Urls("mood:Energetic"));
+            Assert.Equal(new[] { "b.mp3" }, Urls("key:8A"));
+        }
+        finally { hub.Stop(); Directory.Delete(storage, true); }
+    }
 }
+

@@ -613,7 +613,7 @@ namespace ZalreRio.Core
             1 - Math.Min(1, Math.Sqrt(Math.Pow(p.V - c.Valence, 2) + Math.Pow(p.A - c.Arousal, 2)) / Math.Sqrt(2));
 
         // The channels a track matches above the map's floor, closest first (at most three).
-        private List<(MoodChannel channel, double confidence)> TopMatches(string url)
+        internal List<(MoodChannel channel, double confidence)> TopMatches(string url)
         {
             var va = ScannedVaOrNull(url);
             if (!va.HasValue) return new List<(MoodChannel, double)>();

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using ZalreRio.REST;
 
 namespace ZalreRio.Core
@@ -24,6 +25,11 @@ namespace ZalreRio.Core
             _server.Plugins.Native = new JALMEVIOQueueApiNative(shuffle,
                 AutoQEngine.Bans, _influences = new InfluenceList(data), Settings, MusicBee, shuffleState);
             _server.Broadcaster.ClientCountChanged += count => ClientCountChanged?.Invoke(count);
+            SearchDsl.PostFilterMood.Lookup = url => AutoQEngine.TopMatches(url).Select(m => m.channel.Name).FirstOrDefault();
+            SearchDsl.PostFilterVa.Lookup = AutoQEngine.ScannedVaOrNull;
+            SearchDsl.PostFilterKey.Lookup = url => AutoQEngine.MoodCache.LookupMoodCache(url)?.CamelotCode;
+            MoodModelSelection.DataFolder = data;
+            MoodModelLoader.Selection = () => Settings.AutoQ?.Model;
             _server.Start();
             (_savedSearches = new SavedSearch.SavedSearchScheduler(_server.SavedSearches, _server.SavedSearchEvaluator, _server.Broadcaster, () => Settings)).Start();
         }
