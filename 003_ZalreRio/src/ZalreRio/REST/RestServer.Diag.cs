@@ -1,3 +1,4 @@
+using System.IO;
 using ZalreRio.REST.Handlers;
 
 namespace ZalreRio.REST
@@ -6,7 +7,9 @@ namespace ZalreRio.REST
     {
         partial void RegisterDiagRoutes()
         {
-            var d = new DiagHandler(Settings) { WsClientGetter = () => Broadcaster.ConnectedClientCount };
+            var d = new DiagHandler(Settings) { WsClientGetter = () => Broadcaster.ConnectedClientCount,
+                MoodCacheCountGetter = () => AutoQEngine?.MoodCache.Count ?? 0,
+                MoodCacheBytesGetter = () => File.Exists(AutoQEngine?.MoodCache.CatalogPath) ? new FileInfo(AutoQEngine.MoodCache.CatalogPath).Length : 0 };
             Routes.Get("/diag", (req, res) => d.SendPage(res));
             Routes.Get("/diag/perf", (req, res) => d.SendPerf(res));
             Routes.Get("/diag/zalrerio", (req, res) => d.SendZalrerio(res));

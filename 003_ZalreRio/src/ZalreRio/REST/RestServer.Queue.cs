@@ -14,6 +14,7 @@ namespace ZalreRio.REST
             var q = Queue = new QueueHandlers(Api, Access, CueResolver, Settings, SacNonces)
             {
                 ProjectionSecretSource = hubId => SacSecret.TryCurrent(hubId, out var secret, null) ? secret : null,
+                AutoQEngine = AutoQEngine,
             };
             QueueHandlers.ClientRegistry = Clients;
             QueueHandlers.Journal = Journal;
