@@ -1,4 +1,6 @@
 using System;
+using System.Text;
+using ZalreRio.Core;
 using ZalreRio.REST.Handlers;
 
 namespace ZalreRio.REST
@@ -19,6 +21,11 @@ namespace ZalreRio.REST
             Routes.Post(SacGate.OpenSettingsRoute, s.OpenSettings);
             Routes.Post(SacGate.RestartRoute, s.Restart);
             Routes.Post(SacGate.ExitRoute, s.Exit);
+            // The device description and WS-Discovery metadata the discovery module announces.
+            Routes.Get("/device.xml", (req, res) => ResponseHelper.SendBinary(res, Encoding.UTF8.GetBytes(
+                DiscoveryModule.GetDeviceXml(req.Url.Host, Settings.RestPort, DiscoveryModule.GetFriendlyName(Settings))), "text/xml; charset=utf-8"));
+            Routes.Post("/wsd", (req, res) => ResponseHelper.SendBinary(res, Encoding.UTF8.GetBytes(DiscoveryModule.GetWsdMetadataResponse(
+                ResponseHelper.ReadRequestBody(req), req.Url.Host, Settings.RestPort, DiscoveryModule.GetFriendlyName(Settings))), "application/soap+xml; charset=utf-8"));
 
             var p = new PlayerHandlers(Api, Settings, Access);
             Routes.Get("/player/status", p.GetStatus);
