@@ -177,4 +177,31 @@ public class HubRoutesTests
         }
         finally { Directory.Delete(dir, true); }
     }
+
+    [Fact]
+    public void ClientManagementEndsAStreamInProgress()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "zr-end-" + Guid.NewGuid().ToString("N") + ".mp3");
+        File.WriteAllBytes(file, new byte[64 << 20]);
+        var api = new Mock<IMusicBeeApi>();
+        api.Setup(a => a.Library_GetFileProperty(file, FilePropertyType.Kind)).Returns("MPEG audio file");
+        using var server = Start(api);
+        try
+        {
+            using var tcp = new TcpClient("127.0.0.1", server.Settings.RestPort);
+            var stream = tcp.GetStream();
+            var get = Encoding.ASCII.GetBytes($"GET /stream/{Uri.EscapeDataString(file)} HTTP/1.1\r\nHost: localhost\r\n\r\n");
+            stream.Write(get, 0, get.Length);
+            var buffer = new byte[81920];
+            long read = stream.Read(buffer, 0, buffer.Length);
+            Assert.StartsWith("HTTP/1.1 200", Encoding.ASCII.GetString(buffer));
+            // What the dialog's "End current transfers" calls, once the stream shows in the client's row.
+            var until = DateTime.UtcNow.AddSeconds(10);
+            while (server.Clients.EndCurrentTransfers("127.0.0.1") == 0 && DateTime.UtcNow < until) Thread.Sleep(50);
+            int n;
+            try { while ((n = stream.Read(buffer, 0, buffer.Length)) > 0) read += n; } catch (IOException) { }
+            Assert.True(read < 64 << 20, read + " bytes read");
+        }
+        finally { File.Delete(file); }
+    }
 }

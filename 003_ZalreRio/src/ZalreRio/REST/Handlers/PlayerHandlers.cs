@@ -162,6 +162,11 @@ namespace ZalreRio.REST.Handlers
                     return;
                 }
             }
+            // Client Management shows the stream and can end it.
+            var lease = ClientRequestActivity.LeaseOf(request);
+            lease?.SetStream(new ClientStreamInfo { OriginalFile = url, Title = _api.Library_GetFileTag(url, MetaDataType.TrackTitle),
+                ContentType = MediaTypes.ContentTypeFor(path), Converted = path != url, FileBytes = new FileInfo(path).Length });
+            lease?.RegisterStop(response.Abort);
             SendRange(request, response, path, MediaTypes.ContentTypeFor(path));
         }
 
