@@ -83,7 +83,7 @@ public class SearchRoutesTests
     }
 
     [Fact]
-    public void MoodAndKeyFiltersReadTheHubsMoodCache()
+    public void MoodKeyAndArousalFiltersReadTheHubsMoodCache()
     {
         string storage = Path.Combine(Path.GetTempPath(), "zalrerio-moodsearch-" + Guid.NewGuid().ToString("N")), data = Path.Combine(storage, "ZalreRio");
         Directory.CreateDirectory(data);
@@ -102,6 +102,7 @@ public class SearchRoutesTests
                 .GetProperty("data").GetProperty("matchedUrls").EnumerateArray().Select(u => u.GetString()).ToArray();
             Assert.Equal(new[] { "a.mp3" }, Urls("mood:Energetic"));
             Assert.Equal(new[] { "b.mp3" }, Urls("key:8A"));
+            Assert.Equal(new[] { "a.mp3" }, Urls("arousal:>0.5"));
         }
         finally { hub.Stop(); Directory.Delete(storage, true); }
     }

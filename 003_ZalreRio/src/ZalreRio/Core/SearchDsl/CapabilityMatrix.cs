@@ -105,6 +105,8 @@ namespace ZalreRio.Core.SearchDsl
                 // No MB XML mapping — these are app-side concepts that require post-filtering.
                 case "mood":
                 case "vibe":
+                case "arousal":
+                case "valence":
                 case "type":
                 case "lyric":
                 case "loved":      // boolean curation flag, not an MB XML concept
