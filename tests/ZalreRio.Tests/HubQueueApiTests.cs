@@ -15,18 +15,25 @@ public class HubQueueApiTests : IDisposable
 
     public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
 
-    [Fact]
-    public async Task InfluencesBansAndShuffleAnswerThroughTheHubsOwnQueueApi()
+    // The hub started over a two-file library, with the feature named ("autoQ" or "shuffle") enabled.
+    HubController StartHub(int port, string feature)
     {
-        int port = TestNet.FreePort();
         Directory.CreateDirectory(Path.Combine(_dir, "ZalreRio"));
         File.WriteAllText(Path.Combine(_dir, "ZalreRio", "zalrerio.json"),
-            "{\"restPort\":" + port + ",\"discoveryEnabled\":false,\"autoQ\":{\"enabled\":true}}");
+            "{\"restPort\":" + port + ",\"discoveryEnabled\":false,\"" + feature + "\":{\"enabled\":true}}");
         var api = new Mock<IMusicBeeApi>();
         var files = new[] { "/m/a.mp3", "/m/b.mp3" };
         api.Setup(a => a.Library_QueryFilesEx(It.IsAny<string>(), out files)).Returns(true);
         var hub = new HubController(api.Object, _dir, null);
         hub.Start();
+        return hub;
+    }
+
+    [Fact]
+    public async Task InfluencesBansAndShuffleAnswerThroughTheHubsOwnQueueApi()
+    {
+        int port = TestNet.FreePort();
+        var hub = StartHub(port, "autoQ");
         string data = Path.Combine(_dir, "ZalreRio");
         try
         {
@@ -56,14 +63,7 @@ public class HubQueueApiTests : IDisposable
     public void TheSettingsMaintenanceRowCountsTheHubsShuffleStateAndBanList()
     {
         int port = TestNet.FreePort();
-        Directory.CreateDirectory(Path.Combine(_dir, "ZalreRio"));
-        File.WriteAllText(Path.Combine(_dir, "ZalreRio", "zalrerio.json"),
-            "{\"restPort\":" + port + ",\"discoveryEnabled\":false,\"shuffle\":{\"enabled\":true}}");
-        var api = new Mock<IMusicBeeApi>();
-        var files = new[] { "/m/a.mp3", "/m/b.mp3" };
-        api.Setup(a => a.Library_QueryFilesEx(It.IsAny<string>(), out files)).Returns(true);
-        var hub = new HubController(api.Object, _dir, null);
-        hub.Start();
+        var hub = StartHub(port, "shuffle");
         try { Assert.Equal(200, TestNet.Call(port, "POST", "/banlist", "{\"url\":\"/m/a.mp3\",\"reason\":\"loud\"}").Status); }
         finally { hub.Stop(); }
         using var form = new MusicBeePlugin.SettingsForm(hub.Settings);
