@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using ZalreRio.REST;
 
 namespace ZalreRio.Core
@@ -17,11 +18,18 @@ namespace ZalreRio.Core
         partial void StartServer()
         {
             _server = new RestServer(Settings, MusicBee, UiContext) { OpenSettings = OpenSettings, AutoQEngine = AutoQEngine, VolumeRestored = NoteVolume };
-            string data = Path.GetDirectoryName(Settings.SettingsPath), shuffleState = Path.Combine(data, "shuffle-state.json");
+            string data = Path.GetDirectoryName(Settings.SettingsPath), shuffleState = Path.Combine(data, "shuffle", "state_library");
             MusicBee.Library_QueryFilesEx(null, out var pool);
-            _server.Plugins.Native = new JALMEVIOQueueApiNative(new ShuffleEngine(pool, ShuffleState.Load(shuffleState)),
+            var shuffle = new ShuffleEngine(pool, ShuffleState.Load(shuffleState));
+            shuffle.State.Save(shuffleState);
+            _server.Plugins.Native = new JALMEVIOQueueApiNative(shuffle,
                 AutoQEngine.Bans, _influences = new InfluenceList(data), Settings, MusicBee, shuffleState);
             _server.Broadcaster.ClientCountChanged += count => ClientCountChanged?.Invoke(count);
+            SearchDsl.PostFilterMood.Lookup = url => AutoQEngine.TopMatches(url).Select(m => m.channel.Name).FirstOrDefault();
+            SearchDsl.PostFilterVa.Lookup = AutoQEngine.ScannedVaOrNull;
+            SearchDsl.PostFilterKey.Lookup = url => AutoQEngine.MoodCache.LookupMoodCache(url)?.CamelotCode;
+            MoodModelSelection.DataFolder = data;
+            MoodModelLoader.Selection = () => Settings.AutoQ?.Model;
             _server.Start();
             (_savedSearches = new SavedSearch.SavedSearchScheduler(_server.SavedSearches, _server.SavedSearchEvaluator, _server.Broadcaster, () => Settings)).Start();
         }
