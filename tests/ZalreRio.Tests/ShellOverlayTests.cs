@@ -43,7 +43,10 @@ public class ShellOverlayTests
     public void TrayOverlayOffersTheOfflineActionsAndOpensAPagesSource()
     {
         var context = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        // Mono's WindowsFormsSynchronizationContext posts to the thread that first used it (another test's): post to this one.
+        using var pump = new Control();
+        pump.CreateControl();
+        SynchronizationContext.SetSynchronizationContext(new ControlContext(pump));
         var config = new ShellConfig { Host = "127.0.0.1", Port = TestNet.FreePort() };
         config.Smtc.Port = TestNet.FreePort();
         using var bridge = new BridgeHost(config);
@@ -87,6 +90,11 @@ public class ShellOverlayTests
     }
 
     // A loopback server answering each "METHOD /path" with the JSON the test gives.
+    sealed class ControlContext(Control control) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object state) => control.BeginInvoke(d, state);
+    }
+
     static HttpListener Serve(int port, Func<string, string> answer)
     {
         var server = new HttpListener();
