@@ -303,12 +303,14 @@ namespace MusicBeeStandIn
 
         public bool Player_PlayPause()
         {
+            bool first;
             lock (_gate)
             {
                 if (_nowPlaying.Count == 0) return false;
-                if (_current < 0) _current = 0;
+                if (first = _current < 0) _current = 0;
                 SetState(_state == "Playing" ? "Paused" : "Playing");
             }
+            if (first) Notify("TrackChanged", Player_GetFileUrl());
             Notify("PlayStateChanged");
             return true;
         }

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.Json;
 using MBXU.Search;
 using ZalreRio.Core;
 using ZalreRio.REST;
@@ -7,6 +8,7 @@ using Xunit;
 
 namespace ZalreRio.Tests;
 
+[Collection("Plugin start")]
 public class CueTests : IDisposable
 {
     readonly string _dir = Path.Combine(Path.GetTempPath(), "zr-cue-" + Guid.NewGuid().ToString("N"));
@@ -99,22 +101,27 @@ public class CueTests : IDisposable
         Assert.Equal(3, CueParser.GetTrackIndexFromUrl("a.flac#3"));
         Assert.Equal(0, CueParser.GetTrackIndexFromUrl("a#b.flac"));
 
-        // a seek taken at play time: the pending one only by the next track change, queued ones when their file comes up
+        // a track's start, for now playing
         Write("live.flac", "not audio");
         Write("live.cue", Sheet);
         var live = Path.Combine(_dir, "live.flac");
         var resolver = new CueTrackResolver();
         Assert.Equal(90000, resolver.GetTrackStartMs(live, 2));
         Assert.Equal(-1, resolver.GetTrackStartMs(live, 9));
-        resolver.RegisterPendingSeek(live + "#2", 90000);
-        resolver.RegisterQueuedSeek("b.flac", 5000, next: false);
-        resolver.RegisterQueuedSeek("b.flac", 7000, next: true);
-        Assert.True(resolver.HasPendingSeekFor(live));
-        Assert.Equal(-1, resolver.TakeSeekOnTrackChanged("c.flac"));
-        Assert.False(resolver.HasPendingSeekFor(live));
-        Assert.Equal(7000, resolver.TakeSeekOnTrackChanged("b.flac"));
-        Assert.Equal(5000, resolver.TakeSeekOnTrackChanged("b.flac"));
-        Assert.False(resolver.HasPendingSeekFor("b.flac"));
+    }
+
+    [Fact]
+    public void AQueuedCueTrackStartsAtItsIndexWhenMusicBeeChangesToIt()
+    {
+        var live = Write("live.flac", "not audio");
+        Write("live.cue", Sheet);
+        var (host, _, port) = PlaybackHooksTests.Start(_dir, "");
+        using var _host = host;
+
+        Assert.Equal(200, TestNet.Call(port, "POST", "/queue/add", "{\"url\":" + JsonSerializer.Serialize(live + "#2") + "}").Status);
+        Assert.True(host.Player_PlayPause());
+        var status = JsonDocument.Parse(TestNet.Call(port, "GET", "/player/status").Body).RootElement.GetProperty("data");
+        Assert.InRange(status.GetProperty("position").GetInt32(), 90000, 95000);
     }
 
     [Fact]

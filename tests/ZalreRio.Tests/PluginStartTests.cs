@@ -22,7 +22,7 @@ public class PluginStartTests
         return path;
     }
 
-    private static string WaitForLog(string storage, string line)
+    internal static string WaitForLog(string storage, string line)
     {
         string log = Path.Combine(storage, "ZalreRio", HubSettings.LogFileName);
         for (int i = 0; i < 200; i++)

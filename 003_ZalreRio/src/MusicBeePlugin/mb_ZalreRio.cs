@@ -92,6 +92,7 @@ namespace MusicBeePlugin
                             _resume!.OnPlayStateChanged(state, () => _playState.IsPlaying);
                             _timers!.SetPlayState(state == ZalreRio.Core.PlayState.Playing);
                             PlaybackTransitionTracker.Record(state);
+                            _controller.OnPlayStateChanged(state);
                             _controller.Publish("PlayStateChanged", new PlayStateChangedData { State = state.ToString() });
                         });
                         break;
@@ -99,6 +100,7 @@ namespace MusicBeePlugin
                         _resume!.NotifyTrackChanged();
                         _resume.OnTrackChanged(sourceFileUrl, _adapter!.NowPlaying_GetDuration());
                         _controller.Publish("TrackChanged", new { fileUrl = sourceFileUrl });
+                        _controller.OnTrackChanged(sourceFileUrl);
                         _controller.AutoQEngine.RefreshAndQueue();
                         break;
                     case NotificationType.NowPlayingListChanged:

@@ -273,11 +273,11 @@ namespace ZalreRio.Core
             return FillNow(0);
         }
 
-        /// <summary>Plays the first entry of a program whose station exists; -1 when none does.</summary>
-        public int PlayProgram(Program program)
+        /// <summary>Plays the first entry (from <paramref name="from"/> on) of a program whose station exists; -1 when none does.</summary>
+        public int PlayProgram(Program program, int from = 0)
         {
             var entries = program?.Entries ?? new List<ProgramEntry>();
-            for (int i = 0; i < entries.Count; i++)
+            for (int i = from; i < entries.Count; i++)
             {
                 var station = string.IsNullOrWhiteSpace(entries[i].StationId) ? null : _stations.Get(entries[i].StationId);
                 if (station == null) continue;
@@ -286,6 +286,57 @@ namespace ZalreRio.Core
                 return queued;
             }
             return -1;
+        }
+
+        /// <summary>
+        /// Debits a track heard for <paramref name="minutes"/> against the run: a spent "Stop after" budget stops
+        /// the radio and playback, a program entry that has played its tracks or minutes hands on to the next
+        /// (the first again when the program loops); the run is saved for the next start.
+        /// </summary>
+        public void CountPlayed(double minutes)
+        {
+            if (!IsRadioActive) return;
+            Radio.CountRunPlay(minutes);
+            Radio.CountProgramPlay(minutes);
+            if (Radio.BudgetExhausted)
+            {
+                _logger.Info("Radio budget of {Minutes} minutes spent", Radio.RunBudgetMinutes);
+                StopRadio();
+                _api.Player_Stop();
+                return;
+            }
+            var program = Radio.ProgramId == null ? null : new ProgramStore(DataFolder).Get(Radio.ProgramId);
+            var entry = program?.Entries.ElementAtOrDefault(Radio.ProgramEntryIndex);
+            if (entry != null && (Radio.ProgramTracksUnderEntry >= entry.DwellTracks || Radio.ProgramMinutesUnderEntry >= entry.DwellMinutes)
+                && PlayProgram(program, Radio.ProgramEntryIndex + 1) < 0 && program.Loop)
+                PlayProgram(program);
+            RadioRunStateStore.Save(DataFolder, new RadioRunState
+            {
+                Source = Radio.Source.ToString(), Mood = TargetMood?.Name, SeedUrls = Radio.SeedUrls.ToList(), Flow = Radio.Flow.Name,
+                Tightness = Radio.Tightness, CenterValence = Radio.Center?.Item1, CenterArousal = Radio.Center?.Item2,
+                JourneyDestinationUrl = Radio.JourneyDestinationUrl, ProgramId = Radio.ProgramId, EntryIndex = Radio.ProgramEntryIndex,
+                TracksUnderEntry = Radio.ProgramTracksUnderEntry, MinutesUnderEntry = Radio.ProgramMinutesUnderEntry,
+                GenreQuotaExempt = Radio.GenreQuotaExempt, StationId = Radio.StationId, RunBudgetMinutes = Radio.RunBudgetMinutes, RunMinutes = Radio.RunMinutes
+            });
+        }
+
+        /// <summary>Takes up the run saved by the last start, where it was.</summary>
+        public void RestoreRun()
+        {
+            var s = RadioRunStateStore.Load(DataFolder);
+            if (s == null) return;
+            SetMood(s.Mood);
+            Radio.SetFlow(FlowState.Parse(s.Flow));
+            Radio.ConfigureRun(s.SeedUrls, s.CenterValence.HasValue && s.CenterArousal.HasValue ? (s.CenterValence.Value, s.CenterArousal.Value) : ((double, double)?)null);
+            if (s.StationId != null) Radio.SetStationRun(s.StationId, null, new HashSet<string>(s.SeedUrls, PathComparer.Instance));
+            Radio.SetGenreQuotaExempt(s.GenreQuotaExempt);
+            Radio.SetTightness(s.Tightness);
+            Radio.SetJourney(s.JourneyDestinationUrl);
+            Radio.SetProgramRun(s.ProgramId, s.EntryIndex, s.TracksUnderEntry, s.MinutesUnderEntry);
+            Radio.RestoreRunBudget(s.RunBudgetMinutes, s.RunMinutes);
+            Radio.MarkStarted(Enum.TryParse(s.Source, true, out RadioSource source) ? source : RadioSource.Mood, DateTime.UtcNow);
+            if (_mode == AutoQMode.Off) _mode = AutoQMode.AutoPilot;
+            _logger.Info("Radio run restored: {Minutes} minutes played", s.RunMinutes);
         }
 
         /// <summary>The running radio as a station recipe over the given seeds.</summary>

@@ -9,6 +9,7 @@ namespace ZalreRio.Core
         private RestServer _server;
         private SavedSearch.SavedSearchScheduler _savedSearches;
         private InfluenceList _influences;
+        private JALMEVIOQueueApiNative _shuffle;
         public RestServer Server => _server;
 
         /// <summary>The plugin's Settings window opener (it posts to MusicBee's UI thread), for POST /system/open-settings.</summary>
@@ -19,8 +20,10 @@ namespace ZalreRio.Core
             _server = new RestServer(Settings, MusicBee, UiContext) { OpenSettings = OpenSettings, AutoQEngine = AutoQEngine };
             string data = Path.GetDirectoryName(Settings.SettingsPath), shuffleState = Path.Combine(data, "shuffle-state.json");
             MusicBee.Library_QueryFilesEx(null, out var pool);
-            _server.Plugins.Native = new JALMEVIOQueueApiNative(new ShuffleEngine(pool, ShuffleState.Load(shuffleState)),
+            ShuffleEngine cycle;
+            _server.Plugins.Native = _shuffle = new JALMEVIOQueueApiNative(cycle = new ShuffleEngine(pool, ShuffleState.Load(shuffleState)),
                 AutoQEngine.Bans, _influences = new InfluenceList(data), Settings, MusicBee, shuffleState);
+            _shuffle.RefreshPoolHook = () => { if (!MusicBee.Library_QueryFilesEx(null, out var files)) return false; cycle.SetPool(files); return true; };
             _server.Broadcaster.ClientCountChanged += count => ClientCountChanged?.Invoke(count);
             _server.Start();
             (_savedSearches = new SavedSearch.SavedSearchScheduler(_server.SavedSearches, _server.SavedSearchEvaluator, _server.Broadcaster, () => Settings)).Start();

@@ -63,6 +63,9 @@ namespace ZalreRio.Core
             if (!SaveSettings()) throw new IOException("Could not write " + Settings.SettingsPath);
             // The REST + WebSocket server (ZalreRio.REST) starts here.
             StartServer();
+            AutoQEngine.RestoreRun();
+            _sleepTimer = new StandalonePlaybackLimit(MusicBee, Settings, () => AutoQEngine.Radio.ProgramId != null, () => Clock(), true);
+            OnPlayStateChanged(MusicBee.Player_GetPlayState());
             if (Settings.DiscoveryEnabled)
             {
                 _discovery = new DiscoveryModule(Settings);
@@ -79,6 +82,7 @@ namespace ZalreRio.Core
             try { _discovery?.Dispose(); }
             catch (Exception ex) { Log.Warn(ex, "Discovery did not stop cleanly"); }
             _discovery = null;
+            _sleepTimer?.Dispose();
             StopServer();
             SaveSettings();
             Log.Info("Hub stopped");

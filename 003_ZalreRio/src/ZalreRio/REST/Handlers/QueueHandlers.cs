@@ -1031,6 +1031,7 @@ namespace ZalreRio.REST.Handlers
                     ? body["position"].ToString().ToLowerInvariant()
                     : "last";
 
+                if (partyMedia == null && cueTrack == 0 && urls.Length == 1) cueTrack = CueParser.GetTrackIndexFromUrl(urls[0]);
                 if (partyMedia == null) StripCueFragments(urls);
                 if (RefuseIfNotInLibrary(response, "Queue add", urls)) return;
                 StampSource(request);
