@@ -29,7 +29,8 @@ namespace ZalreRio.Core
 
         /// <summary>
         /// A track started: its CUE seek is made, and the track left is debited against the AutoQ run by the time
-        /// it was heard and marked played in the shuffle cycle when it played past shuffle.playThreshold.
+        /// it was heard and marked played in the shuffle cycle when it played past shuffle.playThreshold (a file new to the
+        /// library joins the cycle first, with shuffle.includeNewFiles).
         /// </summary>
         public void OnTrackChanged(string url)
         {
@@ -48,7 +49,7 @@ namespace ZalreRio.Core
             AutoQEngine.CountPlayed(seconds / 60);
             var shuffle = Settings.Shuffle;
             if (_shuffle != null && shuffle?.Enabled == true && (shuffle.TreatSkippedAsPlayed || seconds * 1000 >= shuffle.PlayThreshold * durationMs)
-                && !_shuffle.MarkTrackPlayed(left) && _shuffle.RefreshShufflePool())
+                && !_shuffle.MarkTrackPlayed(left) && shuffle.IncludeNewFiles && _shuffle.RefreshShufflePool())
                 _shuffle.MarkTrackPlayed(left);
         }
 
