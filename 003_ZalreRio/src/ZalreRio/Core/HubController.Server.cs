@@ -10,6 +10,7 @@ namespace ZalreRio.Core
         private RestServer _server;
         private SavedSearch.SavedSearchScheduler _savedSearches;
         private InfluenceList _influences;
+        private JALMEVIOQueueApiNative _shuffle;
         public RestServer Server => _server;
 
         /// <summary>The plugin's Settings window opener (it posts to MusicBee's UI thread), for POST /system/open-settings.</summary>
@@ -20,10 +21,11 @@ namespace ZalreRio.Core
             _server = new RestServer(Settings, MusicBee, UiContext) { OpenSettings = OpenSettings, AutoQEngine = AutoQEngine, VolumeRestored = NoteVolume };
             string data = Path.GetDirectoryName(Settings.SettingsPath), shuffleState = Path.Combine(data, "shuffle", "state_library");
             MusicBee.Library_QueryFilesEx(null, out var pool);
-            var shuffle = new ShuffleEngine(pool, ShuffleState.Load(shuffleState));
-            shuffle.State.Save(shuffleState);
-            _server.Plugins.Native = new JALMEVIOQueueApiNative(shuffle,
+            ShuffleEngine cycle;
+            _server.Plugins.Native = _shuffle = new JALMEVIOQueueApiNative(cycle = new ShuffleEngine(pool, ShuffleState.Load(shuffleState)),
                 AutoQEngine.Bans, _influences = new InfluenceList(data), Settings, MusicBee, shuffleState);
+            cycle.State.Save(shuffleState);
+            _shuffle.RefreshPoolHook = () => { if (!MusicBee.Library_QueryFilesEx(null, out var files)) return false; cycle.SetPool(files); return true; };
             _server.Broadcaster.ClientCountChanged += count => ClientCountChanged?.Invoke(count);
             SearchDsl.PostFilterMood.Lookup = url => AutoQEngine.TopMatches(url).Select(m => m.channel.Name).FirstOrDefault();
             SearchDsl.PostFilterVa.Lookup = AutoQEngine.ScannedVaOrNull;
