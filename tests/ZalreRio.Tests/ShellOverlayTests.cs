@@ -10,7 +10,15 @@ using Xunit;
 
 namespace ZalreRio.Tests;
 
+// Mono's WinForms posts each WindowsFormsSynchronizationContext continuation to the thread that first made a control:
+// the offline panel's test turns that context off for a context of its own thread, so these run alone.
+[CollectionDefinition("WinForms context", DisableParallelization = true)]
+public class WinFormsContextCollection
+{
+}
+
 // The Shell's overlay windows: where the rules put them, and the tray's open/close path through manager and factory.
+[Collection("WinForms context")]
 public class ShellOverlayTests
 {
     [Fact]
@@ -43,7 +51,7 @@ public class ShellOverlayTests
     public void TrayOverlayOffersTheOfflineActionsAndOpensAPagesSource()
     {
         var context = SynchronizationContext.Current;
-        // Mono's WindowsFormsSynchronizationContext posts to the thread that first used it (another test's): post to this one.
+        WindowsFormsSynchronizationContext.AutoInstall = false;
         using var pump = new Control();
         pump.CreateControl();
         SynchronizationContext.SetSynchronizationContext(new ControlContext(pump));
@@ -75,6 +83,7 @@ public class ShellOverlayTests
             OobeForm.QuiesceOverlays();
             hub?.Close();
             SynchronizationContext.SetSynchronizationContext(context);
+            WindowsFormsSynchronizationContext.AutoInstall = true;
         }
 
         static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
