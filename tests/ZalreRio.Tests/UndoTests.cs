@@ -9,12 +9,12 @@ using Xunit;
 namespace ZalreRio.Tests;
 
 // Through the plugin in the MusicBee stand-in: a queue edit MusicBee notifies is listed on /actions and POST /undo/last
-// puts the queue back, once; a volume change MusicBee notifies is undone the same way.
+// puts the queue back, once; a volume change MusicBee notifies is undone the same way, and a skip plays the track again where it was left.
 [Collection("Plugin start")]
 public class UndoTests
 {
     [Fact]
-    public void QueueEditIsListedAndUndoneOnce()
+    public void QueueEditVolumeAndSkipAreListedAndUndone()
     {
         string music = Path.Combine(Path.GetTempPath(), "zalrerio-music-" + Guid.NewGuid().ToString("N"));
         string storage = Path.Combine(Path.GetTempPath(), "zalrerio-hub-" + Guid.NewGuid().ToString("N"));
@@ -40,5 +40,13 @@ public class UndoTests
         host.Player_SetVolume(0.5f);
         Assert.Equal(200, TestNet.Call(port, "POST", "/undo/last", "{}").Status);
         Assert.Equal(1f, host.Player_GetVolume());
+
+        host.Player_SetPosition(5000);
+        host.Player_PlayPause();
+        host.Player_PlayPause();
+        host.Player_PlayNextTrack();
+        Assert.Equal(200, TestNet.Call(port, "POST", "/undo/last", "{}").Status);
+        Assert.Equal(urls[0], host.NowPlaying_GetFileUrl());
+        Assert.InRange(host.Player_GetPosition(), 5000, 60000);
     }
 }

@@ -19,7 +19,7 @@ namespace ZalreRio.REST
         {
             var u = new UndoHandler(Access, Settings);
             UndoHandler.Journal = Journal;
-            if (Api != null) UndoHandler.Performer = new UndoPerformer(Api, Journal, AutoQEngine?.QueueUndo, Plugins.MBXQueueApi, null, VolumeRestored);
+            if (Api != null) UndoHandler.Performer = new UndoPerformer(Api, Journal, AutoQEngine?.QueueUndo, Plugins.MBXQueueApi, CueResolver.RegisterPendingSeek, VolumeRestored);
             Routes.Get("/undo", u.GetUndo);
             Routes.Post("/undo/last", u.PostUndo);
         }
