@@ -102,4 +102,15 @@ public class PlaybackHooksTests
         Assert.Equal((1, 4), (status.GetProperty("playedCount").GetInt32(), status.GetProperty("totalTracks").GetInt32()));
         Assert.Contains("a.mp3", TestNet.Call(port, "GET", "/shuffle/played").Body);
     }
+
+    [Fact]
+    public void With_shuffle_autoReset_a_cycle_all_played_starts_over()
+    {
+        var (host, _, port) = StartPlaying(",\"shuffle\":{\"enabled\":true,\"autoReset\":true,\"treatSkippedAsPlayed\":true}");
+        using var _host = host;
+        for (int i = 0; i < 3; i++) Assert.True(host.Player_PlayNextTrack());
+        Assert.Contains("\"playedCount\":3", TestNet.Call(port, "GET", "/shuffle/status").Body);
+        host.Player_PlayPreviousTrack();
+        Assert.Contains("\"playedCount\":0", TestNet.Call(port, "GET", "/shuffle/status").Body);
+    }
 }

@@ -30,7 +30,7 @@ namespace ZalreRio.Core
         /// <summary>
         /// A track started: its CUE seek is made, and the track left is debited against the AutoQ run by the time
         /// it was heard and marked played in the shuffle cycle when it played past shuffle.playThreshold (a file new to the
-        /// library joins the cycle first, with shuffle.includeNewFiles).
+        /// library joins the cycle first, with shuffle.includeNewFiles); with shuffle.autoReset a cycle all played starts over.
         /// </summary>
         public void OnTrackChanged(string url)
         {
@@ -51,6 +51,7 @@ namespace ZalreRio.Core
             if (_shuffle != null && shuffle?.Enabled == true && (shuffle.TreatSkippedAsPlayed || seconds * 1000 >= shuffle.PlayThreshold * durationMs)
                 && !_shuffle.MarkTrackPlayed(left) && shuffle.IncludeNewFiles && _shuffle.RefreshShufflePool())
                 _shuffle.MarkTrackPlayed(left);
+            if (shuffle?.AutoReset == true && _shuffle?.IsShuffleComplete() == true) _shuffle.ResetShuffleCycle();
         }
 
         private void TakeHeard()
