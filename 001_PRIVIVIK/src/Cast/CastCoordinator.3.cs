@@ -141,6 +141,7 @@ public sealed partial class CastCoordinator
     {
         await _mirror.WaitAsync().ConfigureAwait(false);
         int gen;
+        bool skipRefused = false;
         try
         {
             // The converted form takes the place of the refused one, right after it
@@ -163,6 +164,7 @@ public sealed partial class CastCoordinator
                 {
                     _log($"cast: the item after {NameOf(item)} has no receiver id yet; not sent again");
                     SetPlayErrorLocked(CouldNotPlay(item, false));
+                    skipRefused = true;
                     return;
                 }
                 // Any response that still names the refused form is stale; the insert's own answer
@@ -195,6 +197,7 @@ public sealed partial class CastCoordinator
                     }
                 }
                 EndRetryPending(session);
+                skipRefused = true;
                 throw;
             }
             Sync(session, batch, l =>
@@ -241,7 +244,11 @@ public sealed partial class CastCoordinator
             _log($"cast: sending {NameOf(item)} again converted did not take: {ex.Message}");
             lock (_lock) if (ReferenceEquals(session, _session)) SetPlayErrorLocked(CouldNotPlay(item, false));
         }
-        finally { _mirror.Release(); }
+        finally
+        {
+            _mirror.Release();
+            if (skipRefused) SkipRefused(session, itemId, item);
+        }
     }
 
     // An inserted item whose answer gave it no id: asks the receiver for the queue's ids and
