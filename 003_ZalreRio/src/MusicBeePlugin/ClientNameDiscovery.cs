@@ -163,7 +163,9 @@ namespace MusicBeePlugin
         static async Task<string?> NetBiosAsync(IPAddress address)
         {
             using var process = new Process { StartInfo = new ProcessStartInfo {
-                FileName = Path.Combine(Environment.SystemDirectory, "nbtstat.exe"),
+                FileName = Path.Combine(Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess
+                    ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Sysnative")
+                    : Environment.SystemDirectory, "nbtstat.exe"),
                 Arguments = "-A " + address, UseShellExecute = false,
                 CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true } };
             process.Start();
