@@ -691,12 +691,12 @@ namespace PRIVIVIK.Cast
                 insert = _upcoming.FindIndex(item => item.Id == beforeOccurrenceId.Value);
                 if (insert < 0) return Refuse(CastQueueDecision.AnchorChanged);
             }
-            else if (!console && effective == CastQueuePosition.Next)
+            else if (effective == CastQueuePosition.Next)
             {
                 insert = 0;
                 for (int i = 0; i < _upcoming.Count; i++)
                     if (_consoleNext.Contains(_upcoming[i].Id) ||
-                        _remotePolicy == CastRemoteQueuePolicy.Fifo &&
+                        !console && _remotePolicy == CastRemoteQueuePolicy.Fifo &&
                         _remoteNext.Contains(_upcoming[i].Id))
                         insert = i + 1;
             }
