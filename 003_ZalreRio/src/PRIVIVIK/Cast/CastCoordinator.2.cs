@@ -191,7 +191,7 @@ namespace PRIVIVIK.Cast
             if (anchored && at >= 0)
             {
                 var playNowShaped = PlayNowShapeLocked(Window(read, 0), at, out interludeAnchor);
-                upcoming = playNowShaped.GetRange(1, playNowShaped.Count - 1);
+                upcoming = playNowShaped.Skip(1).ToList();
                 fromCurrent = true;
                 return playNowShaped;
             }
