@@ -81,7 +81,7 @@ namespace PRIVIVIK
                 // Relative explicit paths resolve against the first candidate;
                 // anything explicit is returned as-is whether or not it exists.
                 if (!Path.IsPathRooted(explicitPath))
-                    return Path.Combine(candidateDirs.Length > 0 ? candidateDirs[0] : ".", explicitPath);
+                    return Path.Combine(candidateDirs.Length > 0 && candidateDirs[0] != null ? candidateDirs[0] : ".", explicitPath);
                 return explicitPath;
             }
 
@@ -95,7 +95,7 @@ namespace PRIVIVIK
             // Nothing on disk yet: hand back a writable default — the first
             // candidate dir when there is one (so a later save has a home),
             // else the bare filename relative to cwd.
-            return candidateDirs.Length > 0
+            return candidateDirs.Length > 0 && candidateDirs[0] != null
                 ? Path.Combine(candidateDirs[0], "mbxmoods.json")
                 : "mbxmoods.json";
         }
