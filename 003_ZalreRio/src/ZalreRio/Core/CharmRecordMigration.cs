@@ -184,7 +184,7 @@ namespace ZalreRio.Core
                 }
             }
 
-            if (!complete) return moved;
+            if (!complete || only != null) return moved;
 
             try
             {
