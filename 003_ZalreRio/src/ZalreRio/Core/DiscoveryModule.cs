@@ -268,7 +268,8 @@ namespace ZalreRio.Core
                 catch (Exception ex) { _logger.Warn("Error disposing SSDP server: {Message}", ex.Message); }
             }
 
-            _mdnsCallback = null;
+            // Keep the callback referenced while native deregistration may still complete.
+            if (mdnsSnapshot == IntPtr.Zero) _mdnsCallback = null;
             _status = ModuleStatus.Stopped;
             _logger.Info("Discovery stopped");
         }
