@@ -62,7 +62,8 @@ namespace ZalreRio.Core
                 selected = located
                     .Where(c => RouteDistance(c.Position.Value, route) <= reach)
                     .Select(c => c.Id).ToList();
-                if (selected.Count >= minPool || selected.Count == located.Count) break;
+                if (selected.Count >= minPool || selected.Count == located.Count
+                    || route == null || route.Count == 0) break;
                 reach += ReachStep;
                 steps++;
             }
