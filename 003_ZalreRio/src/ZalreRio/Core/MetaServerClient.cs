@@ -455,6 +455,12 @@ namespace ZalreRio.Core
             }
             catch (WebException ex)
             {
+                if (ex.Status == WebExceptionStatus.ProtocolError && ex.Response is HttpWebResponse notFound && notFound.StatusCode == HttpStatusCode.NotFound)
+                {
+                    notFound.Dispose();
+                    _available = true;
+                    return null;
+                }
                 if (ex.Response != null) ex.Response.Dispose();
                 System.Threading.Thread.Sleep(500);
                 try
