@@ -233,7 +233,7 @@ namespace ZalreRio.Core
                 if (th12) entry.Thpcp12 = ReadVector(bytes, veStart, 12, 12);
                 if (smfm)
                 {
-                    int smStart = (int)(smfmStart + (long)i * 12 * 4);
+                    int smStart = (int)(thpcpStart + (long)i * 12 * 4);
                     entry.SmfmScores = ReadSmfmVector(bytes, smStart);
                 }
                 dict[pathByIndex[i]] = entry;
@@ -314,7 +314,7 @@ namespace ZalreRio.Core
                 if (th12) entry.Thpcp12 = ReadVector(bytes, veStart, 12, 12);
                 if (smfm)
                 {
-                    int smStart = (int)(smfmStart + (long)i * 12 * 4);
+                    int smStart = (int)(thpcpStart + (long)i * 12 * 4);
                     entry.SmfmScores = ReadSmfmVector(bytes, smStart);
                 }
                 dict[pathByIndex[i]] = entry;
