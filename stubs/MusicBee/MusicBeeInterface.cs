@@ -221,7 +221,7 @@ namespace MusicBeePlugin
 
         public enum MetaDataType { TrackTitle, Artist, Album, AlbumArtist, SortAlbumArtist, Composer, Genre, Year, TrackNo, DiscNo, Comment, Mood, Rating, RatingLove, RatingAlbum, Custom1, Custom2, Custom3, Custom4, Custom5, Custom6, Custom7, Custom8, Custom9, Custom10, Custom11, Custom12, Custom13, Custom14, Custom15, Custom16 }
         public enum FilePropertyType { Duration, Kind, Format, Size, Bitrate, SampleRate, DateAdded, LastPlayed, PlayCount }
-        public enum PlayState { Undefined, Loading, Playing, Paused, Stopped }
+        public enum PlayState { Undefined, Loading, Playing = 3, Paused = 6, Stopped = 7 }
         public enum RepeatMode { None, All, One }
         public enum ReplayGainMode { Off, Track, Album, Smart }
         public enum WindowState { Off = -1, Normal = 0, Fullscreen = 1, Desktop = 2 }

@@ -13,7 +13,7 @@ namespace ZalreRio.Core
 
     public enum FilePropertyType { Duration, Kind, Format, Size, Bitrate, SampleRate, DateAdded, LastPlayed, PlayCount }
 
-    public enum PlayState { Undefined, Loading, Playing, Paused, Stopped }
+    public enum PlayState { Undefined, Loading, Playing = 3, Paused = 6, Stopped = 7 }
 
     public enum ElementState { ElementStateDefault }
 
