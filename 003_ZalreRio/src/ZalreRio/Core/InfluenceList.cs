@@ -39,6 +39,7 @@ namespace ZalreRio.Core
         private readonly string _filePath;
         private readonly Dictionary<string, InfluenceEntry> _influences;
         private readonly object _lock = new object();
+        private readonly object _writeLock = new object();
 
         private readonly HashSet<string> _negativeGenres = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly HashSet<string> _negativeArtists = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -259,14 +260,17 @@ namespace ZalreRio.Core
 
         private void FlushIfDirty()
         {
-            List<string> snapshot;
-            lock (_lock)
+            lock (_writeLock)
             {
-                if (!_dirty) return;
-                _dirty = false;
-                snapshot = SerializeEntries();
+                List<string> snapshot;
+                lock (_lock)
+                {
+                    if (!_dirty) return;
+                    _dirty = false;
+                    snapshot = SerializeEntries();
+                }
+                WriteLines(snapshot);
             }
-            WriteLines(snapshot);
         }
 
         public void Flush()

@@ -29,6 +29,7 @@ namespace ZalreRio.Core.SavedSearch
         private readonly string _filePath;
         private readonly Dictionary<string, SavedSearch> _byId = new(StringComparer.OrdinalIgnoreCase);
         private readonly object _lock = new();
+        private readonly object _writeLock = new();
         private readonly Timer _saveTimer;
         private bool _dirty;
 
@@ -290,30 +291,33 @@ namespace ZalreRio.Core.SavedSearch
 
         private void FlushIfDirty()
         {
-            SavedSearchFile snapshot;
-            lock (_lock)
+            lock (_writeLock)
             {
-                if (!_dirty) return;
-                // Belt-and-suspenders: load failures set _loadFailed under the same lock,
-                // so a failed load always no-ops the write.
-                if (_loadFailed)
+                SavedSearchFile snapshot;
+                lock (_lock)
                 {
-                    _logger.Warn("Skipping flush — last load failed; existing file preserved");
-                    return;
+                    if (!_dirty) return;
+                    // Belt-and-suspenders: load failures set _loadFailed under the same lock,
+                    // so a failed load always no-ops the write.
+                    if (_loadFailed)
+                    {
+                        _logger.Warn("Skipping flush — last load failed; existing file preserved");
+                        return;
+                    }
+                    _dirty = false;
+                    snapshot = new SavedSearchFile
+                    {
+                        SchemaVersion = CurrentSchemaVersion,
+                        Searches      = _byId.Values.Select(Clone).ToList(),
+                    };
                 }
-                _dirty = false;
-                snapshot = new SavedSearchFile
+                // If the disk write failed (file locked, disk full, permission lost, etc.) we MUST
+                // restore _dirty so a later MarkDirty / FlushIfDirty retries the snapshot — otherwise
+                // a transient I/O blip silently drops the pending changes.
+                if (!WriteFile(snapshot))
                 {
-                    SchemaVersion = CurrentSchemaVersion,
-                    Searches      = _byId.Values.Select(Clone).ToList(),
-                };
-            }
-            // If the disk write failed (file locked, disk full, permission lost, etc.) we MUST
-            // restore _dirty so a later MarkDirty / FlushIfDirty retries the snapshot — otherwise
-            // a transient I/O blip silently drops the pending changes.
-            if (!WriteFile(snapshot))
-            {
-                lock (_lock) _dirty = true;
+                    lock (_lock) _dirty = true;
+                }
             }
         }
 
