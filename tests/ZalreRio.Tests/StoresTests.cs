@@ -91,4 +91,14 @@ public class StoresTests : IDisposable
         again.Dispose();
         Assert.Equal(1, new InfluenceList(_dir).Count);
     }
+
+    [Fact]
+    public void AShuffleCycleStartedWithNoStateFileIsReadBackAfterItsFirstSave()
+    {
+        string path = Path.Combine(_dir, "shuffle", "state_library");
+        var state = ShuffleState.Load(path);
+        state.Played.Add(@"C:\Music\a.mp3");
+        state.Save(path);
+        Assert.Equal(new[] { @"C:\Music\a.mp3" }, ShuffleState.Load(path).Played);
+    }
 }

@@ -33,7 +33,7 @@ namespace ZalreRio.Core
             {
                 if (!string.IsNullOrEmpty(path) && File.Exists(path + ".meta.json"))
                     using (var meta = JsonDocument.Parse(File.ReadAllText(path + ".meta.json")))
-                        if (meta.RootElement.TryGetProperty("lastReset", out var reset) && reset.TryGetDateTime(out var at)) state.LastReset = at;
+                        if (meta.RootElement.TryGetProperty("lastReset", out var reset) && reset.ValueKind == JsonValueKind.String && reset.TryGetDateTime(out var at)) state.LastReset = at;
                 if (!string.IsNullOrEmpty(path) && File.Exists(path + ".played"))
                     state.Played = File.ReadAllLines(path + ".played").Where(l => l.Length > 0).ToList();
             }
