@@ -61,7 +61,7 @@ namespace ZalreRio.Core
                         Label: label,
                         Kind: SortKind.Custom,
                         MetaDataType: metaType,
-                        IsBuiltIn: true);
+                        IsBuiltIn: false);
                     newIds.Add(id);
                 }
 
