@@ -206,6 +206,8 @@ namespace ZalreRio.Core.Stations
                 catch (Exception ex)
                 {
                     fresh.Clear();
+                    // Left stale so the next EnsureFresh retries the read before any write.
+                    loadedWriteUtc = DateTime.MinValue;
                     _logger.Error(ex, "Failed to load station influence file at {Path}; existing file preserved", _filePath);
                     try { File.WriteAllText(_filePath + ".corrupt", $"{DateTime.Now}: {ex}"); }
                     catch { /* diagnostics only */ }
