@@ -213,6 +213,8 @@ namespace ZalreRio.Core.Stations
                 catch (Exception ex)
                 {
                     fresh.Clear();
+                    // Left stale so the next EnsureFresh retries the read before any write.
+                    loadedWriteUtc = DateTime.MinValue;
                     _logger.Error(ex, "Failed to load station file at {Path}; existing file preserved", _filePath);
                     try { File.WriteAllText(_filePath + ".corrupt", $"{DateTime.Now}: {ex}"); }
                     catch { /* best-effort diagnosis only */ }
