@@ -58,7 +58,7 @@ namespace ZalreRio.Plugin
                     e.IsInputKey = true; // keep Enter/Tab inside the TextBox path
             };
             _box.KeyDown += OnKeyDown;
-            _box.LostFocus += delegate { Hide(); };
+            _box.LostFocus += delegate { if (!(_popup.Visible && _popup.Bounds.Contains(Control.MousePosition))) Hide(); };
             _box.VisibleChanged += delegate { if (!_box.Visible) Hide(); };
             _box.HandleDestroyed += delegate { try { _popup.Dispose(); } catch { } };
         }
