@@ -242,7 +242,7 @@ namespace ZalreRio.REST
                 return false;
 
             var role = GetRole(request);
-            if (IsAllowed(action, role))
+            if (IsAllowed(action, role, ApiKeyContext.IsReadOnly(request)))
             {
                 // Queue mutations additionally pass the native queue authority.
                 if (action == ActionCategory.Queue ||
