@@ -87,6 +87,8 @@ public class AutoQRoutesTests
         for (int i = 0; i < 50 && dice.Status != 200; i++) { Thread.Sleep(100); dice = Call(server, "POST", "/autoq/dice", "{}"); }
         Assert.Equal(200, dice.Status);
         Assert.Equal("Loop", dice.Body.GetProperty("data").GetProperty("album").GetString());
+        // 'default' is a documented value for each knob: it falls back like an absent one.
+        Assert.Equal(200, Call(server, "POST", "/autoq/dice", "{\"scope\":\"default\",\"onPress\":\"default\",\"rolls\":\"default\"}").Status);
     }
 
     [Fact]

@@ -328,9 +328,9 @@ namespace ZalreRio.REST.Handlers
             error = null;
 
             var scope = BodyText(body, "scope");
-            if (string.IsNullOrEmpty(scope)) scope = hub?.DiceScope; // null/default = library
+            if (string.IsNullOrEmpty(scope) || string.Equals(scope, "default", StringComparison.OrdinalIgnoreCase)) scope = hub?.DiceScope; // null/default = library
             var onPress = BodyText(body, "onPress");
-            if (string.IsNullOrEmpty(onPress)) onPress = hub?.DiceOnPress; // null/default = play
+            if (string.IsNullOrEmpty(onPress) || string.Equals(onPress, "default", StringComparison.OrdinalIgnoreCase)) onPress = hub?.DiceOnPress; // null/default = play
             if (!string.IsNullOrEmpty(scope))
             {
                 if (string.Equals(scope, "unheard", StringComparison.OrdinalIgnoreCase)) unheard = true;
@@ -350,7 +350,7 @@ namespace ZalreRio.REST.Handlers
                 }
             }
             var rolls = BodyText(body, "rolls");
-            if (string.IsNullOrEmpty(rolls)) rolls = hub?.DiceRolls; // null/default = album
+            if (string.IsNullOrEmpty(rolls) || string.Equals(rolls, "default", StringComparison.OrdinalIgnoreCase)) rolls = hub?.DiceRolls; // null/default = album
             if (!string.IsNullOrEmpty(rolls))
             {
                 if (string.Equals(rolls, "track", StringComparison.OrdinalIgnoreCase)) rollTrack = true;
