@@ -382,6 +382,12 @@ namespace ZalreRio.REST.Handlers
                 return;
             }
 
+            if (AccessControl.IsReadOnlyFor(_settings, request))
+            {
+                ResponseHelper.SendError(response, 403, "FORBIDDEN", "API is in read-only mode");
+                return;
+            }
+
             if (request.ContentLength64 < 0 || request.ContentLength64 > SnapshotMaxBody)
             {
                 ResponseHelper.SendError(response, 413, "PAYLOAD_TOO_LARGE",
