@@ -223,7 +223,8 @@ namespace ZalreRio.REST.Handlers
                     foreach (var root in roots)
                     {
                         string catDir = ResolveCategory(root, category);
-                        if (catDir != null && fullPath.StartsWith(catDir, StringComparison.OrdinalIgnoreCase))
+                        if (catDir != null && fullPath.StartsWith(catDir, StringComparison.OrdinalIgnoreCase)
+                            && PathSecurity.IsUnderRoot(fullPath, catDir, out _))
                         {
                             string rel = fullPath.Substring(catDir.Length)
                                 .TrimStart(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
