@@ -411,6 +411,8 @@ namespace ZalreRio.REST.Handlers
                         return (false, "Proxy only allows local network targets");
                     if (IsSelfTarget(ip, uri.Port, isLoopback))
                         return (false, "Proxy cannot target ZalreRio itself while authentication is enabled or internal proxying is disabled");
+                    var filterCheckV6 = CheckFilterPolicy(ip.ToString());
+                    if (!filterCheckV6.allowed) return filterCheckV6;
                     return (true, null);
                 }
                 return (false, "Proxy only allows local network targets");
