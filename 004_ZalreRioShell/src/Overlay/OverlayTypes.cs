@@ -153,7 +153,8 @@ public static class MonitorScale
     {
         try
         {
-            var r = Rectangle.FromLTRB(rect.Left, rect.Top, rect.Right, rect.Bottom);
+            // Laid out as a native RECT: the width and height fields carry the right and bottom edges.
+            var r = new Rectangle(rect.Left, rect.Top, rect.Right, rect.Bottom);
             if (GetDpiForMonitor(MonitorFromRect(ref r, 2), 0, out var x, out _) == 0 && x > 0) return x / 96.0;
         }
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { }
