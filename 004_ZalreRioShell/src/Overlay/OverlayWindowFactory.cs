@@ -188,10 +188,10 @@ internal sealed class OverlayWindowFactory : IOverlayWindowFactory
                 url,
                 chosen,
                 (_, b) => _onMoved(windowId, b),
-                OverlayMode.Rail,
+                overlayCaps.Mode ?? OverlayMode.Rail,
                 _ => { },
                 _ => null,
-                isRail ? overlayCaps : null);
+                overlayCaps);
         }
         else
         {
