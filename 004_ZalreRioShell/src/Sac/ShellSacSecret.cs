@@ -184,7 +184,7 @@ namespace ZalreRio.Shell.Sac
                 return true;
             }
 
-            return IPAddress.TryParse(candidate, out var address) && IPAddress.IsLoopback(address);
+            return IPAddress.TryParse(candidate, out var address) && (IPAddress.IsLoopback(address) || address.Equals(IPAddress.Any));
         }
 
         /// <summary>
