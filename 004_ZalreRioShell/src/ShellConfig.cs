@@ -95,7 +95,9 @@ public sealed class ShellConfig
     {
         lock (_fileGate)
         {
-            var config = Load(path);
+            var config = File.Exists(path)
+                ? JsonSerializer.Deserialize<ShellConfig>(File.ReadAllText(path), Options) ?? new ShellConfig()
+                : new ShellConfig();
             change(config);
             config.Save(path);
             if (_live != null && string.Equals(Path.GetFullPath(path), Path.GetFullPath(DefaultPath), StringComparison.OrdinalIgnoreCase))
