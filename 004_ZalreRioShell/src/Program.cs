@@ -22,16 +22,16 @@ public static partial class Program
     [STAThread]
     public static int Main(string[] args)
     {
-        // 1. The elevated helper mode this program launches on itself (no UI).
+        // The elevated helper mode this program launches on itself (no UI).
         if (args.Length > 0 && string.Equals(args[0], "firewall", StringComparison.OrdinalIgnoreCase))
             return FirewallHelper.Run(args);
 
-        // 2. Process setup and logging.
+        // Process setup and logging.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         ShellLog.FilePath = Path.Combine(Path.GetDirectoryName(ShellConfig.DefaultPath)!, "zalrerio-shell.log");
 
-        // 3. Config.
+        // Config.
         var config = ShellConfig.Live;
         ShellLog.SetLevel(config.LogLevel);
         _log.Info("ZalreRio Shell starting: hub {0}:{1}, Shell port {2}, config {3}", config.Host, config.Port, config.Smtc.Port, ShellConfig.DefaultPath);
@@ -42,12 +42,12 @@ public static partial class Program
             ShellConfig.Mutate(ShellConfig.DefaultPath, c => RolledOverlayKeys.Strip(c.Extra));
         }
 
-        // 4. Lifetime: the shutdown event ends the message loop.
+        // Lifetime: the shutdown event ends the message loop.
         using var shutdown = new EventWaitHandle(false, EventResetMode.ManualReset, ShutdownEventName);
         var context = new ApplicationContext();
         var ui = new Control();
         ui.CreateControl();
-        _ = Toasted.ToastManager.Instance; // 13. Toasts: made on this thread, shown from listener threads.
+        _ = Toasted.ToastManager.Instance; // Toasts: made on this thread, shown from listener threads.
         var waiter = new Thread(() =>
         {
             shutdown.WaitOne();
@@ -59,21 +59,21 @@ public static partial class Program
         if (ShellStartup.StopShellOnMusicBeeClose(ShellStartup.IsEnabled()))
             new Thread(() => WatchMusicBee(shutdown)) { IsBackground = true, Name = "ShellMusicBeeWatch" }.Start();
 
-        // 5-7. Hub access through the SMTC bridge's target.
+        // Hub access through the SMTC bridge's target.
         using var bridge = new BridgeHost(config);
 
-        // 8. The HTTP listener on the Shell's port (Program.Listener.cs).
+        // The HTTP listener on the Shell's port (Program.Listener.cs).
         var owned = new List<IDisposable>();
         StartListener(config, bridge, owned);
 
-        // 10. Setup window, while this machine lacks network access and it wasn't waved off.
+        // Setup window, while this machine lacks network access and it wasn't waved off.
         if (OobeDecision.ShouldShow(HasNetworkAccess(config.Port), config.OobeDismissed))
             OobeForm.Present(config.Port, () => ShellConfig.Mutate(ShellConfig.DefaultPath, c => c.OobeDismissed = true));
 
-        // 11. Tray icon.
+        // Tray icon.
         using var tray = config.Tray.DisableTrayIcon ? null : new ShellTray(config, bridge, () => shutdown.Set());
 
-        // 12. MusicBee, unless the tray flags say not to.
+        // MusicBee, unless the tray flags say not to.
         if (!config.Tray.DisableAutoLaunchMusicBee)
             ThreadPool.QueueUserWorkItem(_ => MusicBeeLaunchFeedback.Report(
                 MusicBeeLauncher.OpenOrFocus(config.Tray.DisableMusicBeeFocusOnOpen, false), false));

@@ -4,7 +4,7 @@ using ZalreRio.REST.Handlers;
 
 namespace ZalreRio.REST
 {
-    // Step 10: a charm's ticket or verb header is held to its granted scopes; a scope not yet
+    // A charm's ticket or verb header is held to its granted scopes; a scope not yet
     // granted may be asked for at the desktop (RuntimeGrantPrompt) before the refusal stands.
     public sealed partial class RestServer
     {

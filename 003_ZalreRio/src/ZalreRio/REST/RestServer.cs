@@ -143,7 +143,7 @@ namespace ZalreRio.REST
             }
         }
 
-        // ---- 1. peer gate, 2. bounded dispatch ----
+        // ---- peer gate, bounded dispatch ----
         private void Accept(HttpListenerContext context, int generation)
         {
             var request = context.Request;
@@ -222,7 +222,7 @@ namespace ZalreRio.REST
             try { ResponseHelper.SendError(response, status, code, message); } catch (Exception) { }
         }
 
-        /// <summary>Steps 4-12 of one admitted request; true when it became a WebSocket.</summary>
+        /// <summary>The pipeline of one admitted request; true when it became a WebSocket.</summary>
         private bool Pipeline(HttpListenerContext context, bool isLocal, string pathLower)
         {
             var request = context.Request;
@@ -307,7 +307,7 @@ namespace ZalreRio.REST
                 || (Settings.RemoteAppApiDisabled && under("/remoteapp/rdp"));
         }
 
-        // ---- 7. Basic auth and API keys ----
+        // ---- Basic auth and API keys ----
         private bool Authenticate(HttpListenerRequest request, HttpListenerResponse response, bool isLocal, string pathLower)
         {
             var key = ApiKeyEvaluator.Match(
@@ -344,7 +344,7 @@ namespace ZalreRio.REST
             return true;
         }
 
-        // ---- 11. SAC on the gated routes whose handlers do not verify a signed body ----
+        // ---- SAC on the gated routes whose handlers do not verify a signed body ----
         private bool CheckSac(HttpListenerRequest request, HttpListenerResponse response, bool isLocal, string pathLower)
         {
             if (isLocal || !SacGate.IsGatedRoute(pathLower)
