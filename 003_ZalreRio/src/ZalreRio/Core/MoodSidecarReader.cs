@@ -171,11 +171,11 @@ namespace ZalreRio.Core
 
             long recordsStart = pos;
             long hpcpStart = recordsStart + (long)n * RecBytesV3;
-            long thpcpStart = hpcpStart + (long)n * 24 * 4;
-            long smfmStart = thpcpStart + (long)n * 12 * 4;
-            if (smfmStart > bytes.Length) return null;
+            long smfmStart = hpcpStart + (long)n * ChromaFloats * 4;
+            long pathStart = smfmStart + (long)n * SmfmSlots * 4;
+            if (pathStart > bytes.Length) return null;
 
-            var pathByIndex = ReadPathTable(bytes, smfmStart, n);
+            var pathByIndex = ReadPathTable(bytes, pathStart, n);
             if (pathByIndex == null) return null;
 
             var dict = new Dictionary<string, Entry>(n, StringComparer.OrdinalIgnoreCase);
@@ -228,12 +228,12 @@ namespace ZalreRio.Core
                 bool th12 = bytes[rec + 83] != 0;
                 bool smfm = bytes[rec + 84] != 0;
 
-                int veStart = (int)(hpcpStart + (long)i * 24 * 4);
+                int veStart = (int)(hpcpStart + (long)i * ChromaFloats * 4);
                 if (h12) entry.Hpcp12 = ReadVector(bytes, veStart, 0, 12);
                 if (th12) entry.Thpcp12 = ReadVector(bytes, veStart, 12, 12);
                 if (smfm)
                 {
-                    int smStart = (int)(thpcpStart + (long)i * 12 * 4);
+                    int smStart = (int)(smfmStart + (long)i * SmfmSlots * 4);
                     entry.SmfmScores = ReadSmfmVector(bytes, smStart);
                 }
                 dict[pathByIndex[i]] = entry;
@@ -268,11 +268,11 @@ namespace ZalreRio.Core
 
             long recordsStart = pos;
             long hpcpStart = recordsStart + (long)n * RecBytesV2;
-            long thpcpStart = hpcpStart + (long)n * 24 * 4;
-            long smfmStart = thpcpStart + (long)n * 12 * 4;
-            if (smfmStart > bytes.Length) return null;
+            long smfmStart = hpcpStart + (long)n * ChromaFloats * 4;
+            long pathStart = smfmStart + (long)n * SmfmSlots * 4;
+            if (pathStart > bytes.Length) return null;
 
-            var pathByIndex = ReadPathTable(bytes, smfmStart, n);
+            var pathByIndex = ReadPathTable(bytes, pathStart, n);
             if (pathByIndex == null) return null;
 
             var dict = new Dictionary<string, Entry>(n, StringComparer.OrdinalIgnoreCase);
@@ -309,12 +309,12 @@ namespace ZalreRio.Core
                 bool th12 = bytes[rec + 83] != 0;
                 bool smfm = bytes[rec + 84] != 0;
 
-                int veStart = (int)(hpcpStart + (long)i * 24 * 4);
+                int veStart = (int)(hpcpStart + (long)i * ChromaFloats * 4);
                 if (h12) entry.Hpcp12 = ReadVector(bytes, veStart, 0, 12);
                 if (th12) entry.Thpcp12 = ReadVector(bytes, veStart, 12, 12);
                 if (smfm)
                 {
-                    int smStart = (int)(thpcpStart + (long)i * 12 * 4);
+                    int smStart = (int)(smfmStart + (long)i * SmfmSlots * 4);
                     entry.SmfmScores = ReadSmfmVector(bytes, smStart);
                 }
                 dict[pathByIndex[i]] = entry;
