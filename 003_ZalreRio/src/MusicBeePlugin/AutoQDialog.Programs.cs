@@ -7,7 +7,7 @@ using ZalreRio.Core.Stations;
 
 namespace MusicBeePlugin
 {
-    /// <summary>Programs tab: authoring surface for named, ordered lists of stations with per-entry dwell (#128).</summary>
+    /// <summary>Programs tab: authoring surface for named, ordered lists of stations with per-entry dwell.</summary>
     public partial class AutoQDialog
     {
         private void BuildProgramsTab()
@@ -86,7 +86,7 @@ namespace MusicBeePlugin
             _txtEntryDwell = new TextBox { Width = 60, Margin = new Padding(0, 3, 6, 3) };
             _txtEntryDwell.KeyPress += (s2, e) =>
             {
-                // Digits plus the m suffix only — the field accepts 20 or 45m (#128)
+                // Digits plus the m suffix only — the field accepts 20 or 45m
                 e.Handled = !char.IsControl(e.KeyChar) && !char.IsDigit(e.KeyChar)
                     && e.KeyChar != 'm' && e.KeyChar != 'M';
             };
@@ -106,7 +106,7 @@ namespace MusicBeePlugin
             _btnProgramSave = NewAutoButton("Save");
             editor.Controls.Add(_btnProgramSave, 1, 0);
 
-            // Row 3 — orphan-entry warning line, wrapped (#142)
+            // Row 3 — orphan-entry warning line, wrapped
             _lblProgramStatus = new Label
             {
                 AutoSize = true,
@@ -219,7 +219,7 @@ namespace MusicBeePlugin
 
         /// <summary>
         /// "20" = tracks, "45m" = minutes, "" = hold: blank (hold) or a positive number, optional
-        /// "m" suffix for minutes. Mirrors the budget-field grammar (#128). False on a bad number.
+        /// "m" suffix for minutes. Mirrors the budget-field grammar. False on a bad number.
         /// </summary>
         private static bool TryParseDwell(string text, out int? tracks, out int? minutes)
         {
@@ -250,7 +250,7 @@ namespace MusicBeePlugin
             return "hold";
         }
 
-        /// <summary>Station name by id from the cache; a placeholder for ids not in it (#142).</summary>
+        /// <summary>Station name by id from the cache; a placeholder for ids not in it.</summary>
         private string StationNameFor(string stationId)
         {
             foreach (var s in _entryStationsCache)
@@ -519,7 +519,7 @@ namespace MusicBeePlugin
 
         /// <summary>
         /// Station | [📡▾] | Mood row: the Station combo is replaced by the preset menu
-        /// button (#153).
+        /// button.
         /// </summary>
         private Control BuildStationMoodRow()
         {
@@ -540,7 +540,7 @@ namespace MusicBeePlugin
 
         /// <summary>
         /// Flow | [DropDownList] on the left; Size | [text] and Stop after | [text] rows on the
-        /// right, both labels on one shared label column for alignment (#152).
+        /// right, both labels on one shared label column for alignment.
         /// </summary>
         private Control BuildFlowSizeRow()
         {
@@ -576,7 +576,7 @@ namespace MusicBeePlugin
             };
             flowGroup.Controls.Add(_cmbFlow);
             row.Controls.Add(flowGroup, 0, 0);
-            // Labeled numeric inputs: Size row + Stop-after row sharing one label column (#152)
+            // Labeled numeric inputs: Size row + Stop-after row sharing one label column
             var shape = new TableLayoutPanel
             {
                 AutoSize = true,
@@ -596,7 +596,7 @@ namespace MusicBeePlugin
             _txtSize = new TextBox { Width = 60, Margin = new Padding(0, 3, 6, 3) };
             _txtSize.KeyPress += (s2, e) =>
             {
-                // Digits plus the m suffix only — the box accepts 25 or 45m (#128)
+                // Digits plus the m suffix only — the box accepts 25 or 45m
                 e.Handled = !char.IsControl(e.KeyChar) && !char.IsDigit(e.KeyChar)
                     && e.KeyChar != 'm' && e.KeyChar != 'M';
             };
@@ -635,7 +635,7 @@ namespace MusicBeePlugin
         }
 
         /// <summary>
-        /// Budget box onto AutoQEngine.RunBudgetMinutes (#84). Commits on Enter or focus loss.
+        /// Budget box onto AutoQEngine.RunBudgetMinutes. Commits on Enter or focus loss.
         /// </summary>
         private void CommitDurationBox()
         {

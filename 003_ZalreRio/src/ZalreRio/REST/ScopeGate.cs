@@ -117,7 +117,7 @@ namespace ZalreRio.REST
             var refusal = RefusalFor(reg, required);
             if (refusal != null) return refusal;
 
-            // Section 3's refusal ladder, in Gospel v2 order (plan §2): banned → reserved → declined →
+            // Section 3's refusal ladder, in Gospel v2 order: banned → reserved → declined →
             // granted-or-licensed → one-shot. "Declined" (escape hatch 1.4) keeps its own 403 rather
             // than folding into not-granted.
             if (!IsGrantedOrLicensed(reg, required, nowUtc ?? System.DateTime.UtcNow))

@@ -4,8 +4,8 @@ namespace ZalreRio.REST.Routing
 {
 
     /// <summary>
-    /// The kiosk <em>player surface</em> — ticket #518 §11, made a single
-    /// shared policy (hardening review #596). The kiosk renders the full
+    /// The kiosk <em>player surface</em> — made a single
+    /// shared policy. The kiosk renders the full
     /// player, so it is fed its own policy rather than the party/guest
     /// exemption.
     /// </summary>

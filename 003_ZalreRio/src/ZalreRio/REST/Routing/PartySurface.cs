@@ -7,7 +7,7 @@ namespace ZalreRio.REST.Routing
 
     /// <summary>
     /// The restricted <em>party surface</em> — the pages, assets and API
-    /// group that must stay reachable while party mode is active (#518 §5.2).
+    /// group that must stay reachable while party mode is active.
     /// <para>The access gates and the TCP-connect accept path all need this
     /// one surface definition, so guests are not rejected at connect by one
     /// surface while the HTTP gates admit them on another.</para>
@@ -57,7 +57,7 @@ namespace ZalreRio.REST.Routing
                    pathLower == "/ws";
         }
 
-        /// <summary>True if <paramref name="pathLower"/> survives during party mode (#553).</summary>
+        /// <summary>True if <paramref name="pathLower"/> survives during party mode.</summary>
         public static bool IsExemptDuringParty(string pathLower)
         {
             return IsPartyPage(pathLower) || IsResource(pathLower) || IsPartyApi(pathLower);

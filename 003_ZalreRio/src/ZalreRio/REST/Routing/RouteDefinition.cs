@@ -12,7 +12,7 @@ namespace ZalreRio.REST.Routing
     {
         public string Path { get; }
         public string[] Methods { get; }
-        /// <summary>Declared authorization class — the routing contract (#597). An unspecified
+        /// <summary>Declared authorization class — the routing contract. An unspecified
         /// action is <see cref="ProfileAction.Unclassified"/>.</summary>
         public ProfileAction ProfileAction { get; internal set; }
         public Action<HttpListenerRequest, HttpListenerResponse> Handler { get; }
