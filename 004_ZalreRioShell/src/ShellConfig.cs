@@ -67,8 +67,7 @@ public sealed class ShellConfig
     {
         try
         {
-            if (File.Exists(path))
-                return JsonSerializer.Deserialize<ShellConfig>(File.ReadAllText(path), Options) ?? new ShellConfig();
+            if (File.Exists(path)) return Read(path);
         }
         catch (Exception ex)
         {
@@ -76,6 +75,9 @@ public sealed class ShellConfig
         }
         return new ShellConfig();
     }
+
+    private static ShellConfig Read(string path)
+        => JsonSerializer.Deserialize<ShellConfig>(File.ReadAllText(path), Options) ?? new ShellConfig();
 
     /// <summary>Writes the file through a temp file, so a crash never leaves half a config.</summary>
     public void Save(string path)
@@ -95,9 +97,7 @@ public sealed class ShellConfig
     {
         lock (_fileGate)
         {
-            var config = File.Exists(path)
-                ? JsonSerializer.Deserialize<ShellConfig>(File.ReadAllText(path), Options) ?? new ShellConfig()
-                : new ShellConfig();
+            var config = File.Exists(path) ? Read(path) : new ShellConfig();
             change(config);
             config.Save(path);
             if (_live != null && string.Equals(Path.GetFullPath(path), Path.GetFullPath(DefaultPath), StringComparison.OrdinalIgnoreCase))
