@@ -68,8 +68,8 @@ internal sealed class FakeAutoQApi : IMusicBeeApi
     public string Library_GetFileProperty(string fileUrl, FilePropertyType type) => Library.TryGetValue(fileUrl, out var t) && t.TryGetValue(type.ToString(), out var v) ? v : "";
     public string Library_GetFileTag(string fileUrl, MetaDataType field) => Library.TryGetValue(fileUrl, out var t) && t.TryGetValue(field.ToString(), out var v) ? v : "";
     public bool Library_GetFileTags(string fileUrl, MetaDataType[] fields, out string[] results) { results = fields.Select(f => Library_GetFileTag(fileUrl, f)).ToArray(); return true; }
-    public bool Library_SetFileTag(string fileUrl, MetaDataType field, string value) => throw new NotSupportedException();
-    public bool Library_CommitTagsToFile(string fileUrl) => throw new NotSupportedException();
+    public bool Library_SetFileTag(string fileUrl, MetaDataType field, string value) { Library[fileUrl][field.ToString()] = value; return true; }
+    public bool Library_CommitTagsToFile(string fileUrl) => true;
     public bool Library_GetArtworkEx(string fileUrl, int index, bool retrievePictureData, out PictureLocations pictureLocations, out string pictureUrl, out byte[] imageData) => throw new NotSupportedException();
     public bool Library_QueryFilesEx(string query, out string[] files)
     {
@@ -105,7 +105,7 @@ internal sealed class FakeAutoQApi : IMusicBeeApi
     public bool Setting_GetValue(SettingId settingId, out object value) => throw new NotSupportedException();
     public string Setting_GetFileConvertCommandLine(FileCodec codec, EncodeQuality encodeQuality) => throw new NotSupportedException();
     public IntPtr MB_GetWindowHandle() => throw new NotSupportedException();
-    public void MB_RefreshPanels() => throw new NotSupportedException();
+    public void MB_RefreshPanels() { }
     public void MB_SetBackgroundTaskMessage(string message) => throw new NotSupportedException();
 }
 

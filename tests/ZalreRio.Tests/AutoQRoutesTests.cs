@@ -92,6 +92,26 @@ public class AutoQRoutesTests
     }
 
     [Fact]
+    public void Clear_mood_tags_erases_the_mood_field_only_while_the_circuit_breaker_lets_tags_be_written()
+    {
+        var (engine, api, settings) = NewEngine(2);
+        foreach (var tags in api.Library.Values) tags["Mood"] = "Calm";
+        settings.AutoQ.MoodTagField = "Mood";
+        settings.MoodTagWriteDisabled = true;
+        settings.RestPort = TestNet.FreePort();
+        settings.HubId = Guid.NewGuid().ToString("N");
+        using var server = new RestServer(settings, api) { AutoQEngine = engine };
+        server.Start();
+
+        Assert.Equal(0, Call(server, "POST", "/autoq/clear-mood-tags", "{}").Body.GetProperty("data").GetProperty("tagsCleared").GetInt32());
+        Assert.All(api.Library.Values, tags => Assert.Equal("Calm", tags["Mood"]));
+
+        settings.MoodTagWriteDisabled = false;
+        Assert.Equal(2, Call(server, "POST", "/autoq/clear-mood-tags", "{}").Body.GetProperty("data").GetProperty("tagsCleared").GetInt32());
+        Assert.All(api.Library.Values, tags => Assert.Equal("", tags["Mood"]));
+    }
+
+    [Fact]
     public void Reactions_ban_count_per_guest_and_move_the_artist_and_genre()
     {
         var (engine, _, _) = NewEngine(4);

@@ -431,6 +431,12 @@ namespace ZalreRio.Core
                     return 0;
                 }
 
+                if (_hubSettings.MoodTagWriteDisabled)
+                {
+                    _logger.Warn("ClearAllMoodTags: library mood tag write is disabled (circuit breaker — API Access tab)");
+                    return 0;
+                }
+
                 if (_hubSettings.IsLibraryTagsReadOnly)
                 {
                     _logger.Warn("ClearAllMoodTags: library tags are read-only");
